@@ -1,0 +1,1342 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Web.Script.Serialization;
+
+/// <summary>
+/// Writes tags to the output stream in order, holding early tags until the stream start can be set,
+/// then keeping a bounded window of recent tags so timestamps and audio/video sync can be fixed
+/// before bytes reach the stream.
+/// </summary>
+sealed class FlvWriter
+{
+    bool? videoEnabled = null;
+    bool? audioEnabled = null;
+    bool? headerWritten = null;
+    bool? tagWritten = null;
+    bool? finished = null;
+    bool? keyFrameWritten = null;
+    int videoCount = 0;
+    int audioCount = 0;
+    bool? closed = null;
+    int width = -1;
+    int height = -1;
+    bool? metadataNeedsUpdate = null;
+    uint? firstTimestamp = null;
+    uint? latestTimestamp = null;
+    bool useRelativeTimestamps = false;
+    bool bufferingEnabled = false;
+    int bufferSize;
+    RecordHeader pendingMetadata;
+    RecordHeader firstVideoKeyFrame;
+    RecordHeader firstAudioKeyFrame;
+    RecordHeader firstVideoHeader;
+    Stream stream;
+    byte[] headerData = null;
+    RecordHeader metadataTag;
+    RecordHeader audioHeaderTag;
+    RecordHeader videoHeaderTag;
+    int previousTagSize = 0;
+    int audioFrameCount = 0;
+    uint timestampOffset = 0;
+    int syncCounter = 0;
+    List<RecordHeader> startupTags = new List<RecordHeader>();
+    private bool waitingForKeyFrame = true;
+    uint syncTimestamp = 0;
+    /// <summary>
+    /// Ordered by DescriptorComparer; a second tag that compares equal would make Add throw.
+    /// </summary>
+    SortedList<RecordHeader, uint> uploadHistory = new SortedList<RecordHeader, uint>(new DescriptorComparer());
+    SyncFlags syncFlags;
+    /// <summary>
+    /// Upper bound on the preview window and on the count of startup tags held before they are
+    /// flushed anyway.
+    /// </summary>
+    int previewLimit = 36;
+    RecordHeader emptyTag;
+    int previewIndex = 0;
+    SortedList<int, RecordHeader> previewTags = new SortedList<int, RecordHeader>();
+    #region Constructor
+    /// <summary>
+    /// A buffer size of zero or less falls back to 120 entries.
+    /// </summary>
+    internal FlvWriter(Stream inputStream, bool isLocal, bool isHttpLive, int previewMergeDurationInSec)
+    {
+        this.stream = inputStream;
+        this.SetUseRelativeTimestamps(isLocal);
+        this.SetBufferingEnabled(isHttpLive);
+        this.SetBufferSize(previewMergeDurationInSec);
+        if (this.GetBufferSize() <= 0)
+        {
+            this.SetBufferSize(120);
+        }
+    }
+    #endregion
+    #region Properties
+
+    #region VideoEnabled
+    internal bool? GetVideoEnabled()
+    {
+        return this.videoEnabled;
+    }
+    private void SetVideoEnabled(bool? value)
+    {
+        this.videoEnabled = value;
+    }
+    #endregion
+
+    #region AudioEnabled
+    internal bool? GetAudioEnabled()
+    {
+        return this.audioEnabled;
+    }
+    private void SetAudioEnabled(bool? value)
+    {
+        this.audioEnabled = value;
+    }
+    #endregion
+
+    #region HeaderWritten
+    internal bool? GetHeaderWritten()
+    {
+        return this.headerWritten;
+    }
+    private void SetHeaderWritten(bool? value)
+    {
+        this.headerWritten = value;
+    }
+    #endregion
+
+    #region TagWritten
+    internal bool? GetTagWritten()
+    {
+        return this.tagWritten;
+    }
+    private void SetTagWritten(bool? value)
+    {
+        this.tagWritten = value;
+    }
+    #endregion
+
+    #region Finished
+    internal bool? GetFinished()
+    {
+        return this.finished;
+    }
+    private void SetFinished(bool? value)
+    {
+        this.finished = value;
+    }
+    #endregion
+
+    #region KeyFrameWritten
+    internal bool? GetKeyFrameWritten()
+    {
+        return this.keyFrameWritten;
+    }
+    private void SetKeyFrameWritten(bool? value)
+    {
+        this.keyFrameWritten = value;
+    }
+    #endregion
+
+    #region VideoCount
+    internal int GetVideoCount()
+    {
+        return this.videoCount;
+    }
+    private void SetVideoCount(int value)
+    {
+        this.videoCount = value;
+    }
+    #endregion
+
+    #region AudioCount
+    internal int GetAudioCount()
+    {
+        return this.audioCount;
+    }
+    private void SetAudioCount(int value)
+    {
+        this.audioCount = value;
+    }
+    #endregion
+
+    #region Closed
+    internal bool? GetClosed()
+    {
+        return this.closed;
+    }
+    private void SetClosed(bool? value)
+    {
+        this.closed = value;
+    }
+    #endregion
+
+    #region Width
+    internal int GetWidth()
+    {
+        return this.width;
+    }
+    private void SetWidth(int value)
+    {
+        this.width = value;
+    }
+    #endregion
+
+    #region Height
+    internal int GetHeight()
+    {
+        return this.height;
+    }
+    private void SetHeight(int value)
+    {
+        this.height = value;
+    }
+    #endregion
+
+    #region MetadataNeedsUpdate
+    internal bool? GetMetadataNeedsUpdate()
+    {
+        return this.metadataNeedsUpdate;
+    }
+    private void SetMetadataNeedsUpdate(bool? value)
+    {
+        this.metadataNeedsUpdate = value;
+    }
+    internal void MarkMetadataDirty()
+    {
+        this.SetMetadataNeedsUpdate(true);
+    }
+    #endregion
+
+    #region FirstTimestamp
+    internal uint? GetFirstTimestamp()
+    {
+        return this.firstTimestamp;
+    }
+    private void SetFirstTimestamp(uint? value)
+    {
+        this.firstTimestamp = value;
+    }
+    #endregion
+
+    #region LatestTimestamp
+    internal uint? GetLatestTimestamp()
+    {
+        return this.latestTimestamp;
+    }
+    private void SetLatestTimestamp(uint? value)
+    {
+        this.latestTimestamp = value;
+    }
+    #endregion
+
+    #region UseRelativeTimestamps
+    internal bool GetUseRelativeTimestamps()
+    {
+        return this.useRelativeTimestamps;
+    }
+    private void SetUseRelativeTimestamps(bool value)
+    {
+        this.useRelativeTimestamps = value;
+    }
+    #endregion
+
+    #region BufferingEnabled
+    internal bool GetBufferingEnabled()
+    {
+        return this.bufferingEnabled;
+    }
+    private void SetBufferingEnabled(bool value)
+    {
+        this.bufferingEnabled = value;
+    }
+    #endregion
+
+    #region BufferSize
+    internal int GetBufferSize()
+    {
+        return this.bufferSize;
+    }
+    private void SetBufferSize(int value)
+    {
+        this.bufferSize = value;
+    }
+    #endregion
+    #region ElapsedMs
+    /// <summary>
+    /// Returns latest minus first timestamp, or 0 when either is unset. The subtraction is
+    /// unsigned, so a latest below the first wraps to a large value and is not clamped by the check
+    /// below.
+    /// </summary>
+    internal uint GetElapsedMs()
+    {
+        uint durationByMinmax = 0;
+        if (this.GetLatestTimestamp().HasValue)
+        {
+            if (this.GetFirstTimestamp().HasValue)
+            {
+                durationByMinmax = NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u);
+            }
+        }
+        if (durationByMinmax < 0)
+        {
+            durationByMinmax = 0;
+        }
+        return durationByMinmax;
+    }
+    #endregion
+    #region Length
+    internal long GetLength()
+    {
+        return this.stream.Length;
+    }
+    #endregion
+    #region PendingMetadata
+    internal RecordHeader GetPendingMetadata()
+    {
+        return this.pendingMetadata;
+    }
+    private void SetPendingMetadata(RecordHeader value)
+    {
+        this.pendingMetadata = value;
+    }
+    #endregion
+    #region FirstVideoKeyFrame
+    internal RecordHeader GetFirstVideoKeyFrame()
+    {
+        return this.firstVideoKeyFrame;
+    }
+
+    private void SetFirstVideoKeyFrame(RecordHeader value)
+    {
+        this.firstVideoKeyFrame = value;
+    }
+    #endregion
+
+    #region FirstAudioKeyFrame
+    internal RecordHeader GetFirstAudioKeyFrame()
+    {
+        return this.firstAudioKeyFrame;
+    }
+    private void SetFirstAudioKeyFrame(RecordHeader value)
+    {
+        this.firstAudioKeyFrame = value;
+    }
+    #endregion
+    #region FirstVideoHeader
+    internal RecordHeader GetFirstVideoHeader()
+    {
+        return this.firstVideoHeader;
+    }
+    private void SetFirstVideoHeader(RecordHeader value)
+    {
+        this.firstVideoHeader = value;
+    }
+    #endregion
+    #region SyncCounter
+    internal int GetSyncCounter()
+    {
+        return this.syncCounter;
+    }
+    private void SetSyncCounter(int value)
+    {
+        this.syncCounter = value;
+    }
+    #endregion
+    #region SyncTimestamp
+    internal uint GetSyncTimestamp()
+    {
+        return this.syncTimestamp;
+    }
+    private void SetSyncTimestamp(uint value)
+    {
+        this.syncTimestamp = value;
+    }
+    #endregion
+    internal SyncFlags GetSyncFlags()
+    {
+        return this.syncFlags;
+    }
+    private void SetSyncFlags(SyncFlags value)
+    {
+        this.syncFlags = value;
+    }
+    #endregion
+    #region WriteFileHeader
+    /// <summary>
+    /// Checks the 9-byte file header, copies it so the audio flag can be patched in later, and
+    /// reads the video and audio flags from byte 4.
+    /// </summary>
+    internal void WriteFileHeader(byte[] headerData)
+    {
+        if (headerData == null)
+        {
+            throw new ValidationException(ResourceStrings.GetString(-1150866571));
+        }
+        if (headerData.Length < 9)
+        {
+            throw new ValidationException(ResourceStrings.GetString(-1150866674));
+        }
+        // Bytes 0-3 must be the signature "FLV" followed by version 1.
+        if (headerData[0] != 0x46 || headerData[1] != 0x4c || headerData[2] != 0x56 || headerData[3] != 0x01)
+        {
+            throw new ValidationException(ResourceStrings.GetString(-1150866851));
+        }
+        // Bytes 5-8 hold the header size as a big-endian value that must equal 9.
+        if (headerData[5] != 0x00 || headerData[6] != 0x00 || headerData[7] != 0x00 || headerData[8] != 0x09)
+        {
+            throw new ValidationException(ResourceStrings.GetString(-1150866938));
+        }
+        this.headerData = new byte[9];
+        Array.Copy(headerData, 0, this.headerData, 0, this.headerData.Length);
+        this.stream.Write(headerData, 0, 9);
+        // Bit 0x01 of byte 4 marks video and bit 0x04 marks audio.
+        this.SetVideoEnabled((headerData[4] & 1) == 1);
+        this.SetAudioEnabled((headerData[4] & 4) == 4);
+        this.SetHeaderWritten(true);
+    }
+    #endregion
+
+    #region CacheAudioHeader
+    /// <summary>
+    /// Keeps the last non-empty audio sequence header so it can be written again before the first
+    /// audio frame.
+    /// </summary>
+    internal void CacheAudioHeader(ref RecordHeader tagInput)
+    {
+        if (tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+        {
+            if (tagInput.Payload != null && tagInput.Payload.Length != 0)
+            {
+                this.audioHeaderTag = tagInput;
+            }
+        }
+    }
+    #endregion
+    #region CacheVideoHeader
+    internal void CacheVideoHeader(ref RecordHeader tagInput)
+    {
+        if (tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+        {
+            if (tagInput.Payload != null && tagInput.Payload.Length != 0)
+            {
+                this.videoHeaderTag = tagInput;
+            }
+        }
+    }
+    #endregion
+    #region WriteTag
+    /// <summary>
+    /// Until a video sequence header arrives, or a video frame arrives after a cached one, tags are
+    /// held in startupTags. The metadata tag is written first, with its timestamp set to the first
+    /// media frame, and the held tags follow it.
+    /// </summary>
+    internal void WriteTag(ref RecordHeader tagInput)
+    {
+        bool _rf_pq = true;
+        if (tagInput.Payload != null && tagInput.Payload.Length != 0)
+        {
+            int i;
+            int j;
+            int k;
+            int l;
+            // When a script tag arrives after the start has been written, the buffered window is
+            // flushed so the new tag comes after everything already queued.
+            if (this.GetTagWritten() == _rf_pq)
+            {
+                if (tagInput.Kind == ItemKind.Script)
+                {
+                    this.fillUploadHistory();
+                }
+            }
+
+            if (!this.GetTagWritten().HasValue)
+            {
+                if (!this.GetFinished().HasValue)
+                {
+                    if (tagInput.Kind == ItemKind.Script)
+                    {
+                        this.metadataTag = tagInput;
+                        try
+                        {
+                            // Resets duration and file size in the metadata to zero. They are
+                            // filled in again when the stream ends.
+                            this.updateMetadata(ref this.metadataTag, new Dictionary<string, object>() { { ResourceStrings.GetString(-1150866663), 0d }, { ResourceStrings.GetString(-1150866646), 0d } });
+                        }
+                        catch { }
+                    }
+                    else
+                    {
+                        if ((tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader) || (tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader && (this.videoHeaderTag.Payload != null && this.videoHeaderTag.Payload.Length != 0)))
+                        {
+                            RecordHeader tagVideo2 = tagInput;
+                            // Puts the cached video sequence header ahead of the frame so the
+                            // decoder configuration comes first.
+                            if (tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader && (this.videoHeaderTag.Payload != null && this.videoHeaderTag.Payload.Length != 0))
+                            {
+                                tagVideo2 = this.videoHeaderTag;
+                                this.startupTags.Add(this.videoHeaderTag);
+                            }
+                            this.startupTags.Add(tagInput);
+                            // A metadata payload of 11 bytes or less holds no data after the tag
+                            // header, so nothing is written for it.
+                            if (this.metadataTag.Payload != null && this.metadataTag.Payload.Length > 11)
+                            {
+                                try
+                                {
+                                    int video_width = -1;
+                                    int video_height = -1;
+                                    int rotation = -1;
+                                    this.getVideoSize(ref tagVideo2, out video_width, out video_height, out rotation);
+                                    if (video_width > 0 && video_height > 0)
+                                    {
+                                        int oldVideoWidth = this.GetWidth();
+                                        int oldVideoHeight = this.GetHeight();
+                                        this.SetWidth(video_width);
+                                        this.SetHeight(video_height);
+                                        if (oldVideoWidth <= 0 && oldVideoHeight <= 0)
+                                        {
+                                            this.SetMetadataNeedsUpdate(false);
+                                        }
+                                        // Rounds dimensions down to a multiple of 10 for the
+                                        // metadata. For example, 1366x768 becomes 1360x760.
+                                        int meta_width = video_width / 10 * 10;
+                                        int meta_height = video_height / 10 * 10;
+                                        this.updateMetadata(ref this.metadataTag, new Dictionary<string, object>() { { ResourceStrings.GetString(-1150866629), meta_width }, { ResourceStrings.GetString(-1150867249), meta_height }, { ResourceStrings.GetString(-1150867246), meta_width }, { ResourceStrings.GetString(-1150867217), meta_height } });
+                                    }
+                                }
+                                catch { }
+                                try
+                                {
+                                    if (this.startupTags.Count > 0)
+                                    {
+                                        uint? timestamp = null;
+                                        // Prefers the first real media frame's timestamp. The
+                                        // fallback below takes any audio or video tag, including
+                                        // sequence headers.
+                                        for (i = 0; i < this.startupTags.Count; i++)
+                                        {
+                                            if (this.startupTags[i].Kind == ItemKind.Audio || this.startupTags[i].Kind == ItemKind.Video)
+                                            {
+                                                if ((this.startupTags[i].Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
+                                                {
+                                                    timestamp = this.startupTags[i].Offset;
+                                                    break;
+                                                }
+                                            }
+                                        }
+                                        if (timestamp == null)
+                                        {
+                                            for (j = 0; j < this.startupTags.Count; j++)
+                                            {
+                                                if (this.startupTags[j].Kind == ItemKind.Audio || this.startupTags[j].Kind == ItemKind.Video)
+                                                {
+                                                    timestamp = this.startupTags[j].Offset;
+                                                    break;
+                                                }
+                                            }
+                                        }
+                                        if (timestamp != null)
+                                        {
+                                            this.metadataTag.Offset = timestamp.Value;
+                                            this.metadataTag.UpdatePayloadHeader();
+                                        }
+                                    }
+                                }
+                                catch { }
+                                try
+                                {
+                                    this.wrtTag(ref this.metadataTag);
+                                    this.SetTagWritten(true);
+                                }
+                                catch
+                                {
+                                    this.SetTagWritten(false);
+                                }
+                            }
+                            else { this.SetTagWritten(false); }
+                            for (k = 0; k < this.startupTags.Count; k++)
+                            {
+                                RecordHeader _this_tagInfo = this.startupTags[k];
+                                this.wrtTag(ref _this_tagInfo);
+                                if (_this_tagInfo.Kind == ItemKind.Audio && (_this_tagInfo.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+                                {
+                                    this.SetKeyFrameWritten(true);
+                                }
+                            }
+                            this.startupTags.Clear();
+                            this.SetFinished(true);
+                            return;
+                        }
+                        else
+                        {
+                            // With no video header in sight, the held tags are flushed once there
+                            // are more than previewLimit of them. A metadata tag that was never
+                            // set then fails inside the try.
+                            if (this.startupTags.Count > previewLimit)
+                            {
+                                try
+                                {
+                                    this.wrtTag(ref this.metadataTag);
+                                    this.SetTagWritten(true);
+                                }
+                                catch
+                                {
+                                    this.SetTagWritten(false);
+                                }
+                                for (l = 0; l < this.startupTags.Count; l++)
+                                {
+                                    RecordHeader _this_tagInfo2 = this.startupTags[l];
+                                    this.wrtTag(ref _this_tagInfo2);
+                                    if (_this_tagInfo2.Kind == ItemKind.Audio && (_this_tagInfo2.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+                                    {
+                                        this.SetKeyFrameWritten(true);
+                                    }
+                                }
+                                this.startupTags.Clear();
+                                return;
+                            }
+                            else
+                            {
+                                this.startupTags.Add(tagInput);
+                            }
+                            return;
+                        }
+                    }
+                    return;
+                }
+            }
+            // After the start phase every tag goes straight to wrtTag. A video sequence header
+            // here refreshes the stored width and height.
+            if (tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+            {
+                this.SetKeyFrameWritten(true);
+            }
+            if (tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+            {
+                this.SetFinished(true);
+                try
+                {
+                    int video_width2 = -1;
+                    int video_height2 = -1;
+                    int rotation = -1;
+                    this.getVideoSize(ref tagInput, out video_width2, out video_height2, out rotation);
+                    if (video_width2 > 0 && video_height2 > 0)
+                    {
+                        int oldVideoWidth = this.GetWidth();
+                        int oldVideoHeight = this.GetHeight();
+                        this.SetWidth(video_width2);
+                        this.SetHeight(video_height2);
+                        if (oldVideoWidth <= 0 && oldVideoHeight <= 0)
+                        {
+                            this.SetMetadataNeedsUpdate(false);
+                        }
+                    }
+                }
+                catch { }
+            }
+            this.wrtTag(ref tagInput);
+        }
+    }
+    #endregion
+
+    #region FlushPending
+    /// <summary>
+    /// Writes out every held tag, buffered tag and preview tag, in that order, then flushes the
+    /// stream.
+    /// </summary>
+    internal void FlushPending()
+    {
+        if (this.startupTags.Count > 0)
+        {
+            for (int k = 0; k < this.startupTags.Count; k++)
+            {
+                RecordHeader _this_tagInfo2 = this.startupTags[k];
+                this.wrtTag(ref _this_tagInfo2);
+                if (_this_tagInfo2.Kind == ItemKind.Audio && (_this_tagInfo2.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+                {
+                    this.SetKeyFrameWritten(true);
+                }
+            }
+            this.startupTags.Clear();
+        }
+        this.fillUploadHistory();
+        this.wrtTagVideo1stKeyFrameAndHeader();
+        this.stream.Flush();
+    }
+    #endregion
+
+    #region WriteStreamEnd
+    /// <summary>
+    /// Writes the 4-byte end marker, which carries only the previous tag size. Writing it closes
+    /// the writer and rewrites the metadata in place.
+    /// </summary>
+    internal void WriteStreamEnd()
+    {
+        bool _rg = true;
+        if (this.GetClosed() != _rg)
+        {
+            this.fillUploadHistory();
+            RecordHeader headerAudioTag = new RecordHeader() { Payload = new byte[4] };
+            this.wrtTag_historyPreview(ref headerAudioTag, false);
+            try
+            {
+                this.wrtMetadataTag();
+            }
+            catch { }
+        }
+    }
+    #endregion
+
+    #region UpdateHeaderFlags
+    /// <summary>
+    /// Sets the audio bit in the file header that was already written, then puts the position back
+    /// so appending continues where it was.
+    /// </summary>
+    internal void UpdateHeaderFlags()
+    {
+        bool _rf = true;
+        if (this.GetAudioEnabled() == _rf)
+        {
+            return;
+        }
+        long position_old = this.stream.Position;
+        this.headerData[4] |= 4;
+        this.stream.Position = 0;
+        this.stream.Write(this.headerData, 0, 9);
+        this.stream.Position = position_old;
+        this.stream.Flush();
+        this.SetAudioEnabled((this.headerData[4] & 4) == 4);
+    }
+    #endregion
+
+    /// <summary>
+    /// Recomputes the duration in seconds and the file size. It overwrites the metadata tag at the
+    /// file offset recorded when it was written, which works only if the new bytes keep the same
+    /// length.
+    /// </summary>
+    private void wrtMetadataTag()
+    {
+        if (this.metadataTag.Payload != null && this.metadataTag.Payload.Length != 0)
+        {
+            Dictionary<string, object>  metaMapNewData = new Dictionary<string, object>();
+            // The result is rounded to 3 places and then to 1. For example, timestamps 500 and
+            // 12840 give 12.34, stored as 12.3.
+            double duration = Math.Round((NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u)) / 1000.0, 3);
+            if (duration >= 0)
+            {
+                metaMapNewData[ResourceStrings.GetString(-1150866663)] = Math.Round(duration, 1);
+            }
+            long fileSize = this.stream.Length;
+            if (fileSize >= 0)
+            {
+                metaMapNewData[ResourceStrings.GetString(-1150866646)] = fileSize;
+            }
+            if (metaMapNewData.Count > 0)
+            {
+                int rs = this.updateMetadata(ref this.metadataTag, metaMapNewData);
+                if (rs > 0)
+                {
+                    this.stream.Position = this.metadataTag.Timestamp;
+                    this.stream.Write(this.metadataTag.Payload, 0, this.metadataTag.Payload.Length);
+                    this.stream.Flush();
+                    this.stream.Position = this.stream.Length;
+                }
+            }
+        }
+    }
+    /// <summary>
+    /// Changes only keys already in the onMetaData-style object and only when the types match:
+    /// numbers are rounded to 3 places and strings replace strings. Returns how many values
+    /// changed; the payload is rebuilt only when that count is above 0.
+    /// </summary>
+    private int updateMetadata(ref RecordHeader tagInput, Dictionary<string, object> meta)
+    {
+        int result = 0;
+        if (tagInput.Payload != null && tagInput.Payload.Length != 0)
+        {
+            if (tagInput.Kind == ItemKind.Script && meta != null && meta.Count > 0)
+            {
+                // The payload starts with 4 bytes of previous tag size and an 11-byte tag header,
+                // so the body is at offset 15.
+                byte[] tagData_Metadata = new byte[tagInput.Payload.Length -  4 - 11];
+                Array.Copy(tagInput.Payload, 15, tagData_Metadata, 0, tagData_Metadata.Length);
+                AmfDocument jsMeta_Old = AmfDocument.Parse(tagData_Metadata);
+                if (jsMeta_Old != null && jsMeta_Old.GetName() != null && jsMeta_Old.GetName().Text == ResourceStrings.GetString(-1150867205) && jsMeta_Old.GetProperties() != null && jsMeta_Old.GetProperties().Count > 0)
+                {
+                    foreach (string keyN in meta.Keys)
+                    {
+                        try
+                        {
+                            if (jsMeta_Old.GetProperties().ContainsKey(keyN))
+                            {
+                                ValueKind vType = jsMeta_Old.GetProperties()[keyN].Kind;
+                                if (vType == ValueKind.Number)
+                                {
+                                    ((NumberValue)jsMeta_Old.GetProperties()[keyN]).Number = Math.Round(NumberConverter.Convert(meta[keyN], 0d), 3);
+                                    result++;
+                                }
+                                else if (vType == ValueKind.String)
+                                {
+                                    ((StringValue2)jsMeta_Old.GetProperties()[keyN]).Text = NumberConverter.Convert(meta[keyN], (string)null);
+                                    result++;
+                                }
+                            }
+                        }
+                        catch { }
+                    }
+                    if (result > 0)
+                    {
+                        byte[] rs = jsMeta_Old.ToBytes();
+                        if (rs.Length != 0)
+                        {
+                            // Checksum carries the body length that Serialize puts into the
+                            // rebuilt tag header.
+                            tagInput.Checksum = rs.Length;
+                            byte[] lenRS = tagInput.Serialize();
+                            byte[] ts = new byte[lenRS.Length + rs.Length];
+                            Array.Copy(lenRS, 0, ts, 0, lenRS.Length);
+                            Array.Copy(rs, 0, ts, lenRS.Length, rs.Length);
+                            tagInput.Payload = ts;
+                        }
+                    }
+                }
+            }
+        }
+        return result;
+    }
+    /// <summary>
+    /// Before the first audio frame, the cached audio sequence header is written again with a
+    /// matching timestamp, so players get the codec config first.
+    /// </summary>
+    private void wrtTag(ref RecordHeader tagInput)
+    {
+        if (this.GetAudioEnabled() == true)
+        {
+            if (this.GetKeyFrameWritten() != true && tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader && this.audioHeaderTag.Payload != null && this.audioHeaderTag.Payload.Length != 0)
+            {
+                if (this.GetLatestTimestamp().HasValue)
+                {
+                    if (this.GetUseRelativeTimestamps())
+                    {
+                        if (this.GetFirstTimestamp().HasValue && NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u) >= 0u)
+                        {
+                            this.audioHeaderTag.Offset = NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u);
+                        }
+                        else
+                        {
+                            this.audioHeaderTag.Offset = 0;
+                        }
+                    }
+                    else
+                    {
+                        this.audioHeaderTag.Offset = tagInput.Offset;
+                    }
+                }
+                else if (this.GetUseRelativeTimestamps())
+                {
+                    this.audioHeaderTag.Offset = 0;
+                }
+                else
+                {
+                    this.audioHeaderTag.Offset = tagInput.Offset;
+                }
+                byte[] headerData = this.audioHeaderTag.Serialize();
+                Array.Copy(headerData, 0, this.audioHeaderTag.Payload, 0, headerData.Length);
+                this.SetKeyFrameWritten(true);
+                this.writeTag(ref this.audioHeaderTag);
+            }
+        }
+        this.alignTS(ref tagInput);
+        this.writeTag(ref tagInput);
+    }
+    /// <summary>
+    /// Gives script tags and sequence headers the current stream time. It records the first and
+    /// latest media timestamps, and in relative mode shifts media frames so the first one is 0.
+    /// </summary>
+    private void alignTS(ref RecordHeader tagInput)
+    {
+        if (tagInput.Kind == ItemKind.Script || ((tagInput.Kind == ItemKind.Audio || tagInput.Kind == ItemKind.Video) && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader))
+        {
+            if (this.GetLatestTimestamp().HasValue)
+            {
+                if (this.GetUseRelativeTimestamps())
+                {
+                    if (this.GetFirstTimestamp().HasValue && NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u) >= 0u)
+                    {
+                        if (tagInput.Kind == ItemKind.Video && this.GetVideoCount() == 0 || tagInput.Kind == ItemKind.Audio && this.GetAudioCount() == 0)
+                        {
+                            // The first header of each kind is set to 0 when the stream started
+                            // within the first 3 seconds.
+                            if (this.GetFirstTimestamp().HasValue && NumberConverter.Convert(this.GetFirstTimestamp(), 0u) <= 3000)
+                            {
+                                tagInput.Offset = 0;
+                            }
+                            else
+                            {
+                                tagInput.Offset = NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u);
+                            }
+                        }
+                        else
+                        {
+                            tagInput.Offset = NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u);
+                        }
+                    }
+                    else
+                    {
+                        tagInput.Offset = 0;
+                    }
+                }
+                else if (tagInput.Offset - NumberConverter.Convert(this.GetLatestTimestamp(), 0u) < 0 || tagInput.Offset - NumberConverter.Convert(this.GetLatestTimestamp(), 0u) > 30000)
+                {
+                    tagInput.Offset = NumberConverter.Convert(this.GetLatestTimestamp(), 0u);
+                }
+            }
+            else if (this.GetUseRelativeTimestamps())
+            {
+                tagInput.Offset = 0;
+            }
+            byte[] tsData = tagInput.Serialize();
+            Array.Copy(tsData, 0, tagInput.Payload, 0, tsData.Length);
+        }
+        if (this.GetFirstTimestamp() == null)
+        {
+            if (tagInput.Kind == ItemKind.Audio || tagInput.Kind == ItemKind.Video)
+            {
+                if ((tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
+                {
+                    this.SetFirstTimestamp(tagInput.Offset);
+                }
+            }
+        }
+        if (NumberConverter.Convert(this.GetLatestTimestamp(), 0u) < tagInput.Offset)
+        {
+            this.SetLatestTimestamp(tagInput.Offset);
+        }
+        if (this.GetUseRelativeTimestamps() && this.GetFirstTimestamp() != null)
+        {
+            if (tagInput.Kind == ItemKind.Audio || tagInput.Kind == ItemKind.Video)
+            {
+                if ((tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
+                {
+                    long ts = (long)tagInput.Offset - this.GetFirstTimestamp().Value;
+                    // Frames more than 3 s before the first timestamp keep their raw offset.
+                    // Frames between -3000 and 0 ms are clamped to 0.
+                    if (ts > -3000)
+                    {
+                        if (ts < 0)
+                        {
+                            ts = 0;
+                        }
+                        tagInput.Offset = NumberConverter.Convert(ts, 0u);
+                        byte[] tsData = tagInput.Serialize();
+                        Array.Copy(tsData, 0, tagInput.Payload, 0, tsData.Length);
+                    }
+                }
+            }
+        }
+    }
+    /// <summary>
+    /// Drains the whole buffered window through the preview stage, in comparer order.
+    /// </summary>
+    private void fillUploadHistory()
+    {
+        if (this.GetBufferingEnabled() == true && this.GetBufferSize() > 0 && this.uploadHistory.Count > 0)
+        {
+            RecordHeader[] keysUpload = (from k in this.uploadHistory.Keys select k).ToArray<RecordHeader>();
+            foreach (RecordHeader keyUpload in keysUpload)
+            {
+                RecordHeader _keyUpload = keyUpload;
+                this.wrtTag_historyPreview(ref _keyUpload, true);
+            }
+            this.uploadHistory.Clear();
+        }
+    }
+    /// <summary>
+    /// Keeps up to bufferSize tags in sorted order and passes on the oldest once the limit is
+    /// passed. A script tag that drops out takes the timestamp of the next media frame, and the
+    /// sequence headers directly after it are moved to that timestamp as well.
+    /// </summary>
+    private void writeTag(ref RecordHeader tagInput)
+    {
+        if (this.GetBufferingEnabled() == true && this.GetBufferSize() > 0)
+        {
+            if (tagInput.Payload.Length > 4)
+            {
+                this.uploadHistory.Add(tagInput, tagInput.Offset);
+            }
+            if (this.uploadHistory.Count > this.GetBufferSize())
+            {
+                uint droppedTimestamp;
+                RecordHeader dropTag = this.emptyTag;
+                foreach (RecordHeader key in uploadHistory.Keys)
+                {
+                    dropTag = key;
+                    break;
+                }
+                this.uploadHistory.RemoveAt(0);
+                if (dropTag.Kind == ItemKind.Script)
+                {
+                    droppedTimestamp = 0;
+                    bool findNextTimestamp = false;
+                    foreach (RecordHeader key in uploadHistory.Keys)
+                    {
+                        if (key.Kind == ItemKind.Video || key.Kind == ItemKind.Audio)
+                        {
+                            if ((key.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
+                            {
+                                findNextTimestamp = true;
+                                droppedTimestamp = key.Offset;
+                                break;
+                            }
+                        }
+                    }
+                    if (findNextTimestamp)
+                    {
+                        if (dropTag.Offset != droppedTimestamp)
+                        {
+                            dropTag.Offset = droppedTimestamp;
+                            dropTag.UpdatePayloadHeader();
+                        }
+                        if (this.metadataTag.Payload != null && this.metadataTag.Payload.Length != 0)
+                        {
+                            if (this.metadataTag.Offset != droppedTimestamp)
+                            {
+                                this.metadataTag.Offset = droppedTimestamp;
+                                this.metadataTag.UpdatePayloadHeader();
+                            }
+                        }
+                        List<RecordHeader> tmp = new List<RecordHeader>();
+                        foreach (RecordHeader key in uploadHistory.Keys)
+                        {
+                            if (key.Kind != ItemKind.Script && ((key.Kind != ItemKind.Video && key.Kind != ItemKind.Audio) || (key.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader))
+                            {
+                                break;
+                            }
+                            if (key.Offset != droppedTimestamp)
+                            {
+                                tmp.Add(key);
+                            }
+                        }
+                        if (tmp.Count > 0)
+                        {
+                            foreach (RecordHeader key in tmp)
+                            {
+                                if (key.Offset != droppedTimestamp)
+                                {
+                                    int removeIndex = -1;
+                                    int _i = 0;
+                                    // Changing Offset may change the key's sort position, so
+                                    // Remove can miss it. The entry is then found by Sequence, and
+                                    // it is an error if it is not there.
+                                    if (!this.uploadHistory.Remove(key))
+                                    {
+                                        foreach (RecordHeader key2 in uploadHistory.Keys)
+                                        {
+                                            if (key2.Sequence == key.Sequence)
+                                            {
+                                                removeIndex = _i;
+                                                break;
+                                            }
+                                            _i++;
+                                        }
+                                        if (removeIndex >= 0)
+                                        {
+                                            uploadHistory.RemoveAt(removeIndex);
+                                        }
+                                        else
+                                        {
+                                            throw new Exception(ResourceStrings.GetString(-1150867318));
+                                        }
+                                    }
+                                    RecordHeader _key = key;
+                                    _key.Offset = droppedTimestamp;
+                                    _key.UpdatePayloadHeader();
+                                    if (_key.Payload.Length > 4)
+                                    {
+                                        this.uploadHistory.Add(_key, _key.Offset);
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                this.wrtTag_historyPreview(ref dropTag, false);
+            }
+        }
+        else
+        {
+            this.wrtTag_historyPreview(ref tagInput, false);
+        }
+    }
+    private void wrtTagVideo1stKeyFrameAndHeader()
+    {
+        RecordHeader[] keysUploadPreview = (from k in this.previewTags.Values select k).ToArray<RecordHeader>();
+        foreach (RecordHeader keyUploadPreview in keysUploadPreview)
+        {
+            RecordHeader _keyUploadPreview = keyUploadPreview;
+            this.wrtTag_history(ref _keyUploadPreview, true);
+        }
+        this.previewTags.Clear();
+    }
+    /// <summary>
+    /// True when an audio frame lies within 100 ms after nearTimestamp among the preview tags. A
+    /// preview earlier than nearTimestamp wraps to a large unsigned value and ends the scan.
+    /// </summary>
+    private bool findHasKeyFrame(uint nearTimestamp)
+    {
+        bool result = false;
+        if (this.previewTags.Count > 0)
+        {
+            RecordHeader[] tmp = (from k in this.previewTags.Values select k).ToArray<RecordHeader>();
+            for (int i = 0; i < tmp.Length; i++)
+            {
+                if ((tmp[i].Offset - nearTimestamp) > 100)
+                {
+                    break;
+                }
+                else
+                {
+                    if (tmp[i].Kind == ItemKind.Audio && (tmp[i].Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
+                    {
+                        result = true;
+                        break;
+                    }
+                }
+            }
+        }
+        return result;
+    }
+    /// <summary>
+    /// A 4-byte payload is the end marker. It flushes all previews before being written itself.
+    /// Other tags enter a FIFO of previewLimit tags.
+    /// </summary>
+    private void wrtTag_historyPreview(ref RecordHeader tagInput, bool defaultUploadedValue)
+    {
+        bool _rh = true;
+        if (this.GetClosed() != _rh)
+        {
+            if (tagInput.Payload.Length == 4 && defaultUploadedValue != true)
+            {
+                fillUploadHistory();
+            }
+            if (tagInput.Payload.Length == 4)
+            {
+                this.wrtTagVideo1stKeyFrameAndHeader();
+                this.wrtTag_history(ref tagInput, true);
+                return;
+            }
+            if (tagInput.Payload.Length > 4)
+            {
+                this.previewTags.Add(this.previewIndex++, tagInput);
+            }
+            if (this.previewTags.Count > this.previewLimit)
+            {
+                RecordHeader dropTag = this.emptyTag;
+                foreach (RecordHeader key in previewTags.Values)
+                {
+                    dropTag = key;
+                    break;
+                }
+                this.previewTags.RemoveAt(0);
+                this.wrtTag_history(ref dropTag, false);
+            }
+        }
+    }
+    /// <summary>
+    /// Final write step. When both audio and video are enabled, media frames are dropped until the
+    /// sync rules pass, and each drop records its counter, timestamp and reason. Once those rules
+    /// pass, timestamps are rebased on the first accepted video key frame.
+    /// </summary>
+    private void wrtTag_history(ref RecordHeader tagInput, bool defaultUploadedValue = false)
+    {
+        if (this.GetClosed() != true)
+        {
+            if (tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
+            {
+                this.audioFrameCount++;
+            }
+            if (tagInput.Kind != ItemKind.Script && (tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
+            {
+                if (this.GetAudioEnabled() == true)
+                {
+                    bool? _rf = this.GetVideoEnabled();
+                    if (_rf == true)
+                    {
+                        if (GetFirstAudioKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Audio)
+                        {
+                            this.SetSyncCounter(this.GetSyncCounter() + 1);
+                            this.SetSyncTimestamp(tagInput.Offset);
+                            this.SetSyncFlags(SyncFlags.VideoAudioSync_AudioBeforeVideoKeyFrame);
+                            if (GetFirstVideoKeyFrame().IsEmpty())
+                            {
+                                SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitVideoHeader);
+                            }
+                            if (GetFirstVideoHeader().IsEmpty())
+                            {
+                                SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitAudioHeader);
+                            }
+                            return;
+                        }
+                        if (audioFrameCount == 0 && !findHasKeyFrame(tagInput.Offset))
+                        {
+                            this.SetSyncCounter(this.GetSyncCounter() + 1);
+                            this.SetSyncTimestamp(tagInput.Offset);
+                            this.SetSyncFlags(SyncFlags.VideoAudioSync_WaitAudioFrame);
+                            if (GetFirstVideoKeyFrame().IsEmpty())
+                            {
+                                SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitVideoHeader);
+                            }
+                            if (GetFirstVideoHeader().IsEmpty())
+                            {
+                                SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitAudioHeader);
+                            }
+                            return;
+                        }
+                        if (this.waitingForKeyFrame == true)
+                        {
+                            if (!GetFirstVideoKeyFrame().IsEmpty() && !GetFirstVideoHeader().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.KeyFrame) == ItemFlags.KeyFrame)
+                            {
+                                this.waitingForKeyFrame = false;
+                                this.timestampOffset = tagInput.Offset;
+                            }
+                            else
+                            {
+                                this.SetSyncCounter(this.GetSyncCounter() + 1);
+                                this.SetSyncTimestamp(tagInput.Offset);
+                                this.SetSyncFlags(SyncFlags.VideoAudioSync_WaitVideoKeyFrame);
+                                if (GetFirstVideoKeyFrame().IsEmpty())
+                                {
+                                    SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitVideoHeader);
+                                }
+                                if (GetFirstVideoHeader().IsEmpty())
+                                {
+                                    SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitAudioHeader);
+                                }
+                                return;
+                            }
+                        }
+                    }
+                }
+            }
+
+            // A rebased value below zero is clamped to 0.
+            if (this.timestampOffset > 0)
+            {
+                long s = (long)tagInput.Offset - this.timestampOffset;
+                if (s < 0)
+                {
+                    s = 0;
+                }
+                tagInput.Offset = NumberConverter.Convert(s.ToString(), 0u);
+                tagInput.UpdatePayloadHeader();
+            }
+
+            // Only the first script tag is written; later ones are skipped.
+            if (tagInput.Kind == ItemKind.Script)
+            {
+                if (!this.GetPendingMetadata().IsEmpty())
+                {
+                    return;
+                }
+            }
+
+            // Every tag starts with the big-endian size of the tag before it, which comes from the
+            // last write.
+            byte[] _ckb4 = NetworkOrderExtensions.ToNetworkOrder(BitConverter.GetBytes(this.previousTagSize));
+            Array.Copy(_ckb4, 0, tagInput.Payload, 0, _ckb4.Length);
+            // Records the file offset so the metadata can be rewritten in place later.
+            tagInput.Timestamp = this.stream.Position;
+            if (tagInput.Kind == ItemKind.Script)
+            {
+                if (this.metadataTag.Payload != null && this.metadataTag.Payload.Length != 0)
+                {
+                    if (this.metadataTag.Timestamp != tagInput.Timestamp)
+                    {
+                        this.metadataTag.Timestamp = tagInput.Timestamp;
+                    }
+                }
+            }
+            this.stream.Write(tagInput.Payload, 0, tagInput.Payload.Length);
+            this.previousTagSize = tagInput.Payload.Length - 4;
+            if (tagInput.Payload.Length == 4)
+            {
+                try
+                {
+                    this.wrtMetadataTag();
+                }
+                catch { }
+                this.SetClosed(true);
+            }
+            if (this.GetPendingMetadata().IsEmpty() && tagInput.Kind == ItemKind.Script)
+            {
+                this.SetPendingMetadata(tagInput);
+            }
+            // The getters' names do not match what they store. The "first video key frame" is the
+            // first video sequence header, the "first audio key frame" is the first video key
+            // frame, and the "first video header" is the first audio sequence header.
+            if (this.GetFirstVideoKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+            {
+                this.SetFirstVideoKeyFrame(tagInput);
+            }
+            if (this.GetFirstAudioKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.KeyFrame) == ItemFlags.KeyFrame)
+            {
+                this.SetFirstAudioKeyFrame(tagInput);
+            }
+            if (this.GetFirstVideoHeader().IsEmpty() && tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+            {
+                this.SetFirstVideoHeader(tagInput);
+            }
+            if (tagInput.Kind == ItemKind.Video)
+            {
+                this.SetVideoCount(this.GetVideoCount() + 1);
+            }
+            if (tagInput.Kind == ItemKind.Audio)
+            {
+                this.SetAudioCount(this.GetAudioCount() + 1);
+            }
+        }
+    }
+    private void getVideoSize(ref RecordHeader tagInput, out int tag_vVideo_Width, out int tag_vVideo_Height, out int tag_vVideo_Rotation)
+    {
+        tag_vVideo_Width = -1;
+        tag_vVideo_Height = -1;
+        tag_vVideo_Rotation = -1;
+        if (tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+        {
+            this.parseVideoSize(ref tagInput, out tag_vVideo_Width, out tag_vVideo_Height, out tag_vVideo_Rotation);
+        }
+    }
+    private void parseVideoSize(ref RecordHeader tagInput, out int tag_vVideo_Width, out int tag_vVideo_Height, out int tag_vVideo_Rotation)
+    {
+        tag_vVideo_Width = -1;
+        tag_vVideo_Height = -1;
+        tag_vVideo_Rotation = -1;
+        if (tagInput.Payload.Length > 11)
+        {
+            int videoSPS_Width = 0;
+            int videoSPS_Height = 0;
+            int videoSPS_Rotation = 0;
+            MediaInfoBase sviEx = BitstreamParser.ParsePacket(tagInput.Payload);
+            if (sviEx != null && sviEx.Enabled == true)
+            {
+                videoSPS_Width = sviEx.Width;
+                videoSPS_Height = sviEx.Height;
+                // The rotation value is read from AverageBitrate. It is only passed out, and
+                // callers here ignore it.
+                videoSPS_Rotation = sviEx.AverageBitrate;
+            }
+            if (videoSPS_Width > 0 && videoSPS_Height > 0)
+            {
+                tag_vVideo_Width = videoSPS_Width;
+                tag_vVideo_Height = videoSPS_Height;
+                tag_vVideo_Rotation = videoSPS_Rotation;
+            }
+        }
+    }
+}

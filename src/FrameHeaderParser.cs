@@ -1,0 +1,1870 @@
+using System;
+using System.Collections.Generic;
+
+static class FrameHeaderParser
+{
+    internal static void DecodeFrame(MediaTrackInfo track, byte[] data)
+    {
+        try
+        {
+            var status = ParsePacket(data, data.Length, track.Media, ref track.Index, ref track.Offset, 0, 1);
+            if (status < 0)
+            {
+                track.Depth = status;
+            }
+        }
+        catch
+        {
+            track.Depth = -500;
+        }
+
+        if (track.Media.Entries.IsEnabled)
+        {
+            track.Enabled = true;
+        }
+        else
+        {
+            if (track.Media.Entries.Revision < 0)
+            {
+                track.Depth = track.Media.Entries.Revision;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Parses a decoder configuration record, or raw start-code-delimited data when the first three
+    /// bytes are 00 00 00 or 00 00 01. The ref arguments report back whether units are
+    /// length-prefixed and how many bytes each length prefix takes.
+    /// </summary>
+    static int ParsePacket(byte[] data, int length, ProfileBundle bundle, ref int packed, ref int lengthSize, int kind, int keepRaw)
+    {
+        var status = 0;
+        using (var reader = new BitReader(data, 0, length))
+        {
+            // A leading 00 00 00 or 00 00 01 is treated as an Annex B start code. Any other
+            // opening, with more than three bytes present, is read as a packed configuration
+            // record.
+            if (length > 3 && (data[0] > 0 || data[1] > 0 || data[2] > 1))
+            {
+                packed = 1;
+                // Skips the fixed 21-byte record head. The next byte's low two bits give the unit
+                // length size minus one, so 0x03 means 4 bytes.
+                reader.nx(21);
+                var unitLengthSize = (reader.nx() & 3) + 1;
+                var arrayCount = reader.nx();
+                // Units inside the record carry a 2-byte length prefix, so parsing uses 2 here.
+                // The stream's own prefix size is published only after every array has been read.
+                lengthSize = 2;
+                for (var arrayIndex = 0; arrayIndex < arrayCount; arrayIndex++)
+                {
+                    reader.nx();
+                    var unitCount = reader.ny();
+                    for (var j = 0; j < unitCount; j++)
+                    {
+                        // The 16-bit length is read without being consumed, so 2 is added to cover
+                        // the prefix itself. ParseUnits then sees the prefix and the body together
+                        // as one packed unit.
+                        var unitLength = reader.nz() + 2;
+                        if (reader.ob() < unitLength)
+                        {
+                            return -1501;
+                        }
+                        var unit = reader.aic(unitLength);
+                        if (unit == null || unit.Length != unitLength)
+                        {
+                            return -1502;
+                        }
+                        status = ParseUnits(unit, unitLength, bundle, ref packed, ref lengthSize, kind, keepRaw);
+                        if (status < 0)
+                        {
+                            return -1503;
+                        }
+                        // Advances past the prefix and the body together, which keeps the reader
+                        // aligned on the next unit's length field.
+                        reader.nx(unitLength);
+                    }
+                }
+                // Replaces the temporary 2 with the size taken from the header byte. Later frames
+                // are split using this value.
+                lengthSize = unitLengthSize;
+            }
+            else
+            {
+                packed = 0;
+                status = ParseUnits(data, length, bundle, ref packed, ref lengthSize, kind, keepRaw);
+                if (status < 0)
+                {
+                    return status;
+                }
+            }
+        }
+
+        return status;
+    }
+
+    /// <summary>
+    /// Splits the data into units and decodes only those whose type is 33. When splitting fails,
+    /// nothing is decoded and the method still returns 0.
+    /// </summary>
+    static int ParseUnits(byte[] data, int length, ProfileBundle bundle, ref int packed, ref int lengthSize, int kind, int keepRaw)
+    {
+        var session = new SessionState();
+        // Passing 12 as the kind makes SplitUnits read the two-byte unit header. Without it,
+        // unit.Offset stays unset and the type switch never matches.
+        if (SplitUnits(session, data, length, packed, lengthSize, 12, 1, 0) >= 0)
+        {
+            for (var i = 0; i < session.Major; i++)
+            {
+                var unit = session.Segments[i];
+                // Type 33 is the only one that falls through to the sequence header parser. The
+                // listed neighbours 32 and 34 to 40 skip exactly as the default case does.
+                switch (unit.Offset)
+                {
+                    case 32:
+                    case 34:
+                    case 35:
+                    case 36:
+                    case 37:
+                    case 38:
+                    case 39:
+                    case 40:
+                        continue;
+                    case 33:
+                        break;
+                    default:
+                        continue;
+                }
+                ParseSequenceHeader(unit.Handler, unit.Payload, bundle.Entries);
+            }
+        }
+
+        return 0;
+    }
+
+    /// <summary>
+    /// Cuts the data into units and appends each usable one to session.Segments, with session.Major
+    /// counting them. When packed is positive, each unit is found through a length prefix of
+    /// lengthSize bytes. Otherwise units are found by scanning for 00 00 01.
+    /// </summary>
+    static int SplitUnits(SessionState session, byte[] data, int length, int packed, int lengthSize, int kind, int keepRaw, int reserved)
+    {
+        var status = 0;
+        using (var reader = new BitReader(data, 0, length))
+        {
+            int unitEnd;
+            if (packed <= 0)
+            {
+                // For raw data the end marker is the whole length. Reaching that position
+                // therefore never triggers the length-prefix branch, since the loop stops once
+                // fewer than 4 bytes remain.
+                unitEnd = length;
+            }
+            else
+            {
+                unitEnd = 0;
+            }
+
+            session.Index.Length = 0;
+            session.Major = 0;
+            while (reader.ob() >= 4)
+            {
+                var unit = new TagBuffer();
+                var unitLength = 0;
+                var trimZeros = 1;
+                // For packed data, a unit boundary is reached when the reader sits exactly on
+                // unitEnd. The prefix there is read from a copy of the remaining bytes, so the
+                // reader is only moved after the value has been checked.
+                if (reader.oc() == unitEnd)
+                {
+                    var position = 0;
+                    var remaining = reader.ob();
+                    var rest = reader.aic(remaining);
+                    if (rest == null || rest.Length != remaining)
+                    {
+                        return -1;
+                    }
+                    unitLength = ReadLengthPrefix(lengthSize, rest, remaining, ref position);
+                    if (unitLength < 0)
+                    {
+                        return unitLength;
+                    }
+                    reader.nx(lengthSize);
+                    // The next unit begins immediately after this unit's body.
+                    unitEnd = reader.oc() + unitLength;
+                }
+                else
+                {
+                    var pending = reader.aib();
+                    if (pending == null || pending.Length == 0)
+                    {
+                        return -1;
+                    }
+                    // FindStartCode returns the index just past 00 00 01, or -1 when no start code
+                    // is found. Skipping by -1 depends on how BitReader.nx treats a negative
+                    // count.
+                    var start = FindStartCode(pending, 0);
+                    reader.nx(start);
+                    if (reader.ob() <= 0)
+                    {
+                        // Running out of bytes after at least one unit counts as success. Running
+                        // out before any unit was found is an error.
+                        if (session.Major > 0)
+                        {
+                            return 0;
+                        }
+                        return -1;
+                    }
+                    unitLength = Math.Min(reader.ob(), unitEnd - reader.oc());
+                    if (reader.oc() >= unitEnd)
+                    {
+                        reader.nx(unitEnd - reader.oc());
+                        continue;
+                    }
+                }
+
+                // The unit is added before it is parsed. If it is later rejected, it is removed
+                // again and Major is decremented, so the list and the count stay in step.
+                session.Segments.Add(unit);
+                var payload = reader.aic(unitLength);
+                if (payload == null || payload.Length != unitLength)
+                {
+                    return -1;
+                }
+                var consumed = ExtractUnit(payload, unitLength, session.Index, unit, keepRaw);
+                if (consumed < 0)
+                {
+                    return consumed;
+                }
+                session.Major++;
+                reader.nx(consumed);
+                // A following 24-bit value of 480 (00 01 E0) means the next start code is near.
+                // Trailing zero bytes are then kept rather than trimmed, because they belong to
+                // that code's prefix.
+                if (reader.ob() >= 4 && reader.oa() == 480)
+                {
+                    trimZeros = 0;
+                }
+                unit.PayloadLength = GetPayloadBitLength(unit, trimZeros);
+                unit.Handler = new BitReader2(unit.Payload, unit.PayloadLength);
+                if (unit.Handler.ahk() <= 0)
+                {
+                    return -1;
+                }
+                if (kind == 12)
+                {
+                    status = ParseUnitHeader(unit);
+                }
+                // Units with a bad header, an empty unescaped payload, or no bits after the
+                // trailing stop bit are dropped. This happens quietly, and splitting continues.
+                if (status < 0 || unit.Index <= 0 || unit.PayloadLength <= 0)
+                {
+                    session.Segments.Remove(unit);
+                    session.Major--;
+                }
+            }
+        }
+
+        return 0;
+    }
+
+    /// <summary>
+    /// Reads a big-endian length of size bytes starting at position, and advances position past it.
+    /// The length must be positive and must fit in the bytes that remain. For example, with size 4
+    /// the bytes 00 00 01 2C give 300.
+    /// </summary>
+    static int ReadLengthPrefix(int size, byte[] data, int length, ref int position)
+    {
+        // Refuses to read when fewer than size + 1 bytes remain, so a prefix with no body is
+        // rejected.
+        if (position >= length - size)
+        {
+            return -1;
+        }
+        var value = 0;
+        for (var i = 0; i < size; i++)
+        {
+            value = (value << 8 | (data[position++]));
+        }
+        if (value <= 0 || value > length - position)
+        {
+            return -1;
+        }
+        return value;
+    }
+
+    /// <summary>
+    /// Removes emulation-prevention bytes, so 00 00 03 becomes 00 00. It stops at an embedded 00 00
+    /// 00, 00 00 01 or 00 00 02. The return value is the number of source bytes consumed, while
+    /// unit.Payload holds the unescaped bytes.
+    /// </summary>
+    static int ExtractUnit(byte[] data, int length, Segment segment, TagBuffer unit, int keepRaw)
+    {
+        unit.Depth = 0;
+        var scan = 0;
+        while (scan + 1 < length)
+        {
+            // This is a word-at-a-time zero-byte test applied to a single byte. A match only hints
+            // that a zero is nearby, and the exact position is then rescanned byte by byte.
+            if (((~(ulong)data[scan] & data[scan] - 0x0100010001000101ul & 0x8000800080008080ul)) > 0UL)
+            {
+                if (scan > 0 && data[scan] == 0)
+                {
+                    scan--;
+                }
+                while (scan < data.Length && data[scan] > 0)
+                {
+                    scan++;
+                }
+                // A sequence of 00 00 followed by a byte of 3 or less marks an escape or a
+                // boundary. At 03 or 00 the scan breaks and the copy loop below handles it. At 01
+                // or 02 the unit is truncated to end at this point.
+                if (scan + 2 < length && data[scan + 1] == 0 && data[scan + 2] <= 3)
+                {
+                    if (data[scan + 2] == 3 || data[scan + 2] == 0)
+                    {
+                        break;
+                    }
+                    length = scan;
+                    break;
+                }
+                // Steps back 7 so that, after the +9 below, the scan resumes 2 bytes further on.
+                // Zero pairs that straddle a 9-byte stride are therefore not missed.
+                scan -= 7;
+            }
+            scan += 9;
+        }
+        // When no escape was seen and keepRaw is set, the source array is kept as the payload
+        // without copying.
+        if (scan >= length - 1 && keepRaw > 0)
+        {
+            unit.Payload = (unit.Buffer = data);
+            unit.Index = (unit.Level = length);
+            return length;
+        }
+        if (scan > length)
+        {
+            scan = length;
+        }
+        var unescaped = new byte[length];
+        Array.Copy(data, 0, unescaped, 0, scan);
+        var source = scan;
+        var target = scan;
+        var stopped = false;
+        while (source + 2 < length)
+        {
+            // When the third byte is above 3, none of these three bytes can start a 00 00 0x
+            // pattern. Two bytes can be copied in one step.
+            if (data[source + 2] > 3)
+            {
+                unescaped[target++] = (data[source++]);
+                unescaped[target++] = (data[source++]);
+            }
+            else if (data[source] == 0 && data[source + 1] == 0 && data[source + 2] != 0)
+            {
+                if (data[source + 2] == 3)
+                {
+                    unescaped[target++] = 0;
+                    unescaped[target++] = 0;
+                    source += 3;
+                    if (unit.Positions != null)
+                    {
+                        unit.Depth++;
+                        // Records the output position of the second zero of each removed escape.
+                        // This happens only when unit.Positions is non-null.
+                        var item = target - 1;
+                        unit.Positions.Add(item);
+                    }
+                    continue;
+                }
+                // A 00 00 followed by 01 or 02 ends the unit. The final two bytes are then not
+                // copied, because the loop below is skipped.
+                stopped = true;
+                break;
+            }
+            unescaped[target++] = (data[source++]);
+        }
+        if (!stopped)
+        {
+            while (source < length)
+            {
+                unescaped[target++] = (data[source++]);
+            }
+        }
+        var trimmed = new byte[target];
+        Array.Copy(unescaped, 0, trimmed, 0, trimmed.Length);
+        unit.Payload = trimmed;
+        unit.Index = target;
+        unit.Buffer = data;
+        unit.Level = source;
+        // Adds the consumed source bytes to the running total in session.Index.Length.
+        segment.Length += source;
+        return source;
+    }
+
+    /// <summary>
+    /// Returns the count of trailing zero bits in a byte, with 8 when the byte is zero. For
+    /// example, 0x80 gives 7 and 0x01 gives 0.
+    /// </summary>
+    static int CountTrailingZeros(byte value)
+    {
+        var count = -1;
+        var text = Convert.ToString(value, 2);
+        for (var i = text.Length - 1; i >= 0; i--)
+        {
+            if (text[i] == '1')
+            {
+                count = text.Length - i - 1;
+                break;
+            }
+        }
+        if (count < 0)
+        {
+            count = 8;
+        }
+        return count;
+    }
+
+    /// <summary>
+    /// Returns the payload size in bits up to, but not including, the final stop bit. For example,
+    /// a 3-byte payload ending in 0x80 gives 24 - (7 + 1) = 16.
+    /// </summary>
+    static int GetPayloadBitLength(TagBuffer unit, int trimZeros)
+    {
+        var length = unit.Payload.Length;
+        while (trimZeros > 0 && length > 0 && unit.Payload[length - 1] == 0)
+        {
+            length--;
+        }
+        if (length <= 0)
+        {
+            return 0;
+        }
+        var last = unit.Payload[length - 1];
+        // Guards the multiplication by 8 against int overflow, since 268435455 × 8 still fits.
+        if (length > 268435455)
+        {
+            return -1;
+        }
+        length *= 8;
+        if (last > 0)
+        {
+            length -= CountTrailingZeros(last) + 1;
+        }
+        return length;
+    }
+
+    /// <summary>
+    /// Reads the two-byte unit header. The forbidden bit must be 0, the 6-bit type goes to Offset,
+    /// layer id must be 0, and the temporal id plus one must be at least 1.
+    /// </summary>
+    static int ParseUnitHeader(TagBuffer unit)
+    {
+        var reader = unit.Handler;
+        if (reader.lm() != 0)
+        {
+            return -1;
+        }
+        unit.Offset = reader.aho(6);
+        var layerId = reader.aho(6);
+        unit.Count = reader.aho(3) - 1;
+        if (unit.Count < 0)
+        {
+            return -1;
+        }
+        if (layerId != 0)
+        {
+            return -1;
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Decodes a sequence header into config. Each failed range check stores a distinct negative
+    /// code in config.Revision and stops. IsEnabled is set only when every check passes.
+    /// </summary>
+    static void ParseSequenceHeader(BitReader2 reader, byte[] data, ConfigState config)
+    {
+        config.Channel = reader.aho(4);
+        config.Limit = reader.aho(3) + 1;
+        config.Mode = (byte)reader.lm();
+        if (ParseContainerHeader(config.Header, reader, config.Limit) < 0)
+        {
+            config.Revision = -1504;
+            return;
+        }
+        reader.ahm();
+        config.Slot = (int)reader.ahm();
+        // The separate-planes flag is present only when the chroma format is 3. Setting it makes
+        // the code treat the picture as monochrome by forcing Slot to 0.
+        if (config.Slot == 3)
+        {
+            config.Kind = (byte)reader.lm();
+        }
+        if (config.Kind > 0)
+        {
+            config.Slot = 0;
+        }
+        config.Tilt = (int)reader.ahm();
+        config.XOffset = (int)reader.ahm();
+        config.Theta = (byte)reader.lm();
+        if (config.Theta > 0)
+        {
+            // These are the chroma subsampling factors indexed by Slot, which is in 0 to 3. Crop
+            // offsets are coded in chroma units, so for Slot 1 each offset is doubled in both
+            // directions.
+            var verticalFactors = new byte[] { 1, 2, 1, 1 };
+            var horizontalFactors = new byte[] { 1, 2, 2, 1 };
+            // Slot comes straight from the stream, and a value above 3 would fall outside these
+            // four-entry tables.
+            var vertical = verticalFactors[config.Slot];
+            var horizontal = horizontalFactors[config.Slot];
+            config.Target.of = (int)reader.ahm() * horizontal;
+            config.Target.og = (int)reader.ahm() * horizontal;
+            config.Target.oh = (int)reader.ahm() * vertical;
+            config.Target.oi = (int)reader.ahm() * vertical;
+            config.Origin = config.Target;
+        }
+        // Luma and chroma bit depths are coded minus 8. When chroma is present, the two depths
+        // must be equal, or the header is rejected.
+        config.Offset = (int)reader.ahm() + 8;
+        var chromaDepth = (int)reader.ahm() + 8;
+        if (config.Slot > 0 && chromaDepth != config.Offset)
+        {
+            config.Revision = -1505;
+            return;
+        }
+        config.Length = chromaDepth;
+        config.Weight = (int)reader.ahm() + 4;
+        if (config.Weight > 16)
+        {
+            config.Revision = -1506;
+            return;
+        }
+        var perLayer = (byte)reader.lm();
+        // When per-layer values are absent, only the top layer is coded, and its values are copied
+        // to the lower layers afterwards.
+        var firstLayer = ((perLayer <= 0) ? (config.Limit - 1) : 0);
+        var layer = firstLayer;
+        while (layer < config.Limit)
+        {
+            config.Segments[layer].sd = (int)reader.ahm() + 1;
+            config.Segments[layer].se = (int)reader.ahm();
+            config.Segments[layer].sf = (int)reader.ahm() - 1;
+            if (config.Segments[layer].sd > 16)
+            {
+                config.Revision = -1507;
+                return;
+            }
+            // When the reorder count exceeds the buffer size minus one, the buffer size is raised
+            // to fit. This is allowed up to a reorder count of 15.
+            if (config.Segments[layer].se > config.Segments[layer].sd - 1)
+            {
+                if (config.Segments[layer].se > 15)
+                {
+                    config.Revision = -1508;
+                    return;
+                }
+                config.Segments[layer].sd = config.Segments[layer].se + 1;
+            }
+            layer++;
+        }
+        if (perLayer == 0)
+        {
+            for (var i = 0; i < firstLayer; i++)
+            {
+                config.Segments[i].sd = config.Segments[firstLayer].sd;
+                config.Segments[i].se = config.Segments[firstLayer].se;
+                config.Segments[i].sf = config.Segments[firstLayer].sf;
+            }
+        }
+
+        // Block sizes are coded as log2 values minus an offset. The largest size is Left + Right,
+        // and it must fall in 4 to 6, meaning 16 to 64 samples.
+        config.Left = (int)reader.ahm() + 3;
+        config.Right = (int)reader.ahm();
+        config.Top = (int)reader.ahm() + 2;
+        var sizeDelta = (int)reader.ahm();
+        config.Bottom = sizeDelta + config.Top;
+        if (config.Left < 3 || config.Left > 30)
+        {
+            config.Revision = -1509;
+            return;
+        }
+        if (config.Right > 30)
+        {
+            config.Revision = -1510;
+            return;
+        }
+        if (config.Top >= config.Left || config.Top < 2)
+        {
+            config.Revision = -1511;
+            return;
+        }
+        if (sizeDelta < 0 || sizeDelta > 30)
+        {
+            config.Revision = -1512;
+            return;
+        }
+        config.Start = (int)reader.ahm();
+        config.End = (int)reader.ahm();
+        config.act = (byte)reader.lm();
+        // Scaling lists are read only when both the enable flag and the data-present flag are set.
+        // The && keeps the second flag from being read when scaling is disabled.
+        if (config.act > 0 && (byte)reader.lm() > 0 && ParseScalingLists(config.Tag, config, reader) < 0)
+        {
+            config.Revision = -1513;
+            return;
+        }
+        config.Quality = (byte)reader.lm();
+        config.Gain = (byte)reader.lm();
+        config.Height = reader.lm();
+        if (config.Height > 0)
+        {
+            config.Options.rx = (byte)(reader.aho(4) + 1);
+            config.Options.ry = (byte)(reader.aho(4) + 1);
+            config.Options.rz = (int)reader.ahm() + 3;
+            config.Options.sa = config.Options.rz + (int)reader.ahm();
+            if (Math.Max(config.Options.rx, config.Options.ry) > config.Offset)
+            {
+                config.Revision = -1514;
+                return;
+            }
+            config.Options.sb = (byte)reader.lm();
+        }
+        config.Count = (int)reader.ahm();
+        if (config.Count > 64)
+        {
+            config.Revision = -1515;
+            return;
+        }
+        for (var j = 0; j < config.Count; j++)
+        {
+            if (ParseReferenceSet(config.Items[j], config, 0, reader) < 0)
+            {
+                config.Revision = -1516;
+                return;
+            }
+        }
+        config.Bias = (byte)reader.lm();
+        if (config.Bias > 0)
+        {
+            config.Style = (byte)reader.ahm();
+            if (config.Style > 32)
+            {
+                config.Revision = -1517;
+                return;
+            }
+            var k = 0;
+            while (k < config.Style)
+            {
+                config.Codes[k] = (ushort)reader.aho(config.Weight);
+                config.Flags[k] = (byte)reader.lm();
+                k++;
+            }
+        }
+        config.Rate = (byte)reader.lm();
+        config.Pitch = (byte)reader.lm();
+        // Sets the default aspect ratio before the usability info, which may overwrite it.
+        config.Meta.Origin = new Coordinate
+        {
+            Row = 0,
+            Column = 1
+        };
+        if ((byte)reader.lm() > 0)
+        {
+            ParseVideoUsability(config, 1, reader);
+            if (config.Revision < 0)
+            {
+                return;
+            }
+        }
+        if ((byte)reader.lm() > 0)
+        {
+            config.Anchor = reader.lm();
+            // Skips the 7 remaining extension bits when the extension flag was set.
+            reader.ll(7);
+            if (config.Anchor > 0)
+            {
+                config.Cursor = reader.lm();
+                config.Span = reader.lm();
+                config.Shift = reader.lm();
+                config.Radius = reader.lm();
+                config.Ordinal = reader.lm();
+                config.Position = reader.lm();
+                config.Ratio = reader.lm();
+                config.Scale = reader.lm();
+                config.Rotation = reader.lm();
+            }
+        }
+        // Conformance cropping and the usability-info default window are added together to give
+        // the final crop in Origin.
+        config.Origin.of += config.Meta.Scaling.of;
+        config.Origin.og += config.Meta.Scaling.og;
+        config.Origin.oh += config.Meta.Scaling.oh;
+        config.Origin.oi += config.Meta.Scaling.oi;
+        config.Front = config.Left + config.Right;
+        config.Back = config.Left - 1;
+        if (config.Front > 6)
+        {
+            config.Revision = -1518;
+            return;
+        }
+        if (config.Front < 4)
+        {
+            config.Revision = -1519;
+            return;
+        }
+        // This is a ceiling division by the largest block size. For example, a width of 1920 with
+        // Front 6 gives (1920 + 63) >> 6 = 31 blocks.
+        config.YOffset = config.Tilt + (1 << config.Front) - 1 >> config.Front;
+        config.ZOffset = config.XOffset + (1 << config.Front) - 1 >> config.Front;
+        config.Width = config.YOffset * config.ZOffset;
+        config.Alpha = config.Tilt >> config.Left;
+        config.Beta = config.XOffset >> config.Left;
+        config.Gamma = config.Tilt >> config.Top;
+        config.Delta = config.XOffset >> config.Top;
+        config.Epsilon = config.Tilt >> config.Back;
+        config.Zeta = config.XOffset >> config.Back;
+        // The result is the number of minimum transform blocks along one side of a coding block,
+        // minus one. For example, with Front 6 and Top 2 it gives 15.
+        config.Eta = (1 << config.Front - config.Top) - 1;
+        config.Iota = 6 * (config.Offset - 8);
+        // Picture width and height must be multiples of the minimum coding block size.
+        if (LowBits(config.Tilt, config.Left) > 0 || LowBits(config.XOffset, config.Left) > 0)
+        {
+            config.Revision = -1520;
+            return;
+        }
+        if (config.Start > config.Front - config.Top)
+        {
+            config.Revision = -1521;
+            return;
+        }
+        if (config.End > config.Front - config.Top)
+        {
+            config.Revision = -1522;
+            return;
+        }
+        if (config.Bottom > Math.Min(config.Front, 5))
+        {
+            config.Revision = -1523;
+            return;
+        }
+        // A negative remaining bit count means the header was shorter than the syntax required.
+        if (reader.ll() < 0)
+        {
+            config.Revision = -1524;
+            return;
+        }
+        config.IsEnabled = true;
+    }
+
+    static int LowBits(int value, int bits)
+    {
+        return value & (1 << bits) - 1;
+    }
+
+    /// <summary>
+    /// Decodes the usability info into config.Meta. Some streams carry a short default display
+    /// window, and this code reparses from the saved point once, with the window treated as absent,
+    /// when timing or bitstream fields would overrun the data.
+    /// </summary>
+    static void ParseVideoUsability(ConfigState config, int hasLayers, BitReader2 reader)
+    {
+        var parameters = config.Meta;
+        var retried = 0;
+        if (reader.lm() > 0)
+        {
+            var aspectRatios = new Coordinate[]
+            {
+                new Coordinate
+                {
+                    Row = 0,
+                    Column = 1
+                },
+                new Coordinate
+                {
+                    Row = 1,
+                    Column = 1
+                },
+                new Coordinate
+                {
+                    Row = 12,
+                    Column = 11
+                },
+                new Coordinate
+                {
+                    Row = 10,
+                    Column = 11
+                },
+                new Coordinate
+                {
+                    Row = 16,
+                    Column = 11
+                },
+                new Coordinate
+                {
+                    Row = 40,
+                    Column = 33
+                },
+                new Coordinate
+                {
+                    Row = 24,
+                    Column = 11
+                },
+                new Coordinate
+                {
+                    Row = 20,
+                    Column = 11
+                },
+                new Coordinate
+                {
+                    Row = 32,
+                    Column = 11
+                },
+                new Coordinate
+                {
+                    Row = 80,
+                    Column = 33
+                },
+                new Coordinate
+                {
+                    Row = 18,
+                    Column = 11
+                },
+                new Coordinate
+                {
+                    Row = 15,
+                    Column = 11
+                },
+                new Coordinate
+                {
+                    Row = 64,
+                    Column = 33
+                },
+                new Coordinate
+                {
+                    Row = 160,
+                    Column = 99
+                },
+                new Coordinate
+                {
+                    Row = 4,
+                    Column = 3
+                },
+                new Coordinate
+                {
+                    Row = 3,
+                    Column = 2
+                },
+                new Coordinate
+                {
+                    Row = 2,
+                    Column = 1
+                }
+            };
+            var aspectIndex = (byte)reader.aho(8);
+            // Indices past the table are ignored, except for 255, which carries an explicit 16-bit
+            // width and height.
+            if (aspectIndex < aspectRatios.Length)
+            {
+                parameters.Origin = aspectRatios[(int)aspectIndex];
+            }
+            else
+            {
+                if (aspectIndex == 255)
+                {
+                    parameters.Origin.Row = reader.aho(16);
+                    parameters.Origin.Column = reader.aho(16);
+                }
+            }
+        }
+        parameters.Level = reader.lm();
+        if (parameters.Level > 0)
+        {
+            parameters.Profile = reader.lm();
+        }
+        parameters.ChromaFormat = reader.lm();
+        if (parameters.ChromaFormat > 0)
+        {
+            parameters.BitDepthLuma = reader.aho(3);
+            parameters.BitDepthChroma = reader.lm();
+            parameters.PocType = reader.lm();
+            if (parameters.BitDepthChroma > 0 && config.Depth == 0)
+            {
+                config.Depth = 12;
+            }
+            if (parameters.PocType > 0)
+            {
+                parameters.FrameMbsOnly = (byte)reader.aho(8);
+                parameters.Direct8x8 = (byte)reader.aho(8);
+                parameters.MbAdaptive = (byte)reader.aho(8);
+                // Colour codes that have no name, which includes any value of the table size or
+                // above, are replaced with 2.
+                if (string.IsNullOrEmpty(GetPrimariesName((ColorPrimaries)((int)parameters.FrameMbsOnly))))
+                {
+                    parameters.FrameMbsOnly = 2;
+                }
+                if (string.IsNullOrEmpty(GetTransferName((TransferCharacteristics)((int)parameters.Direct8x8))))
+                {
+                    parameters.Direct8x8 = 2;
+                }
+                if (string.IsNullOrEmpty(GetColorSpaceName((ColorSpace)((int)parameters.MbAdaptive))))
+                {
+                    parameters.MbAdaptive = 2;
+                }
+                if (parameters.MbAdaptive == 0)
+                {
+                    switch (config.Depth)
+                    {
+                        case 5:
+                            config.Depth = 73;
+                            break;
+                        case 70:
+                            config.Depth = 77;
+                            break;
+                        case 133:
+                            config.Depth = 137;
+                            break;
+                    }
+                }
+            }
+        }
+        parameters.RefFrames = reader.lm();
+        if (parameters.RefFrames > 0)
+        {
+            parameters.PicWidth = (int)reader.ahm();
+            parameters.PicHeight = (int)reader.ahm();
+        }
+        parameters.CropLeft = reader.lm();
+        parameters.CropRight = reader.lm();
+        parameters.CropTop = reader.lm();
+        // Saves both the reader and the parameters so that the loop below can rewind to this point
+        // exactly once.
+        var savedReader = reader.ahl();
+        var saved = parameters.Clone();
+        // This peek detects a particular bit pattern directly after the crop flags. When it is
+        // seen, the display window is treated as absent and is not read.
+        if (reader.ll() >= 68 && reader.ahp(21) == 1048576)
+        {
+            parameters.CropBottom = 0;
+        }
+        else
+        {
+            parameters.CropBottom = reader.lm();
+        }
+        if (parameters.CropBottom > 0)
+        {
+            var horizontalFactors = new byte[] { 1, 2, 2, 1 };
+            var verticalFactors = new byte[] { 1, 2, 1, 1 };
+            var vertical = verticalFactors[config.Slot];
+            var horizontal = horizontalFactors[config.Slot];
+            parameters.Scaling.of = (int)reader.ahm() * horizontal;
+            parameters.Scaling.og = (int)reader.ahm() * horizontal;
+            parameters.Scaling.oh = (int)reader.ahm() * vertical;
+            parameters.Scaling.oi = (int)reader.ahm() * vertical;
+        }
+        while (true)
+        {
+            parameters.MaxFrameNum = reader.lm();
+            if (parameters.MaxFrameNum > 0)
+            {
+                // When fewer than 66 bits remain for the two 32-bit timing fields and their flags,
+                // the read is retried from the saved point. This happens only once.
+                if (reader.ll() < 66 && retried <= 0)
+                {
+                    reader = savedReader;
+                    parameters = saved.Clone();
+                    retried = 1;
+                    continue;
+                }
+                parameters.TimeScale = (uint)reader.ahq(32);
+                parameters.UnitsInTick = (uint)reader.ahq(32);
+                parameters.PocLsbBits = reader.lm();
+                if (parameters.PocLsbBits > 0)
+                {
+                    parameters.LogMaxFrameNum = (int)reader.ahm();
+                }
+                parameters.RefFrameCount = reader.lm();
+                if (parameters.RefFrameCount > 0)
+                {
+                    var status = ParseHrdParameters(1, config.Limit, reader);
+                    if (status < 0)
+                    {
+                        config.Revision = status;
+                        return;
+                    }
+                }
+            }
+            parameters.Qp = reader.lm();
+            if (parameters.Qp > 0)
+            {
+                if (reader.ll() < 8 && retried <= 0)
+                {
+                    reader = savedReader;
+                    parameters = saved.Clone();
+                    retried = 1;
+                    continue;
+                }
+                parameters.Weighted = reader.lm();
+                parameters.Deblocking = reader.lm();
+                parameters.NumSlices = reader.lm();
+                parameters.SliceType = (int)reader.ahm();
+                parameters.Transform8x8 = (int)reader.ahm();
+                parameters.Entropy = (int)reader.ahm();
+                parameters.Interlaced = (int)reader.ahm();
+                parameters.Constrained = (int)reader.ahm();
+            }
+            // Running out of bits on the first pass triggers one retry. After the retry, the
+            // result is accepted whatever it is.
+            if (reader.ll() >= 1 || retried > 0)
+            {
+                break;
+            }
+            reader = savedReader;
+            parameters = saved.Clone();
+            retried = 1;
+        }
+    }
+
+    /// <summary>
+    /// Skips the buffering parameters while checking only the per-layer CPB count, which must be in
+    /// 1 to 32.
+    /// </summary>
+    static int ParseHrdParameters(int commonInfo, int layerCount, BitReader2 reader)
+    {
+        var nalPresent = 0;
+        var vclPresent = 0;
+        var subPicPresent = 0;
+        if (commonInfo > 0)
+        {
+            nalPresent = reader.lm();
+            vclPresent = reader.lm();
+            if (nalPresent > 0 || vclPresent > 0)
+            {
+                subPicPresent = reader.lm();
+                if (subPicPresent > 0)
+                {
+                    reader.ll(8);
+                    reader.ll(5);
+                    reader.ll(1);
+                    reader.ll(5);
+                }
+                reader.ll(4);
+                reader.ll(4);
+                if (subPicPresent > 0)
+                {
+                    reader.ll(4);
+                }
+                reader.ll(5);
+                reader.ll(5);
+                reader.ll(5);
+            }
+        }
+        var i = 0;
+        while (i < layerCount)
+        {
+            var lowDelay = 0;
+            var cpbCount = 1;
+            var fixedRate = reader.lm();
+            // The second flag is read only when the first is 0. Together they decide whether a
+            // duration follows or a low-delay flag does.
+            if (fixedRate <= 0)
+            {
+                fixedRate = reader.lm();
+            }
+            if (fixedRate > 0)
+            {
+                reader.ahm();
+            }
+            else
+            {
+                lowDelay = reader.lm();
+            }
+            if (lowDelay <= 0)
+            {
+                cpbCount = (int)reader.ahm() + 1;
+                if (cpbCount < 1 || cpbCount > 32)
+                {
+                    return -1525;
+                }
+            }
+            if (nalPresent > 0)
+            {
+                SkipSubLayers(cpbCount, subPicPresent, reader);
+            }
+            if (vclPresent > 0)
+            {
+                SkipSubLayers(cpbCount, subPicPresent, reader);
+            }
+            i++;
+        }
+        return 0;
+    }
+
+    static void SkipSubLayers(int count, int subPicPresent, BitReader2 reader)
+    {
+        int i = 0;
+        while (i < count)
+        {
+            reader.ahm();
+            reader.ahm();
+            if (subPicPresent > 0)
+            {
+                reader.ahm();
+                reader.ahm();
+            }
+            reader.ll(1);
+            i++;
+        }
+    }
+
+    static string GetPrimariesName(ColorPrimaries value)
+    {
+        var dictionary = new Dictionary<ColorPrimaries, string>
+        {
+            {
+                ColorPrimaries.AVCOL_PRI_RESERVED0,
+                ResourceStrings.GetString(-1150869066)
+            },
+            {
+                ColorPrimaries.AVCOL_PRI_BT709,
+                ResourceStrings.GetString(-1150869177)
+            },
+            {
+                ColorPrimaries.AVCOL_PRI_UNSPECIFIED,
+                ResourceStrings.GetString(-1150869173)
+            },
+            {
+                ColorPrimaries.AVCOL_PRI_RESERVED,
+                ResourceStrings.GetString(-1150869066)
+            },
+            {
+                ColorPrimaries.AVCOL_PRI_BT470M,
+                ResourceStrings.GetString(-1150869155)
+            },
+            {
+                ColorPrimaries.AVCOL_PRI_BT470BG,
+                ResourceStrings.GetString(-1150869152)
+            },
+            {
+                ColorPrimaries.AVCOL_PRI_SMPTE170M,
+                ResourceStrings.GetString(-1150869134)
+            },
+            {
+                ColorPrimaries.AVCOL_PRI_SMPTE240M,
+                ResourceStrings.GetString(-1150869246)
+            },
+            {
+                ColorPrimaries.AVCOL_PRI_FILM,
+                ResourceStrings.GetString(-1150869230)
+            },
+            {
+                ColorPrimaries.AVCOL_PRI_BT2020,
+                ResourceStrings.GetString(-1150869209)
+            },
+            {
+                ColorPrimaries.AVCOL_PRI_SMPTE428,
+                ResourceStrings.GetString(-1150869206)
+            },
+            {
+                ColorPrimaries.AVCOL_PRI_SMPTE431,
+                ResourceStrings.GetString(-1150869189)
+            },
+            {
+                ColorPrimaries.AVCOL_PRI_SMPTE432,
+                ResourceStrings.GetString(-1150867764)
+            },
+            {
+                ColorPrimaries.AVCOL_PRI_JEDEC_P22,
+                ResourceStrings.GetString(-1150867747)
+            }
+        };
+        // Guards the dictionary lookup. Values below 23 that have no entry would still throw
+        // KeyNotFoundException. DecodeFrame turns that into error -500.
+        if ((int)value >= 23)
+        {
+            return null;
+        }
+
+        return dictionary[value];
+    }
+
+    static string GetTransferName(TransferCharacteristics value)
+    {
+        var dictionary = new Dictionary<TransferCharacteristics, string>
+        {
+            {
+                TransferCharacteristics.AVCOL_TRC_RESERVED0,
+                ResourceStrings.GetString(-1150869066)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_BT709,
+                ResourceStrings.GetString(-1150869177)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_UNSPECIFIED,
+                ResourceStrings.GetString(-1150869173)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_RESERVED,
+                ResourceStrings.GetString(-1150869066)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_GAMMA22,
+                ResourceStrings.GetString(-1150869155)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_GAMMA28,
+                ResourceStrings.GetString(-1150869152)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_SMPTE170M,
+                ResourceStrings.GetString(-1150869134)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_SMPTE240M,
+                ResourceStrings.GetString(-1150869246)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_LINEAR,
+                ResourceStrings.GetString(-1150867731)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_LOG,
+                ResourceStrings.GetString(-1150867728)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_LOG_SQRT,
+                ResourceStrings.GetString(-1150867837)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_IEC61966_2_4,
+                ResourceStrings.GetString(-1150867818)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_BT1361_ECG,
+                ResourceStrings.GetString(-1150867805)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_IEC61966_2_1,
+                ResourceStrings.GetString(-1150867787)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_BT2020_10,
+                ResourceStrings.GetString(-1150867902)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_BT2020_12,
+                ResourceStrings.GetString(-1150867886)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_SMPTE2084,
+                ResourceStrings.GetString(-1150867870)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_SMPTE428,
+                ResourceStrings.GetString(-1150869206)
+            },
+            {
+                TransferCharacteristics.AVCOL_TRC_ARIB_STD_B67,
+                ResourceStrings.GetString(-1150867854)
+            }
+        };
+        // Values below 19 are all named in this table.
+        if ((int)value >= 19)
+        {
+            return null;
+        }
+
+        return dictionary[value];
+    }
+
+    static string GetColorSpaceName(ColorSpace value)
+    {
+        var dictionary = new Dictionary<ColorSpace, string>
+        {
+            {
+                ColorSpace.AVCOL_SPC_RGB,
+                ResourceStrings.GetString(-1150867953)
+            },
+            {
+                ColorSpace.AVCOL_SPC_BT709,
+                ResourceStrings.GetString(-1150869177)
+            },
+            {
+                ColorSpace.AVCOL_SPC_UNSPECIFIED,
+                ResourceStrings.GetString(-1150869173)
+            },
+            {
+                ColorSpace.AVCOL_SPC_RESERVED,
+                ResourceStrings.GetString(-1150869066)
+            },
+            {
+                ColorSpace.AVCOL_SPC_FCC,
+                ResourceStrings.GetString(-1150867947)
+            },
+            {
+                ColorSpace.AVCOL_SPC_BT470BG,
+                ResourceStrings.GetString(-1150869152)
+            },
+            {
+                ColorSpace.AVCOL_SPC_SMPTE170M,
+                ResourceStrings.GetString(-1150869134)
+            },
+            {
+                ColorSpace.AVCOL_SPC_SMPTE240M,
+                ResourceStrings.GetString(-1150869246)
+            },
+            {
+                ColorSpace.AVCOL_SPC_YCGCO,
+                ResourceStrings.GetString(-1150867941)
+            },
+            {
+                ColorSpace.AVCOL_SPC_BT2020_NCL,
+                ResourceStrings.GetString(-1150867921)
+            },
+            {
+                ColorSpace.AVCOL_SPC_BT2020_CL,
+                ResourceStrings.GetString(-1150867920)
+            },
+            {
+                ColorSpace.AVCOL_SPC_SMPTE2085,
+                ResourceStrings.GetString(-1150867518)
+            },
+            {
+                ColorSpace.AVCOL_SPC_CHROMA_DERIVED_NCL,
+                ResourceStrings.GetString(-1150867502)
+            },
+            {
+                ColorSpace.AVCOL_SPC_CHROMA_DERIVED_CL,
+                ResourceStrings.GetString(-1150867478)
+            },
+            {
+                ColorSpace.AVCOL_SPC_ICTCP,
+                ResourceStrings.GetString(-1150867581)
+            }
+        };
+        // Values below 15 are all named in this table.
+        if ((int)value >= 15)
+        {
+            return null;
+        }
+        return dictionary[value];
+    }
+
+    /// <summary>
+    /// Reads one reference picture set into Coefficients, which holds the deltas, and Modes, which
+    /// holds the used flags. FirstValue is the count of negative deltas and SecondValue is the
+    /// total count. A set is either predicted from an earlier set or coded explicitly.
+    /// </summary>
+    static int ParseReferenceSet(ScalingMatrix set, ConfigState config, int inSliceHeader, BitReader2 reader)
+    {
+        var i = 0;
+        var negatives = 0;
+        var count = 0;
+        byte predict = 0;
+        if (set != config.Items[0] && config.Count > 0)
+        {
+            predict = (byte)reader.lm();
+        }
+        if (predict > 0)
+        {
+            byte usedLater = 0;
+            ScalingMatrix reference;
+            if (inSliceHeader > 0)
+            {
+                var deltaIndex = (int)reader.ahm() + 1;
+                if (deltaIndex > config.Count)
+                {
+                    return -1;
+                }
+                reference = config.Items[config.Count - deltaIndex];
+                set.ThirdValue = reference.SecondValue;
+            }
+            else
+            {
+                var position = 0;
+                while (position < config.Items.Length && config.Items[position] != set)
+                {
+                    position++;
+                }
+                // The set's position is found by searching the list. Prediction in the header
+                // always uses the set immediately before it.
+                reference = config.Items[position - 1];
+            }
+            var deltaSign = (byte)reader.lm();
+            var absDelta = (int)reader.ahm() + 1;
+            if (absDelta < 1 || absDelta > 32768)
+            {
+                return -1;
+            }
+            // Maps the sign bit to plus or minus one. For example, sign 1 with magnitude 3 gives
+            // -3.
+            var delta = (1 - (deltaSign << 1)) * absDelta;
+            i = 0;
+            // Loops to SecondValue inclusive. The extra last slot stands for the reference picture
+            // itself, at delta plus 0.
+            while (i <= reference.SecondValue)
+            {
+                var used = (set.Modes[count] = (byte)reader.lm());
+                if (used <= 0)
+                {
+                    usedLater = (byte)reader.lm();
+                }
+                if (used > 0 || usedLater > 0)
+                {
+                    int value;
+                    if (i < reference.SecondValue)
+                    {
+                        value = delta + reference.Coefficients[i];
+                    }
+                    else
+                    {
+                        value = delta;
+                    }
+                    set.Coefficients[count] = value;
+                    if (value < 0)
+                    {
+                        negatives++;
+                    }
+                    count++;
+                }
+                i++;
+            }
+            if (count >= set.Modes.Length)
+            {
+                return -1;
+            }
+            set.SecondValue = count;
+            set.FirstValue = negatives;
+            if (set.SecondValue != 0)
+            {
+                // An insertion sort puts the deltas in ascending order, and each mode moves
+                // together with its delta.
+                for (i = 1; i < set.SecondValue; i++)
+                {
+                    var value = set.Coefficients[i];
+                    var mode = set.Modes[i];
+                    var k = i - 1;
+                    while (k >= 0)
+                    {
+                        var other = set.Coefficients[k];
+                        if (value < other)
+                        {
+                            set.Coefficients[k + 1] = other;
+                            set.Modes[k + 1] = set.Modes[k];
+                            set.Coefficients[k] = value;
+                            set.Modes[k] = (byte)mode;
+                        }
+                        k--;
+                    }
+                }
+            }
+            // Reverses the negative deltas so that they run from closest to farthest, for example
+            // -1, -2, -5.
+            if (set.FirstValue >> 1 != 0)
+            {
+                var last = set.FirstValue - 1;
+                i = 0;
+                while (i < set.FirstValue >> 1)
+                {
+                    var value = set.Coefficients[i];
+                    var mode = set.Modes[i];
+                    set.Coefficients[i] = set.Coefficients[last];
+                    set.Modes[i] = set.Modes[last];
+                    set.Coefficients[last] = value;
+                    set.Modes[last] = (byte)mode;
+                    last--;
+                    i++;
+                }
+            }
+        }
+        else
+        {
+            set.FirstValue = (int)reader.ahm();
+            var positives = (int)reader.ahm();
+            var limit = 16;
+            // Caps each side at 15 entries.
+            if (set.FirstValue >= limit || positives >= limit)
+            {
+                return -1;
+            }
+            set.SecondValue = set.FirstValue + positives;
+            if (set.SecondValue > 0)
+            {
+                var poc = 0;
+                i = 0;
+                while (i < set.FirstValue)
+                {
+                    var step = (int)reader.ahm() + 1;
+                    if (step < 1 || step > 32768)
+                    {
+                        return -1;
+                    }
+                    // Deltas accumulate. For example, steps 1, 2 and 3 give -1, -3 and -6.
+                    poc -= step;
+                    set.Coefficients[i] = poc;
+                    set.Modes[i] = (byte)reader.lm();
+                    i++;
+                }
+                poc = 0;
+                i = 0;
+                while (i < positives)
+                {
+                    var step = (int)reader.ahm() + 1;
+                    if (step < 1 || step > 32768)
+                    {
+                        return -1;
+                    }
+                    poc += step;
+                    set.Coefficients[set.FirstValue + i] = poc;
+                    set.Modes[set.FirstValue + i] = (byte)reader.lm();
+                    i++;
+                }
+            }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Reads the scaling lists into lists.mc for sizes 0 to 3, with DC values in lists.md for sizes
+    /// 2 and 3. Lists that are predicted only have their reference distance checked, and nothing is
+    /// copied.
+    /// </summary>
+    static int ParseScalingLists(CoefficientProbabilities lists, ConfigState config, BitReader2 reader)
+    {
+        var dcValues = new int[2, 6];
+        for (var size = 0; size < 4; size++)
+        {
+            var matrix = 0;
+            while (matrix < 6)
+            {
+                if (((byte)reader.lm()) == 0)
+                {
+                    var refDelta = (int)reader.ahm();
+                    if (refDelta > 0)
+                    {
+                        // Size 3 lists step by 3, so the reference distance is scaled to match.
+                        refDelta *= ((size == 3) ? 3 : 1);
+                        if (matrix < refDelta)
+                        {
+                            return -1;
+                        }
+                    }
+                }
+                else
+                {
+                    var next = 8;
+                    // Size 0 has 16 coefficients, and the larger sizes are capped at 64.
+                    var coefficientCount = Math.Min(64, 1 << 4 + (size << 1));
+                    if (size > 1)
+                    {
+                        dcValues[size - 2, matrix] = reader.lq() + 8;
+                        next = dcValues[size - 2, matrix];
+                        lists.md[size - 2, matrix] = (byte)next;
+                    }
+                    var scanRows4 = new byte[]
+                    {
+                        0,
+                        1,
+                        0,
+                        2,
+                        1,
+                        0,
+                        3,
+                        2,
+                        1,
+                        0,
+                        3,
+                        2,
+                        1,
+                        3,
+                        2,
+                        3
+                    };
+                    var scanColumns4 = new byte[]
+                    {
+                        0,
+                        0,
+                        1,
+                        0,
+                        1,
+                        2,
+                        0,
+                        1,
+                        2,
+                        3,
+                        1,
+                        2,
+                        3,
+                        2,
+                        3,
+                        3
+                    };
+                    var scanRows8 = new byte[]
+                    {
+                        0,
+                        1,
+                        0,
+                        2,
+                        1,
+                        0,
+                        3,
+                        2,
+                        1,
+                        0,
+                        4,
+                        3,
+                        2,
+                        1,
+                        0,
+                        5,
+                        4,
+                        3,
+                        2,
+                        1,
+                        0,
+                        6,
+                        5,
+                        4,
+                        3,
+                        2,
+                        1,
+                        0,
+                        7,
+                        6,
+                        5,
+                        4,
+                        3,
+                        2,
+                        1,
+                        0,
+                        7,
+                        6,
+                        5,
+                        4,
+                        3,
+                        2,
+                        1,
+                        7,
+                        6,
+                        5,
+                        4,
+                        3,
+                        2,
+                        7,
+                        6,
+                        5,
+                        4,
+                        3,
+                        7,
+                        6,
+                        5,
+                        4,
+                        7,
+                        6,
+                        5,
+                        7,
+                        6,
+                        7
+                    };
+                    var scanColumns8 = new byte[]
+                    {
+                        0,
+                        0,
+                        1,
+                        0,
+                        1,
+                        2,
+                        0,
+                        1,
+                        2,
+                        3,
+                        0,
+                        1,
+                        2,
+                        3,
+                        4,
+                        0,
+                        1,
+                        2,
+                        3,
+                        4,
+                        5,
+                        0,
+                        1,
+                        2,
+                        3,
+                        4,
+                        5,
+                        6,
+                        0,
+                        1,
+                        2,
+                        3,
+                        4,
+                        5,
+                        6,
+                        7,
+                        1,
+                        2,
+                        3,
+                        4,
+                        5,
+                        6,
+                        7,
+                        2,
+                        3,
+                        4,
+                        5,
+                        6,
+                        7,
+                        3,
+                        4,
+                        5,
+                        6,
+                        7,
+                        4,
+                        5,
+                        6,
+                        7,
+                        5,
+                        6,
+                        7,
+                        6,
+                        7,
+                        7
+                    };
+                    var j = 0;
+                    while (j < coefficientCount)
+                    {
+                        int position;
+                        if (size == 0)
+                        {
+                            position = 4 * scanRows4[j] + scanColumns4[j];
+                        }
+                        else
+                        {
+                            position = 8 * scanRows8[j] + scanColumns8[j];
+                        }
+                        // Each coefficient is coded as a delta modulo 256 from the previous one.
+                        // Adding 256 keeps the result non-negative. For example, 8 with a delta of
+                        // -10 gives 254.
+                        next = (int)((next + 256L + reader.lq()) % 256L);
+                        lists.mc[size, matrix, position] = (byte)next;
+                        j++;
+                    }
+                }
+                matrix += ((size == 3) ? 3 : 1);
+            }
+        }
+        // For chroma format 3, the chroma matrices of size 3 are copied from size 2.
+        if (config.Slot == 3)
+        {
+            for (var k = 0; k < 64; k++)
+            {
+                lists.mc[3, 1, k] = lists.mc[2, 1, k];
+                lists.mc[3, 2, k] = lists.mc[2, 2, k];
+                lists.mc[3, 4, k] = lists.mc[2, 4, k];
+                lists.mc[3, 5, k] = lists.mc[2, 5, k];
+            }
+            lists.md[1, 1] = lists.md[0, 1];
+            lists.md[1, 2] = lists.md[0, 2];
+            lists.md[1, 4] = lists.md[0, 4];
+            lists.md[1, 5] = lists.md[0, 5];
+        }
+        return 0;
+    }
+
+    static int ParseContainerHeader(ContainerState container, BitReader2 reader, int layerCount)
+    {
+        // Besides the profile block, the code needs 8 level bits, plus 16 sub-layer flag bits when
+        // more than one layer is present.
+        if (ParseProfileTier(ref container.Header, reader) < 0 || reader.ll() < (8 + ((layerCount - 1 > 0) ? 1 : 0) * 16))
+        {
+            return -1;
+        }
+        container.Header.Gain = (byte)reader.aho(8);
+        for (var i = 0; i < layerCount - 1; i++)
+        {
+            container.Signature[i] = (byte)reader.lm();
+            container.Checksum[i] = (byte)reader.lm();
+        }
+        if (layerCount - 1 > 0)
+        {
+            // The sub-layer flags are padded out to 8 entries with 2-bit alignment fields.
+            for (var j = layerCount - 1; j < 8; j++)
+            {
+                reader.ll(2);
+            }
+        }
+        for (var k = 0; k < layerCount - 1; k++)
+        {
+            if (container.Signature[k] > 0 && ParseProfileTier(ref container.Blocks[k], reader) < 0)
+            {
+                return -1;
+            }
+            if (container.Checksum[k] > 0)
+            {
+                if (reader.ll() < 8)
+                {
+                    return -1;
+                }
+                container.Blocks[k].Gain = (byte)reader.aho(8);
+            }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Requires at least 88 bits, covering the fields read here and the 44 skipped reserved bits.
+    /// When the profile field is 0, Level is taken from the first compatibility flag that is set.
+    /// </summary>
+    static int ParseProfileTier(ref FrameState profile, BitReader2 reader)
+    {
+        if (reader.ll() < 88)
+        {
+            return -1;
+        }
+        profile.Mode = (byte)reader.aho(2);
+        profile.Flags = (byte)reader.lm();
+        profile.Level = (byte)reader.aho(5);
+        for (var i = 0; i < 32; i++)
+        {
+            profile.Key[i] = (byte)reader.lm();
+            if (profile.Level == 0 && i > 0 && profile.Key[i] > 0)
+            {
+                profile.Level = (byte)i;
+            }
+        }
+        profile.Volume = (byte)reader.lm();
+        profile.Balance = (byte)reader.lm();
+        profile.Mask = (byte)reader.lm();
+        profile.Tag = (byte)reader.lm();
+        reader.ll(16);
+        reader.ll(16);
+        reader.ll(12);
+        return 0;
+    }
+
+    /// <summary>
+    /// Returns the index just past the first 00 00 01 found at or after start, or -1. A code needs
+    /// at least one byte after it to count.
+    /// </summary>
+    static int FindStartCode(byte[] data, int start)
+    {
+        var result = -1;
+        var i = start;
+        while (i < data.Length)
+        {
+            if (i + 3 < data.Length && data[i] == 0 && data[i + 1] == 0 && data[i + 2] == 1)
+            {
+                result = i + 3;
+                break;
+            }
+            i++;
+        }
+        return result;
+    }
+}
