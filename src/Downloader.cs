@@ -464,7 +464,7 @@ internal sealed class Downloader
                                                     // The new offset is changed into the record's
                                                     // timestamp, and the payload header is rewritten to
                                                     // match it.
-                                                    record.Offset = NumberConverter.ToUInt32(adjustedOffset.ToString(), 0);
+                                                    record.Offset = NumberConverter.Convert(adjustedOffset.ToString(), 0u);
                                                     record.UpdatePayloadHeader();
                                                 }
 
@@ -476,7 +476,7 @@ internal sealed class Downloader
                                                     var adjustedOffset = record.Offset + LaunchOptions.GetRetries();
                                                     if (adjustedOffset < 0) adjustedOffset = 0;
 
-                                                    record.Offset = NumberConverter.ToUInt32(adjustedOffset.ToString(), 0);
+                                                    record.Offset = NumberConverter.Convert(adjustedOffset.ToString(), 0u);
                                                     record.UpdatePayloadHeader();
                                                 }
 
@@ -698,7 +698,7 @@ internal sealed class Downloader
                                                                 // and height as four digits each, and average
                                                                 // bitrate as at least three digits. For example,
                                                                 // width 640 becomes 0640.
-                                                                var infoPath = Path.Combine(Path.GetDirectoryName(LaunchOptions.GetLogFilePath()), String.Format(ResourceStrings.GetString(-1150864415), Path.GetFileNameWithoutExtension(LaunchOptions.GetLogFilePath()), (headerInfo.Quality == 12 ? ResourceStrings.GetString(-1150864473) : ResourceStrings.GetString(-1150864494)), (headerCount - 1).ToString().PadLeft(3, '0'), headerInfo.Width().ToString().PadLeft(4, '0'), headerInfo.Height().ToString().PadLeft(4, '0'), headerInfo.AverageBitrate().ToString().PadLeft(3, '0')));
+                                                                var infoPath = Path.Combine(Path.GetDirectoryName(LaunchOptions.GetLogFilePath()), String.Format(ResourceStrings.GetString(-1150864415), Path.GetFileNameWithoutExtension(LaunchOptions.GetLogFilePath()), (headerInfo.Quality == 12 ? ResourceStrings.GetString(-1150864473) : ResourceStrings.GetString(-1150864494)), (headerCount - 1).ToString().PadLeft(3, '0'), headerInfo.Width.ToString().PadLeft(4, '0'), headerInfo.Height.ToString().PadLeft(4, '0'), headerInfo.AverageBitrate.ToString().PadLeft(3, '0')));
 
                                                                 string infoDirectory = Path.GetDirectoryName(infoPath);
                                                                 if (!String.IsNullOrEmpty(infoDirectory) && !Directory.Exists(infoDirectory))
@@ -749,7 +749,7 @@ internal sealed class Downloader
                                                         {
                                                             AudioFrame firstFrame = (AudioFrame)firstInfo;
                                                             AudioFrame currentFrame = (AudioFrame)currentInfo;
-                                                            if (firstFrame.Header.State != null && currentFrame.Header.State != null)
+                                                            if (firstFrame.Metadata.SequenceInfo != null && currentFrame.Metadata.SequenceInfo != null)
                                                             {
                                                                 var ignoredNames = new List<string>();
                                                                 // Names from the file-names option are passed to the
@@ -757,7 +757,7 @@ internal sealed class Downloader
                                                                 // comparison.
                                                                 ignoredNames.AddRange(LaunchOptions.GetFileNames());
 
-                                                                var comparison = AudioComparer.Compare(firstFrame.Header.State, currentFrame.Header.State, ignoredNames);
+                                                                var comparison = AudioComparer.Compare(firstFrame.Metadata.SequenceInfo, currentFrame.Metadata.SequenceInfo, ignoredNames);
                                                                 if (comparison != null)
                                                                 {
                                                                     // The comparer's flag replaces sameConfig. A false
@@ -776,12 +776,12 @@ internal sealed class Downloader
                                                         {
                                                             MediaTrackInfo firstTrack = (MediaTrackInfo)firstInfo;
                                                             MediaTrackInfo currentTrack = (MediaTrackInfo)currentInfo;
-                                                            if (firstTrack.Media.State != null && currentTrack.Media.State != null)
+                                                            if (firstTrack.Media.Entries != null && currentTrack.Media.Entries != null)
                                                             {
                                                                 var ignoredNames = new List<string>();
                                                                 ignoredNames.AddRange(LaunchOptions.GetFileNames());
 
-                                                                var comparison = ConfigState.Compare(firstTrack.Media.State, currentTrack.Media.State, ignoredNames);
+                                                                var comparison = ConfigState.Compare(firstTrack.Media.Entries, currentTrack.Media.Entries, ignoredNames);
                                                                 if (comparison != null)
                                                                 {
                                                                     sameConfig = comparison.GetFlag();

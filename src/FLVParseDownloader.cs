@@ -502,13 +502,13 @@ internal sealed class SessionState
 
 internal sealed class ProfileBundle
 {
-    internal ModelBuilder Model;
+    internal FlagSet Model;
     internal ConfigState Entries;
     internal StreamFlags Report;
 
     internal ProfileBundle()
     {
-        ModelBuilder model = new ModelBuilder();
+        FlagSet model = new FlagSet();
         this.Model = model;
         ConfigState entries = new ConfigState();
         this.Entries = entries;
@@ -519,7 +519,7 @@ internal sealed class ProfileBundle
     internal Dictionary<string, object> ToMap()
     {
         Dictionary<string, object> dictionary = new Dictionary<string, object>();
-        dictionary[ResourceStrings.GetString(-1150867525)] = this.Model.mb();
+        dictionary[ResourceStrings.GetString(-1150867525)] = this.Model.ToMap();
         dictionary[ResourceStrings.GetString(-1150869002)] = this.Report.ToDictionary();
         dictionary[ResourceStrings.GetString(-1150868996)] = this.Entries.ToDictionary();
         return dictionary;
@@ -837,11 +837,11 @@ internal sealed class ProcessIdentity
                 {
                     if (parts.Length >= 1)
                     {
-                        this.SetProcessId(NumberConverter.mf(parts[0], 0));
+                        this.SetProcessId(NumberConverter.Convert(parts[0], 0));
                     }
                     if (parts.Length >= 2)
                     {
-                        this.SetThreadId(NumberConverter.mf(parts[1], 0));
+                        this.SetThreadId(NumberConverter.Convert(parts[1], 0));
                     }
                     if (parts.Length >= 3)
                     {

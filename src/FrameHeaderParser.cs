@@ -246,7 +246,7 @@ static class FrameHeaderParser
                 }
                 unit.PayloadLength = GetPayloadBitLength(unit, trimZeros);
                 unit.Handler = new BitReader2(unit.Payload, unit.PayloadLength);
-                if (unit.Handler.ahk() <= 0)
+                if (unit.Handler.GetBitsLeft() <= 0)
                 {
                     return -1;
                 }
@@ -460,13 +460,13 @@ static class FrameHeaderParser
     static int ParseUnitHeader(TagBuffer unit)
     {
         var reader = unit.Handler;
-        if (reader.lm() != 0)
+        if (reader.ReadBit() != 0)
         {
             return -1;
         }
-        unit.Offset = reader.aho(6);
-        var layerId = reader.aho(6);
-        unit.Count = reader.aho(3) - 1;
+        unit.Offset = reader.ReadBits(6);
+        var layerId = reader.ReadBits(6);
+        unit.Count = reader.ReadBits(3) - 1;
         if (unit.Count < 0)
         {
             return -1;
@@ -484,29 +484,29 @@ static class FrameHeaderParser
     /// </summary>
     static void ParseSequenceHeader(BitReader2 reader, byte[] data, ConfigState config)
     {
-        config.Channel = reader.aho(4);
-        config.Limit = reader.aho(3) + 1;
-        config.Mode = (byte)reader.lm();
+        config.Channel = reader.ReadBits(4);
+        config.Limit = reader.ReadBits(3) + 1;
+        config.Mode = (byte)reader.ReadBit();
         if (ParseContainerHeader(config.Header, reader, config.Limit) < 0)
         {
             config.Revision = -1504;
             return;
         }
-        reader.ahm();
-        config.Slot = (int)reader.ahm();
+        reader.ReadLongUnsignedGolomb();
+        config.Slot = (int)reader.ReadLongUnsignedGolomb();
         // The separate-planes flag is present only when the chroma format is 3. Setting it makes
         // the code treat the picture as monochrome by forcing Slot to 0.
         if (config.Slot == 3)
         {
-            config.Kind = (byte)reader.lm();
+            config.Kind = (byte)reader.ReadBit();
         }
         if (config.Kind > 0)
         {
             config.Slot = 0;
         }
-        config.Tilt = (int)reader.ahm();
-        config.XOffset = (int)reader.ahm();
-        config.Theta = (byte)reader.lm();
+        config.Tilt = (int)reader.ReadLongUnsignedGolomb();
+        config.XOffset = (int)reader.ReadLongUnsignedGolomb();
+        config.Theta = (byte)reader.ReadBit();
         if (config.Theta > 0)
         {
             // These are the chroma subsampling factors indexed by Slot, which is in 0 to 3. Crop
@@ -518,53 +518,53 @@ static class FrameHeaderParser
             // four-entry tables.
             var vertical = verticalFactors[config.Slot];
             var horizontal = horizontalFactors[config.Slot];
-            config.Target.of = (int)reader.ahm() * horizontal;
-            config.Target.og = (int)reader.ahm() * horizontal;
-            config.Target.oh = (int)reader.ahm() * vertical;
-            config.Target.oi = (int)reader.ahm() * vertical;
+            config.Target.CropLeft = (int)reader.ReadLongUnsignedGolomb() * horizontal;
+            config.Target.CropRight = (int)reader.ReadLongUnsignedGolomb() * horizontal;
+            config.Target.CropTop = (int)reader.ReadLongUnsignedGolomb() * vertical;
+            config.Target.CropBottom = (int)reader.ReadLongUnsignedGolomb() * vertical;
             config.Origin = config.Target;
         }
         // Luma and chroma bit depths are coded minus 8. When chroma is present, the two depths
         // must be equal, or the header is rejected.
-        config.Offset = (int)reader.ahm() + 8;
-        var chromaDepth = (int)reader.ahm() + 8;
+        config.Offset = (int)reader.ReadLongUnsignedGolomb() + 8;
+        var chromaDepth = (int)reader.ReadLongUnsignedGolomb() + 8;
         if (config.Slot > 0 && chromaDepth != config.Offset)
         {
             config.Revision = -1505;
             return;
         }
         config.Length = chromaDepth;
-        config.Weight = (int)reader.ahm() + 4;
+        config.Weight = (int)reader.ReadLongUnsignedGolomb() + 4;
         if (config.Weight > 16)
         {
             config.Revision = -1506;
             return;
         }
-        var perLayer = (byte)reader.lm();
+        var perLayer = (byte)reader.ReadBit();
         // When per-layer values are absent, only the top layer is coded, and its values are copied
         // to the lower layers afterwards.
         var firstLayer = ((perLayer <= 0) ? (config.Limit - 1) : 0);
         var layer = firstLayer;
         while (layer < config.Limit)
         {
-            config.Segments[layer].sd = (int)reader.ahm() + 1;
-            config.Segments[layer].se = (int)reader.ahm();
-            config.Segments[layer].sf = (int)reader.ahm() - 1;
-            if (config.Segments[layer].sd > 16)
+            config.Segments[layer].Channels = (int)reader.ReadLongUnsignedGolomb() + 1;
+            config.Segments[layer].SampleRate = (int)reader.ReadLongUnsignedGolomb();
+            config.Segments[layer].SampleSize = (int)reader.ReadLongUnsignedGolomb() - 1;
+            if (config.Segments[layer].Channels > 16)
             {
                 config.Revision = -1507;
                 return;
             }
             // When the reorder count exceeds the buffer size minus one, the buffer size is raised
             // to fit. This is allowed up to a reorder count of 15.
-            if (config.Segments[layer].se > config.Segments[layer].sd - 1)
+            if (config.Segments[layer].SampleRate > config.Segments[layer].Channels - 1)
             {
-                if (config.Segments[layer].se > 15)
+                if (config.Segments[layer].SampleRate > 15)
                 {
                     config.Revision = -1508;
                     return;
                 }
-                config.Segments[layer].sd = config.Segments[layer].se + 1;
+                config.Segments[layer].Channels = config.Segments[layer].SampleRate + 1;
             }
             layer++;
         }
@@ -572,18 +572,18 @@ static class FrameHeaderParser
         {
             for (var i = 0; i < firstLayer; i++)
             {
-                config.Segments[i].sd = config.Segments[firstLayer].sd;
-                config.Segments[i].se = config.Segments[firstLayer].se;
-                config.Segments[i].sf = config.Segments[firstLayer].sf;
+                config.Segments[i].Channels = config.Segments[firstLayer].Channels;
+                config.Segments[i].SampleRate = config.Segments[firstLayer].SampleRate;
+                config.Segments[i].SampleSize = config.Segments[firstLayer].SampleSize;
             }
         }
 
         // Block sizes are coded as log2 values minus an offset. The largest size is Left + Right,
         // and it must fall in 4 to 6, meaning 16 to 64 samples.
-        config.Left = (int)reader.ahm() + 3;
-        config.Right = (int)reader.ahm();
-        config.Top = (int)reader.ahm() + 2;
-        var sizeDelta = (int)reader.ahm();
+        config.Left = (int)reader.ReadLongUnsignedGolomb() + 3;
+        config.Right = (int)reader.ReadLongUnsignedGolomb();
+        config.Top = (int)reader.ReadLongUnsignedGolomb() + 2;
+        var sizeDelta = (int)reader.ReadLongUnsignedGolomb();
         config.Bottom = sizeDelta + config.Top;
         if (config.Left < 3 || config.Left > 30)
         {
@@ -605,33 +605,33 @@ static class FrameHeaderParser
             config.Revision = -1512;
             return;
         }
-        config.Start = (int)reader.ahm();
-        config.End = (int)reader.ahm();
-        config.act = (byte)reader.lm();
+        config.Start = (int)reader.ReadLongUnsignedGolomb();
+        config.End = (int)reader.ReadLongUnsignedGolomb();
+        config.Variant = (byte)reader.ReadBit();
         // Scaling lists are read only when both the enable flag and the data-present flag are set.
         // The && keeps the second flag from being read when scaling is disabled.
-        if (config.act > 0 && (byte)reader.lm() > 0 && ParseScalingLists(config.Tag, config, reader) < 0)
+        if (config.Variant > 0 && (byte)reader.ReadBit() > 0 && ParseScalingLists(config.Tag, config, reader) < 0)
         {
             config.Revision = -1513;
             return;
         }
-        config.Quality = (byte)reader.lm();
-        config.Gain = (byte)reader.lm();
-        config.Height = reader.lm();
+        config.Quality = (byte)reader.ReadBit();
+        config.Gain = (byte)reader.ReadBit();
+        config.Height = reader.ReadBit();
         if (config.Height > 0)
         {
-            config.Options.rx = (byte)(reader.aho(4) + 1);
-            config.Options.ry = (byte)(reader.aho(4) + 1);
-            config.Options.rz = (int)reader.ahm() + 3;
-            config.Options.sa = config.Options.rz + (int)reader.ahm();
-            if (Math.Max(config.Options.rx, config.Options.ry) > config.Offset)
+            config.Options.Profile = (byte)(reader.ReadBits(4) + 1);
+            config.Options.Level = (byte)(reader.ReadBits(4) + 1);
+            config.Options.Width = (int)reader.ReadLongUnsignedGolomb() + 3;
+            config.Options.Height = config.Options.Width + (int)reader.ReadLongUnsignedGolomb();
+            if (Math.Max(config.Options.Profile, config.Options.Level) > config.Offset)
             {
                 config.Revision = -1514;
                 return;
             }
-            config.Options.sb = (byte)reader.lm();
+            config.Options.Flags = (byte)reader.ReadBit();
         }
-        config.Count = (int)reader.ahm();
+        config.Count = (int)reader.ReadLongUnsignedGolomb();
         if (config.Count > 64)
         {
             config.Revision = -1515;
@@ -645,10 +645,10 @@ static class FrameHeaderParser
                 return;
             }
         }
-        config.Bias = (byte)reader.lm();
+        config.Bias = (byte)reader.ReadBit();
         if (config.Bias > 0)
         {
-            config.Style = (byte)reader.ahm();
+            config.Style = (byte)reader.ReadLongUnsignedGolomb();
             if (config.Style > 32)
             {
                 config.Revision = -1517;
@@ -657,20 +657,20 @@ static class FrameHeaderParser
             var k = 0;
             while (k < config.Style)
             {
-                config.Codes[k] = (ushort)reader.aho(config.Weight);
-                config.Flags[k] = (byte)reader.lm();
+                config.Codes[k] = (ushort)reader.ReadBits(config.Weight);
+                config.Flags[k] = (byte)reader.ReadBit();
                 k++;
             }
         }
-        config.Rate = (byte)reader.lm();
-        config.Pitch = (byte)reader.lm();
+        config.Rate = (byte)reader.ReadBit();
+        config.Pitch = (byte)reader.ReadBit();
         // Sets the default aspect ratio before the usability info, which may overwrite it.
         config.Meta.Origin = new Coordinate
         {
             Row = 0,
             Column = 1
         };
-        if ((byte)reader.lm() > 0)
+        if ((byte)reader.ReadBit() > 0)
         {
             ParseVideoUsability(config, 1, reader);
             if (config.Revision < 0)
@@ -678,30 +678,30 @@ static class FrameHeaderParser
                 return;
             }
         }
-        if ((byte)reader.lm() > 0)
+        if ((byte)reader.ReadBit() > 0)
         {
-            config.Anchor = reader.lm();
+            config.Anchor = reader.ReadBit();
             // Skips the 7 remaining extension bits when the extension flag was set.
-            reader.ll(7);
+            reader.SkipBits(7);
             if (config.Anchor > 0)
             {
-                config.Cursor = reader.lm();
-                config.Span = reader.lm();
-                config.Shift = reader.lm();
-                config.Radius = reader.lm();
-                config.Ordinal = reader.lm();
-                config.Position = reader.lm();
-                config.Ratio = reader.lm();
-                config.Scale = reader.lm();
-                config.Rotation = reader.lm();
+                config.Cursor = reader.ReadBit();
+                config.Span = reader.ReadBit();
+                config.Shift = reader.ReadBit();
+                config.Radius = reader.ReadBit();
+                config.Ordinal = reader.ReadBit();
+                config.Position = reader.ReadBit();
+                config.Ratio = reader.ReadBit();
+                config.Scale = reader.ReadBit();
+                config.Rotation = reader.ReadBit();
             }
         }
         // Conformance cropping and the usability-info default window are added together to give
         // the final crop in Origin.
-        config.Origin.of += config.Meta.Scaling.of;
-        config.Origin.og += config.Meta.Scaling.og;
-        config.Origin.oh += config.Meta.Scaling.oh;
-        config.Origin.oi += config.Meta.Scaling.oi;
+        config.Origin.CropLeft += config.Meta.Scaling.CropLeft;
+        config.Origin.CropRight += config.Meta.Scaling.CropRight;
+        config.Origin.CropTop += config.Meta.Scaling.CropTop;
+        config.Origin.CropBottom += config.Meta.Scaling.CropBottom;
         config.Front = config.Left + config.Right;
         config.Back = config.Left - 1;
         if (config.Front > 6)
@@ -751,7 +751,7 @@ static class FrameHeaderParser
             return;
         }
         // A negative remaining bit count means the header was shorter than the syntax required.
-        if (reader.ll() < 0)
+        if (reader.GetBitsLeft() < 0)
         {
             config.Revision = -1524;
             return;
@@ -773,7 +773,7 @@ static class FrameHeaderParser
     {
         var parameters = config.Meta;
         var retried = 0;
-        if (reader.lm() > 0)
+        if (reader.ReadBit() > 0)
         {
             var aspectRatios = new Coordinate[]
             {
@@ -863,7 +863,7 @@ static class FrameHeaderParser
                     Column = 1
                 }
             };
-            var aspectIndex = (byte)reader.aho(8);
+            var aspectIndex = (byte)reader.ReadBits(8);
             // Indices past the table are ignored, except for 255, which carries an explicit 16-bit
             // width and height.
             if (aspectIndex < aspectRatios.Length)
@@ -874,31 +874,31 @@ static class FrameHeaderParser
             {
                 if (aspectIndex == 255)
                 {
-                    parameters.Origin.Row = reader.aho(16);
-                    parameters.Origin.Column = reader.aho(16);
+                    parameters.Origin.Row = reader.ReadBits(16);
+                    parameters.Origin.Column = reader.ReadBits(16);
                 }
             }
         }
-        parameters.Level = reader.lm();
+        parameters.Level = reader.ReadBit();
         if (parameters.Level > 0)
         {
-            parameters.Profile = reader.lm();
+            parameters.Profile = reader.ReadBit();
         }
-        parameters.ChromaFormat = reader.lm();
+        parameters.ChromaFormat = reader.ReadBit();
         if (parameters.ChromaFormat > 0)
         {
-            parameters.BitDepthLuma = reader.aho(3);
-            parameters.BitDepthChroma = reader.lm();
-            parameters.PocType = reader.lm();
+            parameters.BitDepthLuma = reader.ReadBits(3);
+            parameters.BitDepthChroma = reader.ReadBit();
+            parameters.PocType = reader.ReadBit();
             if (parameters.BitDepthChroma > 0 && config.Depth == 0)
             {
                 config.Depth = 12;
             }
             if (parameters.PocType > 0)
             {
-                parameters.FrameMbsOnly = (byte)reader.aho(8);
-                parameters.Direct8x8 = (byte)reader.aho(8);
-                parameters.MbAdaptive = (byte)reader.aho(8);
+                parameters.FrameMbsOnly = (byte)reader.ReadBits(8);
+                parameters.Direct8x8 = (byte)reader.ReadBits(8);
+                parameters.MbAdaptive = (byte)reader.ReadBits(8);
                 // Colour codes that have no name, which includes any value of the table size or
                 // above, are replaced with 2.
                 if (string.IsNullOrEmpty(GetPrimariesName((ColorPrimaries)((int)parameters.FrameMbsOnly))))
@@ -930,28 +930,28 @@ static class FrameHeaderParser
                 }
             }
         }
-        parameters.RefFrames = reader.lm();
+        parameters.RefFrames = reader.ReadBit();
         if (parameters.RefFrames > 0)
         {
-            parameters.PicWidth = (int)reader.ahm();
-            parameters.PicHeight = (int)reader.ahm();
+            parameters.PicWidth = (int)reader.ReadLongUnsignedGolomb();
+            parameters.PicHeight = (int)reader.ReadLongUnsignedGolomb();
         }
-        parameters.CropLeft = reader.lm();
-        parameters.CropRight = reader.lm();
-        parameters.CropTop = reader.lm();
+        parameters.CropLeft = reader.ReadBit();
+        parameters.CropRight = reader.ReadBit();
+        parameters.CropTop = reader.ReadBit();
         // Saves both the reader and the parameters so that the loop below can rewind to this point
         // exactly once.
-        var savedReader = reader.ahl();
+        var savedReader = reader.Clone();
         var saved = parameters.Clone();
         // This peek detects a particular bit pattern directly after the crop flags. When it is
         // seen, the display window is treated as absent and is not read.
-        if (reader.ll() >= 68 && reader.ahp(21) == 1048576)
+        if (reader.GetBitsLeft() >= 68 && reader.PeekBits(21) == 1048576)
         {
             parameters.CropBottom = 0;
         }
         else
         {
-            parameters.CropBottom = reader.lm();
+            parameters.CropBottom = reader.ReadBit();
         }
         if (parameters.CropBottom > 0)
         {
@@ -959,33 +959,33 @@ static class FrameHeaderParser
             var verticalFactors = new byte[] { 1, 2, 1, 1 };
             var vertical = verticalFactors[config.Slot];
             var horizontal = horizontalFactors[config.Slot];
-            parameters.Scaling.of = (int)reader.ahm() * horizontal;
-            parameters.Scaling.og = (int)reader.ahm() * horizontal;
-            parameters.Scaling.oh = (int)reader.ahm() * vertical;
-            parameters.Scaling.oi = (int)reader.ahm() * vertical;
+            parameters.Scaling.CropLeft = (int)reader.ReadLongUnsignedGolomb() * horizontal;
+            parameters.Scaling.CropRight = (int)reader.ReadLongUnsignedGolomb() * horizontal;
+            parameters.Scaling.CropTop = (int)reader.ReadLongUnsignedGolomb() * vertical;
+            parameters.Scaling.CropBottom = (int)reader.ReadLongUnsignedGolomb() * vertical;
         }
         while (true)
         {
-            parameters.MaxFrameNum = reader.lm();
+            parameters.MaxFrameNum = reader.ReadBit();
             if (parameters.MaxFrameNum > 0)
             {
                 // When fewer than 66 bits remain for the two 32-bit timing fields and their flags,
                 // the read is retried from the saved point. This happens only once.
-                if (reader.ll() < 66 && retried <= 0)
+                if (reader.GetBitsLeft() < 66 && retried <= 0)
                 {
                     reader = savedReader;
                     parameters = saved.Clone();
                     retried = 1;
                     continue;
                 }
-                parameters.TimeScale = (uint)reader.ahq(32);
-                parameters.UnitsInTick = (uint)reader.ahq(32);
-                parameters.PocLsbBits = reader.lm();
+                parameters.TimeScale = (uint)reader.ReadLongBits(32);
+                parameters.UnitsInTick = (uint)reader.ReadLongBits(32);
+                parameters.PocLsbBits = reader.ReadBit();
                 if (parameters.PocLsbBits > 0)
                 {
-                    parameters.LogMaxFrameNum = (int)reader.ahm();
+                    parameters.LogMaxFrameNum = (int)reader.ReadLongUnsignedGolomb();
                 }
-                parameters.RefFrameCount = reader.lm();
+                parameters.RefFrameCount = reader.ReadBit();
                 if (parameters.RefFrameCount > 0)
                 {
                     var status = ParseHrdParameters(1, config.Limit, reader);
@@ -996,28 +996,28 @@ static class FrameHeaderParser
                     }
                 }
             }
-            parameters.Qp = reader.lm();
+            parameters.Qp = reader.ReadBit();
             if (parameters.Qp > 0)
             {
-                if (reader.ll() < 8 && retried <= 0)
+                if (reader.GetBitsLeft() < 8 && retried <= 0)
                 {
                     reader = savedReader;
                     parameters = saved.Clone();
                     retried = 1;
                     continue;
                 }
-                parameters.Weighted = reader.lm();
-                parameters.Deblocking = reader.lm();
-                parameters.NumSlices = reader.lm();
-                parameters.SliceType = (int)reader.ahm();
-                parameters.Transform8x8 = (int)reader.ahm();
-                parameters.Entropy = (int)reader.ahm();
-                parameters.Interlaced = (int)reader.ahm();
-                parameters.Constrained = (int)reader.ahm();
+                parameters.Weighted = reader.ReadBit();
+                parameters.Deblocking = reader.ReadBit();
+                parameters.NumSlices = reader.ReadBit();
+                parameters.SliceType = (int)reader.ReadLongUnsignedGolomb();
+                parameters.Transform8x8 = (int)reader.ReadLongUnsignedGolomb();
+                parameters.Entropy = (int)reader.ReadLongUnsignedGolomb();
+                parameters.Interlaced = (int)reader.ReadLongUnsignedGolomb();
+                parameters.Constrained = (int)reader.ReadLongUnsignedGolomb();
             }
             // Running out of bits on the first pass triggers one retry. After the retry, the
             // result is accepted whatever it is.
-            if (reader.ll() >= 1 || retried > 0)
+            if (reader.GetBitsLeft() >= 1 || retried > 0)
             {
                 break;
             }
@@ -1038,27 +1038,27 @@ static class FrameHeaderParser
         var subPicPresent = 0;
         if (commonInfo > 0)
         {
-            nalPresent = reader.lm();
-            vclPresent = reader.lm();
+            nalPresent = reader.ReadBit();
+            vclPresent = reader.ReadBit();
             if (nalPresent > 0 || vclPresent > 0)
             {
-                subPicPresent = reader.lm();
+                subPicPresent = reader.ReadBit();
                 if (subPicPresent > 0)
                 {
-                    reader.ll(8);
-                    reader.ll(5);
-                    reader.ll(1);
-                    reader.ll(5);
+                    reader.SkipBits(8);
+                    reader.SkipBits(5);
+                    reader.SkipBits(1);
+                    reader.SkipBits(5);
                 }
-                reader.ll(4);
-                reader.ll(4);
+                reader.SkipBits(4);
+                reader.SkipBits(4);
                 if (subPicPresent > 0)
                 {
-                    reader.ll(4);
+                    reader.SkipBits(4);
                 }
-                reader.ll(5);
-                reader.ll(5);
-                reader.ll(5);
+                reader.SkipBits(5);
+                reader.SkipBits(5);
+                reader.SkipBits(5);
             }
         }
         var i = 0;
@@ -1066,24 +1066,24 @@ static class FrameHeaderParser
         {
             var lowDelay = 0;
             var cpbCount = 1;
-            var fixedRate = reader.lm();
+            var fixedRate = reader.ReadBit();
             // The second flag is read only when the first is 0. Together they decide whether a
             // duration follows or a low-delay flag does.
             if (fixedRate <= 0)
             {
-                fixedRate = reader.lm();
+                fixedRate = reader.ReadBit();
             }
             if (fixedRate > 0)
             {
-                reader.ahm();
+                reader.ReadLongUnsignedGolomb();
             }
             else
             {
-                lowDelay = reader.lm();
+                lowDelay = reader.ReadBit();
             }
             if (lowDelay <= 0)
             {
-                cpbCount = (int)reader.ahm() + 1;
+                cpbCount = (int)reader.ReadLongUnsignedGolomb() + 1;
                 if (cpbCount < 1 || cpbCount > 32)
                 {
                     return -1525;
@@ -1107,14 +1107,14 @@ static class FrameHeaderParser
         int i = 0;
         while (i < count)
         {
-            reader.ahm();
-            reader.ahm();
+            reader.ReadLongUnsignedGolomb();
+            reader.ReadLongUnsignedGolomb();
             if (subPicPresent > 0)
             {
-                reader.ahm();
-                reader.ahm();
+                reader.ReadLongUnsignedGolomb();
+                reader.ReadLongUnsignedGolomb();
             }
-            reader.ll(1);
+            reader.SkipBits(1);
             i++;
         }
     }
@@ -1366,7 +1366,7 @@ static class FrameHeaderParser
         byte predict = 0;
         if (set != config.Items[0] && config.Count > 0)
         {
-            predict = (byte)reader.lm();
+            predict = (byte)reader.ReadBit();
         }
         if (predict > 0)
         {
@@ -1374,7 +1374,7 @@ static class FrameHeaderParser
             ScalingMatrix reference;
             if (inSliceHeader > 0)
             {
-                var deltaIndex = (int)reader.ahm() + 1;
+                var deltaIndex = (int)reader.ReadLongUnsignedGolomb() + 1;
                 if (deltaIndex > config.Count)
                 {
                     return -1;
@@ -1393,8 +1393,8 @@ static class FrameHeaderParser
                 // always uses the set immediately before it.
                 reference = config.Items[position - 1];
             }
-            var deltaSign = (byte)reader.lm();
-            var absDelta = (int)reader.ahm() + 1;
+            var deltaSign = (byte)reader.ReadBit();
+            var absDelta = (int)reader.ReadLongUnsignedGolomb() + 1;
             if (absDelta < 1 || absDelta > 32768)
             {
                 return -1;
@@ -1407,10 +1407,10 @@ static class FrameHeaderParser
             // itself, at delta plus 0.
             while (i <= reference.SecondValue)
             {
-                var used = (set.Modes[count] = (byte)reader.lm());
+                var used = (set.Modes[count] = (byte)reader.ReadBit());
                 if (used <= 0)
                 {
-                    usedLater = (byte)reader.lm();
+                    usedLater = (byte)reader.ReadBit();
                 }
                 if (used > 0 || usedLater > 0)
                 {
@@ -1482,8 +1482,8 @@ static class FrameHeaderParser
         }
         else
         {
-            set.FirstValue = (int)reader.ahm();
-            var positives = (int)reader.ahm();
+            set.FirstValue = (int)reader.ReadLongUnsignedGolomb();
+            var positives = (int)reader.ReadLongUnsignedGolomb();
             var limit = 16;
             // Caps each side at 15 entries.
             if (set.FirstValue >= limit || positives >= limit)
@@ -1497,7 +1497,7 @@ static class FrameHeaderParser
                 i = 0;
                 while (i < set.FirstValue)
                 {
-                    var step = (int)reader.ahm() + 1;
+                    var step = (int)reader.ReadLongUnsignedGolomb() + 1;
                     if (step < 1 || step > 32768)
                     {
                         return -1;
@@ -1505,21 +1505,21 @@ static class FrameHeaderParser
                     // Deltas accumulate. For example, steps 1, 2 and 3 give -1, -3 and -6.
                     poc -= step;
                     set.Coefficients[i] = poc;
-                    set.Modes[i] = (byte)reader.lm();
+                    set.Modes[i] = (byte)reader.ReadBit();
                     i++;
                 }
                 poc = 0;
                 i = 0;
                 while (i < positives)
                 {
-                    var step = (int)reader.ahm() + 1;
+                    var step = (int)reader.ReadLongUnsignedGolomb() + 1;
                     if (step < 1 || step > 32768)
                     {
                         return -1;
                     }
                     poc += step;
                     set.Coefficients[set.FirstValue + i] = poc;
-                    set.Modes[set.FirstValue + i] = (byte)reader.lm();
+                    set.Modes[set.FirstValue + i] = (byte)reader.ReadBit();
                     i++;
                 }
             }
@@ -1540,9 +1540,9 @@ static class FrameHeaderParser
             var matrix = 0;
             while (matrix < 6)
             {
-                if (((byte)reader.lm()) == 0)
+                if (((byte)reader.ReadBit()) == 0)
                 {
-                    var refDelta = (int)reader.ahm();
+                    var refDelta = (int)reader.ReadLongUnsignedGolomb();
                     if (refDelta > 0)
                     {
                         // Size 3 lists step by 3, so the reference distance is scaled to match.
@@ -1560,7 +1560,7 @@ static class FrameHeaderParser
                     var coefficientCount = Math.Min(64, 1 << 4 + (size << 1));
                     if (size > 1)
                     {
-                        dcValues[size - 2, matrix] = reader.lq() + 8;
+                        dcValues[size - 2, matrix] = reader.ReadSignedGolomb() + 8;
                         next = dcValues[size - 2, matrix];
                         lists.md[size - 2, matrix] = (byte)next;
                     }
@@ -1751,7 +1751,7 @@ static class FrameHeaderParser
                         // Each coefficient is coded as a delta modulo 256 from the previous one.
                         // Adding 256 keeps the result non-negative. For example, 8 with a delta of
                         // -10 gives 254.
-                        next = (int)((next + 256L + reader.lq()) % 256L);
+                        next = (int)((next + 256L + reader.ReadSignedGolomb()) % 256L);
                         lists.mc[size, matrix, position] = (byte)next;
                         j++;
                     }
@@ -1781,22 +1781,22 @@ static class FrameHeaderParser
     {
         // Besides the profile block, the code needs 8 level bits, plus 16 sub-layer flag bits when
         // more than one layer is present.
-        if (ParseProfileTier(ref container.Header, reader) < 0 || reader.ll() < (8 + ((layerCount - 1 > 0) ? 1 : 0) * 16))
+        if (ParseProfileTier(ref container.Header, reader) < 0 || reader.GetBitsLeft() < (8 + ((layerCount - 1 > 0) ? 1 : 0) * 16))
         {
             return -1;
         }
-        container.Header.Gain = (byte)reader.aho(8);
+        container.Header.Gain = (byte)reader.ReadBits(8);
         for (var i = 0; i < layerCount - 1; i++)
         {
-            container.Signature[i] = (byte)reader.lm();
-            container.Checksum[i] = (byte)reader.lm();
+            container.Signature[i] = (byte)reader.ReadBit();
+            container.Checksum[i] = (byte)reader.ReadBit();
         }
         if (layerCount - 1 > 0)
         {
             // The sub-layer flags are padded out to 8 entries with 2-bit alignment fields.
             for (var j = layerCount - 1; j < 8; j++)
             {
-                reader.ll(2);
+                reader.SkipBits(2);
             }
         }
         for (var k = 0; k < layerCount - 1; k++)
@@ -1807,11 +1807,11 @@ static class FrameHeaderParser
             }
             if (container.Checksum[k] > 0)
             {
-                if (reader.ll() < 8)
+                if (reader.GetBitsLeft() < 8)
                 {
                     return -1;
                 }
-                container.Blocks[k].Gain = (byte)reader.aho(8);
+                container.Blocks[k].Gain = (byte)reader.ReadBits(8);
             }
         }
         return 0;
@@ -1823,28 +1823,28 @@ static class FrameHeaderParser
     /// </summary>
     static int ParseProfileTier(ref FrameState profile, BitReader2 reader)
     {
-        if (reader.ll() < 88)
+        if (reader.GetBitsLeft() < 88)
         {
             return -1;
         }
-        profile.Mode = (byte)reader.aho(2);
-        profile.Flags = (byte)reader.lm();
-        profile.Level = (byte)reader.aho(5);
+        profile.Mode = (byte)reader.ReadBits(2);
+        profile.Flags = (byte)reader.ReadBit();
+        profile.Level = (byte)reader.ReadBits(5);
         for (var i = 0; i < 32; i++)
         {
-            profile.Key[i] = (byte)reader.lm();
+            profile.Key[i] = (byte)reader.ReadBit();
             if (profile.Level == 0 && i > 0 && profile.Key[i] > 0)
             {
                 profile.Level = (byte)i;
             }
         }
-        profile.Volume = (byte)reader.lm();
-        profile.Balance = (byte)reader.lm();
-        profile.Mask = (byte)reader.lm();
-        profile.Tag = (byte)reader.lm();
-        reader.ll(16);
-        reader.ll(16);
-        reader.ll(12);
+        profile.Volume = (byte)reader.ReadBit();
+        profile.Balance = (byte)reader.ReadBit();
+        profile.Mask = (byte)reader.ReadBit();
+        profile.Tag = (byte)reader.ReadBit();
+        reader.SkipBits(16);
+        reader.SkipBits(16);
+        reader.SkipBits(12);
         return 0;
     }
 

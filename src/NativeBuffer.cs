@@ -14,10 +14,10 @@ public abstract class NativeBuffer : BufferBase, IDisposable
 	{
 	}
 
-	public string Load()
+	public string LoadText()
 	{
 		ThrowIfDisposed();
-		// Reads exactly capacity bytes from the buffer.
+		// Reads at most capacity bytes from the buffer.
 		return BufferIo.mq( buffer, capacity );
 	}
 	public byte[] LoadBytes()

@@ -4,10 +4,10 @@ internal static class TimingExtensions {
 	/// complete, the result is 0.
 	/// </summary>
 	internal static long GetDuration(this TimedSample sample) {
-		var start = sample.GetStart();
-		var end = sample.GetEnd();
-		var alternateStart = sample.GetAlternateStart();
-		var alternateEnd = sample.GetAlternateEnd();
+		var start = sample.GetVideoStart();
+		var end = sample.GetVideoEnd();
+		var alternateStart = sample.GetAudioStart();
+		var alternateEnd = sample.GetAudioEnd();
 		if (start >= 0 && end >= 0) { return end - start; }
 		if (alternateStart >= 0 && alternateEnd >= 0) { return alternateEnd - alternateStart; }
 		return 0;

@@ -1,0 +1,139 @@
+using System.Collections.Generic;
+
+/// <summary>
+/// What a video sequence header gives: Quality names the codec (7 = H.264, 12 = H.265), Depth
+/// holds the parser's negative error code, Enabled is set once a parameter set parsed cleanly.
+/// </summary>
+internal class MediaInfoBase
+{
+    internal int Quality;
+    internal int Depth;
+    internal bool Enabled;
+
+    internal virtual int Width
+    {
+        get { return 0; }
+    }
+
+    internal virtual int Height
+    {
+        get { return 0; }
+    }
+
+    /// <summary>
+    /// The frame rate: the only rate a sequence header carries.
+    /// </summary>
+    internal virtual int AverageBitrate
+    {
+        get { return 0; }
+    }
+
+    internal virtual Dictionary<string, object> ToDictionary()
+    {
+        return new Dictionary<string, object>()
+        {
+            {"Quality", this.Quality},
+            {"Depth", this.Depth},
+            {"Enabled", this.Enabled},
+            {"Width", this.Width},
+            {"Height", this.Height},
+            {"AverageBitrate", this.AverageBitrate}
+        };
+    }
+}
+
+/// <summary>
+/// H.264: NalParameterParser fills Metadata.SequenceInfo.
+/// </summary>
+internal sealed class AudioFrame : MediaInfoBase
+{
+    internal SequenceBundle Metadata = new SequenceBundle();
+
+    internal override int Width
+    {
+        get { var sps = this.Metadata.SequenceInfo; return 16 * sps.MbWidth - sps.CropLeft - sps.CropRight; }
+    }
+
+    internal override int Height
+    {
+        get { var sps = this.Metadata.SequenceInfo; return 16 * sps.MbHeight - sps.CropTop - sps.CropBottom; }
+    }
+
+    /// <summary>
+    /// A frame takes two ticks, so the rate is TimeScale / (2 * NumUnitsInTick); 0 without timing.
+    /// </summary>
+    internal override int AverageBitrate
+    {
+        get
+        {
+            var sps = this.Metadata.SequenceInfo;
+            if (sps.TimingInfoPresent <= 0 || sps.NumUnitsInTick == 0)
+            {
+                return 0;
+            }
+            return (int)(sps.TimeScale / (2.0 * sps.NumUnitsInTick));
+        }
+    }
+
+    internal override Dictionary<string, object> ToDictionary()
+    {
+        var result = base.ToDictionary();
+        result["SequenceInfo"] = this.Metadata.SequenceInfo.ToDictionary();
+        return result;
+    }
+}
+
+/// <summary>
+/// Holds the H.264 sequence parameter set of one header.
+/// </summary>
+internal sealed class SequenceBundle
+{
+    internal AudioComparer SequenceInfo = new AudioComparer();
+}
+
+/// <summary>
+/// H.265: FrameHeaderParser fills Media.Entries; Index and Offset receive whether units are
+/// length-prefixed and the prefix size.
+/// </summary>
+internal sealed class MediaTrackInfo : MediaInfoBase
+{
+    internal ProfileBundle Media = new ProfileBundle();
+    internal int Index;
+    internal int Offset;
+
+    internal override int Width
+    {
+        get { var config = this.Media.Entries; return config.Tilt - config.Origin.CropLeft - config.Origin.CropRight; }
+    }
+
+    internal override int Height
+    {
+        get { var config = this.Media.Entries; return config.XOffset - config.Origin.CropTop - config.Origin.CropBottom; }
+    }
+
+    /// <summary>
+    /// FrameHeaderParser stores the tick length in Meta.TimeScale and the time scale in
+    /// Meta.UnitsInTick; the rate is the second over the first, 0 without timing.
+    /// </summary>
+    internal override int AverageBitrate
+    {
+        get
+        {
+            var meta = this.Media.Entries.Meta;
+            if (meta.MaxFrameNum <= 0 || meta.TimeScale == 0)
+            {
+                return 0;
+            }
+            return (int)((double)meta.UnitsInTick / meta.TimeScale);
+        }
+    }
+
+    internal override Dictionary<string, object> ToDictionary()
+    {
+        var result = base.ToDictionary();
+        result["Media"] = this.Media.ToMap();
+        result["Index"] = this.Index;
+        result["Offset"] = this.Offset;
+        return result;
+    }
+}
