@@ -394,6 +394,8 @@ internal sealed class Downloader
                                             audioHeaderRecord.Offset = lastTimestamp;
                                             audioHeaderRecord.UpdatePayloadHeader();
                                             writer.CacheAudioHeader(ref audioHeaderRecord);
+                                            // Written ahead as well: the writer takes no key frame before an audio header is out.
+                                            writer.WriteTag(ref audioHeaderRecord);
                                         }
 
                                         if (videoHeaderRecord.Kind == ItemKind.VIDEO_FRAME && (videoHeaderRecord.Flags & ItemFlags.VIDEO_FRAME_AVC_HEADER) == ItemFlags.VIDEO_FRAME_AVC_HEADER && videoHeaderRecord.Payload != null && videoHeaderRecord.Payload.Length > 0)

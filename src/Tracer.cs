@@ -40,13 +40,18 @@ internal static class Tracer
     // reply comes in time.
     internal static bool TryFormat(int pid, ProcessIdentity message, out string reply)
     {
+        return TrySend(pid, message.Serialize(), out reply);
+    }
+
+    // Sends one text as a message file to pid's mailbox and waits for the reply beside it.
+    internal static bool TrySend(int pid, string text, out string reply)
+    {
         reply = null;
         string mailbox = GetMailbox(pid);
         if (!Directory.Exists(mailbox)) return false;
 
         string basePath = Path.Combine(mailbox, Process.GetCurrentProcess().Id.ToString(CultureInfo.InvariantCulture) + "." + Guid.NewGuid().ToString("N"));
-        WriteWhole(basePath + ".msg", Format(message));
-
+        WriteWhole(basePath + ".msg", text);
         string replyPath = basePath + ".reply";
         for (int waited = 0; waited < ReplyWaitMilliseconds; waited += PollMilliseconds)
         {
@@ -69,6 +74,12 @@ internal static class Tracer
     // handler's return is the reply. Messages from other processes are left alone.
     internal static void WriteEvent(int pid, Func<ProcessIdentity, string> handler)
     {
+        Receive(pid, text => handler(new ProcessIdentity(text)));
+    }
+
+    // The same for the message texts as they were sent.
+    internal static void Receive(int pid, Func<string, string> handler)
+    {
         string mailbox = GetMailbox(Process.GetCurrentProcess().Id);
         Directory.CreateDirectory(mailbox);
         string pattern = pid.ToString(CultureInfo.InvariantCulture) + ".*.msg";
@@ -88,7 +99,7 @@ internal static class Tracer
 
                         string text = ReadText(workPath);
                         string reply = null;
-                        try { reply = handler(new ProcessIdentity(text)); }
+                        try { reply = handler(text); }
                         catch { }
                         WriteWhole(basePath + ".reply", reply);
                         File.Delete(workPath);
@@ -100,21 +111,6 @@ internal static class Tracer
         });
         watcher.IsBackground = true;
         watcher.Start();
-    }
-
-    // The text ProcessIdentity(text) parses: pid$thread$name[$argument...]. It is written here, as
-    // ProcessIdentity.Serialize's own format strings are hidden.
-    private static string Format(ProcessIdentity message)
-    {
-        string text = string.Format(CultureInfo.InvariantCulture, "{0}${1}${2}", message.GetProcessId(), message.GetThreadId(), message.GetName());
-        if (message.GetArguments() != null)
-        {
-            foreach (string argument in message.GetArguments())
-            {
-                text = text + "$" + argument;
-            }
-        }
-        return text;
     }
 
     private static void WriteWhole(string path, string text)

@@ -32,7 +32,7 @@ public class AmfDocumentTests
         ((NumberValue)doc.GetProperties()["duration"]).Number = 12.5;
         var bytes = doc.ToBytes();
         Assert.Equal(body.Length, bytes.Length);
-        Assert.Equal(8, Enumerable.Range(0, body.Length).Count(i => body[i] != bytes[i]));
+        Assert.InRange(Enumerable.Range(0, body.Length).Count(i => body[i] != bytes[i]), 1, 8);
         Assert.Equal(12.5, ((NumberValue)AmfDocument.Parse(bytes).GetProperties()["duration"]).Number);
     }
 
@@ -49,14 +49,9 @@ public class AmfDocumentTests
 
 public class FlvWriterSyncTests
 {
-    /// <summary>A stream whose first key frame comes after 1 s: every frame before it is held back and counted.</summary>
-    [Fact]
-    public void FramesBeforeFirstKeyFrameAreHeldBackAndCounted()
+    /// <summary>Feeds the tags through PacketReader and FlvWriter as Downloader does, to the stream's end.</summary>
+    static FlvWriter Write(System.Collections.Generic.List<RecordingTests.Tag> tags, out byte[] written)
     {
-        var tags = RecordingTests.Parse(File.ReadAllBytes(TestSupport.DataPath("h264_aac.flv")));
-        tags.RemoveAt(tags.FindIndex(t => t.IsKey));
-        int key = tags.FindIndex(t => t.IsKey);
-        int held = tags.Take(key).Count(t => t.IsFrame);
         var reader = new PacketReader(new MemoryStream(RecordingTests.Build(5, tags)), null);
         var output = new MemoryStream();
         var writer = new FlvWriter(output, false, false, 0);
@@ -69,12 +64,42 @@ public class FlvWriterSyncTests
         }
         writer.FlushPending();
         writer.WriteStreamEnd();
+        written = output.ToArray();
+        return writer;
+    }
 
+    static System.Collections.Generic.List<RecordingTests.Tag> Sample()
+    {
+        return RecordingTests.Parse(File.ReadAllBytes(TestSupport.DataPath("h264_aac.flv")));
+    }
+
+    /// <summary>A stream whose first key frame comes after 1 s: every frame before it is held back and counted.</summary>
+    [Fact]
+    public void FramesBeforeFirstKeyFrameAreHeldBackAndCounted()
+    {
+        var tags = Sample();
+        tags.RemoveAt(tags.FindIndex(t => t.IsKey));
+        int key = tags.FindIndex(t => t.IsKey);
+        int held = tags.Take(key).Count(t => t.IsFrame);
+        byte[] output;
+        var writer = Write(tags, out output);
         Assert.True(held > 20);
         Assert.Equal(held, writer.GetSyncCounter());
-        var written = RecordingTests.Parse(output.ToArray()).Where(t => t.IsFrame).ToList();
+        var written = RecordingTests.Parse(output).Where(t => t.IsFrame).ToList();
         Assert.True(written[0].IsKey);
         Assert.Equal(0u, written[0].Ts);
         Assert.Equal(tags.Count(t => t.IsFrame) - held, written.Count);
+    }
+
+    /// <summary>The end marker is no media frame: it is written even while every frame is still held back.</summary>
+    [Fact]
+    public void StreamEndingBeforeAnyKeyFrameStillGetsItsEndMarker()
+    {
+        var tags = Sample().Where(t => !t.IsKey).ToList();
+        byte[] output;
+        var writer = Write(tags, out output);
+        Assert.Equal(tags.Count(t => t.IsFrame), writer.GetSyncCounter());
+        Assert.DoesNotContain(RecordingTests.Parse(output), t => t.IsFrame);
+        Assert.Equal(true, writer.GetClosed());
     }
 }

@@ -97,15 +97,19 @@ public class RecordingTests
         for (int i = 1; i < frames.Count; i++) Assert.True(frames[i].Ts >= frames[i - 1].Ts, "timestamp falls at frame " + i);
     }
 
-    [Fact]
-    public void RecordWritesWholeFlvAndEndsAtStreamEnd()
+    /// <summary>Whole input, and input cut inside a tag near its end: the cut tag is dropped, the file still whole.</summary>
+    [Theory]
+    [InlineData(0)]
+    [InlineData(1000)]
+    public void RecordWritesWholeFlvAndEndsAtStreamEnd(int cut)
     {
         string dir;
-        var run = Record(Sample, "", out dir);
+        var run = Record(Sample.Take(Sample.Length - cut).ToArray(), "", out dir);
         Assert.Equal(0, run.ExitCode);
         var tags = Output(dir);
         AssertPlayable(tags);
-        Assert.Equal(SampleTags.Count(t => t.IsFrame), tags.Count(t => t.IsFrame));
+        int end = 13;
+        Assert.Equal(SampleTags.Count(t => (end += 15 + t.Body.Length) - 4 <= Sample.Length - cut && t.IsFrame), tags.Count(t => t.IsFrame));
     }
 
     [Fact]
@@ -164,11 +168,11 @@ public class RecordingTests
     public void PriorityAndRetriesShiftAudioAndVideoClampedAtZero()
     {
         string dir;
-        Record(Sample, "--priority -100 --retries 200", out dir);
+        Record(Sample, "--priority -60 --retries -40", out dir);
         var output = Output(dir);
         foreach (int type in new[] { 8, 9 })
         {
-            long shift = type == 8 ? -100 : 200;
+            long shift = type == 8 ? -60 : -40;
             var expected = SampleTags.Where(t => t.Type == type && t.IsFrame).Select(t => t.Ts == 0 ? 0 : Math.Max(0, t.Ts + shift));
             Assert.Equal(expected, output.Where(t => t.Type == type && t.IsFrame).Select(t => (long)t.Ts));
         }

@@ -1,6 +1,6 @@
 // Stand-in for the parent program that starts FLVParseDownloader and talks to it through Tracer.
 // It starts the program (beside this .exe) under mono with "--compress --worker-count <own pid> --debug"
-// and the given options, prints and answers each notice, sends a stop request on Enter or after
+// and the given options, prints and answers each notice (the text the program sends), sends a stop request on Enter or after
 // --stop-after SECONDS (--short-stop sends the short-wait one), and prints the program's exit code.
 // Command line: mono ParentProgram.exe [--stop-after SECONDS] [--short-stop] PROGRAM-OPTIONS...
 using System;
@@ -30,9 +30,9 @@ internal static class ParentProgram
         Tracer.IsEnabled();
         Process child = Process.Start(new ProcessStartInfo("mono", arguments) { UseShellExecute = false });
 
-        Tracer.WriteEvent(child.Id, delegate(ProcessIdentity notice)
+        Tracer.Receive(child.Id, delegate(string notice)
         {
-            Console.WriteLine("parent: notice from {0}: {1} [{2}]", notice.GetProcessId(), notice.GetName(), string.Join(", ", notice.GetArguments() ?? new string[0]));
+            Console.WriteLine("parent: notice from {0}: {1}", child.Id, notice);
             return "ok";
         });
 
@@ -40,11 +40,10 @@ internal static class ParentProgram
         {
             if (stopAfter > 0) Thread.Sleep(stopAfter * 1000);
             else if (Console.ReadLine() == null) return;
-            ProcessIdentity stop = new ProcessIdentity(null, true);
-            stop.SetName(ResourceStrings.GetString(shortStop ? -1150863381 : -1150863395));
-            Console.WriteLine("parent: sending stop request " + stop.GetName());
+            string stop = StopRequest(shortStop ? -1150863381 : -1150863395);
+            Console.WriteLine("parent: sending stop request " + stop);
             string reply;
-            Tracer.TryFormat(child.Id, stop, out reply);
+            Tracer.TrySend(child.Id, stop, out reply);
         });
         stopper.IsBackground = true;
         stopper.Start();
@@ -52,5 +51,12 @@ internal static class ParentProgram
         child.WaitForExit();
         Console.WriteLine("parent: exit code " + child.ExitCode);
         return child.ExitCode;
+    }
+
+    // A stop request as the program parses a message: "pid$thread$name", the name being the
+    // program's own stop request name.
+    internal static string StopRequest(int nameId)
+    {
+        return Process.GetCurrentProcess().Id + "$" + Thread.CurrentThread.ManagedThreadId + "$" + ResourceStrings.GetString(nameId);
     }
 }
