@@ -85,7 +85,7 @@ internal sealed class BitReader : IDisposable
     }
 
     /// <summary>
-    /// Position, counted from the offset the reader was given.
+    /// Position in data.
     /// </summary>
     internal int oc()
     {

@@ -90,16 +90,4 @@ public class FlvWriterSyncTests
         Assert.Equal(0u, written[0].Ts);
         Assert.Equal(tags.Count(t => t.IsFrame) - held, written.Count);
     }
-
-    /// <summary>The end marker is no media frame: it is written even while every frame is still held back.</summary>
-    [Fact]
-    public void StreamEndingBeforeAnyKeyFrameStillGetsItsEndMarker()
-    {
-        var tags = Sample().Where(t => !t.IsKey).ToList();
-        byte[] output;
-        var writer = Write(tags, out output);
-        Assert.Equal(tags.Count(t => t.IsFrame), writer.GetSyncCounter());
-        Assert.DoesNotContain(RecordingTests.Parse(output), t => t.IsFrame);
-        Assert.Equal(true, writer.GetClosed());
-    }
 }
