@@ -210,7 +210,7 @@ internal sealed class AudioComparer
                 {
                     objInfo.GetProperties()["PocCycleLength"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PocCycleLength, current.PocCycleLength);
                 }
-                if (!AudioComparer.AreEqual(previous.OffsetForRefFrame, current.OffsetForRefFrame))
+                if (!ScalingMatrix.ArraysEqual(previous.OffsetForRefFrame, current.OffsetForRefFrame))
                 {
                     objInfo.GetProperties()["OffsetForRefFrame"] = string.Format("原值:[{0}] 新值:[{1}]", string.Empty, string.Empty);
                 }
@@ -381,41 +381,6 @@ internal sealed class AudioComparer
             objInfo.SetFlag(0 >= intCanbeModifiedPropertysCount);
         }
         return objInfo;
-    }
-
-    /// <summary>
-    /// The same reference, or both null, counts as equal; one null or different lengths as
-    /// unequal; otherwise element by element.
-    /// </summary>
-    private static bool AreEqual(int[] previous, int[] current)
-    {
-        bool result = true;
-        if (previous != current)
-        {
-            if (previous != null && current != null)
-            {
-                if (previous.Length == current.Length)
-                {
-                    for (int i = 0; i < previous.Length; i++)
-                    {
-                        if (previous[i] != current[i])
-                        {
-                            result = false;
-                            break;
-                        }
-                    }
-                }
-                else
-                {
-                    result = false;
-                }
-            }
-            else
-            {
-                result = false;
-            }
-        }
-        return result;
     }
 }
 

@@ -57,7 +57,7 @@ internal sealed class ContainerState
         }
         else if (first != null && second != null)
         {
-            b = FrameState.AreEqual(first.Header, second.Header) && ArraysEqual(first.Signature, second.Signature) && ArraysEqual(first.Checksum, second.Checksum) && first.Blocks.Length == second.Blocks.Length;
+            b = FrameState.AreEqual(first.Header, second.Header) && ScalingMatrix.ArraysEqual(first.Signature, second.Signature) && ScalingMatrix.ArraysEqual(first.Checksum, second.Checksum) && first.Blocks.Length == second.Blocks.Length;
             for (int i = 0; b && i < first.Blocks.Length; i++)
             {
                 b = FrameState.AreEqual(first.Blocks[i], second.Blocks[i]);
@@ -68,33 +68,6 @@ internal sealed class ContainerState
             b = false;
         }
         return b;
-    }
-
-    /// <summary>
-    /// The same reference or both null counts as equal here, unlike in AreEqual.
-    /// </summary>
-    internal static bool ArraysEqual(byte[] first, byte[] second)
-    {
-        bool equal = true;
-        if (first != second)
-        {
-            if (first != null && second != null && first.Length == second.Length)
-            {
-                for (int i = 0; i < first.Length; i++)
-                {
-                    if (first[i] != second[i])
-                    {
-                        equal = false;
-                        break;
-                    }
-                }
-            }
-            else
-            {
-                equal = false;
-            }
-        }
-        return equal;
     }
 }
 
@@ -143,7 +116,7 @@ internal sealed class FrameState
         }
         else if (first != null && second != null)
         {
-            b = (first.Mode == second.Mode && first.Flags == second.Flags && first.Level == second.Level && ContainerState.ArraysEqual(first.Key, second.Key) && first.Volume == second.Volume && first.Balance == second.Balance && first.Mask == second.Mask && first.Tag == second.Tag && first.Gain == second.Gain);
+            b = (first.Mode == second.Mode && first.Flags == second.Flags && first.Level == second.Level && ScalingMatrix.ArraysEqual(first.Key, second.Key) && first.Volume == second.Volume && first.Balance == second.Balance && first.Mask == second.Mask && first.Tag == second.Tag && first.Gain == second.Gain);
         }
         else
         {

@@ -597,7 +597,7 @@ internal sealed class ScalingMatrix {
 	/// <summary>
 	/// The same reference or both null counts as equal here, unlike in AreEqual.
 	/// </summary>
-	private static bool ArraysEqual(int[] first, int[] second) {
+	internal static bool ArraysEqual(int[] first, int[] second) {
 		var equal = true;
 		if (first != second) {
 			if (first != null && second != null) {
@@ -613,7 +613,7 @@ internal sealed class ScalingMatrix {
 		}
 		return equal;
 	}
-	private static bool ArraysEqual(byte[] first, byte[] second) {
+	internal static bool ArraysEqual(byte[] first, byte[] second) {
 		var equal = true;
 		if (first != second) {
 			if (first != null && second != null) {
