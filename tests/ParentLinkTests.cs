@@ -20,25 +20,11 @@ public class ParentLinkTests
     // PreviousTagSize (a live stream cut after a tag) unless trailer.
     private static byte[] Stream(int rounds, bool trailer)
     {
-        byte[] flv = File.ReadAllBytes(TestSupport.DataPath("h264_aac.flv"));
-        var result = new MemoryStream();
-        var frames = new List<byte[]>();
-        result.Write(flv, 0, 13);
-        for (int pos = 13; pos + 11 <= flv.Length; pos += 15 + ((flv[pos + 1] << 16) | (flv[pos + 2] << 8) | flv[pos + 3]))
-        {
-            byte[] tag = flv.Skip(pos).Take(15 + ((flv[pos + 1] << 16) | (flv[pos + 2] << 8) | flv[pos + 3])).ToArray();
-            if (tag[0] == 18 || tag[12] == 0) result.Write(tag, 0, tag.Length);
-            else frames.Add(tag);
-        }
-        for (int round = 0; round < rounds; round++)
-            foreach (byte[] frame in frames)
-            {
-                byte[] tag = (byte[])frame.Clone();
-                long ts = (((long)tag[7] << 24) | ((long)tag[4] << 16) | ((long)tag[5] << 8) | tag[6]) + round * 3200;
-                tag[4] = (byte)(ts >> 16); tag[5] = (byte)(ts >> 8); tag[6] = (byte)ts; tag[7] = (byte)(ts >> 24);
-                result.Write(tag, 0, tag.Length);
-            }
-        return trailer ? result.ToArray() : result.ToArray().Take((int)result.Length - 4).ToArray();
+        var tags = RecordingTests.Parse(File.ReadAllBytes(TestSupport.DataPath("h264_aac.flv")));
+        var head = tags.Where(t => t.Type == 18 || t.IsHeader);
+        var frames = tags.Where(t => t.Type != 18 && !t.IsHeader).ToList();
+        byte[] flv = RecordingTests.Build(5, head.Concat(Enumerable.Range(0, rounds).SelectMany(round => frames.Select(t => t.With(t.Ts + (uint)round * 3200)))));
+        return trailer ? flv : flv.Take(flv.Length - 4).ToArray();
     }
 
     private sealed class Child : IDisposable
@@ -94,19 +80,7 @@ public class ParentLinkTests
 
     private static void AssertWholeFlv(string path)
     {
-        byte[] flv = File.ReadAllBytes(path);
-        Assert.Equal("FLV", Encoding.ASCII.GetString(flv, 0, 3));
-        int pos = 9, previous = 0, tags = 0;
-        while (true)
-        {
-            Assert.Equal(previous, (flv[pos] << 24) | (flv[pos + 1] << 16) | (flv[pos + 2] << 8) | flv[pos + 3]);
-            pos += 4;
-            if (pos == flv.Length) break;
-            previous = 11 + ((flv[pos + 1] << 16) | (flv[pos + 2] << 8) | flv[pos + 3]);
-            pos += previous;
-            tags++;
-        }
-        Assert.True(tags > 2);
+        Assert.True(RecordingTests.Parse(File.ReadAllBytes(path)).Count > 2);
     }
 
     [Fact]
