@@ -1173,10 +1173,6 @@ internal sealed class Downloader
 
                             writer = null;
                             segmentStream = null;
-
-                            // Setting this to false releases the cancel handlers, which wait for
-                            // it before calling Environment.Exit.
-                            isDownloading = false;
                         }
                     }
                     catch (Exception downloadError)
@@ -1217,6 +1213,10 @@ internal sealed class Downloader
                         }
                         catch { }
                     }
+
+                    // Setting this to false releases the cancel handlers, which wait for it before
+                    // calling Environment.Exit, so it comes after the raw copy is closed.
+                    isDownloading = false;
                 }
                 else
                 {

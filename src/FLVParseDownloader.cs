@@ -215,6 +215,13 @@ internal static class BitstreamParser
                 case 110:
                 case 122:
                 case 0x90:
+                case 244:
+                case 44:
+                case 83:
+                case 86:
+                case 118:
+                case 128:
+                case 138:
                 {
                     int chromaFormat = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
                     parameters.ir(chromaFormat);
@@ -231,12 +238,19 @@ internal static class BitstreamParser
                     parameters.iw(transformBypass);
                     int scalingMatrixPresent = BitstreamParser.ReadBits(1, data, ref position);
                     parameters.ix(scalingMatrixPresent);
-                    int[] scalingListFlags = new int[8];
+                    int[] scalingListFlags = new int[(chromaFormat != 3) ? 8 : 12];
                     if (scalingMatrixPresent > 0)
                     {
-                        for (int i = 0; i < 8; i++)
+                        for (int i = 0; i < scalingListFlags.Length; i++)
                         {
                             scalingListFlags[i] = BitstreamParser.ReadBits(1, data, ref position);
+                            // A list that is present is read past: each delta gives the next scale,
+                            // and a scale of 0 ends the list early.
+                            int nextScale = (scalingListFlags[i] > 0) ? 8 : 0;
+                            for (int j = 0; j < ((i < 6) ? 16 : 64) && nextScale != 0; j++)
+                            {
+                                nextScale = (nextScale + BitstreamParser.ReadSignedExpGolomb(data, length, ref position) + 256) % 256;
+                            }
                         }
                     }
                     parameters.ic(scalingListFlags);
@@ -404,7 +418,7 @@ internal static class BitstreamParser
                     parameters.kt(timeOffsetLength);
                 }
             }
-            parameters.ic(true);
+            parameters.ic(position <= (length * 8));
         }
         return parameters;
     }
@@ -426,7 +440,7 @@ internal static class BitstreamParser
         for (int i = 0; i < leadingZeros; i++)
         {
             value = value << 1;
-            if ((data[position / 8] & (0x80 >> (position % 8))) > 0)
+            if (position < (length * 8) && (data[position / 8] & (0x80 >> (position % 8))) > 0)
             {
                 value += 1L;
             }
@@ -441,7 +455,7 @@ internal static class BitstreamParser
         for (int i = 0; i < count; i++)
         {
             value = value << 1;
-            if ((data[position / 8] & (0x80 >> (position % 8))) > 0)
+            if (position < (data.Length * 8) && (data[position / 8] & (0x80 >> (position % 8))) > 0)
             {
                 value += 1L;
             }
@@ -478,6 +492,7 @@ internal static class BitstreamParser
                     buffer[index] = buffer[index + 1];
                 }
                 count--;
+                num++;
             }
         }
         length = count;

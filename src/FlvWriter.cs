@@ -575,11 +575,12 @@ sealed class FlvWriter
                         }
                         else
                         {
-                            // With no video header in sight, the held tags are flushed once there
-                            // are more than previewLimit of them. A metadata tag that was never
-                            // set then fails inside the try.
+                            // With no video header in sight, the held tags and the current one are
+                            // flushed once more than previewLimit are held. A metadata tag that was
+                            // never set then fails inside the try.
                             if (this.startupTags.Count > previewLimit)
                             {
+                                this.startupTags.Add(tagInput);
                                 try
                                 {
                                     this.wrtTag(ref this.metadataTag);

@@ -672,7 +672,7 @@ static class FrameHeaderParser
         };
         if ((byte)reader.ReadBit() > 0)
         {
-            ParseVideoUsability(config, 1, reader);
+            ParseVideoUsability(config, 1, ref reader);
             if (config.Revision < 0)
             {
                 return;
@@ -769,7 +769,7 @@ static class FrameHeaderParser
     /// window, and this code reparses from the saved point once, with the window treated as absent,
     /// when timing or bitstream fields would overrun the data.
     /// </summary>
-    static void ParseVideoUsability(ConfigState config, int hasLayers, BitReader2 reader)
+    static void ParseVideoUsability(ConfigState config, int hasLayers, ref BitReader2 reader)
     {
         var parameters = config.Meta;
         var retried = 0;
@@ -974,7 +974,7 @@ static class FrameHeaderParser
                 if (reader.GetBitsLeft() < 66 && retried <= 0)
                 {
                     reader = savedReader;
-                    parameters = saved.Clone();
+                    config.Meta = parameters = saved.Clone();
                     retried = 1;
                     continue;
                 }
@@ -1002,7 +1002,7 @@ static class FrameHeaderParser
                 if (reader.GetBitsLeft() < 8 && retried <= 0)
                 {
                     reader = savedReader;
-                    parameters = saved.Clone();
+                    config.Meta = parameters = saved.Clone();
                     retried = 1;
                     continue;
                 }
@@ -1022,7 +1022,7 @@ static class FrameHeaderParser
                 break;
             }
             reader = savedReader;
-            parameters = saved.Clone();
+            config.Meta = parameters = saved.Clone();
             retried = 1;
         }
     }
@@ -1180,14 +1180,13 @@ static class FrameHeaderParser
                 ResourceStrings.GetString(-1150867747)
             }
         };
-        // Guards the dictionary lookup. Values below 23 that have no entry would still throw
-        // KeyNotFoundException. DecodeFrame turns that into error -500.
+        // Values of 23 or above, and values below 23 that have no entry, have no name.
         if ((int)value >= 23)
         {
             return null;
         }
 
-        return dictionary[value];
+        return dictionary.TryGetValue(value, out var name) ? name : null;
     }
 
     static string GetTransferName(TransferCharacteristics value)

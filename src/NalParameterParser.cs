@@ -429,10 +429,10 @@ internal static class NalParameterParser {
 			{ ColorPrimaries.AVCOL_PRI_SMPTE432			, ResourceStrings.GetString(-1150867764) },
 			{ ColorPrimaries.AVCOL_PRI_JEDEC_P22		, ResourceStrings.GetString(-1150867747) }
 		};
-		// Values at or past the count have no entry. An in-range value missing from the dictionary
-		// throws, and that ends up as -500 in the callers.
+		// Values at or past the count, and in-range values missing from the dictionary, have no
+		// entry.
 		if (value >= ColorPrimaries.AVCOL_PRI_NB) { return null; }
-		return names[value];
+		return names.TryGetValue(value, out var name) ? name : null;
 	}
 	private static string GetName(TransferCharacteristics value) {
 		var names = new Dictionary<TransferCharacteristics, string>() {
@@ -502,12 +502,13 @@ internal static class NalParameterParser {
 		byte[] buffer = null; var length = 0;
 		buffer = unit.Payload; length = unit.Payload.Length;
 		for (index = 0; index < length - 2; index++) {
-			// The index does not advance past the shifted byte, so a following pair of zeros is
-			// tested again.
+			// After a removal the index moves past the two zeros, so the next test starts at the
+			// byte that followed the 0x03.
 			if ((buffer[index] + buffer[index + 1] + (buffer[index + 2] ^ 0x03)) == 0) {
 				shiftIndex = index + 2;
 				for (; shiftIndex < length - 1; shiftIndex++) { buffer[shiftIndex] = buffer[shiftIndex + 1]; }
 				length--;
+				index++;
 			}
 		}
 		if (length < unit.Payload.Length) {

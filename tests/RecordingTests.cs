@@ -148,6 +148,16 @@ public class RecordingTests
         Assert.Equal(expected, Output(dir).First(t => t.IsFrame).Ts);
     }
 
+    /// <summary>An audio-only stream: with no video header in sight, FlvWriter flushes the tags it held and the one at hand.</summary>
+    [Fact]
+    public void AudioOnlyStreamKeepsEveryFrame()
+    {
+        var audio = SampleTags.Where(t => t.Type != 9).ToList();
+        string dir;
+        Record(Build(4, audio), "", out dir);
+        Assert.Equal(audio.Count(t => t.IsFrame), Output(dir).Count(t => t.IsFrame));
+    }
+
     /// <summary>Two frames arrive out of time order; the reorder window puts them back in order.</summary>
     [Theory]
     [InlineData("--no-window --interval-seconds 5", true)]
