@@ -384,14 +384,14 @@ internal sealed class Downloader
                                         // later file could not be decoded on its own.
                                         if (metaDataRecord.Payload != null && metaDataRecord.Payload.Length > 0 && metaDataRecord.Kind == ItemKind.MetaData)
                                         {
-                                            metaDataRecord.Offset = lastTimestamp;
+                                            metaDataRecord.Timestamp = lastTimestamp;
                                             metaDataRecord.UpdatePayloadHeader();
                                             writer.WriteTag(ref metaDataRecord);
                                         }
 
                                         if (audioHeaderRecord.Kind == ItemKind.AUDIO_FRAME && (audioHeaderRecord.Flags & ItemFlags.AUDIO_FRAME_AUDIO_HEADER) == ItemFlags.AUDIO_FRAME_AUDIO_HEADER && audioHeaderRecord.Payload != null && audioHeaderRecord.Payload.Length > 0)
                                         {
-                                            audioHeaderRecord.Offset = lastTimestamp;
+                                            audioHeaderRecord.Timestamp = lastTimestamp;
                                             audioHeaderRecord.UpdatePayloadHeader();
                                             writer.CacheAudioHeader(ref audioHeaderRecord);
                                             // Written ahead as well: the writer takes no key frame before an audio header is out.
@@ -400,7 +400,7 @@ internal sealed class Downloader
 
                                         if (videoHeaderRecord.Kind == ItemKind.VIDEO_FRAME && (videoHeaderRecord.Flags & ItemFlags.VIDEO_FRAME_AVC_HEADER) == ItemFlags.VIDEO_FRAME_AVC_HEADER && videoHeaderRecord.Payload != null && videoHeaderRecord.Payload.Length > 0)
                                         {
-                                            videoHeaderRecord.Offset = lastTimestamp;
+                                            videoHeaderRecord.Timestamp = lastTimestamp;
                                             videoHeaderRecord.UpdatePayloadHeader();
                                             writer.CacheVideoHeader(ref videoHeaderRecord);
                                         }
@@ -458,27 +458,27 @@ internal sealed class Downloader
                                             // clamped at 0. Example: offset 500 with -800 becomes
                                             // 0. Records at offset 0 are left unchanged.
                                             if (LaunchOptions.GetPriority() != 0)
-                                                if (record.Kind == ItemKind.AUDIO_FRAME && record.Offset > 0)
+                                                if (record.Kind == ItemKind.AUDIO_FRAME && record.Timestamp > 0)
                                                 {
-                                                    var adjustedOffset = record.Offset + LaunchOptions.GetPriority();
+                                                    var adjustedOffset = record.Timestamp + LaunchOptions.GetPriority();
                                                     if (adjustedOffset < 0) adjustedOffset = 0;
 
                                                     // The new offset is changed into the record's
                                                     // timestamp, and the payload header is rewritten to
                                                     // match it.
-                                                    record.Offset = NumberConverter.Convert(adjustedOffset.ToString(), 0u);
+                                                    record.Timestamp = NumberConverter.Convert(adjustedOffset.ToString(), 0u);
                                                     record.UpdatePayloadHeader();
                                                 }
 
                                             // This shifts video timestamps by the retries option
                                             // in the same way.
                                             if (LaunchOptions.GetRetries() != 0)
-                                                if (record.Kind == ItemKind.VIDEO_FRAME && record.Offset > 0)
+                                                if (record.Kind == ItemKind.VIDEO_FRAME && record.Timestamp > 0)
                                                 {
-                                                    var adjustedOffset = record.Offset + LaunchOptions.GetRetries();
+                                                    var adjustedOffset = record.Timestamp + LaunchOptions.GetRetries();
                                                     if (adjustedOffset < 0) adjustedOffset = 0;
 
-                                                    record.Offset = NumberConverter.Convert(adjustedOffset.ToString(), 0u);
+                                                    record.Timestamp = NumberConverter.Convert(adjustedOffset.ToString(), 0u);
                                                     record.UpdatePayloadHeader();
                                                 }
 
@@ -499,19 +499,19 @@ internal sealed class Downloader
                                                         {
                                                             if (sample.GetVideoStart() < 0 || sample.GetVideoEnd() < 0)
                                                             {
-                                                                sample.SetVideoEnd((long)record.Offset);
-                                                                sample.SetVideoStart((long)record.Offset);
+                                                                sample.SetVideoEnd((long)record.Timestamp);
+                                                                sample.SetVideoStart((long)record.Timestamp);
                                                             }
-                                                            else if (sample.GetVideoEnd() <= (long)record.Offset)
+                                                            else if (sample.GetVideoEnd() <= (long)record.Timestamp)
                                                             {
-                                                                sample.SetVideoEnd((long)record.Offset);
+                                                                sample.SetVideoEnd((long)record.Timestamp);
                                                             }
                                                             else
                                                             {
                                                                 samples.Add(sample);
                                                                 sample = new TimedSample();
-                                                                sample.SetVideoStart((long)record.Offset);
-                                                                sample.SetVideoEnd((long)record.Offset);
+                                                                sample.SetVideoStart((long)record.Timestamp);
+                                                                sample.SetVideoEnd((long)record.Timestamp);
 
                                                                 int resetCount = 0;
                                                                 // The scan starts once more than 100 samples exist.
@@ -546,19 +546,19 @@ internal sealed class Downloader
                                                         {
                                                             if (sample.GetAudioStart() < 0 || sample.GetAudioEnd() < 0)
                                                             {
-                                                                sample.SetAudioEnd((long)record.Offset);
-                                                                sample.SetAudioStart((long)record.Offset);
+                                                                sample.SetAudioEnd((long)record.Timestamp);
+                                                                sample.SetAudioStart((long)record.Timestamp);
                                                             }
-                                                            else if (sample.GetAudioEnd() <= (long)record.Offset)
+                                                            else if (sample.GetAudioEnd() <= (long)record.Timestamp)
                                                             {
-                                                                sample.SetAudioEnd((long)record.Offset);
+                                                                sample.SetAudioEnd((long)record.Timestamp);
                                                             }
                                                             else
                                                             {
                                                                 samples.Add(sample);
                                                                 sample = new TimedSample();
-                                                                sample.SetAudioStart((long)record.Offset);
-                                                                sample.SetAudioEnd((long)record.Offset);
+                                                                sample.SetAudioStart((long)record.Timestamp);
+                                                                sample.SetAudioEnd((long)record.Timestamp);
 
                                                                 int resetCount = 0;
                                                                 if (samples.Count > 100)
@@ -638,7 +638,7 @@ internal sealed class Downloader
                                             // non-metadata record. Example: previous 10,000 ms and
                                             // this record 200,000 ms gives a gap of 190,000, over
                                             // the 180,000 ms (3 minutes) limit.
-                                            var timestampGap = Math.Abs((long)record.Offset - (long)lastTimestamp);
+                                            var timestampGap = Math.Abs((long)record.Timestamp - (long)lastTimestamp);
                                             // lastTimestamp > 0 keeps the first record of the
                                             // stream from counting as a jump from zero.
                                             if (timestampGap >= 3 * 60 * 1000 && lastTimestamp > 0)
@@ -652,10 +652,10 @@ internal sealed class Downloader
                                                     // not fire for it.
                                                     if ((record.Flags & ItemFlags.VIDEO_FRAME_AVC_HEADER) == ItemFlags.VIDEO_FRAME_AVC_HEADER)
                                                     {
-                                                        record.Offset = lastTimestamp;
+                                                        record.Timestamp = lastTimestamp;
                                                         record.UpdatePayloadHeader();
 
-                                                        timestampGap = Math.Abs((long)record.Offset - (long)lastTimestamp);
+                                                        timestampGap = Math.Abs((long)record.Timestamp - (long)lastTimestamp);
                                                     }
                                                 }
                                             }
@@ -665,7 +665,7 @@ internal sealed class Downloader
                                             // therefore follow media timing only.
                                             if (record.Kind != ItemKind.MetaData)
                                             {
-                                                lastTimestamp = record.Offset;
+                                                lastTimestamp = record.Timestamp;
                                             }
 
                                             if (record.Kind == ItemKind.MetaData)

@@ -525,7 +525,7 @@ sealed class FlvWriter
                                             {
                                                 if ((this.startupTags[i].Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
                                                 {
-                                                    timestamp = this.startupTags[i].Offset;
+                                                    timestamp = this.startupTags[i].Timestamp;
                                                     break;
                                                 }
                                             }
@@ -536,14 +536,14 @@ sealed class FlvWriter
                                             {
                                                 if (this.startupTags[j].Kind == ItemKind.Audio || this.startupTags[j].Kind == ItemKind.Video)
                                                 {
-                                                    timestamp = this.startupTags[j].Offset;
+                                                    timestamp = this.startupTags[j].Timestamp;
                                                     break;
                                                 }
                                             }
                                         }
                                         if (timestamp != null)
                                         {
-                                            this.metadataTag.Offset = timestamp.Value;
+                                            this.metadataTag.Timestamp = timestamp.Value;
                                             this.metadataTag.UpdatePayloadHeader();
                                         }
                                     }
@@ -743,7 +743,7 @@ sealed class FlvWriter
                 int rs = this.updateMetadata(ref this.metadataTag, metaMapNewData);
                 if (rs > 0)
                 {
-                    this.stream.Position = this.metadataTag.Timestamp;
+                    this.stream.Position = this.metadataTag.Position;
                     this.stream.Write(this.metadataTag.Payload, 0, this.metadataTag.Payload.Length);
                     this.stream.Flush();
                     this.stream.Position = this.stream.Length;
@@ -796,9 +796,9 @@ sealed class FlvWriter
                         byte[] rs = jsMeta_Old.ToBytes();
                         if (rs.Length != 0)
                         {
-                            // Checksum carries the body length that Serialize puts into the
+                            // DataSize carries the body length that Serialize puts into the
                             // rebuilt tag header.
-                            tagInput.Checksum = rs.Length;
+                            tagInput.DataSize = rs.Length;
                             byte[] lenRS = tagInput.Serialize();
                             byte[] ts = new byte[lenRS.Length + rs.Length];
                             Array.Copy(lenRS, 0, ts, 0, lenRS.Length);
@@ -827,25 +827,25 @@ sealed class FlvWriter
                     {
                         if (this.GetFirstTimestamp().HasValue && NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u) >= 0u)
                         {
-                            this.audioHeaderTag.Offset = NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u);
+                            this.audioHeaderTag.Timestamp = NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u);
                         }
                         else
                         {
-                            this.audioHeaderTag.Offset = 0;
+                            this.audioHeaderTag.Timestamp = 0;
                         }
                     }
                     else
                     {
-                        this.audioHeaderTag.Offset = tagInput.Offset;
+                        this.audioHeaderTag.Timestamp = tagInput.Timestamp;
                     }
                 }
                 else if (this.GetUseRelativeTimestamps())
                 {
-                    this.audioHeaderTag.Offset = 0;
+                    this.audioHeaderTag.Timestamp = 0;
                 }
                 else
                 {
-                    this.audioHeaderTag.Offset = tagInput.Offset;
+                    this.audioHeaderTag.Timestamp = tagInput.Timestamp;
                 }
                 byte[] headerData = this.audioHeaderTag.Serialize();
                 Array.Copy(headerData, 0, this.audioHeaderTag.Payload, 0, headerData.Length);
@@ -876,31 +876,31 @@ sealed class FlvWriter
                             // within the first 3 seconds.
                             if (this.GetFirstTimestamp().HasValue && NumberConverter.Convert(this.GetFirstTimestamp(), 0u) <= 3000)
                             {
-                                tagInput.Offset = 0;
+                                tagInput.Timestamp = 0;
                             }
                             else
                             {
-                                tagInput.Offset = NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u);
+                                tagInput.Timestamp = NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u);
                             }
                         }
                         else
                         {
-                            tagInput.Offset = NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u);
+                            tagInput.Timestamp = NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u);
                         }
                     }
                     else
                     {
-                        tagInput.Offset = 0;
+                        tagInput.Timestamp = 0;
                     }
                 }
-                else if (tagInput.Offset - NumberConverter.Convert(this.GetLatestTimestamp(), 0u) < 0 || tagInput.Offset - NumberConverter.Convert(this.GetLatestTimestamp(), 0u) > 30000)
+                else if (tagInput.Timestamp - NumberConverter.Convert(this.GetLatestTimestamp(), 0u) < 0 || tagInput.Timestamp - NumberConverter.Convert(this.GetLatestTimestamp(), 0u) > 30000)
                 {
-                    tagInput.Offset = NumberConverter.Convert(this.GetLatestTimestamp(), 0u);
+                    tagInput.Timestamp = NumberConverter.Convert(this.GetLatestTimestamp(), 0u);
                 }
             }
             else if (this.GetUseRelativeTimestamps())
             {
-                tagInput.Offset = 0;
+                tagInput.Timestamp = 0;
             }
             byte[] tsData = tagInput.Serialize();
             Array.Copy(tsData, 0, tagInput.Payload, 0, tsData.Length);
@@ -911,13 +911,13 @@ sealed class FlvWriter
             {
                 if ((tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
                 {
-                    this.SetFirstTimestamp(tagInput.Offset);
+                    this.SetFirstTimestamp(tagInput.Timestamp);
                 }
             }
         }
-        if (NumberConverter.Convert(this.GetLatestTimestamp(), 0u) < tagInput.Offset)
+        if (NumberConverter.Convert(this.GetLatestTimestamp(), 0u) < tagInput.Timestamp)
         {
-            this.SetLatestTimestamp(tagInput.Offset);
+            this.SetLatestTimestamp(tagInput.Timestamp);
         }
         if (this.GetUseRelativeTimestamps() && this.GetFirstTimestamp() != null)
         {
@@ -925,7 +925,7 @@ sealed class FlvWriter
             {
                 if ((tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
                 {
-                    long ts = (long)tagInput.Offset - this.GetFirstTimestamp().Value;
+                    long ts = (long)tagInput.Timestamp - this.GetFirstTimestamp().Value;
                     // Frames more than 3 s before the first timestamp keep their raw offset.
                     // Frames between -3000 and 0 ms are clamped to 0.
                     if (ts > -3000)
@@ -934,7 +934,7 @@ sealed class FlvWriter
                         {
                             ts = 0;
                         }
-                        tagInput.Offset = NumberConverter.Convert(ts, 0u);
+                        tagInput.Timestamp = NumberConverter.Convert(ts, 0u);
                         byte[] tsData = tagInput.Serialize();
                         Array.Copy(tsData, 0, tagInput.Payload, 0, tsData.Length);
                     }
@@ -969,7 +969,7 @@ sealed class FlvWriter
         {
             if (tagInput.Payload.Length > 4)
             {
-                this.uploadHistory.Add(tagInput, tagInput.Offset);
+                this.uploadHistory.Add(tagInput, tagInput.Timestamp);
             }
             if (this.uploadHistory.Count > this.GetBufferSize())
             {
@@ -992,23 +992,23 @@ sealed class FlvWriter
                             if ((key.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
                             {
                                 findNextTimestamp = true;
-                                droppedTimestamp = key.Offset;
+                                droppedTimestamp = key.Timestamp;
                                 break;
                             }
                         }
                     }
                     if (findNextTimestamp)
                     {
-                        if (dropTag.Offset != droppedTimestamp)
+                        if (dropTag.Timestamp != droppedTimestamp)
                         {
-                            dropTag.Offset = droppedTimestamp;
+                            dropTag.Timestamp = droppedTimestamp;
                             dropTag.UpdatePayloadHeader();
                         }
                         if (this.metadataTag.Payload != null && this.metadataTag.Payload.Length != 0)
                         {
-                            if (this.metadataTag.Offset != droppedTimestamp)
+                            if (this.metadataTag.Timestamp != droppedTimestamp)
                             {
-                                this.metadataTag.Offset = droppedTimestamp;
+                                this.metadataTag.Timestamp = droppedTimestamp;
                                 this.metadataTag.UpdatePayloadHeader();
                             }
                         }
@@ -1019,7 +1019,7 @@ sealed class FlvWriter
                             {
                                 break;
                             }
-                            if (key.Offset != droppedTimestamp)
+                            if (key.Timestamp != droppedTimestamp)
                             {
                                 tmp.Add(key);
                             }
@@ -1028,11 +1028,11 @@ sealed class FlvWriter
                         {
                             foreach (RecordHeader key in tmp)
                             {
-                                if (key.Offset != droppedTimestamp)
+                                if (key.Timestamp != droppedTimestamp)
                                 {
                                     int removeIndex = -1;
                                     int _i = 0;
-                                    // Changing Offset may change the key's sort position, so
+                                    // Changing Timestamp may change the key's sort position, so
                                     // Remove can miss it. The entry is then found by Sequence, and
                                     // it is an error if it is not there.
                                     if (!this.uploadHistory.Remove(key))
@@ -1056,11 +1056,11 @@ sealed class FlvWriter
                                         }
                                     }
                                     RecordHeader _key = key;
-                                    _key.Offset = droppedTimestamp;
+                                    _key.Timestamp = droppedTimestamp;
                                     _key.UpdatePayloadHeader();
                                     if (_key.Payload.Length > 4)
                                     {
-                                        this.uploadHistory.Add(_key, _key.Offset);
+                                        this.uploadHistory.Add(_key, _key.Timestamp);
                                     }
                                 }
                             }
@@ -1097,7 +1097,7 @@ sealed class FlvWriter
             RecordHeader[] tmp = (from k in this.previewTags.Values select k).ToArray<RecordHeader>();
             for (int i = 0; i < tmp.Length; i++)
             {
-                if ((tmp[i].Offset - nearTimestamp) > 100)
+                if ((tmp[i].Timestamp - nearTimestamp) > 100)
                 {
                     break;
                 }
@@ -1172,7 +1172,7 @@ sealed class FlvWriter
                         if (GetFirstAudioKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Audio)
                         {
                             this.SetSyncCounter(this.GetSyncCounter() + 1);
-                            this.SetSyncTimestamp(tagInput.Offset);
+                            this.SetSyncTimestamp(tagInput.Timestamp);
                             this.SetSyncFlags(SyncFlags.VideoAudioSync_AudioBeforeVideoKeyFrame);
                             if (GetFirstVideoKeyFrame().IsEmpty())
                             {
@@ -1184,10 +1184,10 @@ sealed class FlvWriter
                             }
                             return;
                         }
-                        if (audioFrameCount == 0 && !findHasKeyFrame(tagInput.Offset))
+                        if (audioFrameCount == 0 && !findHasKeyFrame(tagInput.Timestamp))
                         {
                             this.SetSyncCounter(this.GetSyncCounter() + 1);
-                            this.SetSyncTimestamp(tagInput.Offset);
+                            this.SetSyncTimestamp(tagInput.Timestamp);
                             this.SetSyncFlags(SyncFlags.VideoAudioSync_WaitAudioFrame);
                             if (GetFirstVideoKeyFrame().IsEmpty())
                             {
@@ -1204,12 +1204,12 @@ sealed class FlvWriter
                             if (!GetFirstVideoKeyFrame().IsEmpty() && !GetFirstVideoHeader().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.KeyFrame) == ItemFlags.KeyFrame)
                             {
                                 this.waitingForKeyFrame = false;
-                                this.timestampOffset = tagInput.Offset;
+                                this.timestampOffset = tagInput.Timestamp;
                             }
                             else
                             {
                                 this.SetSyncCounter(this.GetSyncCounter() + 1);
-                                this.SetSyncTimestamp(tagInput.Offset);
+                                this.SetSyncTimestamp(tagInput.Timestamp);
                                 this.SetSyncFlags(SyncFlags.VideoAudioSync_WaitVideoKeyFrame);
                                 if (GetFirstVideoKeyFrame().IsEmpty())
                                 {
@@ -1229,12 +1229,12 @@ sealed class FlvWriter
             // A rebased value below zero is clamped to 0.
             if (this.timestampOffset > 0)
             {
-                long s = (long)tagInput.Offset - this.timestampOffset;
+                long s = (long)tagInput.Timestamp - this.timestampOffset;
                 if (s < 0)
                 {
                     s = 0;
                 }
-                tagInput.Offset = NumberConverter.Convert(s.ToString(), 0u);
+                tagInput.Timestamp = NumberConverter.Convert(s.ToString(), 0u);
                 tagInput.UpdatePayloadHeader();
             }
 
@@ -1252,14 +1252,14 @@ sealed class FlvWriter
             byte[] _ckb4 = NetworkOrderExtensions.ToNetworkOrder(BitConverter.GetBytes(this.previousTagSize));
             Array.Copy(_ckb4, 0, tagInput.Payload, 0, _ckb4.Length);
             // Records the file offset so the metadata can be rewritten in place later.
-            tagInput.Timestamp = this.stream.Position;
+            tagInput.Position = this.stream.Position;
             if (tagInput.Kind == ItemKind.Script)
             {
                 if (this.metadataTag.Payload != null && this.metadataTag.Payload.Length != 0)
                 {
-                    if (this.metadataTag.Timestamp != tagInput.Timestamp)
+                    if (this.metadataTag.Position != tagInput.Position)
                     {
-                        this.metadataTag.Timestamp = tagInput.Timestamp;
+                        this.metadataTag.Position = tagInput.Position;
                     }
                 }
             }

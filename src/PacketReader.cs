@@ -121,7 +121,7 @@ internal sealed class PacketReader {
 		this.ReadHeader();
 		var record = new RecordHeader();
 		record.Sequence = this.sequence++;
-		record.Timestamp = this.position;
+		record.Position = this.position;
 		var size = this.read(4);
 		if (size.Length == 0) {
 			state = true;
@@ -131,7 +131,7 @@ internal sealed class PacketReader {
 			state = null;
 			return new RecordHeader();
 		}
-		record.Size = (size[0] << 24) | (size[1] << 16) | (size[2] << 8) | size[3];
+		record.PreviousTagSize = (size[0] << 24) | (size[1] << 16) | (size[2] << 8) | size[3];
 		var tag = this.read(11);
 		if (tag.Length == 0) {
 			record.Payload = size;
@@ -143,11 +143,11 @@ internal sealed class PacketReader {
 			return new RecordHeader();
 		}
 		record.Kind = (ItemKind)(tag[0] & 0x1F);
-		record.Checksum = (tag[1] << 16) | (tag[2] << 8) | tag[3];
-		record.Offset = (uint)((tag[7] << 24) | (tag[4] << 16) | (tag[5] << 8) | tag[6]);
-		record.Count = (tag[8] << 16) | (tag[9] << 8) | tag[10];
-		var body = this.read(record.Checksum);
-		if (body.Length < record.Checksum) {
+		record.DataSize = (tag[1] << 16) | (tag[2] << 8) | tag[3];
+		record.Timestamp = (uint)((tag[7] << 24) | (tag[4] << 16) | (tag[5] << 8) | tag[6]);
+		record.StreamId = (tag[8] << 16) | (tag[9] << 8) | tag[10];
+		var body = this.read(record.DataSize);
+		if (body.Length < record.DataSize) {
 			state = null;
 			return new RecordHeader();
 		}
@@ -193,7 +193,7 @@ internal sealed class PacketReader {
 /// </summary>
 internal sealed class DescriptorComparer : IComparer<RecordHeader> {
 	public int Compare(RecordHeader x, RecordHeader y) {
-		int result = x.Offset.CompareTo(y.Offset);
+		int result = x.Timestamp.CompareTo(y.Timestamp);
 		if (result == 0) { result = x.Sequence.CompareTo(y.Sequence); }
 		return result;
 	}

@@ -13,7 +13,7 @@ internal struct RecordHeader
     /// <summary>
     /// FLVタグヘッダのファイル先頭から見たオフセット
     /// </summary>
-    internal long Timestamp;
+    internal long Position;
     /// <summary>
     /// FLVタグヘッダ値
     /// </summary>
@@ -22,7 +22,7 @@ internal struct RecordHeader
     /// <summary>
     /// 直前のFLVタグのサイズ
     /// </summary>
-    internal int Size;
+    internal int PreviousTagSize;
     /// <summary>
     /// FLVタグの種類
     /// </summary>
@@ -30,15 +30,15 @@ internal struct RecordHeader
     /// <summary>
     /// FLVタグのバイト数
     /// </summary>
-    internal int Checksum;
+    internal int DataSize;
     /// <summary>
     /// 表示可能時間
     /// </summary>
-    internal uint Offset;
+    internal uint Timestamp;
     /// <summary>
     /// StreamID.
     /// </summary>
-    internal int Count;
+    internal int StreamId;
     /// <summary>
     /// flagsHeader.
     /// </summary>
@@ -54,7 +54,7 @@ internal struct RecordHeader
         try
         {
             // 直前のタグサイズ
-            var arr = BitConverter.GetBytes(this.Size);
+            var arr = BitConverter.GetBytes(this.PreviousTagSize);
             // GetBytes follows machine order, so on little-endian hosts the bytes are reversed to
             // give big-endian output.
             if (BitConverter.IsLittleEndian) Array.Reverse(arr);
@@ -64,14 +64,14 @@ internal struct RecordHeader
             ms.WriteByte((byte)this.Kind);
 
             // タグサイズ
-            var size = BitConverter.GetBytes(this.Checksum);
+            var size = BitConverter.GetBytes(this.DataSize);
             if (BitConverter.IsLittleEndian) Array.Reverse(size);
             // Skips the first big-endian byte, so only the low 24 bits are written; any higher
             // bits of the value are dropped.
             ms.Write(size, 1, size.Length - 1);
 
             // 表示可能時間
-            var ts = BitConverter.GetBytes(this.Offset);
+            var ts = BitConverter.GetBytes(this.Timestamp);
             if (BitConverter.IsLittleEndian) Array.Reverse(ts);
             // Reorders the big-endian bytes so the low 24 bits come first and the top byte last,
             // e.g. 0x12345678 becomes 34 56 78 12.
@@ -79,7 +79,7 @@ internal struct RecordHeader
             ms.Write(ppts, 0, ppts.Length);
 
             // StreamID
-            var sid = BitConverter.GetBytes(this.Count);
+            var sid = BitConverter.GetBytes(this.StreamId);
             if (BitConverter.IsLittleEndian) Array.Reverse(sid);
             // Writes only the low 24 bits, as with the tag size.
             ms.Write(sid, 1, sid.Length - 1);
@@ -119,7 +119,7 @@ internal struct RecordHeader
             ((this.Flags & ItemFlags.IsVideoBuffer) == ItemFlags.IsVideoBuffer) ? ResourceStrings.GetString(-1150866999) : ResourceStrings.GetString(-1150867399),
             ((this.Flags & ItemFlags.IsSkip) == ItemFlags.IsSkip) ? ResourceStrings.GetString(-1150866991) : ResourceStrings.GetString(-1150867399),
             ((this.Flags & ItemFlags.IsNext) == ItemFlags.IsNext) ? ResourceStrings.GetString(-1150866983) : ResourceStrings.GetString(-1150867399),
-            this.Offset, this.Checksum, this.Timestamp);
+            this.Timestamp, this.DataSize, this.Position);
     }
 
     /// <summary>
