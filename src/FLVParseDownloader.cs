@@ -181,34 +181,34 @@ internal static class BitstreamParser
     private static ParameterSet ParseSequenceParameterSet(byte[] data, int length)
     {
         ParameterSet parameters = new ParameterSet();
-        parameters.ic(7);
+        parameters.SetKind(7);
         int position = 0;
         BitstreamParser.RemoveEmulationPrevention(data, ref length);
-        parameters.id(length);
+        parameters.SetLength(length);
         int forbiddenBit = BitstreamParser.ReadBits(1, data, ref position);
-        parameters.ie(forbiddenBit);
+        parameters.SetForbiddenBit(forbiddenBit);
         int referenceIdc = BitstreamParser.ReadBits(2, data, ref position);
-        parameters.ig(referenceIdc);
+        parameters.SetReferenceIdc(referenceIdc);
         int unitType = BitstreamParser.ReadBits(5, data, ref position);
-        parameters.ih(unitType);
+        parameters.SetUnitType(unitType);
         if (unitType == 7)
         {
             int profileIdc = BitstreamParser.ReadBits(8, data, ref position);
-            parameters.ii(profileIdc);
+            parameters.SetProfileIdc(profileIdc);
             int constraint0 = BitstreamParser.ReadBits(1, data, ref position);
-            parameters.ij(constraint0);
+            parameters.SetConstraint0(constraint0);
             int constraint1 = BitstreamParser.ReadBits(1, data, ref position);
-            parameters.ik(constraint1);
+            parameters.SetConstraint1(constraint1);
             int constraint2 = BitstreamParser.ReadBits(1, data, ref position);
-            parameters.il(constraint2);
+            parameters.SetConstraint2(constraint2);
             int constraint3 = BitstreamParser.ReadBits(1, data, ref position);
-            parameters.im(constraint3);
+            parameters.SetConstraint3(constraint3);
             int reservedBits = BitstreamParser.ReadBits(4, data, ref position);
-            parameters.io(reservedBits);
+            parameters.SetReservedBits(reservedBits);
             int levelIdc = BitstreamParser.ReadBits(8, data, ref position);
-            parameters.ip(levelIdc);
+            parameters.SetLevelIdc(levelIdc);
             int setId = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-            parameters.iq(setId);
+            parameters.SetSetId(setId);
             switch (profileIdc)
             {
                 case 100:
@@ -224,20 +224,20 @@ internal static class BitstreamParser
                 case 138:
                 {
                     int chromaFormat = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-                    parameters.ir(chromaFormat);
+                    parameters.SetChromaFormat(chromaFormat);
                     if (chromaFormat == 3)
                     {
                         int separateColourPlane = BitstreamParser.ReadBits(1, data, ref position);
-                        parameters.it(separateColourPlane);
+                        parameters.SetSeparateColourPlane(separateColourPlane);
                     }
                     int bitDepthLuma = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-                    parameters.iu(bitDepthLuma);
+                    parameters.SetBitDepthLuma(bitDepthLuma);
                     int bitDepthChroma = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-                    parameters.iv(bitDepthChroma);
+                    parameters.SetBitDepthChroma(bitDepthChroma);
                     int transformBypass = BitstreamParser.ReadBits(1, data, ref position);
-                    parameters.iw(transformBypass);
+                    parameters.SetTransformBypass(transformBypass);
                     int scalingMatrixPresent = BitstreamParser.ReadBits(1, data, ref position);
-                    parameters.ix(scalingMatrixPresent);
+                    parameters.SetScalingMatrixPresent(scalingMatrixPresent);
                     int[] scalingListFlags = new int[(chromaFormat != 3) ? 8 : 12];
                     if (scalingMatrixPresent > 0)
                     {
@@ -253,29 +253,29 @@ internal static class BitstreamParser
                             }
                         }
                     }
-                    parameters.ic(scalingListFlags);
+                    parameters.SetScalingListFlags(scalingListFlags);
                     break;
                 }
             }
             int log2MaxFrameNum = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-            parameters.iy(log2MaxFrameNum);
+            parameters.SetLog2MaxFrameNum(log2MaxFrameNum);
             int pocType = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-            parameters.iz(pocType);
+            parameters.SetPocType(pocType);
             if (pocType == 0)
             {
                 int log2MaxPocLsb = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-                parameters.ja(log2MaxPocLsb);
+                parameters.SetLog2MaxPocLsb(log2MaxPocLsb);
             }
             else if (pocType == 1)
             {
                 int deltaAlwaysZero = BitstreamParser.ReadBits(1, data, ref position);
-                parameters.jb(deltaAlwaysZero);
+                parameters.SetDeltaPicOrderAlwaysZero(deltaAlwaysZero);
                 int offsetForNonRefPic = BitstreamParser.ReadSignedExpGolomb(data, length, ref position);
-                parameters.jc(offsetForNonRefPic);
+                parameters.SetOffsetForNonRefPic(offsetForNonRefPic);
                 int offsetTopToBottom = BitstreamParser.ReadSignedExpGolomb(data, length, ref position);
-                parameters.jd(offsetTopToBottom);
+                parameters.SetOffsetForTopToBottomField(offsetTopToBottom);
                 int cycleLength = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-                parameters.je(cycleLength);
+                parameters.SetPocCycleLength(cycleLength);
                 if (cycleLength < 0 || cycleLength > ((length * 8) - position))
                 {
                     return parameters;
@@ -285,117 +285,117 @@ internal static class BitstreamParser
                 {
                     offsets[j] = BitstreamParser.ReadSignedExpGolomb(data, length, ref position);
                 }
-                parameters.id(offsets);
+                parameters.SetOffsetForRefFrame(offsets);
             }
             int maxRefFrames = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-            parameters.jf(maxRefFrames);
+            parameters.SetMaxRefFrames(maxRefFrames);
             int gapsAllowed = BitstreamParser.ReadBits(1, data, ref position);
-            parameters.jg(gapsAllowed);
+            parameters.SetGapsInFrameNumAllowed(gapsAllowed);
             int widthInMbs = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-            parameters.jh(widthInMbs);
+            parameters.SetWidthInMbs(widthInMbs);
             int heightInMapUnits = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-            parameters.ji(heightInMapUnits);
+            parameters.SetHeightInMapUnits(heightInMapUnits);
             int frameMbsOnly = BitstreamParser.ReadBits(1, data, ref position);
-            parameters.jj(frameMbsOnly);
+            parameters.SetFrameMbsOnly(frameMbsOnly);
             if (frameMbsOnly <= 0)
             {
                 int mbAdaptive = BitstreamParser.ReadBits(1, data, ref position);
-                parameters.jk(mbAdaptive);
+                parameters.SetMbAdaptive(mbAdaptive);
             }
             int direct8x8 = BitstreamParser.ReadBits(1, data, ref position);
-            parameters.jl(direct8x8);
+            parameters.SetDirect8x8Inference(direct8x8);
             int croppingPresent = BitstreamParser.ReadBits(1, data, ref position);
-            parameters.jm(croppingPresent);
+            parameters.SetCroppingPresent(croppingPresent);
             if (croppingPresent > 0)
             {
                 int cropLeft = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-                parameters.jn(cropLeft);
+                parameters.SetCropLeft(cropLeft);
                 int cropRight = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-                parameters.jo(cropRight);
+                parameters.SetCropRight(cropRight);
                 int cropTop = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-                parameters.jp(cropTop);
+                parameters.SetCropTop(cropTop);
                 int cropBottom = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-                parameters.jq(cropBottom);
+                parameters.SetCropBottom(cropBottom);
             }
             int vuiPresent = BitstreamParser.ReadBits(1, data, ref position);
-            parameters.jr(vuiPresent);
+            parameters.SetVuiPresent(vuiPresent);
             if (vuiPresent > 0)
             {
                 int aspectRatioPresent = BitstreamParser.ReadBits(1, data, ref position);
-                parameters.js(aspectRatioPresent);
+                parameters.SetAspectRatioPresent(aspectRatioPresent);
                 if (aspectRatioPresent > 0)
                 {
                     int aspectRatioIdc = BitstreamParser.ReadBits(8, data, ref position);
-                    parameters.jt(aspectRatioIdc);
+                    parameters.SetAspectRatioIdc(aspectRatioIdc);
                     if (aspectRatioIdc == 0xff)
                     {
                         int sarWidth = BitstreamParser.ReadBits(0x10, data, ref position);
-                        parameters.ju(sarWidth);
+                        parameters.SetSarWidth(sarWidth);
                         int sarHeight = BitstreamParser.ReadBits(0x10, data, ref position);
-                        parameters.jv(sarHeight);
+                        parameters.SetSarHeight(sarHeight);
                     }
                 }
                 int overscanPresent = BitstreamParser.ReadBits(1, data, ref position);
-                parameters.jw(overscanPresent);
+                parameters.SetOverscanPresent(overscanPresent);
                 if (overscanPresent > 0)
                 {
                     int overscanAppropriate = BitstreamParser.ReadBits(1, data, ref position);
-                    parameters.jx(overscanAppropriate);
+                    parameters.SetOverscanAppropriate(overscanAppropriate);
                 }
                 int videoSignalPresent = BitstreamParser.ReadBits(1, data, ref position);
-                parameters.jy(videoSignalPresent);
+                parameters.SetVideoSignalTypePresent(videoSignalPresent);
                 if (videoSignalPresent > 0)
                 {
                     int videoFormat = BitstreamParser.ReadBits(3, data, ref position);
-                    parameters.jz(videoFormat);
+                    parameters.SetVideoFormat(videoFormat);
                     int fullRange = BitstreamParser.ReadBits(1, data, ref position);
-                    parameters.ka(fullRange);
+                    parameters.SetFullRange(fullRange);
                     int colourDescriptionPresent = BitstreamParser.ReadBits(1, data, ref position);
-                    parameters.kb(colourDescriptionPresent);
+                    parameters.SetColourDescriptionPresent(colourDescriptionPresent);
                     if (colourDescriptionPresent > 0)
                     {
                         int colourPrimaries = BitstreamParser.ReadBits(8, data, ref position);
-                        parameters.kc(colourPrimaries);
+                        parameters.SetColourPrimaries(colourPrimaries);
                         int transferCharacteristics = BitstreamParser.ReadBits(8, data, ref position);
-                        parameters.kd(transferCharacteristics);
+                        parameters.SetTransferCharacteristics(transferCharacteristics);
                         int matrixCoefficients = BitstreamParser.ReadBits(8, data, ref position);
-                        parameters.ke(matrixCoefficients);
+                        parameters.SetMatrixCoefficients(matrixCoefficients);
                     }
                 }
                 int chromaLocationPresent = BitstreamParser.ReadBits(1, data, ref position);
-                parameters.kf(chromaLocationPresent);
+                parameters.SetChromaLocationPresent(chromaLocationPresent);
                 if (chromaLocationPresent > 0)
                 {
                     int chromaTop = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-                    parameters.kg(chromaTop);
+                    parameters.SetChromaTop(chromaTop);
                     int chromaBottom = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-                    parameters.kh(chromaBottom);
+                    parameters.SetChromaBottom(chromaBottom);
                 }
                 int timingPresent = BitstreamParser.ReadBits(1, data, ref position);
-                parameters.ki(timingPresent);
+                parameters.SetTimingInfoPresent(timingPresent);
                 if (timingPresent > 0)
                 {
                     int unitsInTick = BitstreamParser.ReadBits(0x20, data, ref position);
-                    parameters.kj(unitsInTick);
+                    parameters.SetNumUnitsInTick(unitsInTick);
                     int timeScale = BitstreamParser.ReadBits(0x20, data, ref position);
-                    parameters.kk(timeScale);
+                    parameters.SetTimeScale(timeScale);
                     int fixedFrameRate = BitstreamParser.ReadBits(1, data, ref position);
-                    parameters.kl(fixedFrameRate);
+                    parameters.SetFixedFrameRate(fixedFrameRate);
                 }
                 int hrdPresent = BitstreamParser.ReadBits(1, data, ref position);
-                parameters.km(hrdPresent);
+                parameters.SetHrdPresent(hrdPresent);
                 if (hrdPresent > 0)
                 {
                     int cpbCount = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-                    parameters.kn(cpbCount);
+                    parameters.SetCpbCountMinus1(cpbCount);
                     if (cpbCount < 0 || cpbCount >= ((length * 8) - position))
                     {
                         return parameters;
                     }
                     int bitRateScale = BitstreamParser.ReadBits(4, data, ref position);
-                    parameters.ko(bitRateScale);
+                    parameters.SetBitRateScale(bitRateScale);
                     int cpbSizeScale = BitstreamParser.ReadBits(4, data, ref position);
-                    parameters.kp(cpbSizeScale);
+                    parameters.SetCpbSizeScale(cpbSizeScale);
                     int[] bitRates = new int[cpbCount + 1];
                     int[] cpbSizes = new int[cpbCount + 1];
                     int[] cbrFlags = new int[cpbCount + 1];
@@ -405,20 +405,20 @@ internal static class BitstreamParser
                         cpbSizes[k] = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
                         cbrFlags[k] = BitstreamParser.ReadBits(1, data, ref position);
                     }
-                    parameters.ie(bitRates);
-                    parameters.ig(cpbSizes);
-                    parameters.ih(cbrFlags);
+                    parameters.SetBitRates(bitRates);
+                    parameters.SetCpbSizes(cpbSizes);
+                    parameters.SetCbrFlags(cbrFlags);
                     int initialDelayLength = BitstreamParser.ReadBits(5, data, ref position);
-                    parameters.kq(initialDelayLength);
+                    parameters.SetInitialCpbRemovalDelayLength(initialDelayLength);
                     int removalDelayLength = BitstreamParser.ReadBits(5, data, ref position);
-                    parameters.kr(removalDelayLength);
+                    parameters.SetCpbRemovalDelayLength(removalDelayLength);
                     int outputDelayLength = BitstreamParser.ReadBits(5, data, ref position);
-                    parameters.ks(outputDelayLength);
+                    parameters.SetDpbOutputDelayLength(outputDelayLength);
                     int timeOffsetLength = BitstreamParser.ReadBits(5, data, ref position);
-                    parameters.kt(timeOffsetLength);
+                    parameters.SetTimeOffsetLength(timeOffsetLength);
                 }
             }
-            parameters.ic(position <= (length * 8));
+            parameters.SetIsParsed(position <= (length * 8));
         }
         return parameters;
     }
