@@ -4,7 +4,7 @@ using System.Text;
 
 public abstract class BufferBase
 {
-    public abstract void Load();
+    public abstract void Open();
 }
 
 // The open mode of a holder, as given by the C-style mode text.
@@ -30,7 +30,7 @@ internal static class BufferIo
 {
     // Opens a file with a C-style mode: "r" reads, "w" creates or truncates, "a" appends, "+" adds
     // the other direction. A mode with none of r, w, a reads.
-    internal static HandleHolder mq(string name, string mode)
+    internal static HandleHolder Open(string name, string mode)
     {
         BufferSnapshot flags = BufferSnapshot.Read;
         FileMode fileMode = FileMode.Open;
@@ -64,11 +64,11 @@ internal static class BufferIo
         return holder;
     }
 
-    internal static bool mq(string name, string mode, out HandleHolder holder)
+    internal static bool TryOpen(string name, string mode, out HandleHolder holder)
     {
         try
         {
-            holder = mq(name, mode);
+            holder = Open(name, mode);
             return true;
         }
         catch
@@ -78,12 +78,12 @@ internal static class BufferIo
         }
     }
 
-    internal static string mq(HandleHolder holder, int capacity)
+    internal static string ReadText(HandleHolder holder, int capacity)
     {
-        return Encoding.UTF8.GetString(aht(holder, capacity));
+        return Encoding.UTF8.GetString(ReadBytes(holder, capacity));
     }
 
-    internal static byte[] aht(HandleHolder holder, int capacity)
+    internal static byte[] ReadBytes(HandleHolder holder, int capacity)
     {
         using (MemoryStream result = new MemoryStream())
         {
@@ -98,18 +98,18 @@ internal static class BufferIo
         }
     }
 
-    internal static void mq(HandleHolder holder, string text)
+    internal static void WriteText(HandleHolder holder, string text)
     {
-        mq(holder, new UTF8Encoding(false).GetBytes(text ?? string.Empty));
+        WriteBytes(holder, new UTF8Encoding(false).GetBytes(text ?? string.Empty));
     }
 
-    internal static void mq(HandleHolder holder, byte[] bytes)
+    internal static void WriteBytes(HandleHolder holder, byte[] bytes)
     {
         holder.Stream.Write(bytes, 0, bytes.Length);
         holder.Stream.Flush();
     }
 
-    internal static void mr(HandleHolder holder)
+    internal static void Close(HandleHolder holder)
     {
         if (holder != null && holder.Stream != null)
         {

@@ -940,34 +940,34 @@ public sealed class ResourceHandle : NativeBuffer
 
     public ResourceHandle(string name)
     {
-        this.tag = name;
+        this.fileName = name;
         this.mode = ResourceStrings.GetString(-1150846260);
-        this.capacity = 0x7fffffff;
+        this.capacity = int.MaxValue;
     }
 
     public ResourceHandle(string name, string mode)
     {
-        this.tag = name;
+        this.fileName = name;
         this.mode = mode;
-        this.capacity = 0x7fffffff;
+        this.capacity = int.MaxValue;
     }
 
-    public override void Reset()
+    public override void Close()
     {
         this.ThrowIfDisposed();
-        BufferIo.mr(this.buffer);
+        BufferIo.Close(this.file);
     }
 
-    public override void Load()
+    public override void Open()
     {
         this.ThrowIfDisposed();
-        this.buffer = BufferIo.mq(this.tag, this.mode);
+        this.file = BufferIo.Open(this.fileName, this.mode);
     }
 
-    public bool TryLoad()
+    public bool TryOpen()
     {
         this.ThrowIfDisposed();
-        return BufferIo.mq(this.tag, this.mode, out this.buffer);
+        return BufferIo.TryOpen(this.fileName, this.mode, out this.file);
     }
 
     ~ResourceHandle()

@@ -2,42 +2,42 @@ using System;
 
 public abstract class NativeBuffer : BufferBase, IDisposable
 {
-	protected string tag;
+	protected string fileName;
 	protected bool IsDisposed;
 	protected int capacity;
 
-	public abstract void Reset();
+	public abstract void Close();
 
-	protected HandleHolder buffer = new HandleHolder();
+	protected HandleHolder file = new HandleHolder();
 
 	protected NativeBuffer()
 	{
 	}
 
-	public string LoadText()
+	public string ReadText()
 	{
 		ThrowIfDisposed();
-		// Reads at most capacity bytes from the buffer.
-		return BufferIo.mq( buffer, capacity );
+		// Reads at most capacity bytes from the file.
+		return BufferIo.ReadText( file, capacity );
 	}
-	public byte[] LoadBytes()
+	public byte[] ReadBytes()
 	{
 		ThrowIfDisposed();
-		return BufferIo.aht( buffer, capacity );
+		return BufferIo.ReadBytes( file, capacity );
 	}
-	public void SetText( string s )
+	public void WriteText( string s )
 	{
 		ThrowIfDisposed();
-		BufferIo.mq( buffer, s );
+		BufferIo.WriteText( file, s );
 	}
-	public void SetBytes( byte[] s )
+	public void WriteBytes( byte[] s )
 	{
 		ThrowIfDisposed();
-		BufferIo.mq( buffer, s );
+		BufferIo.WriteBytes( file, s );
 	}
 	public void Dispose()
 	{
-		// ReleaseResources marks the buffer disposed, so every later member that calls
+		// ReleaseResources marks the object disposed, so every later member that calls
 		// ThrowIfDisposed throws instead of touching freed memory.
 		ReleaseResources( true );
 		System.GC.SuppressFinalize( this );
@@ -47,7 +47,7 @@ public abstract class NativeBuffer : BufferBase, IDisposable
 	{
 		// The guard makes repeated Dispose calls free the memory only once.
 		if ( !IsDisposed )
-			BufferIo.mr( buffer );
+			BufferIo.Close( file );
 		IsDisposed = true;
 	}
 	public void ThrowIfDisposed()
@@ -55,10 +55,10 @@ public abstract class NativeBuffer : BufferBase, IDisposable
 		if ( IsDisposed )
 			throw new System.ObjectDisposedException( ResourceStrings.GetString( -1150846216 ) );
 	}
-	public BufferSnapshot GetSnapshot()
+	public BufferSnapshot GetOpenMode()
 	{
 		ThrowIfDisposed();
-		return buffer.Flags;
+		return file.Flags;
 	}
 	public int HandleValue
 	{
@@ -66,7 +66,7 @@ public abstract class NativeBuffer : BufferBase, IDisposable
 		{
 			ThrowIfDisposed();
 			// The cast to int truncates handles above 32 bits on a 64-bit process.
-			return (int)(IntPtr)buffer.Handle;
+			return (int)file.Handle;
 		}
 	}
 }

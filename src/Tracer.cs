@@ -118,8 +118,8 @@ internal static class Tracer
         string temporaryPath = path + ".tmp";
         using (ResourceHandle handle = new ResourceHandle(temporaryPath, "w"))
         {
-            handle.Load();
-            handle.SetText(text);
+            handle.Open();
+            handle.WriteText(text);
         }
         File.Move(temporaryPath, path);
     }
@@ -128,7 +128,7 @@ internal static class Tracer
     {
         using (ResourceHandle handle = new ResourceHandle(path))
         {
-            return handle.TryLoad() ? handle.LoadText() : null;
+            return handle.TryOpen() ? handle.ReadText() : null;
         }
     }
 }
