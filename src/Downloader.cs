@@ -176,7 +176,7 @@ internal sealed class Downloader
                 {
                     // The handler is registered with the parent's id, so stop requests from the
                     // parent reach OnProcessEvent.
-                    Tracer.WriteEvent(LaunchOptions.GetWorkerCount(), OnProcessEvent);
+                    Tracer.ReceiveMessages(LaunchOptions.GetWorkerCount(), OnProcessEvent);
                 }
             }
             catch (Exception eventError)
@@ -429,7 +429,7 @@ internal sealed class Downloader
                                                         message.SetArguments(new string[] { startedIndex.ToString(), startedName, ResourceStrings.GetString(-1150861701) });
 
                                                         string reply = null;
-                                                        Tracer.TryFormat(LaunchOptions.GetWorkerCount(), message, out reply);
+                                                        Tracer.TrySendMessage(LaunchOptions.GetWorkerCount(), message, out reply);
                                                     }
                                                     catch { }
                                                 });
@@ -853,7 +853,7 @@ internal sealed class Downloader
                                                                 message.SetArguments(new string[] { completedIndex.ToString(), completedName, completedBytes.ToString(), completedElapsedMs.ToString(), completedStatus });
 
                                                                 string reply = null;
-                                                                Tracer.TryFormat(LaunchOptions.GetWorkerCount(), message, out reply);
+                                                                Tracer.TrySendMessage(LaunchOptions.GetWorkerCount(), message, out reply);
                                                             }
                                                             catch { }
                                                         });
@@ -911,7 +911,7 @@ internal sealed class Downloader
                                                                     message.SetArguments(new string[] { limitIndex.ToString(), limitName, limitBytes.ToString(), limitElapsedMs.ToString(), limitStatus });
 
                                                                     string reply = null;
-                                                                    Tracer.TryFormat(LaunchOptions.GetWorkerCount(), message, out reply);
+                                                                    Tracer.TrySendMessage(LaunchOptions.GetWorkerCount(), message, out reply);
                                                                 }
                                                                 catch { }
                                                             });
@@ -974,7 +974,7 @@ internal sealed class Downloader
                                                                                 message.SetArguments(new string[] { gapIndex.ToString(), gapName, gapBytes.ToString(), gapElapsedMs.ToString(), gapStatus });
 
                                                                                 string reply = null;
-                                                                                Tracer.TryFormat(LaunchOptions.GetWorkerCount(), message, out reply);
+                                                                                Tracer.TrySendMessage(LaunchOptions.GetWorkerCount(), message, out reply);
                                                                             }
                                                                             catch { }
                                                                         });
@@ -1151,7 +1151,7 @@ internal sealed class Downloader
                                                 message.SetArguments(new string[] { ResourceStrings.GetString(-1150862705), finalIndex.ToString(), finalName, finalBytes.ToString(), finalElapsedMs.ToString(), finalStatus, errorText });
 
                                                 string reply = null;
-                                                Tracer.TryFormat(LaunchOptions.GetWorkerCount(), message, out reply);
+                                                Tracer.TrySendMessage(LaunchOptions.GetWorkerCount(), message, out reply);
                                             }
                                             catch { }
                                         }

@@ -9,7 +9,7 @@ using System.Threading;
 // (written whole, then renamed); the receiver answers with "<sender pid>.<id>.reply" beside it.
 internal static class Tracer
 {
-    // How long TryFormat waits for the reply.
+    // How long TrySend waits for the reply.
     private const int ReplyWaitMilliseconds = 5000;
     private const int PollMilliseconds = 50;
 
@@ -38,7 +38,7 @@ internal static class Tracer
 
     // Sends message to pid's mailbox and waits for its reply; false when pid has no mailbox or no
     // reply comes in time.
-    internal static bool TryFormat(int pid, ProcessIdentity message, out string reply)
+    internal static bool TrySendMessage(int pid, ProcessIdentity message, out string reply)
     {
         return TrySend(pid, message.Serialize(), out reply);
     }
@@ -72,7 +72,7 @@ internal static class Tracer
 
     // Makes the own mailbox and passes each message from pid to handler on a background thread; the
     // handler's return is the reply. Messages from other processes are left alone.
-    internal static void WriteEvent(int pid, Func<ProcessIdentity, string> handler)
+    internal static void ReceiveMessages(int pid, Func<ProcessIdentity, string> handler)
     {
         Receive(pid, text => handler(new ProcessIdentity(text)));
     }
