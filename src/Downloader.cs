@@ -187,7 +187,7 @@ internal sealed class Downloader
 
             try
             {
-                if (LaunchOptions.HasWorkers())
+                if (LaunchOptions.GetWatchEscape())
                 {
                     // The background thread polls the console every 100 ms for Escape and never
                     // blocks exit.
@@ -243,9 +243,9 @@ internal sealed class Downloader
             }
             catch { }
 
-            if (!String.IsNullOrEmpty(LaunchOptions.GetHostName()))
+            if (!String.IsNullOrEmpty(LaunchOptions.GetStreamUrl()))
             {
-                if (!String.IsNullOrEmpty(LaunchOptions.GetLogFilePath()))
+                if (!String.IsNullOrEmpty(LaunchOptions.GetOutputPath()))
                 {
                     startTime = DateTime.Now;
                     Stream rawStream = null;
@@ -259,19 +259,19 @@ internal sealed class Downloader
                         {
                             if (cancelRequested) break;
 
-                            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(LaunchOptions.GetHostName());
+                            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(LaunchOptions.GetStreamUrl());
                             request.Method = ResourceStrings.GetString(-1150863032);
 
-                            if (!String.IsNullOrEmpty(LaunchOptions.GetOutputDirectory())) request.Accept = LaunchOptions.GetOutputDirectory();
+                            if (!String.IsNullOrEmpty(LaunchOptions.GetAccept())) request.Accept = LaunchOptions.GetAccept();
                             else request.Accept = ResourceStrings.GetString(-1150863010);
 
-                            if (!String.IsNullOrEmpty(LaunchOptions.GetPluginPath())) request.UserAgent = LaunchOptions.GetPluginPath();
+                            if (!String.IsNullOrEmpty(LaunchOptions.GetUserAgent())) request.UserAgent = LaunchOptions.GetUserAgent();
                             else request.UserAgent = ResourceStrings.GetString(-1150861600);
 
-                            if (!String.IsNullOrEmpty(LaunchOptions.GetConfigFile())) request.Referer = LaunchOptions.GetConfigFile();
-                            if (!String.IsNullOrEmpty(LaunchOptions.GetKeyFile())) request.Headers.Add(ResourceStrings.GetString(-1150861734), LaunchOptions.GetKeyFile());
+                            if (!String.IsNullOrEmpty(LaunchOptions.GetReferer())) request.Referer = LaunchOptions.GetReferer();
+                            if (!String.IsNullOrEmpty(LaunchOptions.GetFirstExtraHeader())) request.Headers.Add(ResourceStrings.GetString(-1150861734), LaunchOptions.GetFirstExtraHeader());
 
-                            if (!String.IsNullOrEmpty(LaunchOptions.GetCertificatePath())) request.Headers.Add(ResourceStrings.GetString(-1150861715), LaunchOptions.GetCertificatePath());
+                            if (!String.IsNullOrEmpty(LaunchOptions.GetSecondExtraHeader())) request.Headers.Add(ResourceStrings.GetString(-1150861715), LaunchOptions.GetSecondExtraHeader());
 
                             response = (HttpWebResponse)request.GetResponse();
 
@@ -306,11 +306,11 @@ internal sealed class Downloader
 
                             // When silent is set, an extra copy of the stream is written next to
                             // the output file. If it fails to open, recording goes on without it.
-                            if (LaunchOptions.GetSilent())
+                            if (LaunchOptions.GetRawCopy())
                             {
                                 try
                                 {
-                                    string rawPath = Path.Combine(Path.GetDirectoryName(LaunchOptions.GetLogFilePath()), String.Format(ResourceStrings.GetString(-1150861817), Path.GetFileNameWithoutExtension(LaunchOptions.GetLogFilePath())));
+                                    string rawPath = Path.Combine(Path.GetDirectoryName(LaunchOptions.GetOutputPath()), String.Format(ResourceStrings.GetString(-1150861817), Path.GetFileNameWithoutExtension(LaunchOptions.GetOutputPath())));
 
                                     string rawDirectory = Path.GetDirectoryName(rawPath);
                                     if (!String.IsNullOrEmpty(rawDirectory) && !Directory.Exists(rawDirectory))
@@ -359,12 +359,12 @@ internal sealed class Downloader
                                     {
                                         segmentIndex++;
 
-                                        segmentPath = LaunchOptions.GetLogFilePath();
+                                        segmentPath = LaunchOptions.GetOutputPath();
                                         // Segment 0 uses the given path as is. Later segments get
                                         // a two-digit index in the name, for example index 3
                                         // becomes "03". From 100 upward the index is three digits
                                         // wide.
-                                        if (segmentIndex > 0) segmentPath = Path.Combine(Path.GetDirectoryName(LaunchOptions.GetLogFilePath()), String.Format(ResourceStrings.GetString(-1150861804), Path.GetFileNameWithoutExtension(LaunchOptions.GetLogFilePath()), segmentIndex.ToString().PadLeft(2, '0'), Path.GetExtension(LaunchOptions.GetLogFilePath())));
+                                        if (segmentIndex > 0) segmentPath = Path.Combine(Path.GetDirectoryName(LaunchOptions.GetOutputPath()), String.Format(ResourceStrings.GetString(-1150861804), Path.GetFileNameWithoutExtension(LaunchOptions.GetOutputPath()), segmentIndex.ToString().PadLeft(2, '0'), Path.GetExtension(LaunchOptions.GetOutputPath())));
 
                                         string segmentDirectory = Path.GetDirectoryName(segmentPath);
                                         if (!String.IsNullOrEmpty(segmentDirectory) && !Directory.Exists(segmentDirectory))
@@ -374,7 +374,7 @@ internal sealed class Downloader
 
                                         segmentStream = new FileStream(segmentPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
 
-                                        writer = new FlvWriter(segmentStream, LaunchOptions.GetDaemon(), LaunchOptions.GetNoWindow(), LaunchOptions.GetIntervalSeconds());
+                                        writer = new FlvWriter(segmentStream, LaunchOptions.GetRelativeTimestamps(), LaunchOptions.GetReorderWindow(), LaunchOptions.GetReorderWindowSeconds());
                                         // Each segment re-reads the stream header from the reader,
                                         // so every file gets a complete file header.
                                         writer.WriteFileHeader(reader.ReadHeader());
@@ -413,7 +413,7 @@ internal sealed class Downloader
 
                                         try
                                         {
-                                            if (LaunchOptions.GetDebug())
+                                            if (LaunchOptions.GetNotifyParent())
                                             {
                                                 // The notice to the parent is queued on the thread
                                                 // pool, so a slow reply never stalls recording. The
@@ -457,10 +457,10 @@ internal sealed class Downloader
                                             // This shifts audio timestamps by the priority option,
                                             // clamped at 0. Example: offset 500 with -800 becomes
                                             // 0. Records at offset 0 are left unchanged.
-                                            if (LaunchOptions.GetPriority() != 0)
+                                            if (LaunchOptions.GetAudioShift() != 0)
                                                 if (record.Kind == ItemKind.AUDIO_FRAME && record.Timestamp > 0)
                                                 {
-                                                    var adjustedOffset = record.Timestamp + LaunchOptions.GetPriority();
+                                                    var adjustedOffset = record.Timestamp + LaunchOptions.GetAudioShift();
                                                     if (adjustedOffset < 0) adjustedOffset = 0;
 
                                                     // The new offset is changed into the record's
@@ -472,10 +472,10 @@ internal sealed class Downloader
 
                                             // This shifts video timestamps by the retries option
                                             // in the same way.
-                                            if (LaunchOptions.GetRetries() != 0)
+                                            if (LaunchOptions.GetVideoShift() != 0)
                                                 if (record.Kind == ItemKind.VIDEO_FRAME && record.Timestamp > 0)
                                                 {
-                                                    var adjustedOffset = record.Timestamp + LaunchOptions.GetRetries();
+                                                    var adjustedOffset = record.Timestamp + LaunchOptions.GetVideoShift();
                                                     if (adjustedOffset < 0) adjustedOffset = 0;
 
                                                     record.Timestamp = NumberConverter.Convert(adjustedOffset.ToString(), 0u);
@@ -486,7 +486,7 @@ internal sealed class Downloader
                                             // of rising timestamps. A timestamp that goes
                                             // backwards closes the current sample and opens a new
                                             // one.
-                                            if (LaunchOptions.GetReset())
+                                            if (LaunchOptions.GetDetectReset())
                                             {
                                                 sample.SetSampleCount(sample.GetSampleCount() + 1);
 
@@ -691,7 +691,7 @@ internal sealed class Downloader
                                                     var headerInfo = BitstreamParser.ParsePacket(record.Payload);
                                                     if (headerInfo != null && headerInfo.Enabled)
                                                     {
-                                                        if (LaunchOptions.GetShowHelp())
+                                                        if (LaunchOptions.GetWriteHeaderInfo())
                                                         {
                                                             var infoJson = new JavaScriptSerializer().Serialize(headerInfo.ToDictionary());
                                                             if (!String.IsNullOrEmpty(infoJson))
@@ -700,7 +700,7 @@ internal sealed class Downloader
                                                                 // and height as four digits each, and average
                                                                 // bitrate as at least three digits. For example,
                                                                 // width 640 becomes 0640.
-                                                                var infoPath = Path.Combine(Path.GetDirectoryName(LaunchOptions.GetLogFilePath()), String.Format(ResourceStrings.GetString(-1150864415), Path.GetFileNameWithoutExtension(LaunchOptions.GetLogFilePath()), (headerInfo.Quality == 12 ? ResourceStrings.GetString(-1150864473) : ResourceStrings.GetString(-1150864494)), (headerCount - 1).ToString().PadLeft(3, '0'), headerInfo.Width.ToString().PadLeft(4, '0'), headerInfo.Height.ToString().PadLeft(4, '0'), headerInfo.AverageBitrate.ToString().PadLeft(3, '0')));
+                                                                var infoPath = Path.Combine(Path.GetDirectoryName(LaunchOptions.GetOutputPath()), String.Format(ResourceStrings.GetString(-1150864415), Path.GetFileNameWithoutExtension(LaunchOptions.GetOutputPath()), (headerInfo.Quality == 12 ? ResourceStrings.GetString(-1150864473) : ResourceStrings.GetString(-1150864494)), (headerCount - 1).ToString().PadLeft(3, '0'), headerInfo.Width.ToString().PadLeft(4, '0'), headerInfo.Height.ToString().PadLeft(4, '0'), headerInfo.AverageBitrate.ToString().PadLeft(3, '0')));
 
                                                                 string infoDirectory = Path.GetDirectoryName(infoPath);
                                                                 if (!String.IsNullOrEmpty(infoDirectory) && !Directory.Exists(infoDirectory))
@@ -731,7 +731,7 @@ internal sealed class Downloader
                                             // The configuration comparison runs only for AVC
                                             // header records when the recursive option is set and
                                             // the writer reports a finished state.
-                                            if (LaunchOptions.GetRecursive() && record.Kind == ItemKind.VIDEO_FRAME && (record.Flags & ItemFlags.VIDEO_FRAME_AVC_HEADER) == ItemFlags.VIDEO_FRAME_AVC_HEADER)
+                                            if (LaunchOptions.GetCompareHeaders() && record.Kind == ItemKind.VIDEO_FRAME && (record.Flags & ItemFlags.VIDEO_FRAME_AVC_HEADER) == ItemFlags.VIDEO_FRAME_AVC_HEADER)
                                             {
                                                 writerState = writer.GetFinished();
                                                 if (writerState != null)
@@ -757,7 +757,7 @@ internal sealed class Downloader
                                                                 // Names from the file-names option are passed to the
                                                                 // comparer as properties to leave out of the
                                                                 // comparison.
-                                                                ignoredNames.AddRange(LaunchOptions.GetFileNames());
+                                                                ignoredNames.AddRange(LaunchOptions.GetAllowedChanges());
 
                                                                 var comparison = AudioComparer.Compare(firstFrame.Metadata.SequenceInfo, currentFrame.Metadata.SequenceInfo, ignoredNames);
                                                                 if (comparison != null)
@@ -781,7 +781,7 @@ internal sealed class Downloader
                                                             if (firstTrack.Media.Entries != null && currentTrack.Media.Entries != null)
                                                             {
                                                                 var ignoredNames = new List<string>();
-                                                                ignoredNames.AddRange(LaunchOptions.GetFileNames());
+                                                                ignoredNames.AddRange(LaunchOptions.GetAllowedChanges());
 
                                                                 var comparison = ConfigState.Compare(firstTrack.Media.Entries, currentTrack.Media.Entries, ignoredNames);
                                                                 if (comparison != null)
@@ -842,7 +842,7 @@ internal sealed class Downloader
 
                                                 try
                                                 {
-                                                    if (LaunchOptions.GetDebug())
+                                                    if (LaunchOptions.GetNotifyParent())
                                                     {
                                                         ThreadPool.QueueUserWorkItem(delegate(object state)
                                                         {
@@ -878,7 +878,7 @@ internal sealed class Downloader
                                                 // bytes of written length. Cutting only on a key
                                                 // frame means each new file can start decoding at
                                                 // once.
-                                                if (LaunchOptions.GetHeadless() && LaunchOptions.GetPort() == 0 && LaunchOptions.GetMaxBytes() > 0 && writer.GetElapsedMs() >= LaunchOptions.GetMaxBytes() - 1000 && record.Kind == ItemKind.VIDEO_FRAME && (record.Flags & ItemFlags.VIDEO_FRAME_KEYFRAME) == ItemFlags.VIDEO_FRAME_KEYFRAME || LaunchOptions.GetHeadless() && LaunchOptions.GetPort() == 1 && LaunchOptions.GetMaxBytes() > 0 && writer.GetLength() >= LaunchOptions.GetMaxBytes() && record.Kind == ItemKind.VIDEO_FRAME && (record.Flags & ItemFlags.VIDEO_FRAME_KEYFRAME) == ItemFlags.VIDEO_FRAME_KEYFRAME)
+                                                if (LaunchOptions.GetCutSegments() && LaunchOptions.GetCutMode() == 0 && LaunchOptions.GetCutLimit() > 0 && writer.GetElapsedMs() >= LaunchOptions.GetCutLimit() - 1000 && record.Kind == ItemKind.VIDEO_FRAME && (record.Flags & ItemFlags.VIDEO_FRAME_KEYFRAME) == ItemFlags.VIDEO_FRAME_KEYFRAME || LaunchOptions.GetCutSegments() && LaunchOptions.GetCutMode() == 1 && LaunchOptions.GetCutLimit() > 0 && writer.GetLength() >= LaunchOptions.GetCutLimit() && record.Kind == ItemKind.VIDEO_FRAME && (record.Flags & ItemFlags.VIDEO_FRAME_KEYFRAME) == ItemFlags.VIDEO_FRAME_KEYFRAME)
                                                 {
                                                     // The key frame that triggered the cut opens the
                                                     // next segment instead of closing this one.
@@ -894,13 +894,13 @@ internal sealed class Downloader
                                                     string limitName = Convert.ToBase64String(Encoding.UTF8.GetBytes(Path.GetFileName(segmentPath)));
                                                     long limitBytes = writer.GetLength();
                                                     uint limitElapsedMs = writer.GetElapsedMs();
-                                                    string limitStatus = String.Format(ResourceStrings.GetString(-1150865228), (LaunchOptions.GetPort() == 0 ? ResourceStrings.GetString(-1150865316) : ResourceStrings.GetString(-1150865331)));
+                                                    string limitStatus = String.Format(ResourceStrings.GetString(-1150865228), (LaunchOptions.GetCutMode() == 0 ? ResourceStrings.GetString(-1150865316) : ResourceStrings.GetString(-1150865331)));
 
                                                     ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150865194), ResourceStrings.GetString(-1150862705), limitIndex, limitName, limitBytes, writer.GetElapsedMs(), limitStatus));
 
                                                     try
                                                     {
-                                                        if (LaunchOptions.GetDebug())
+                                                        if (LaunchOptions.GetNotifyParent())
                                                         {
                                                             ThreadPool.QueueUserWorkItem(delegate(object state)
                                                             {
@@ -963,7 +963,7 @@ internal sealed class Downloader
                                                                 ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150865194), ResourceStrings.GetString(-1150862705), gapIndex, gapName, gapBytes, writer.GetElapsedMs(), gapStatus));
                                                                 try
                                                                 {
-                                                                    if (LaunchOptions.GetDebug())
+                                                                    if (LaunchOptions.GetNotifyParent())
                                                                     {
                                                                         ThreadPool.QueueUserWorkItem(delegate(object state)
                                                                         {
@@ -1142,7 +1142,7 @@ internal sealed class Downloader
                                     ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150865103), ResourceStrings.GetString(-1150862705), finalIndex, finalName, finalBytes, writer.GetElapsedMs(), finalStatus, (String.IsNullOrEmpty(errorText) ? String.Empty : String.Format(ResourceStrings.GetString(-1150863716), errorText))));
                                     try
                                     {
-                                        if (LaunchOptions.GetDebug())
+                                        if (LaunchOptions.GetNotifyParent())
                                         {
                                             try
                                             {

@@ -79,38 +79,38 @@ internal static class LaunchOptions
         return value == null ? defaultValue : int.Parse(value, CultureInfo.InvariantCulture);
     }
 
-    internal static string GetHostName() { return GetText("host-name"); }
-    internal static string GetLogFilePath() { return GetText("log-file-path"); }
-    internal static string GetOutputDirectory() { return GetText("output-directory"); }
-    internal static string GetPluginPath() { return GetText("plugin-path"); }
-    internal static string GetConfigFile() { return GetText("config-file"); }
-    internal static string GetKeyFile() { return GetText("key-file"); }
-    internal static string GetCertificatePath() { return GetText("certificate-path"); }
+    internal static string GetStreamUrl() { return GetText("host-name"); }
+    internal static string GetOutputPath() { return GetText("log-file-path"); }
+    internal static string GetAccept() { return GetText("output-directory"); }
+    internal static string GetUserAgent() { return GetText("plugin-path"); }
+    internal static string GetReferer() { return GetText("config-file"); }
+    internal static string GetFirstExtraHeader() { return GetText("key-file"); }
+    internal static string GetSecondExtraHeader() { return GetText("certificate-path"); }
     internal static int GetTimeoutMilliseconds() { return GetInt("timeout-milliseconds", 30000); }
-    internal static int GetIntervalSeconds() { return GetInt("interval-seconds", 0); }
-    internal static int GetPriority() { return GetInt("priority", 0); }
-    internal static int GetRetries() { return GetInt("retries", 0); }
-    internal static int GetPort() { return GetInt("port", 0); }
+    internal static int GetReorderWindowSeconds() { return GetInt("interval-seconds", 0); }
+    internal static int GetAudioShift() { return GetInt("priority", 0); }
+    internal static int GetVideoShift() { return GetInt("retries", 0); }
+    internal static int GetCutMode() { return GetInt("port", 0); }
     internal static int GetWorkerCount() { return GetInt("worker-count", 0); }
     internal static string GetLabel() { return GetText("label"); }
-    internal static bool GetSilent() { return values.ContainsKey("silent"); }
-    internal static bool GetDaemon() { return values.ContainsKey("daemon"); }
-    internal static bool GetNoWindow() { return values.ContainsKey("no-window"); }
-    internal static bool GetDebug() { return values.ContainsKey("debug"); }
-    internal static bool GetReset() { return values.ContainsKey("reset"); }
-    internal static bool GetShowHelp() { return values.ContainsKey("show-help"); }
-    internal static bool GetRecursive() { return values.ContainsKey("recursive"); }
-    internal static bool GetHeadless() { return values.ContainsKey("headless"); }
+    internal static bool GetRawCopy() { return values.ContainsKey("silent"); }
+    internal static bool GetRelativeTimestamps() { return values.ContainsKey("daemon"); }
+    internal static bool GetReorderWindow() { return values.ContainsKey("no-window"); }
+    internal static bool GetNotifyParent() { return values.ContainsKey("debug"); }
+    internal static bool GetDetectReset() { return values.ContainsKey("reset"); }
+    internal static bool GetWriteHeaderInfo() { return values.ContainsKey("show-help"); }
+    internal static bool GetCompareHeaders() { return values.ContainsKey("recursive"); }
+    internal static bool GetCutSegments() { return values.ContainsKey("headless"); }
     internal static bool GetCompress() { return values.ContainsKey("compress"); }
-    internal static bool HasWorkers() { return values.ContainsKey("workers"); }
+    internal static bool GetWatchEscape() { return values.ContainsKey("workers"); }
 
-    internal static long GetMaxBytes()
+    internal static long GetCutLimit()
     {
         string value = GetText("max-bytes");
         return value == null ? 0 : long.Parse(value, CultureInfo.InvariantCulture);
     }
 
-    internal static string[] GetFileNames()
+    internal static string[] GetAllowedChanges()
     {
         string value = GetText("file-names");
         return value == null ? new string[0] : value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);

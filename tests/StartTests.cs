@@ -50,11 +50,11 @@ public class StartTests
     public void ParserReadsValuesAndSwitches()
     {
         LaunchOptions.ParseArguments(new[] { "--priority", "-800", "--file-names", "a,b", "--max-bytes", "5000000000", "--reset" });
-        Assert.Equal(-800, LaunchOptions.GetPriority());
-        Assert.Equal(new[] { "a", "b" }, LaunchOptions.GetFileNames());
-        Assert.Equal(5000000000L, LaunchOptions.GetMaxBytes());
-        Assert.True(LaunchOptions.GetReset());
-        Assert.False(LaunchOptions.GetDaemon());
+        Assert.Equal(-800, LaunchOptions.GetAudioShift());
+        Assert.Equal(new[] { "a", "b" }, LaunchOptions.GetAllowedChanges());
+        Assert.Equal(5000000000L, LaunchOptions.GetCutLimit());
+        Assert.True(LaunchOptions.GetDetectReset());
+        Assert.False(LaunchOptions.GetRelativeTimestamps());
         Assert.Equal(30000, LaunchOptions.GetTimeoutMilliseconds());
     }
 }
