@@ -13,7 +13,7 @@ internal static class BitstreamParser
             {
                 stream.Position = 15;
                 int flags = stream.ReadByte();
-                if ((flags >= 0) && (((byte)flags) & 15) == 7)
+                if ((flags >= 0) && (flags & 15) == 7)
                 {
                     if (stream.ReadByte() == 0)
                     {
@@ -99,7 +99,7 @@ internal static class BitstreamParser
                         info.Depth = -105;
                         return info;
                     }
-                    int codecId = ((byte)frameFlags) & 15;
+                    int codecId = frameFlags & 15;
                     int packetType = stream.ReadByte();
                     if (packetType < 0)
                     {
@@ -467,7 +467,7 @@ internal static class BitstreamParser
     private static int ReadSignedExpGolomb(byte[] data, int length, ref int position)
     {
         int codeNum = BitstreamParser.ReadUnsignedExpGolomb(data, length, ref position);
-        int value = int.Parse(System.Math.Round(System.Math.Ceiling((double)(((double)codeNum) / 2.0)), 0).ToString());
+        int value = (int)System.Math.Ceiling(codeNum / 2.0);
         if ((codeNum % 2) == 0)
         {
             value = -value;
@@ -477,22 +477,17 @@ internal static class BitstreamParser
 
     private static void RemoveEmulationPrevention(byte[] data, ref int length)
     {
-        int num = 0;
-        int index = 0;
-        byte[] buffer = null;
-        int count = 0;
-        buffer = data;
-        count = length;
-        for (num = 0; num < (count - 2); num++)
+        int count = length;
+        for (int index = 0; index < (count - 2); index++)
         {
-            if (((buffer[num] + buffer[num + 1]) + (buffer[num + 2] ^ 3)) == 0)
+            if (((data[index] + data[index + 1]) + (data[index + 2] ^ 3)) == 0)
             {
-                for (index = num + 2; index < (count - 1); index++)
+                for (int shiftIndex = index + 2; shiftIndex < (count - 1); shiftIndex++)
                 {
-                    buffer[index] = buffer[index + 1];
+                    data[shiftIndex] = data[shiftIndex + 1];
                 }
                 count--;
-                num++;
+                index++;
             }
         }
         length = count;

@@ -498,15 +498,12 @@ internal static class NalParameterParser {
 	/// zero.
 	/// </summary>
 	private static void RemoveEmulationPrevention(ref TagBuffer unit) {
-		var index = 0; var shiftIndex = 0;
-		byte[] buffer = null; var length = 0;
-		buffer = unit.Payload; length = unit.Payload.Length;
-		for (index = 0; index < length - 2; index++) {
+		var buffer = unit.Payload; var length = unit.Payload.Length;
+		for (var index = 0; index < length - 2; index++) {
 			// After a removal the index moves past the two zeros, so the next test starts at the
 			// byte that followed the 0x03.
 			if ((buffer[index] + buffer[index + 1] + (buffer[index + 2] ^ 0x03)) == 0) {
-				shiftIndex = index + 2;
-				for (; shiftIndex < length - 1; shiftIndex++) { buffer[shiftIndex] = buffer[shiftIndex + 1]; }
+				for (var shiftIndex = index + 2; shiftIndex < length - 1; shiftIndex++) { buffer[shiftIndex] = buffer[shiftIndex + 1]; }
 				length--;
 				index++;
 			}
