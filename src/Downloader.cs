@@ -223,9 +223,7 @@ internal sealed class Downloader
                                             // loop to clear isDownloading.
                                             for (int waitIndex = 0; waitIndex < 150; waitIndex++)
                                             {
-                                                System.Nullable<bool> downloadState = isDownloading;
-                                                bool expected = true;
-                                                if (downloadState.GetValueOrDefault() == expected & downloadState.HasValue) System.Threading.Thread.Sleep(100);
+                                                if (isDownloading == true) System.Threading.Thread.Sleep(100);
                                                 else break;
                                             }
                                             Environment.Exit(0);
@@ -447,7 +445,7 @@ internal sealed class Downloader
                                     }
                                     else
                                     {
-                                        System.Nullable<bool> readState = null;
+                                        bool? readState = null;
                                         RecordHeader record = reader.ReadRecord(out readState);
                                         // A null read state, or a record with no payload, skips
                                         // all handling for this pass. The end-of-stream check
@@ -455,18 +453,18 @@ internal sealed class Downloader
                                         if (readState != null && record.Payload != null)
                                         {
                                             // This shifts audio timestamps by the priority option,
-                                            // clamped at 0. Example: offset 500 with -800 becomes
-                                            // 0. Records at offset 0 are left unchanged.
+                                            // clamped at 0. Example: timestamp 500 with -800 becomes
+                                            // 0. Records at timestamp 0 are left unchanged.
                                             if (LaunchOptions.GetAudioShift() != 0)
                                                 if (record.Kind == ItemKind.AUDIO_FRAME && record.Timestamp > 0)
                                                 {
-                                                    var adjustedOffset = record.Timestamp + LaunchOptions.GetAudioShift();
-                                                    if (adjustedOffset < 0) adjustedOffset = 0;
+                                                    var adjustedTimestamp = record.Timestamp + LaunchOptions.GetAudioShift();
+                                                    if (adjustedTimestamp < 0) adjustedTimestamp = 0;
 
-                                                    // The new offset is changed into the record's
+                                                    // The new value is converted back into the record's
                                                     // timestamp, and the payload header is rewritten to
                                                     // match it.
-                                                    record.Timestamp = NumberConverter.Convert(adjustedOffset.ToString(), 0u);
+                                                    record.Timestamp = NumberConverter.Convert(adjustedTimestamp.ToString(), 0u);
                                                     record.UpdatePayloadHeader();
                                                 }
 
@@ -475,10 +473,10 @@ internal sealed class Downloader
                                             if (LaunchOptions.GetVideoShift() != 0)
                                                 if (record.Kind == ItemKind.VIDEO_FRAME && record.Timestamp > 0)
                                                 {
-                                                    var adjustedOffset = record.Timestamp + LaunchOptions.GetVideoShift();
-                                                    if (adjustedOffset < 0) adjustedOffset = 0;
+                                                    var adjustedTimestamp = record.Timestamp + LaunchOptions.GetVideoShift();
+                                                    if (adjustedTimestamp < 0) adjustedTimestamp = 0;
 
-                                                    record.Timestamp = NumberConverter.Convert(adjustedOffset.ToString(), 0u);
+                                                    record.Timestamp = NumberConverter.Convert(adjustedTimestamp.ToString(), 0u);
                                                     record.UpdatePayloadHeader();
                                                 }
 
@@ -499,19 +497,19 @@ internal sealed class Downloader
                                                         {
                                                             if (sample.GetVideoStart() < 0 || sample.GetVideoEnd() < 0)
                                                             {
-                                                                sample.SetVideoEnd((long)record.Timestamp);
-                                                                sample.SetVideoStart((long)record.Timestamp);
+                                                                sample.SetVideoEnd(record.Timestamp);
+                                                                sample.SetVideoStart(record.Timestamp);
                                                             }
-                                                            else if (sample.GetVideoEnd() <= (long)record.Timestamp)
+                                                            else if (sample.GetVideoEnd() <= record.Timestamp)
                                                             {
-                                                                sample.SetVideoEnd((long)record.Timestamp);
+                                                                sample.SetVideoEnd(record.Timestamp);
                                                             }
                                                             else
                                                             {
                                                                 samples.Add(sample);
                                                                 sample = new TimedSample();
-                                                                sample.SetVideoStart((long)record.Timestamp);
-                                                                sample.SetVideoEnd((long)record.Timestamp);
+                                                                sample.SetVideoStart(record.Timestamp);
+                                                                sample.SetVideoEnd(record.Timestamp);
 
                                                                 int resetCount = 0;
                                                                 // The scan starts once more than 100 samples exist.
@@ -546,19 +544,19 @@ internal sealed class Downloader
                                                         {
                                                             if (sample.GetAudioStart() < 0 || sample.GetAudioEnd() < 0)
                                                             {
-                                                                sample.SetAudioEnd((long)record.Timestamp);
-                                                                sample.SetAudioStart((long)record.Timestamp);
+                                                                sample.SetAudioEnd(record.Timestamp);
+                                                                sample.SetAudioStart(record.Timestamp);
                                                             }
-                                                            else if (sample.GetAudioEnd() <= (long)record.Timestamp)
+                                                            else if (sample.GetAudioEnd() <= record.Timestamp)
                                                             {
-                                                                sample.SetAudioEnd((long)record.Timestamp);
+                                                                sample.SetAudioEnd(record.Timestamp);
                                                             }
                                                             else
                                                             {
                                                                 samples.Add(sample);
                                                                 sample = new TimedSample();
-                                                                sample.SetAudioStart((long)record.Timestamp);
-                                                                sample.SetAudioEnd((long)record.Timestamp);
+                                                                sample.SetAudioStart(record.Timestamp);
+                                                                sample.SetAudioEnd(record.Timestamp);
 
                                                                 int resetCount = 0;
                                                                 if (samples.Count > 100)
@@ -582,7 +580,7 @@ internal sealed class Downloader
                                                 }
                                             }
 
-                                            System.Nullable<bool> writerState = writer.GetAudioEnabled();
+                                            bool? writerState = writer.GetAudioEnabled();
                                             // The writer is given a chance to update its header
                                             // flags when audio appears. This is allowed only
                                             // within its first 120 video frames. If audio is still
@@ -661,7 +659,7 @@ internal sealed class Downloader
                                             }
 
                                             // Metadata records do not move lastTimestamp. The gap
-                                            // test and the offsets restored into a new segment
+                                            // test and the timestamps restored into a new segment
                                             // therefore follow media timing only.
                                             if (record.Kind != ItemKind.MetaData)
                                             {
@@ -933,7 +931,7 @@ internal sealed class Downloader
                                                 {
                                                     bool rotatedOnGap = false;
                                                     // timestampGap is 0 here if the header branch above
-                                                    // rewrote the offset. Otherwise a jump of 3 minutes
+                                                    // rewrote the timestamp. Otherwise a jump of 3 minutes
                                                     // or more starts a new file.
                                                     if (timestampGap >= 3 * 60 * 1000)
                                                     {
@@ -1265,9 +1263,7 @@ internal sealed class Downloader
 
                     for (int waitIndex = 0; waitIndex < 150; waitIndex++)
                     {
-                        System.Nullable<bool> downloadState = isDownloading;
-                        bool expected = true;
-                        if (downloadState.GetValueOrDefault() == expected & downloadState.HasValue) System.Threading.Thread.Sleep(100);
+                        if (isDownloading == true) System.Threading.Thread.Sleep(100);
                         else break;
                     }
                     Environment.Exit(0);
@@ -1287,9 +1283,7 @@ internal sealed class Downloader
 
                     for (int waitIndex = 0; waitIndex < 15; waitIndex++)
                     {
-                        System.Nullable<bool> downloadState = isDownloading;
-                        bool expected = true;
-                        if (downloadState.GetValueOrDefault() == expected & downloadState.HasValue) System.Threading.Thread.Sleep(100);
+                        if (isDownloading == true) System.Threading.Thread.Sleep(100);
                         else break;
                     }
                     Environment.Exit(0);
@@ -1339,7 +1333,7 @@ internal sealed class Downloader
                     {
                         try
                         {
-                            System.Nullable<bool> readState = null;
+                            bool? readState = null;
                             RecordHeader record = inputReader.ReadRecord(out readState);
                             if (readState != null && record.Payload != null)
                             {
