@@ -35,19 +35,19 @@ internal sealed class Downloader
             try
             {
                 Version version = Assembly.GetExecutingAssembly().GetName().Version;
-                ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150862683), version.Major, version.Minor, version.Build));
+                ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150862683), version.Major, version.Minor, version.Build));
 
-                ErrorReporter2.ReportError(ResourceStrings.GetString(-1150862769));
+                ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150862769));
             }
             catch (Exception versionError)
             {
-                try { ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150862636), versionError.Message)); }
+                try { ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150862636), versionError.Message)); }
                 catch { }
             }
 
-            ErrorReporter2.ReportError(String.Empty);
+            ErrorReporter2.WriteLine(String.Empty);
             try { LaunchOptions.ParseArguments(args); }
-            catch (Exception argumentError) { try { ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150862636), argumentError.Message)); } catch { } }
+            catch (Exception argumentError) { try { ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150862636), argumentError.Message)); } catch { } }
 
             try
             {
@@ -68,7 +68,7 @@ internal sealed class Downloader
                     else if (processorCount >= 4) currentProcess.ProcessorAffinity = (IntPtr)7; // 0x7;
                 }
             }
-            catch (Exception affinityError) { ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150862824), affinityError.Message)); }
+            catch (Exception affinityError) { ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150862824), affinityError.Message)); }
 
             // Handshakes pass only when the platform reports no policy errors.
             System.Net.ServicePointManager.ServerCertificateValidationCallback += new System.Net.Security.RemoteCertificateValidationCallback(ValidateServerCertificate);
@@ -110,7 +110,7 @@ internal sealed class Downloader
                                     {
                                         if (LaunchOptions.GetLabel().Trim().ToUpper() != expectedToken)
                                         {
-                                            try { ErrorReporter2.ReportError(ResourceStrings.GetString(-1150862463)); }
+                                            try { ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150862463)); }
                                             catch { }
                                             Environment.Exit(403);
                                         }
@@ -119,42 +119,42 @@ internal sealed class Downloader
                                     {
                                         if (LaunchOptions.GetLabel().Trim().ToUpper() != expectedToken)
                                         {
-                                            try { ErrorReporter2.ReportError(ResourceStrings.GetString(-1150862463)); }
+                                            try { ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150862463)); }
                                             catch { }
                                             Environment.Exit(403);
                                         }
                                     }
                                     else
                                     {
-                                        try { ErrorReporter2.ReportError(ResourceStrings.GetString(-1150862577)); }
+                                        try { ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150862577)); }
                                         catch { }
                                         Environment.Exit(402);
                                     }
                                 }
                                 else
                                 {
-                                    try { ErrorReporter2.ReportError(ResourceStrings.GetString(-1150863132)); }
+                                    try { ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150863132)); }
                                     catch { }
                                     Environment.Exit(104);
                                 }
                             }
                             else
                             {
-                                try { ErrorReporter2.ReportError(ResourceStrings.GetString(-1150863175)); }
+                                try { ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150863175)); }
                                 catch { }
                                 Environment.Exit(103);
                             }
                         }
                         else
                         {
-                            try { ErrorReporter2.ReportError(ResourceStrings.GetString(-1150863330)); }
+                            try { ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150863330)); }
                             catch { }
                             Environment.Exit(102);
                         }
                     }
                     else
                     {
-                        try { ErrorReporter2.ReportError(ResourceStrings.GetString(-1150862861)); }
+                        try { ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150862861)); }
                         catch { }
                         Environment.Exit(101);
                     }
@@ -162,7 +162,7 @@ internal sealed class Downloader
             }
             catch (Exception checkError)
             {
-                try { ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150862636), checkError.Message)); }
+                try { ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150862636), checkError.Message)); }
                 catch { }
 
                 // Any failure during the check exits with 500, so a check that cannot be completed
@@ -181,7 +181,7 @@ internal sealed class Downloader
             }
             catch (Exception eventError)
             {
-                try { ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150862636), eventError.Message)); }
+                try { ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150862636), eventError.Message)); }
                 catch { }
             }
 
@@ -277,7 +277,7 @@ internal sealed class Downloader
                         }
                         catch (Exception requestError)
                         {
-                            try { ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150862636), requestError.Message)); }
+                            try { ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150862636), requestError.Message)); }
                             catch { }
 
                             if (cancelRequested) break;
@@ -407,7 +407,7 @@ internal sealed class Downloader
                                         // File names go to the parent base64-encoded, so spaces or
                                         // separators in a name cannot split the event line.
                                         string startedName = Convert.ToBase64String(Encoding.UTF8.GetBytes(Path.GetFileName(segmentPath)));
-                                        ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150861789), ResourceStrings.GetString(-1150862601), startedIndex, startedName));
+                                        ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150861789), ResourceStrings.GetString(-1150862601), startedIndex, startedName));
 
                                         try
                                         {
@@ -528,7 +528,7 @@ internal sealed class Downloader
                                                                 // timestamps keep resetting, so recording stops.
                                                                 if (resetCount >= 100)
                                                                 {
-                                                                    try { ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150861349), resetCount)); }
+                                                                    try { ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150861349), resetCount)); }
                                                                     catch { }
 
                                                                     break;
@@ -570,7 +570,7 @@ internal sealed class Downloader
 
                                                                 if (resetCount >= 100)
                                                                 {
-                                                                    try { ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150861396), resetCount)); }
+                                                                    try { ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150861396), resetCount)); }
                                                                     catch { }
 
                                                                     break;
@@ -591,7 +591,7 @@ internal sealed class Downloader
                                                 writerState = writer.GetAudioEnabled();
                                                 if (writerState == false)
                                                 {
-                                                    try { ErrorReporter2.ReportError(ResourceStrings.GetString(-1150861445)); }
+                                                    try { ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150861445)); }
                                                     catch { }
 
                                                     break;
@@ -601,7 +601,7 @@ internal sealed class Downloader
                                             writerState = writer.GetVideoEnabled();
                                             if (writerState == false && record.Kind == ItemKind.VIDEO_FRAME)
                                             {
-                                                try { ErrorReporter2.ReportError(ResourceStrings.GetString(-1150861520)); }
+                                                try { ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150861520)); }
                                                 catch { }
 
                                                 break;
@@ -615,16 +615,16 @@ internal sealed class Downloader
                                                 try
                                                 {
                                                     if ((writer.GetSyncFlags() & SyncFlags.VideoAudioSync_WaitVideoHeader) == SyncFlags.VideoAudioSync_WaitVideoHeader)
-                                                        ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150862091), writer.GetSyncFlags(), writer.GetSyncCounter()));
+                                                        ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150862091), writer.GetSyncFlags(), writer.GetSyncCounter()));
                                                     else if ((writer.GetSyncFlags() & SyncFlags.VideoAudioSync_WaitAudioHeader) == SyncFlags.VideoAudioSync_WaitAudioHeader)
-                                                        ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150862222), writer.GetSyncFlags(), writer.GetSyncCounter()));
+                                                        ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150862222), writer.GetSyncFlags(), writer.GetSyncCounter()));
                                                     else if ((writer.GetSyncFlags() & SyncFlags.VideoAudioSync_WaitAudioFrame) == SyncFlags.VideoAudioSync_WaitAudioFrame)
-                                                        ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150861825), writer.GetSyncFlags(), writer.GetSyncCounter()));
+                                                        ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150861825), writer.GetSyncFlags(), writer.GetSyncCounter()));
                                                     else if ((writer.GetSyncFlags() & SyncFlags.VideoAudioSync_AudioBeforeVideoKeyFrame) == SyncFlags.VideoAudioSync_AudioBeforeVideoKeyFrame)
-                                                        ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150861956), writer.GetSyncFlags(), writer.GetSyncCounter()));
+                                                        ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150861956), writer.GetSyncFlags(), writer.GetSyncCounter()));
                                                     else if ((writer.GetSyncFlags() & SyncFlags.VideoAudioSync_WaitVideoKeyFrame) == SyncFlags.VideoAudioSync_WaitVideoKeyFrame)
-                                                        ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150864755), writer.GetSyncFlags(), writer.GetSyncCounter()));
-                                                    else ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150864874), writer.GetSyncCounter()));
+                                                        ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150864755), writer.GetSyncFlags(), writer.GetSyncCounter()));
+                                                    else ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150864874), writer.GetSyncCounter()));
                                                 }
                                                 catch { }
 
@@ -716,7 +716,7 @@ internal sealed class Downloader
                                                         // base64-encoded so the raw bytes survive in a text
                                                         // line.
                                                         var payloadText = Convert.ToBase64String(record.Payload);
-                                                        ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150864468), payloadText));
+                                                        ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150864468), payloadText));
                                                     }
                                                 }
                                                 catch { }
@@ -766,7 +766,7 @@ internal sealed class Downloader
 
                                                                     if (comparison.GetFlag() == false && comparison.GetProperties() != null && comparison.GetProperties().Count > 0)
                                                                     {
-                                                                        try { ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150864556), Path.GetFileName(segmentPath), new JavaScriptSerializer().Serialize(comparison.GetProperties()))); }
+                                                                        try { ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150864556), Path.GetFileName(segmentPath), new JavaScriptSerializer().Serialize(comparison.GetProperties()))); }
                                                                         catch { }
                                                                     }
                                                                 }
@@ -788,7 +788,7 @@ internal sealed class Downloader
 
                                                                     if (comparison.GetFlag() == false && comparison.GetProperties() != null && comparison.GetProperties().Count > 0)
                                                                     {
-                                                                        try { ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150864633), Path.GetFileName(segmentPath), new JavaScriptSerializer().Serialize(comparison.GetProperties()))); }
+                                                                        try { ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150864633), Path.GetFileName(segmentPath), new JavaScriptSerializer().Serialize(comparison.GetProperties()))); }
                                                                         catch { }
                                                                     }
                                                                 }
@@ -836,7 +836,7 @@ internal sealed class Downloader
                                                 uint completedElapsedMs = writer.GetElapsedMs();
                                                 string completedStatus = ResourceStrings.GetString(-1150864598);
 
-                                                ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150865194), ResourceStrings.GetString(-1150862705), completedIndex, completedName, completedBytes, writer.GetElapsedMs(), completedStatus));
+                                                ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150865194), ResourceStrings.GetString(-1150862705), completedIndex, completedName, completedBytes, writer.GetElapsedMs(), completedStatus));
 
                                                 try
                                                 {
@@ -894,7 +894,7 @@ internal sealed class Downloader
                                                     uint limitElapsedMs = writer.GetElapsedMs();
                                                     string limitStatus = String.Format(ResourceStrings.GetString(-1150865228), (LaunchOptions.GetCutMode() == 0 ? ResourceStrings.GetString(-1150865316) : ResourceStrings.GetString(-1150865331)));
 
-                                                    ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150865194), ResourceStrings.GetString(-1150862705), limitIndex, limitName, limitBytes, writer.GetElapsedMs(), limitStatus));
+                                                    ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150865194), ResourceStrings.GetString(-1150862705), limitIndex, limitName, limitBytes, writer.GetElapsedMs(), limitStatus));
 
                                                     try
                                                     {
@@ -958,7 +958,7 @@ internal sealed class Downloader
                                                                 uint gapElapsedMs = writer.GetElapsedMs();
                                                                 string gapStatus = ResourceStrings.GetString(-1150865301);
 
-                                                                ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150865194), ResourceStrings.GetString(-1150862705), gapIndex, gapName, gapBytes, writer.GetElapsedMs(), gapStatus));
+                                                                ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150865194), ResourceStrings.GetString(-1150862705), gapIndex, gapName, gapBytes, writer.GetElapsedMs(), gapStatus));
                                                                 try
                                                                 {
                                                                     if (LaunchOptions.GetNotifyParent())
@@ -1021,10 +1021,10 @@ internal sealed class Downloader
 
                                                                 if (writer.GetWidth() > 0 && writer.GetHeight() > 0) progress += String.Format(ResourceStrings.GetString(-1150864918), writer.GetWidth(), writer.GetHeight());
 
-                                                                ErrorReporter2.ReportError(progress);
+                                                                ErrorReporter2.WriteLine(progress);
                                                             }
                                                         }
-                                                        catch (Exception progressError) { try { ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150862636), progressError.Message)); } catch { } }
+                                                        catch (Exception progressError) { try { ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150862636), progressError.Message)); } catch { } }
                                                     }
                                                 }
                                             }
@@ -1034,7 +1034,7 @@ internal sealed class Downloader
                                         // been handled, so the last record read is still written.
                                         if (readState == true)
                                         {
-                                            ErrorReporter2.ReportError(ResourceStrings.GetString(-1150865020));
+                                            ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150865020));
                                             break;
                                         }
                                     }
@@ -1048,13 +1048,13 @@ internal sealed class Downloader
                                         // as a stop and does not set lastError.
                                         if (cancelRequested && loopError is IOException)
                                         {
-                                            ErrorReporter2.ReportError(ResourceStrings.GetString(-1150864963));
+                                            ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150864963));
                                         }
                                         else
                                         {
                                             lastError = loopError;
 
-                                            ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150862636), loopError.Message));
+                                            ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150862636), loopError.Message));
                                         }
                                     }
                                     catch { }
@@ -1097,7 +1097,7 @@ internal sealed class Downloader
 
                                         if (writer.GetWidth() > 0 && writer.GetHeight() > 0) summary += String.Format(ResourceStrings.GetString(-1150864918), writer.GetWidth(), writer.GetHeight());
 
-                                        ErrorReporter2.ReportError(summary);
+                                        ErrorReporter2.WriteLine(summary);
                                     }
                                 }
                             }
@@ -1137,7 +1137,7 @@ internal sealed class Downloader
                                         finalStatus = ResourceStrings.GetString(-1150865116);
                                     }
 
-                                    ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150865103), ResourceStrings.GetString(-1150862705), finalIndex, finalName, finalBytes, writer.GetElapsedMs(), finalStatus, (String.IsNullOrEmpty(errorText) ? String.Empty : String.Format(ResourceStrings.GetString(-1150863716), errorText))));
+                                    ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150865103), ResourceStrings.GetString(-1150862705), finalIndex, finalName, finalBytes, writer.GetElapsedMs(), finalStatus, (String.IsNullOrEmpty(errorText) ? String.Empty : String.Format(ResourceStrings.GetString(-1150863716), errorText))));
                                     try
                                     {
                                         if (LaunchOptions.GetNotifyParent())
@@ -1175,7 +1175,7 @@ internal sealed class Downloader
                     }
                     catch (Exception downloadError)
                     {
-                        try { ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150862636), downloadError.Message)); }
+                        try { ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150862636), downloadError.Message)); }
                         catch { }
                     }
 
@@ -1218,23 +1218,23 @@ internal sealed class Downloader
                 }
                 else
                 {
-                    ErrorReporter2.ReportError(ResourceStrings.GetString(-1150863689));
+                    ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150863689));
                 }
             }
             else
             {
-                ErrorReporter2.ReportError(ResourceStrings.GetString(-1150863777));
+                ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150863777));
             }
 
             // Total run time is shown only if a download was started.
-            try { if (startTime != DateTime.MinValue) ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150863868), (DateTime.Now - startTime).ToString(ResourceStrings.GetString(-1150863841)))); }
+            try { if (startTime != DateTime.MinValue) ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150863868), (DateTime.Now - startTime).ToString(ResourceStrings.GetString(-1150863841)))); }
             catch { }
 
-            ErrorReporter2.ReportError(ResourceStrings.GetString(-1150863409));
+            ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150863409));
         }
         catch (Exception error)
         {
-            try { ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150862636), error.Message)); }
+            try { ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150862636), error.Message)); }
             catch { }
         }
     }
@@ -1292,7 +1292,7 @@ internal sealed class Downloader
         }
         catch (Exception error)
         {
-            try { ErrorReporter2.ReportError(String.Format(ResourceStrings.GetString(-1150862636), error.Message)); }
+            try { ErrorReporter2.WriteLine(String.Format(ResourceStrings.GetString(-1150862636), error.Message)); }
             catch { }
         }
 
@@ -1351,7 +1351,7 @@ internal sealed class Downloader
                             // Comparing against endOfStream matches only a read state of true.
                             if (readState == endOfStream)
                             {
-                                ErrorReporter2.ReportError(ResourceStrings.GetString(-1150865020));
+                                ErrorReporter2.WriteLine(ResourceStrings.GetString(-1150865020));
                                 break;
                             }
                         }

@@ -7,7 +7,7 @@ using System.Globalization;
 /// </summary>
 internal static class ErrorReporter2
 {
-    internal static void ReportError(string line)
+    internal static void WriteLine(string line)
     {
         Console.Out.WriteLine(line);
         Console.Out.Flush();
