@@ -687,7 +687,7 @@ internal sealed class Downloader
                                                 try
                                                 {
                                                     var headerInfo = BitstreamParser.ParsePacket(record.Payload);
-                                                    if (headerInfo != null && headerInfo.Enabled)
+                                                    if (headerInfo != null && headerInfo.IsValid)
                                                     {
                                                         if (LaunchOptions.GetWriteHeaderInfo())
                                                         {
@@ -695,10 +695,10 @@ internal sealed class Downloader
                                                             if (!String.IsNullOrEmpty(infoJson))
                                                             {
                                                                 // The info file name carries the header index, width
-                                                                // and height as four digits each, and average
-                                                                // bitrate as at least three digits. For example,
+                                                                // and height as four digits each, and the frame
+                                                                // rate as at least three digits. For example,
                                                                 // width 640 becomes 0640.
-                                                                var infoPath = Path.Combine(Path.GetDirectoryName(LaunchOptions.GetOutputPath()), String.Format(ResourceStrings.GetString(-1150864415), Path.GetFileNameWithoutExtension(LaunchOptions.GetOutputPath()), (headerInfo.Quality == 12 ? ResourceStrings.GetString(-1150864473) : ResourceStrings.GetString(-1150864494)), (headerCount - 1).ToString().PadLeft(3, '0'), headerInfo.Width.ToString().PadLeft(4, '0'), headerInfo.Height.ToString().PadLeft(4, '0'), headerInfo.AverageBitrate.ToString().PadLeft(3, '0')));
+                                                                var infoPath = Path.Combine(Path.GetDirectoryName(LaunchOptions.GetOutputPath()), String.Format(ResourceStrings.GetString(-1150864415), Path.GetFileNameWithoutExtension(LaunchOptions.GetOutputPath()), (headerInfo.CodecId == 12 ? ResourceStrings.GetString(-1150864473) : ResourceStrings.GetString(-1150864494)), (headerCount - 1).ToString().PadLeft(3, '0'), headerInfo.Width.ToString().PadLeft(4, '0'), headerInfo.Height.ToString().PadLeft(4, '0'), headerInfo.FrameRate.ToString().PadLeft(3, '0')));
 
                                                                 string infoDirectory = Path.GetDirectoryName(infoPath);
                                                                 if (!String.IsNullOrEmpty(infoDirectory) && !Directory.Exists(infoDirectory))
@@ -737,15 +737,15 @@ internal sealed class Downloader
                                                     var firstInfo = BitstreamParser.ParsePacket(writer.GetFirstVideoKeyFrame().Payload);
                                                     var currentInfo = BitstreamParser.ParsePacket(record.Payload);
                                                     // Both packets must parse, be enabled and share the
-                                                    // same Quality. Otherwise sameConfig keeps the value
+                                                    // same CodecId. Otherwise sameConfig keeps the value
                                                     // set above.
-                                                    if (firstInfo != null && firstInfo.Enabled && currentInfo != null && currentInfo.Enabled && firstInfo.Quality == currentInfo.Quality)
+                                                    if (firstInfo != null && firstInfo.IsValid && currentInfo != null && currentInfo.IsValid && firstInfo.CodecId == currentInfo.CodecId)
                                                     {
-                                                        // Quality 7 and 12 select different parsed types, so
+                                                        // CodecId 7 and 12 select different parsed types, so
                                                         // each branch casts to its own type and calls its
-                                                        // own comparer. Other Quality values are not
+                                                        // own comparer. Other CodecId values are not
                                                         // compared.
-                                                        if (firstInfo.Quality == 7)
+                                                        if (firstInfo.CodecId == 7)
                                                         {
                                                             AudioFrame firstFrame = (AudioFrame)firstInfo;
                                                             AudioFrame currentFrame = (AudioFrame)currentInfo;
@@ -772,7 +772,7 @@ internal sealed class Downloader
                                                                 }
                                                             }
                                                         }
-                                                        else if (firstInfo.Quality == 12)
+                                                        else if (firstInfo.CodecId == 12)
                                                         {
                                                             MediaTrackInfo firstTrack = (MediaTrackInfo)firstInfo;
                                                             MediaTrackInfo currentTrack = (MediaTrackInfo)currentInfo;

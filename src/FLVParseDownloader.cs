@@ -57,7 +57,7 @@ internal static class BitstreamParser
                 header[0] = 0;
                 if (stream.Read(header, 1, 3) != 3)
                 {
-                    info.Depth = -101;
+                    info.ErrorCode = -101;
                     return info;
                 }
                 if (System.BitConverter.IsLittleEndian)
@@ -67,12 +67,12 @@ internal static class BitstreamParser
                 int dataSize = System.BitConverter.ToInt32(header, 0);
                 if (stream.Read(header, 1, 3) != 3)
                 {
-                    info.Depth = -102;
+                    info.ErrorCode = -102;
                     return info;
                 }
                 if (stream.Read(header, 0, 1) != 1)
                 {
-                    info.Depth = -103;
+                    info.ErrorCode = -103;
                     return info;
                 }
                 if (System.BitConverter.IsLittleEndian)
@@ -83,7 +83,7 @@ internal static class BitstreamParser
                 header[0] = 0;
                 if (stream.Read(header, 1, 3) != 3)
                 {
-                    info.Depth = -104;
+                    info.ErrorCode = -104;
                     return info;
                 }
                 if (System.BitConverter.IsLittleEndian)
@@ -96,20 +96,20 @@ internal static class BitstreamParser
                     int frameFlags = stream.ReadByte();
                     if (frameFlags < 0)
                     {
-                        info.Depth = -105;
+                        info.ErrorCode = -105;
                         return info;
                     }
                     int codecId = frameFlags & 15;
                     int packetType = stream.ReadByte();
                     if (packetType < 0)
                     {
-                        info.Depth = -106;
+                        info.ErrorCode = -106;
                         return info;
                     }
                     header[0] = 0;
                     if (stream.Read(header, 1, 3) != 3)
                     {
-                        info.Depth = -107;
+                        info.ErrorCode = -107;
                         return info;
                     }
                     if (System.BitConverter.IsLittleEndian)
@@ -119,7 +119,7 @@ internal static class BitstreamParser
                     int compositionTime = System.BitConverter.ToInt32(header, 0);
                     if ((packetType == 0 || packetType == 1) && (dataSize < 5 || (dataSize - 5) > (stream.Length - stream.Position)))
                     {
-                        info.Depth = -108;
+                        info.ErrorCode = -108;
                         return info;
                     }
                     if (packetType == 0)
@@ -127,20 +127,20 @@ internal static class BitstreamParser
                         byte[] body = new byte[dataSize - 5];
                         if (stream.Read(body, 0, body.Length) != body.Length)
                         {
-                            info.Depth = -108;
+                            info.ErrorCode = -108;
                             return info;
                         }
                         if (codecId == 7)
                         {
                             AudioFrame frame = new AudioFrame();
-                            frame.Quality = 7;
+                            frame.CodecId = 7;
                             info = frame;
                             NalParameterParser.ParseParameterSets(frame, body);
                         }
                         else if (codecId == 12)
                         {
                             MediaTrackInfo track = new MediaTrackInfo();
-                            track.Quality = 12;
+                            track.CodecId = 12;
                             info = track;
                             FrameHeaderParser.DecodeFrame(track, body);
                         }
@@ -150,20 +150,20 @@ internal static class BitstreamParser
                         byte[] units = new byte[dataSize - 5];
                         if (stream.Read(units, 0, units.Length) != units.Length)
                         {
-                            info.Depth = -108;
+                            info.ErrorCode = -108;
                             return info;
                         }
                         if (codecId == 7)
                         {
                             AudioFrame frame = new AudioFrame();
-                            frame.Quality = 7;
+                            frame.CodecId = 7;
                             info = frame;
                             NalParameterParser.ParseLengthPrefixedUnits(frame, units);
                         }
                         else if (codecId == 12)
                         {
                             MediaTrackInfo track = new MediaTrackInfo();
-                            track.Quality = 12;
+                            track.CodecId = 12;
                             info = track;
                             FrameHeaderParser.DecodeFrame(track, units);
                         }

@@ -1324,13 +1324,13 @@ sealed class FlvWriter
             int videoSPS_Height = 0;
             int videoSPS_Rotation = 0;
             MediaInfoBase sviEx = BitstreamParser.ParsePacket(tagInput.Payload);
-            if (sviEx != null && sviEx.Enabled == true)
+            if (sviEx != null && sviEx.IsValid == true)
             {
                 videoSPS_Width = sviEx.Width;
                 videoSPS_Height = sviEx.Height;
-                // The rotation value is read from AverageBitrate. It is only passed out, and
+                // The rotation value is read from FrameRate. It is only passed out, and
                 // callers here ignore it.
-                videoSPS_Rotation = sviEx.AverageBitrate;
+                videoSPS_Rotation = sviEx.FrameRate;
             }
             if (videoSPS_Width > 0 && videoSPS_Height > 0)
             {

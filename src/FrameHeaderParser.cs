@@ -10,23 +10,23 @@ static class FrameHeaderParser
             var status = ParsePacket(data, data.Length, track.Media, ref track.Index, ref track.Offset, 0, 1);
             if (status < 0)
             {
-                track.Depth = status;
+                track.ErrorCode = status;
             }
         }
         catch
         {
-            track.Depth = -500;
+            track.ErrorCode = -500;
         }
 
         if (track.Media.Entries.IsEnabled)
         {
-            track.Enabled = true;
+            track.IsValid = true;
         }
         else
         {
             if (track.Media.Entries.Revision < 0)
             {
-                track.Depth = track.Media.Entries.Revision;
+                track.ErrorCode = track.Media.Entries.Revision;
             }
         }
     }

@@ -1,14 +1,14 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// What a video sequence header gives: Quality names the codec (7 = H.264, 12 = H.265), Depth
-/// holds the parser's negative error code, Enabled is set once a parameter set parsed cleanly.
+/// What a video sequence header gives: CodecId names the codec (7 = H.264, 12 = H.265), ErrorCode
+/// holds the parser's negative error code, IsValid is set once a parameter set parsed cleanly.
 /// </summary>
 internal class MediaInfoBase
 {
-    internal int Quality;
-    internal int Depth;
-    internal bool Enabled;
+    internal int CodecId;
+    internal int ErrorCode;
+    internal bool IsValid;
 
     internal virtual int Width
     {
@@ -23,7 +23,7 @@ internal class MediaInfoBase
     /// <summary>
     /// The frame rate: the only rate a sequence header carries.
     /// </summary>
-    internal virtual int AverageBitrate
+    internal virtual int FrameRate
     {
         get { return 0; }
     }
@@ -32,12 +32,12 @@ internal class MediaInfoBase
     {
         return new Dictionary<string, object>()
         {
-            {"Quality", this.Quality},
-            {"Depth", this.Depth},
-            {"Enabled", this.Enabled},
+            {"Quality", this.CodecId},
+            {"Depth", this.ErrorCode},
+            {"Enabled", this.IsValid},
             {"Width", this.Width},
             {"Height", this.Height},
-            {"AverageBitrate", this.AverageBitrate}
+            {"AverageBitrate", this.FrameRate}
         };
     }
 }
@@ -62,7 +62,7 @@ internal sealed class AudioFrame : MediaInfoBase
     /// <summary>
     /// A frame takes two ticks, so the rate is TimeScale / (2 * NumUnitsInTick); 0 without timing.
     /// </summary>
-    internal override int AverageBitrate
+    internal override int FrameRate
     {
         get
         {
@@ -115,7 +115,7 @@ internal sealed class MediaTrackInfo : MediaInfoBase
     /// FrameHeaderParser stores the tick length in Meta.TimeScale and the time scale in
     /// Meta.UnitsInTick; the rate is the second over the first, 0 without timing.
     /// </summary>
-    internal override int AverageBitrate
+    internal override int FrameRate
     {
         get
         {

@@ -12,7 +12,7 @@ internal static class NalParameterParser {
 				var bitPosition = 0;
 				// The record must start with configuration version 1; anything else is rejected
 				// before any field is read.
-				if (ReadBits(8, data, ref bitPosition) != 1) { frame.Depth = -1401; return; }
+				if (ReadBits(8, data, ref bitPosition) != 1) { frame.ErrorCode = -1401; return; }
 				bitPosition += 8; // uint8 avcProfileIndication
 				bitPosition += 8; // uint8 profile_compatibility
 				bitPosition += 8; // uint8 AVCLevelIndication
@@ -24,12 +24,12 @@ internal static class NalParameterParser {
 				var spsCount = ReadBits(5, data, ref bitPosition);
 				// At least one sequence parameter set is required; without it there is nothing to
 				// decode frame size or profile from.
-				if (spsCount <= 0) { frame.Depth = -1402; return; }
+				if (spsCount <= 0) { frame.ErrorCode = -1402; return; }
 				int index, length; TagBuffer unit; byte[] payload;
 				for (index = 0; index < spsCount; index++) {
 					var skipTrailingZeros = 1;
 					length = ReadBits(16, data, ref bitPosition);
-					if (length <= 0) { frame.Depth = -1403; return; }
+					if (length <= 0) { frame.ErrorCode = -1403; return; }
 					payload = new byte[length];
 					// Units are byte-aligned here, so bitPosition / 8 is the byte offset. A length
 					// that runs past the end of data throws, and the catch turns that into -500.
@@ -42,7 +42,7 @@ internal static class NalParameterParser {
 					RemoveEmulationPrevention(ref unit);
 					unit.PayloadLength = GetPayloadBitLength(ref unit, skipTrailingZeros);
 					unit.Handler = new BitReader2(unit.Payload, unit.PayloadLength);
-					if (ParseNalHeader(ref unit) < 0) { frame.Depth = -1404; return; }
+					if (ParseNalHeader(ref unit) < 0) { frame.ErrorCode = -1404; return; }
 					units.Add(unit);
 				}
 				var ppsCount = ReadBits(8, data, ref bitPosition);
@@ -82,12 +82,12 @@ internal static class NalParameterParser {
 					}
 				}
 			}
-		} catch { frame.Depth = -500; }
+		} catch { frame.ErrorCode = -500; }
 
 		// A parse error that was recorded is reported only when no sequence parameter set
 		// succeeded.
-		if (frame.Metadata.SequenceInfo.IsParsed) { frame.Enabled = true; return; }
-		if (frame.Metadata.SequenceInfo.ParseError < 0) { frame.Depth = frame.Metadata.SequenceInfo.ParseError; }
+		if (frame.Metadata.SequenceInfo.IsParsed) { frame.IsValid = true; return; }
+		if (frame.Metadata.SequenceInfo.ParseError < 0) { frame.ErrorCode = frame.Metadata.SequenceInfo.ParseError; }
 	}
 	/// <summary>
 	/// Reads units that each carry a 4-byte big-endian length prefix. The loop index only bounds
@@ -102,7 +102,7 @@ internal static class NalParameterParser {
 					if ((bitPosition / 8 + 4) >= data.Length) { break; }
 					var skipTrailingZeros = 1;
 					length = ReadBits(32, data, ref bitPosition);
-					if (length <= 0) { frame.Depth = -1403; return; }
+					if (length <= 0) { frame.ErrorCode = -1403; return; }
 					var payload = new byte[length];
 					Array.Copy(data, bitPosition / 8, payload, 0, payload.Length);
 					bitPosition += length * 8;
@@ -128,9 +128,9 @@ internal static class NalParameterParser {
 					}
 				}
 			}
-		} catch { frame.Depth = -500; }
-		if (frame.Metadata.SequenceInfo.IsParsed) { frame.Enabled = true; return; }
-		if (frame.Metadata.SequenceInfo.ParseError < 0) { frame.Depth = frame.Metadata.SequenceInfo.ParseError; }
+		} catch { frame.ErrorCode = -500; }
+		if (frame.Metadata.SequenceInfo.IsParsed) { frame.IsValid = true; return; }
+		if (frame.Metadata.SequenceInfo.ParseError < 0) { frame.ErrorCode = frame.Metadata.SequenceInfo.ParseError; }
 	}
 	/// <summary>
 	/// Decodes a sequence parameter set into sps. Returns 0 on success or a negative code that
