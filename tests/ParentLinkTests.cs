@@ -7,7 +7,7 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
-// The link with the parent program (GAPS §6): the test process plays the parent, as the stand-in
+// The link with the parent program: the test process plays the parent, as the stand-in
 // stubs/ParentProgram does, through the program's own Tracer; the program runs under mono from its start.
 public class ParentLinkTests
 {

@@ -6,7 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using Xunit;
 
-/// <summary>Recording jobs (GAPS.md §4), each run from the program's start against the stand-in server.</summary>
+/// <summary>Recording jobs, each run from the program's start against the stand-in server.</summary>
 public class RecordingTests
 {
     internal sealed class Tag
@@ -188,7 +188,7 @@ public class RecordingTests
         }
     }
 
-    /// <summary>Later segments all take the hidden format's one name (GAPS.md §1), beside the output.</summary>
+    /// <summary>Later segments all take the hidden format's one name, beside the output.</summary>
     static List<Tag> AssertTwoSegments(string dir)
     {
         Assert.Equal(new[] { "-1150861804", "rec.flv" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
