@@ -451,7 +451,7 @@ sealed class FlvWriter
             {
                 if (tagInput.Kind == ItemKind.Script)
                 {
-                    this.fillUploadHistory();
+                    this.drainBufferedTags();
                 }
             }
 
@@ -551,7 +551,7 @@ sealed class FlvWriter
                                 catch { }
                                 try
                                 {
-                                    this.wrtTag(ref this.metadataTag);
+                                    this.alignAndBufferTag(ref this.metadataTag);
                                     this.SetTagWritten(true);
                                 }
                                 catch
@@ -563,7 +563,7 @@ sealed class FlvWriter
                             for (k = 0; k < this.startupTags.Count; k++)
                             {
                                 RecordHeader _this_tagInfo = this.startupTags[k];
-                                this.wrtTag(ref _this_tagInfo);
+                                this.alignAndBufferTag(ref _this_tagInfo);
                                 if (_this_tagInfo.Kind == ItemKind.Audio && (_this_tagInfo.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
                                 {
                                     this.SetKeyFrameWritten(true);
@@ -583,7 +583,7 @@ sealed class FlvWriter
                                 this.startupTags.Add(tagInput);
                                 try
                                 {
-                                    this.wrtTag(ref this.metadataTag);
+                                    this.alignAndBufferTag(ref this.metadataTag);
                                     this.SetTagWritten(true);
                                 }
                                 catch
@@ -593,7 +593,7 @@ sealed class FlvWriter
                                 for (l = 0; l < this.startupTags.Count; l++)
                                 {
                                     RecordHeader _this_tagInfo2 = this.startupTags[l];
-                                    this.wrtTag(ref _this_tagInfo2);
+                                    this.alignAndBufferTag(ref _this_tagInfo2);
                                     if (_this_tagInfo2.Kind == ItemKind.Audio && (_this_tagInfo2.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
                                     {
                                         this.SetKeyFrameWritten(true);
@@ -612,8 +612,8 @@ sealed class FlvWriter
                     return;
                 }
             }
-            // After the start phase every tag goes straight to wrtTag. A video sequence header
-            // here refreshes the stored width and height.
+            // After the start phase every tag goes straight to alignAndBufferTag. A video sequence
+            // header here refreshes the stored width and height.
             if (tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
             {
                 this.SetKeyFrameWritten(true);
@@ -641,7 +641,7 @@ sealed class FlvWriter
                 }
                 catch { }
             }
-            this.wrtTag(ref tagInput);
+            this.alignAndBufferTag(ref tagInput);
         }
     }
     #endregion
@@ -658,7 +658,7 @@ sealed class FlvWriter
             for (int k = 0; k < this.startupTags.Count; k++)
             {
                 RecordHeader _this_tagInfo2 = this.startupTags[k];
-                this.wrtTag(ref _this_tagInfo2);
+                this.alignAndBufferTag(ref _this_tagInfo2);
                 if (_this_tagInfo2.Kind == ItemKind.Audio && (_this_tagInfo2.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
                 {
                     this.SetKeyFrameWritten(true);
@@ -666,8 +666,8 @@ sealed class FlvWriter
             }
             this.startupTags.Clear();
         }
-        this.fillUploadHistory();
-        this.wrtTagVideo1stKeyFrameAndHeader();
+        this.drainBufferedTags();
+        this.drainPreviewTags();
         this.stream.Flush();
     }
     #endregion
@@ -682,12 +682,12 @@ sealed class FlvWriter
         bool _rg = true;
         if (this.GetClosed() != _rg)
         {
-            this.fillUploadHistory();
+            this.drainBufferedTags();
             RecordHeader headerAudioTag = new RecordHeader() { Payload = new byte[4] };
-            this.wrtTag_historyPreview(ref headerAudioTag, false);
+            this.addToPreview(ref headerAudioTag, false);
             try
             {
-                this.wrtMetadataTag();
+                this.rewriteMetadataTag();
             }
             catch { }
         }
@@ -721,7 +721,7 @@ sealed class FlvWriter
     /// file offset recorded when it was written, which works only if the new bytes keep the same
     /// length.
     /// </summary>
-    private void wrtMetadataTag()
+    private void rewriteMetadataTag()
     {
         if (this.metadataTag.Payload != null && this.metadataTag.Payload.Length != 0)
         {
@@ -815,7 +815,7 @@ sealed class FlvWriter
     /// Before the first audio frame, the cached audio sequence header is written again with a
     /// matching timestamp, so players get the codec config first.
     /// </summary>
-    private void wrtTag(ref RecordHeader tagInput)
+    private void alignAndBufferTag(ref RecordHeader tagInput)
     {
         if (this.GetAudioEnabled() == true)
         {
@@ -850,17 +850,17 @@ sealed class FlvWriter
                 byte[] headerData = this.audioHeaderTag.Serialize();
                 Array.Copy(headerData, 0, this.audioHeaderTag.Payload, 0, headerData.Length);
                 this.SetKeyFrameWritten(true);
-                this.writeTag(ref this.audioHeaderTag);
+                this.bufferTag(ref this.audioHeaderTag);
             }
         }
-        this.alignTS(ref tagInput);
-        this.writeTag(ref tagInput);
+        this.alignTimestamp(ref tagInput);
+        this.bufferTag(ref tagInput);
     }
     /// <summary>
     /// Gives script tags and sequence headers the current stream time. It records the first and
     /// latest media timestamps, and in relative mode shifts media frames so the first one is 0.
     /// </summary>
-    private void alignTS(ref RecordHeader tagInput)
+    private void alignTimestamp(ref RecordHeader tagInput)
     {
         if (tagInput.Kind == ItemKind.Script || ((tagInput.Kind == ItemKind.Audio || tagInput.Kind == ItemKind.Video) && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader))
         {
@@ -945,7 +945,7 @@ sealed class FlvWriter
     /// <summary>
     /// Drains the whole buffered window through the preview stage, in comparer order.
     /// </summary>
-    private void fillUploadHistory()
+    private void drainBufferedTags()
     {
         if (this.GetBufferingEnabled() == true && this.GetBufferSize() > 0 && this.uploadHistory.Count > 0)
         {
@@ -953,7 +953,7 @@ sealed class FlvWriter
             foreach (RecordHeader keyUpload in keysUpload)
             {
                 RecordHeader _keyUpload = keyUpload;
-                this.wrtTag_historyPreview(ref _keyUpload, true);
+                this.addToPreview(ref _keyUpload, true);
             }
             this.uploadHistory.Clear();
         }
@@ -963,7 +963,7 @@ sealed class FlvWriter
     /// passed. A script tag that drops out takes the timestamp of the next media frame, and the
     /// sequence headers directly after it are moved to that timestamp as well.
     /// </summary>
-    private void writeTag(ref RecordHeader tagInput)
+    private void bufferTag(ref RecordHeader tagInput)
     {
         if (this.GetBufferingEnabled() == true && this.GetBufferSize() > 0)
         {
@@ -1067,21 +1067,21 @@ sealed class FlvWriter
                         }
                     }
                 }
-                this.wrtTag_historyPreview(ref dropTag, false);
+                this.addToPreview(ref dropTag, false);
             }
         }
         else
         {
-            this.wrtTag_historyPreview(ref tagInput, false);
+            this.addToPreview(ref tagInput, false);
         }
     }
-    private void wrtTagVideo1stKeyFrameAndHeader()
+    private void drainPreviewTags()
     {
         RecordHeader[] keysUploadPreview = (from k in this.previewTags.Values select k).ToArray<RecordHeader>();
         foreach (RecordHeader keyUploadPreview in keysUploadPreview)
         {
             RecordHeader _keyUploadPreview = keyUploadPreview;
-            this.wrtTag_history(ref _keyUploadPreview, true);
+            this.writeTagToStream(ref _keyUploadPreview, true);
         }
         this.previewTags.Clear();
     }
@@ -1089,7 +1089,7 @@ sealed class FlvWriter
     /// True when an audio frame lies within 100 ms after nearTimestamp among the preview tags. A
     /// preview earlier than nearTimestamp wraps to a large unsigned value and ends the scan.
     /// </summary>
-    private bool findHasKeyFrame(uint nearTimestamp)
+    private bool hasAudioFrameNear(uint nearTimestamp)
     {
         bool result = false;
         if (this.previewTags.Count > 0)
@@ -1117,19 +1117,19 @@ sealed class FlvWriter
     /// A 4-byte payload is the end marker. It flushes all previews before being written itself.
     /// Other tags enter a FIFO of previewLimit tags.
     /// </summary>
-    private void wrtTag_historyPreview(ref RecordHeader tagInput, bool defaultUploadedValue)
+    private void addToPreview(ref RecordHeader tagInput, bool defaultUploadedValue)
     {
         bool _rh = true;
         if (this.GetClosed() != _rh)
         {
             if (tagInput.Payload.Length == 4 && defaultUploadedValue != true)
             {
-                fillUploadHistory();
+                drainBufferedTags();
             }
             if (tagInput.Payload.Length == 4)
             {
-                this.wrtTagVideo1stKeyFrameAndHeader();
-                this.wrtTag_history(ref tagInput, true);
+                this.drainPreviewTags();
+                this.writeTagToStream(ref tagInput, true);
                 return;
             }
             if (tagInput.Payload.Length > 4)
@@ -1145,7 +1145,7 @@ sealed class FlvWriter
                     break;
                 }
                 this.previewTags.RemoveAt(0);
-                this.wrtTag_history(ref dropTag, false);
+                this.writeTagToStream(ref dropTag, false);
             }
         }
     }
@@ -1154,7 +1154,7 @@ sealed class FlvWriter
     /// sync rules pass, and each drop records its counter, timestamp and reason. Once those rules
     /// pass, timestamps are rebased on the first accepted video key frame.
     /// </summary>
-    private void wrtTag_history(ref RecordHeader tagInput, bool defaultUploadedValue = false)
+    private void writeTagToStream(ref RecordHeader tagInput, bool defaultUploadedValue = false)
     {
         if (this.GetClosed() != true)
         {
@@ -1184,7 +1184,7 @@ sealed class FlvWriter
                             }
                             return;
                         }
-                        if (audioFrameCount == 0 && !findHasKeyFrame(tagInput.Timestamp))
+                        if (audioFrameCount == 0 && !hasAudioFrameNear(tagInput.Timestamp))
                         {
                             this.SetSyncCounter(this.GetSyncCounter() + 1);
                             this.SetSyncTimestamp(tagInput.Timestamp);
@@ -1269,7 +1269,7 @@ sealed class FlvWriter
             {
                 try
                 {
-                    this.wrtMetadataTag();
+                    this.rewriteMetadataTag();
                 }
                 catch { }
                 this.SetClosed(true);
