@@ -49,26 +49,25 @@ sealed class FlvWriter
     /// <summary>
     /// Ordered by DescriptorComparer; a second tag that compares equal would make Add throw.
     /// </summary>
-    SortedList<RecordHeader, uint> uploadHistory = new SortedList<RecordHeader, uint>(new DescriptorComparer());
+    SortedList<RecordHeader, uint> bufferedTags = new SortedList<RecordHeader, uint>(new DescriptorComparer());
     SyncFlags syncFlags;
     /// <summary>
     /// Upper bound on the preview window and on the count of startup tags held before they are
     /// flushed anyway.
     /// </summary>
     int previewLimit = 36;
-    RecordHeader emptyTag;
     int previewIndex = 0;
     SortedList<int, RecordHeader> previewTags = new SortedList<int, RecordHeader>();
     #region Constructor
     /// <summary>
     /// A buffer size of zero or less falls back to 120 entries.
     /// </summary>
-    internal FlvWriter(Stream inputStream, bool isLocal, bool isHttpLive, int previewMergeDurationInSec)
+    internal FlvWriter(Stream output, bool useRelativeTimestamps, bool bufferingEnabled, int bufferSize)
     {
-        this.stream = inputStream;
-        this.SetUseRelativeTimestamps(isLocal);
-        this.SetBufferingEnabled(isHttpLive);
-        this.SetBufferSize(previewMergeDurationInSec);
+        this.stream = output;
+        this.SetUseRelativeTimestamps(useRelativeTimestamps);
+        this.SetBufferingEnabled(bufferingEnabled);
+        this.SetBufferSize(bufferSize);
         if (this.GetBufferSize() <= 0)
         {
             this.SetBufferSize(120);
@@ -947,15 +946,15 @@ sealed class FlvWriter
     /// </summary>
     private void drainBufferedTags()
     {
-        if (this.GetBufferingEnabled() == true && this.GetBufferSize() > 0 && this.uploadHistory.Count > 0)
+        if (this.GetBufferingEnabled() == true && this.GetBufferSize() > 0 && this.bufferedTags.Count > 0)
         {
-            RecordHeader[] keysUpload = (from k in this.uploadHistory.Keys select k).ToArray<RecordHeader>();
+            RecordHeader[] keysUpload = (from k in this.bufferedTags.Keys select k).ToArray<RecordHeader>();
             foreach (RecordHeader keyUpload in keysUpload)
             {
                 RecordHeader _keyUpload = keyUpload;
                 this.addToPreview(ref _keyUpload, true);
             }
-            this.uploadHistory.Clear();
+            this.bufferedTags.Clear();
         }
     }
     /// <summary>
@@ -969,23 +968,23 @@ sealed class FlvWriter
         {
             if (tagInput.Payload.Length > 4)
             {
-                this.uploadHistory.Add(tagInput, tagInput.Timestamp);
+                this.bufferedTags.Add(tagInput, tagInput.Timestamp);
             }
-            if (this.uploadHistory.Count > this.GetBufferSize())
+            if (this.bufferedTags.Count > this.GetBufferSize())
             {
                 uint droppedTimestamp;
-                RecordHeader dropTag = this.emptyTag;
-                foreach (RecordHeader key in uploadHistory.Keys)
+                RecordHeader dropTag = new RecordHeader();
+                foreach (RecordHeader key in bufferedTags.Keys)
                 {
                     dropTag = key;
                     break;
                 }
-                this.uploadHistory.RemoveAt(0);
+                this.bufferedTags.RemoveAt(0);
                 if (dropTag.Kind == ItemKind.Script)
                 {
                     droppedTimestamp = 0;
                     bool findNextTimestamp = false;
-                    foreach (RecordHeader key in uploadHistory.Keys)
+                    foreach (RecordHeader key in bufferedTags.Keys)
                     {
                         if (key.Kind == ItemKind.Video || key.Kind == ItemKind.Audio)
                         {
@@ -1013,7 +1012,7 @@ sealed class FlvWriter
                             }
                         }
                         List<RecordHeader> tmp = new List<RecordHeader>();
-                        foreach (RecordHeader key in uploadHistory.Keys)
+                        foreach (RecordHeader key in bufferedTags.Keys)
                         {
                             if (key.Kind != ItemKind.Script && ((key.Kind != ItemKind.Video && key.Kind != ItemKind.Audio) || (key.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader))
                             {
@@ -1035,9 +1034,9 @@ sealed class FlvWriter
                                     // Changing Timestamp may change the key's sort position, so
                                     // Remove can miss it. The entry is then found by Sequence, and
                                     // it is an error if it is not there.
-                                    if (!this.uploadHistory.Remove(key))
+                                    if (!this.bufferedTags.Remove(key))
                                     {
-                                        foreach (RecordHeader key2 in uploadHistory.Keys)
+                                        foreach (RecordHeader key2 in bufferedTags.Keys)
                                         {
                                             if (key2.Sequence == key.Sequence)
                                             {
@@ -1048,7 +1047,7 @@ sealed class FlvWriter
                                         }
                                         if (removeIndex >= 0)
                                         {
-                                            uploadHistory.RemoveAt(removeIndex);
+                                            bufferedTags.RemoveAt(removeIndex);
                                         }
                                         else
                                         {
@@ -1060,7 +1059,7 @@ sealed class FlvWriter
                                     _key.UpdatePayloadHeader();
                                     if (_key.Payload.Length > 4)
                                     {
-                                        this.uploadHistory.Add(_key, _key.Timestamp);
+                                        this.bufferedTags.Add(_key, _key.Timestamp);
                                     }
                                 }
                             }
@@ -1138,7 +1137,7 @@ sealed class FlvWriter
             }
             if (this.previewTags.Count > this.previewLimit)
             {
-                RecordHeader dropTag = this.emptyTag;
+                RecordHeader dropTag = new RecordHeader();
                 foreach (RecordHeader key in previewTags.Values)
                 {
                     dropTag = key;
