@@ -473,12 +473,12 @@ sealed class FlvWriter
                     {
                         if ((tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader) || (tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader && (this.videoHeaderTag.Payload != null && this.videoHeaderTag.Payload.Length != 0)))
                         {
-                            RecordHeader tagVideo2 = tagInput;
+                            RecordHeader videoHeader = tagInput;
                             // Puts the cached video sequence header ahead of the frame so the
                             // decoder configuration comes first.
                             if (tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader && (this.videoHeaderTag.Payload != null && this.videoHeaderTag.Payload.Length != 0))
                             {
-                                tagVideo2 = this.videoHeaderTag;
+                                videoHeader = this.videoHeaderTag;
                                 this.startupTags.Add(this.videoHeaderTag);
                             }
                             this.startupTags.Add(tagInput);
@@ -488,25 +488,25 @@ sealed class FlvWriter
                             {
                                 try
                                 {
-                                    int video_width = -1;
-                                    int video_height = -1;
+                                    int videoWidth = -1;
+                                    int videoHeight = -1;
                                     int rotation = -1;
-                                    this.getVideoSize(ref tagVideo2, out video_width, out video_height, out rotation);
-                                    if (video_width > 0 && video_height > 0)
+                                    this.getVideoSize(ref videoHeader, out videoWidth, out videoHeight, out rotation);
+                                    if (videoWidth > 0 && videoHeight > 0)
                                     {
                                         int oldVideoWidth = this.GetWidth();
                                         int oldVideoHeight = this.GetHeight();
-                                        this.SetWidth(video_width);
-                                        this.SetHeight(video_height);
+                                        this.SetWidth(videoWidth);
+                                        this.SetHeight(videoHeight);
                                         if (oldVideoWidth <= 0 && oldVideoHeight <= 0)
                                         {
                                             this.SetMetadataNeedsUpdate(false);
                                         }
                                         // Rounds dimensions down to a multiple of 10 for the
                                         // metadata. For example, 1366x768 becomes 1360x760.
-                                        int meta_width = video_width / 10 * 10;
-                                        int meta_height = video_height / 10 * 10;
-                                        this.updateMetadata(ref this.metadataTag, new Dictionary<string, object>() { { ResourceStrings.GetString(-1150866629), meta_width }, { ResourceStrings.GetString(-1150867249), meta_height }, { ResourceStrings.GetString(-1150867246), meta_width }, { ResourceStrings.GetString(-1150867217), meta_height } });
+                                        int metaWidth = videoWidth / 10 * 10;
+                                        int metaHeight = videoHeight / 10 * 10;
+                                        this.updateMetadata(ref this.metadataTag, new Dictionary<string, object>() { { ResourceStrings.GetString(-1150866629), metaWidth }, { ResourceStrings.GetString(-1150867249), metaHeight }, { ResourceStrings.GetString(-1150867246), metaWidth }, { ResourceStrings.GetString(-1150867217), metaHeight } });
                                     }
                                 }
                                 catch { }
@@ -561,9 +561,9 @@ sealed class FlvWriter
                             else { this.SetTagWritten(false); }
                             for (k = 0; k < this.startupTags.Count; k++)
                             {
-                                RecordHeader _this_tagInfo = this.startupTags[k];
-                                this.alignAndBufferTag(ref _this_tagInfo);
-                                if (_this_tagInfo.Kind == ItemKind.Audio && (_this_tagInfo.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+                                RecordHeader heldTag = this.startupTags[k];
+                                this.alignAndBufferTag(ref heldTag);
+                                if (heldTag.Kind == ItemKind.Audio && (heldTag.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
                                 {
                                     this.SetKeyFrameWritten(true);
                                 }
@@ -591,9 +591,9 @@ sealed class FlvWriter
                                 }
                                 for (l = 0; l < this.startupTags.Count; l++)
                                 {
-                                    RecordHeader _this_tagInfo2 = this.startupTags[l];
-                                    this.alignAndBufferTag(ref _this_tagInfo2);
-                                    if (_this_tagInfo2.Kind == ItemKind.Audio && (_this_tagInfo2.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+                                    RecordHeader heldTag = this.startupTags[l];
+                                    this.alignAndBufferTag(ref heldTag);
+                                    if (heldTag.Kind == ItemKind.Audio && (heldTag.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
                                     {
                                         this.SetKeyFrameWritten(true);
                                     }
@@ -622,16 +622,16 @@ sealed class FlvWriter
                 this.SetFinished(true);
                 try
                 {
-                    int video_width2 = -1;
-                    int video_height2 = -1;
+                    int videoWidth = -1;
+                    int videoHeight = -1;
                     int rotation = -1;
-                    this.getVideoSize(ref tagInput, out video_width2, out video_height2, out rotation);
-                    if (video_width2 > 0 && video_height2 > 0)
+                    this.getVideoSize(ref tagInput, out videoWidth, out videoHeight, out rotation);
+                    if (videoWidth > 0 && videoHeight > 0)
                     {
                         int oldVideoWidth = this.GetWidth();
                         int oldVideoHeight = this.GetHeight();
-                        this.SetWidth(video_width2);
-                        this.SetHeight(video_height2);
+                        this.SetWidth(videoWidth);
+                        this.SetHeight(videoHeight);
                         if (oldVideoWidth <= 0 && oldVideoHeight <= 0)
                         {
                             this.SetMetadataNeedsUpdate(false);
@@ -656,9 +656,9 @@ sealed class FlvWriter
         {
             for (int k = 0; k < this.startupTags.Count; k++)
             {
-                RecordHeader _this_tagInfo2 = this.startupTags[k];
-                this.alignAndBufferTag(ref _this_tagInfo2);
-                if (_this_tagInfo2.Kind == ItemKind.Audio && (_this_tagInfo2.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+                RecordHeader heldTag = this.startupTags[k];
+                this.alignAndBufferTag(ref heldTag);
+                if (heldTag.Kind == ItemKind.Audio && (heldTag.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
                 {
                     this.SetKeyFrameWritten(true);
                 }
