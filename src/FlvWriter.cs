@@ -705,11 +705,11 @@ sealed class FlvWriter
         {
             return;
         }
-        long position_old = this.stream.Position;
+        long oldPosition = this.stream.Position;
         this.headerData[4] |= 4;
         this.stream.Position = 0;
         this.stream.Write(this.headerData, 0, 9);
-        this.stream.Position = position_old;
+        this.stream.Position = oldPosition;
         this.stream.Flush();
         this.SetAudioEnabled((this.headerData[4] & 4) == 4);
     }
@@ -724,23 +724,23 @@ sealed class FlvWriter
     {
         if (this.metadataTag.Payload != null && this.metadataTag.Payload.Length != 0)
         {
-            Dictionary<string, object>  metaMapNewData = new Dictionary<string, object>();
+            Dictionary<string, object> newValues = new Dictionary<string, object>();
             // The result is rounded to 3 places and then to 1. For example, timestamps 500 and
             // 12840 give 12.34, stored as 12.3.
             double duration = Math.Round((NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u)) / 1000.0, 3);
             if (duration >= 0)
             {
-                metaMapNewData[ResourceStrings.GetString(-1150866663)] = Math.Round(duration, 1);
+                newValues[ResourceStrings.GetString(-1150866663)] = Math.Round(duration, 1);
             }
             long fileSize = this.stream.Length;
             if (fileSize >= 0)
             {
-                metaMapNewData[ResourceStrings.GetString(-1150866646)] = fileSize;
+                newValues[ResourceStrings.GetString(-1150866646)] = fileSize;
             }
-            if (metaMapNewData.Count > 0)
+            if (newValues.Count > 0)
             {
-                int rs = this.updateMetadata(ref this.metadataTag, metaMapNewData);
-                if (rs > 0)
+                int changedCount = this.updateMetadata(ref this.metadataTag, newValues);
+                if (changedCount > 0)
                 {
                     this.stream.Position = this.metadataTag.Position;
                     this.stream.Write(this.metadataTag.Payload, 0, this.metadataTag.Payload.Length);
@@ -764,26 +764,26 @@ sealed class FlvWriter
             {
                 // The payload starts with 4 bytes of previous tag size and an 11-byte tag header,
                 // so the body is at offset 15.
-                byte[] tagData_Metadata = new byte[tagInput.Payload.Length -  4 - 11];
-                Array.Copy(tagInput.Payload, 15, tagData_Metadata, 0, tagData_Metadata.Length);
-                AmfDocument jsMeta_Old = AmfDocument.Parse(tagData_Metadata);
-                if (jsMeta_Old != null && jsMeta_Old.GetName() != null && jsMeta_Old.GetName().Text == ResourceStrings.GetString(-1150867205) && jsMeta_Old.GetProperties() != null && jsMeta_Old.GetProperties().Count > 0)
+                byte[] body = new byte[tagInput.Payload.Length - 4 - 11];
+                Array.Copy(tagInput.Payload, 15, body, 0, body.Length);
+                AmfDocument document = AmfDocument.Parse(body);
+                if (document != null && document.GetName() != null && document.GetName().Text == ResourceStrings.GetString(-1150867205) && document.GetProperties() != null && document.GetProperties().Count > 0)
                 {
-                    foreach (string keyN in meta.Keys)
+                    foreach (string key in meta.Keys)
                     {
                         try
                         {
-                            if (jsMeta_Old.GetProperties().ContainsKey(keyN))
+                            if (document.GetProperties().ContainsKey(key))
                             {
-                                ValueKind vType = jsMeta_Old.GetProperties()[keyN].Kind;
-                                if (vType == ValueKind.Number)
+                                ValueKind kind = document.GetProperties()[key].Kind;
+                                if (kind == ValueKind.Number)
                                 {
-                                    ((NumberValue)jsMeta_Old.GetProperties()[keyN]).Number = Math.Round(NumberConverter.Convert(meta[keyN], 0d), 3);
+                                    ((NumberValue)document.GetProperties()[key]).Number = Math.Round(NumberConverter.Convert(meta[key], 0d), 3);
                                     result++;
                                 }
-                                else if (vType == ValueKind.String)
+                                else if (kind == ValueKind.String)
                                 {
-                                    ((StringValue2)jsMeta_Old.GetProperties()[keyN]).Text = NumberConverter.Convert(meta[keyN], (string)null);
+                                    ((StringValue2)document.GetProperties()[key]).Text = NumberConverter.Convert(meta[key], (string)null);
                                     result++;
                                 }
                             }
@@ -792,17 +792,17 @@ sealed class FlvWriter
                     }
                     if (result > 0)
                     {
-                        byte[] rs = jsMeta_Old.ToBytes();
-                        if (rs.Length != 0)
+                        byte[] newBody = document.ToBytes();
+                        if (newBody.Length != 0)
                         {
                             // DataSize carries the body length that Serialize puts into the
                             // rebuilt tag header.
-                            tagInput.DataSize = rs.Length;
-                            byte[] lenRS = tagInput.Serialize();
-                            byte[] ts = new byte[lenRS.Length + rs.Length];
-                            Array.Copy(lenRS, 0, ts, 0, lenRS.Length);
-                            Array.Copy(rs, 0, ts, lenRS.Length, rs.Length);
-                            tagInput.Payload = ts;
+                            tagInput.DataSize = newBody.Length;
+                            byte[] header = tagInput.Serialize();
+                            byte[] payload = new byte[header.Length + newBody.Length];
+                            Array.Copy(header, 0, payload, 0, header.Length);
+                            Array.Copy(newBody, 0, payload, header.Length, newBody.Length);
+                            tagInput.Payload = payload;
                         }
                     }
                 }
@@ -846,8 +846,8 @@ sealed class FlvWriter
                 {
                     this.audioHeaderTag.Timestamp = tagInput.Timestamp;
                 }
-                byte[] headerData = this.audioHeaderTag.Serialize();
-                Array.Copy(headerData, 0, this.audioHeaderTag.Payload, 0, headerData.Length);
+                byte[] tagHeader = this.audioHeaderTag.Serialize();
+                Array.Copy(tagHeader, 0, this.audioHeaderTag.Payload, 0, tagHeader.Length);
                 this.SetKeyFrameWritten(true);
                 this.bufferTag(ref this.audioHeaderTag);
             }
@@ -901,8 +901,8 @@ sealed class FlvWriter
             {
                 tagInput.Timestamp = 0;
             }
-            byte[] tsData = tagInput.Serialize();
-            Array.Copy(tsData, 0, tagInput.Payload, 0, tsData.Length);
+            byte[] tagHeader = tagInput.Serialize();
+            Array.Copy(tagHeader, 0, tagInput.Payload, 0, tagHeader.Length);
         }
         if (this.GetFirstTimestamp() == null)
         {
@@ -924,18 +924,18 @@ sealed class FlvWriter
             {
                 if ((tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
                 {
-                    long ts = (long)tagInput.Timestamp - this.GetFirstTimestamp().Value;
+                    long relativeTimestamp = (long)tagInput.Timestamp - this.GetFirstTimestamp().Value;
                     // Frames more than 3 s before the first timestamp keep their raw offset.
                     // Frames between -3000 and 0 ms are clamped to 0.
-                    if (ts > -3000)
+                    if (relativeTimestamp > -3000)
                     {
-                        if (ts < 0)
+                        if (relativeTimestamp < 0)
                         {
-                            ts = 0;
+                            relativeTimestamp = 0;
                         }
-                        tagInput.Timestamp = NumberConverter.Convert(ts, 0u);
-                        byte[] tsData = tagInput.Serialize();
-                        Array.Copy(tsData, 0, tagInput.Payload, 0, tsData.Length);
+                        tagInput.Timestamp = NumberConverter.Convert(relativeTimestamp, 0u);
+                        byte[] tagHeader = tagInput.Serialize();
+                        Array.Copy(tagHeader, 0, tagInput.Payload, 0, tagHeader.Length);
                     }
                 }
             }
