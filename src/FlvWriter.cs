@@ -948,11 +948,11 @@ sealed class FlvWriter
     {
         if (this.GetBufferingEnabled() == true && this.GetBufferSize() > 0 && this.bufferedTags.Count > 0)
         {
-            RecordHeader[] keysUpload = (from k in this.bufferedTags.Keys select k).ToArray<RecordHeader>();
-            foreach (RecordHeader keyUpload in keysUpload)
+            RecordHeader[] tags = (from k in this.bufferedTags.Keys select k).ToArray<RecordHeader>();
+            foreach (RecordHeader tag in tags)
             {
-                RecordHeader _keyUpload = keyUpload;
-                this.addToPreview(ref _keyUpload, true);
+                RecordHeader current = tag;
+                this.addToPreview(ref current, true);
             }
             this.bufferedTags.Clear();
         }
@@ -983,20 +983,20 @@ sealed class FlvWriter
                 if (dropTag.Kind == ItemKind.Script)
                 {
                     droppedTimestamp = 0;
-                    bool findNextTimestamp = false;
+                    bool foundNextTimestamp = false;
                     foreach (RecordHeader key in bufferedTags.Keys)
                     {
                         if (key.Kind == ItemKind.Video || key.Kind == ItemKind.Audio)
                         {
                             if ((key.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
                             {
-                                findNextTimestamp = true;
+                                foundNextTimestamp = true;
                                 droppedTimestamp = key.Timestamp;
                                 break;
                             }
                         }
                     }
-                    if (findNextTimestamp)
+                    if (foundNextTimestamp)
                     {
                         if (dropTag.Timestamp != droppedTimestamp)
                         {
@@ -1011,7 +1011,7 @@ sealed class FlvWriter
                                 this.metadataTag.UpdatePayloadHeader();
                             }
                         }
-                        List<RecordHeader> tmp = new List<RecordHeader>();
+                        List<RecordHeader> tagsToMove = new List<RecordHeader>();
                         foreach (RecordHeader key in bufferedTags.Keys)
                         {
                             if (key.Kind != ItemKind.Script && ((key.Kind != ItemKind.Video && key.Kind != ItemKind.Audio) || (key.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader))
@@ -1020,30 +1020,30 @@ sealed class FlvWriter
                             }
                             if (key.Timestamp != droppedTimestamp)
                             {
-                                tmp.Add(key);
+                                tagsToMove.Add(key);
                             }
                         }
-                        if (tmp.Count > 0)
+                        if (tagsToMove.Count > 0)
                         {
-                            foreach (RecordHeader key in tmp)
+                            foreach (RecordHeader key in tagsToMove)
                             {
                                 if (key.Timestamp != droppedTimestamp)
                                 {
                                     int removeIndex = -1;
-                                    int _i = 0;
+                                    int index = 0;
                                     // Changing Timestamp may change the key's sort position, so
                                     // Remove can miss it. The entry is then found by Sequence, and
                                     // it is an error if it is not there.
                                     if (!this.bufferedTags.Remove(key))
                                     {
-                                        foreach (RecordHeader key2 in bufferedTags.Keys)
+                                        foreach (RecordHeader entry in bufferedTags.Keys)
                                         {
-                                            if (key2.Sequence == key.Sequence)
+                                            if (entry.Sequence == key.Sequence)
                                             {
-                                                removeIndex = _i;
+                                                removeIndex = index;
                                                 break;
                                             }
-                                            _i++;
+                                            index++;
                                         }
                                         if (removeIndex >= 0)
                                         {
@@ -1054,12 +1054,12 @@ sealed class FlvWriter
                                             throw new Exception(ResourceStrings.GetString(-1150867318));
                                         }
                                     }
-                                    RecordHeader _key = key;
-                                    _key.Timestamp = droppedTimestamp;
-                                    _key.UpdatePayloadHeader();
-                                    if (_key.Payload.Length > 4)
+                                    RecordHeader movedTag = key;
+                                    movedTag.Timestamp = droppedTimestamp;
+                                    movedTag.UpdatePayloadHeader();
+                                    if (movedTag.Payload.Length > 4)
                                     {
-                                        this.bufferedTags.Add(_key, _key.Timestamp);
+                                        this.bufferedTags.Add(movedTag, movedTag.Timestamp);
                                     }
                                 }
                             }
@@ -1076,11 +1076,11 @@ sealed class FlvWriter
     }
     private void drainPreviewTags()
     {
-        RecordHeader[] keysUploadPreview = (from k in this.previewTags.Values select k).ToArray<RecordHeader>();
-        foreach (RecordHeader keyUploadPreview in keysUploadPreview)
+        RecordHeader[] tags = (from k in this.previewTags.Values select k).ToArray<RecordHeader>();
+        foreach (RecordHeader tag in tags)
         {
-            RecordHeader _keyUploadPreview = keyUploadPreview;
-            this.writeTagToStream(ref _keyUploadPreview, true);
+            RecordHeader current = tag;
+            this.writeTagToStream(ref current, true);
         }
         this.previewTags.Clear();
     }
@@ -1093,16 +1093,16 @@ sealed class FlvWriter
         bool result = false;
         if (this.previewTags.Count > 0)
         {
-            RecordHeader[] tmp = (from k in this.previewTags.Values select k).ToArray<RecordHeader>();
-            for (int i = 0; i < tmp.Length; i++)
+            RecordHeader[] tags = (from k in this.previewTags.Values select k).ToArray<RecordHeader>();
+            for (int i = 0; i < tags.Length; i++)
             {
-                if ((tmp[i].Timestamp - nearTimestamp) > 100)
+                if ((tags[i].Timestamp - nearTimestamp) > 100)
                 {
                     break;
                 }
                 else
                 {
-                    if (tmp[i].Kind == ItemKind.Audio && (tmp[i].Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
+                    if (tags[i].Kind == ItemKind.Audio && (tags[i].Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
                     {
                         result = true;
                         break;
@@ -1116,12 +1116,12 @@ sealed class FlvWriter
     /// A 4-byte payload is the end marker. It flushes all previews before being written itself.
     /// Other tags enter a FIFO of previewLimit tags.
     /// </summary>
-    private void addToPreview(ref RecordHeader tagInput, bool defaultUploadedValue)
+    private void addToPreview(ref RecordHeader tagInput, bool drainingBuffer)
     {
         bool _rh = true;
         if (this.GetClosed() != _rh)
         {
-            if (tagInput.Payload.Length == 4 && defaultUploadedValue != true)
+            if (tagInput.Payload.Length == 4 && drainingBuffer != true)
             {
                 drainBufferedTags();
             }
@@ -1153,7 +1153,7 @@ sealed class FlvWriter
     /// sync rules pass, and each drop records its counter, timestamp and reason. Once those rules
     /// pass, timestamps are rebased on the first accepted video key frame.
     /// </summary>
-    private void writeTagToStream(ref RecordHeader tagInput, bool defaultUploadedValue = false)
+    private void writeTagToStream(ref RecordHeader tagInput, bool draining = false)
     {
         if (this.GetClosed() != true)
         {
@@ -1228,12 +1228,12 @@ sealed class FlvWriter
             // A rebased value below zero is clamped to 0.
             if (this.timestampOffset > 0)
             {
-                long s = (long)tagInput.Timestamp - this.timestampOffset;
-                if (s < 0)
+                long rebased = (long)tagInput.Timestamp - this.timestampOffset;
+                if (rebased < 0)
                 {
-                    s = 0;
+                    rebased = 0;
                 }
-                tagInput.Timestamp = NumberConverter.Convert(s.ToString(), 0u);
+                tagInput.Timestamp = NumberConverter.Convert(rebased.ToString(), 0u);
                 tagInput.UpdatePayloadHeader();
             }
 
@@ -1248,8 +1248,8 @@ sealed class FlvWriter
 
             // Every tag starts with the big-endian size of the tag before it, which comes from the
             // last write.
-            byte[] _ckb4 = NetworkOrderExtensions.ToNetworkOrder(BitConverter.GetBytes(this.previousTagSize));
-            Array.Copy(_ckb4, 0, tagInput.Payload, 0, _ckb4.Length);
+            byte[] previousSizeBytes = NetworkOrderExtensions.ToNetworkOrder(BitConverter.GetBytes(this.previousTagSize));
+            Array.Copy(previousSizeBytes, 0, tagInput.Payload, 0, previousSizeBytes.Length);
             // Records the file offset so the metadata can be rewritten in place later.
             tagInput.Position = this.stream.Position;
             if (tagInput.Kind == ItemKind.Script)
@@ -1302,40 +1302,40 @@ sealed class FlvWriter
             }
         }
     }
-    private void getVideoSize(ref RecordHeader tagInput, out int tag_vVideo_Width, out int tag_vVideo_Height, out int tag_vVideo_Rotation)
+    private void getVideoSize(ref RecordHeader tagInput, out int videoWidth, out int videoHeight, out int rotation)
     {
-        tag_vVideo_Width = -1;
-        tag_vVideo_Height = -1;
-        tag_vVideo_Rotation = -1;
+        videoWidth = -1;
+        videoHeight = -1;
+        rotation = -1;
         if (tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
         {
-            this.parseVideoSize(ref tagInput, out tag_vVideo_Width, out tag_vVideo_Height, out tag_vVideo_Rotation);
+            this.parseVideoSize(ref tagInput, out videoWidth, out videoHeight, out rotation);
         }
     }
-    private void parseVideoSize(ref RecordHeader tagInput, out int tag_vVideo_Width, out int tag_vVideo_Height, out int tag_vVideo_Rotation)
+    private void parseVideoSize(ref RecordHeader tagInput, out int videoWidth, out int videoHeight, out int rotation)
     {
-        tag_vVideo_Width = -1;
-        tag_vVideo_Height = -1;
-        tag_vVideo_Rotation = -1;
+        videoWidth = -1;
+        videoHeight = -1;
+        rotation = -1;
         if (tagInput.Payload.Length > 11)
         {
-            int videoSPS_Width = 0;
-            int videoSPS_Height = 0;
-            int videoSPS_Rotation = 0;
-            MediaInfoBase sviEx = BitstreamParser.ParsePacket(tagInput.Payload);
-            if (sviEx != null && sviEx.Enabled == true)
+            int parsedWidth = 0;
+            int parsedHeight = 0;
+            int parsedRotation = 0;
+            MediaInfoBase info = BitstreamParser.ParsePacket(tagInput.Payload);
+            if (info != null && info.Enabled == true)
             {
-                videoSPS_Width = sviEx.Width;
-                videoSPS_Height = sviEx.Height;
+                parsedWidth = info.Width;
+                parsedHeight = info.Height;
                 // The rotation value is read from AverageBitrate. It is only passed out, and
                 // callers here ignore it.
-                videoSPS_Rotation = sviEx.AverageBitrate;
+                parsedRotation = info.AverageBitrate;
             }
-            if (videoSPS_Width > 0 && videoSPS_Height > 0)
+            if (parsedWidth > 0 && parsedHeight > 0)
             {
-                tag_vVideo_Width = videoSPS_Width;
-                tag_vVideo_Height = videoSPS_Height;
-                tag_vVideo_Rotation = videoSPS_Rotation;
+                videoWidth = parsedWidth;
+                videoHeight = parsedHeight;
+                rotation = parsedRotation;
             }
         }
     }
