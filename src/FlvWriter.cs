@@ -437,7 +437,6 @@ sealed class FlvWriter
     /// </summary>
     internal void WriteTag(ref RecordHeader tagInput)
     {
-        bool _rf_pq = true;
         if (tagInput.Payload != null && tagInput.Payload.Length != 0)
         {
             int i;
@@ -446,7 +445,7 @@ sealed class FlvWriter
             int l;
             // When a script tag arrives after the start has been written, the buffered window is
             // flushed so the new tag comes after everything already queued.
-            if (this.GetTagWritten() == _rf_pq)
+            if (this.GetTagWritten() == true)
             {
                 if (tagInput.Kind == ItemKind.Script)
                 {
@@ -678,8 +677,7 @@ sealed class FlvWriter
     /// </summary>
     internal void WriteStreamEnd()
     {
-        bool _rg = true;
-        if (this.GetClosed() != _rg)
+        if (this.GetClosed() != true)
         {
             this.drainBufferedTags();
             RecordHeader headerAudioTag = new RecordHeader() { Payload = new byte[4] };
@@ -700,8 +698,7 @@ sealed class FlvWriter
     /// </summary>
     internal void UpdateHeaderFlags()
     {
-        bool _rf = true;
-        if (this.GetAudioEnabled() == _rf)
+        if (this.GetAudioEnabled() == true)
         {
             return;
         }
@@ -783,7 +780,7 @@ sealed class FlvWriter
                                 }
                                 else if (kind == ValueKind.String)
                                 {
-                                    ((StringValue2)document.GetProperties()[key]).Text = NumberConverter.Convert(meta[key], (string)null);
+                                    ((StringValue2)document.GetProperties()[key]).Text = NumberConverter.Convert(meta[key], null);
                                     result++;
                                 }
                             }
@@ -1118,8 +1115,7 @@ sealed class FlvWriter
     /// </summary>
     private void addToPreview(ref RecordHeader tagInput, bool drainingBuffer)
     {
-        bool _rh = true;
-        if (this.GetClosed() != _rh)
+        if (this.GetClosed() != true)
         {
             if (tagInput.Payload.Length == 4 && drainingBuffer != true)
             {
@@ -1165,8 +1161,7 @@ sealed class FlvWriter
             {
                 if (this.GetAudioEnabled() == true)
                 {
-                    bool? _rf = this.GetVideoEnabled();
-                    if (_rf == true)
+                    if (this.GetVideoEnabled() == true)
                     {
                         if (GetFirstAudioKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Audio)
                         {
@@ -1233,7 +1228,7 @@ sealed class FlvWriter
                 {
                     rebased = 0;
                 }
-                tagInput.Timestamp = NumberConverter.Convert(rebased.ToString(), 0u);
+                tagInput.Timestamp = NumberConverter.Convert(rebased, 0u);
                 tagInput.UpdatePayloadHeader();
             }
 
