@@ -725,9 +725,9 @@ internal sealed class Downloader
                                             }
 
                                             // sameConfig starts true only while the writer has no
-                                            // first video key frame stored. The comparison below
+                                            // first video sequence header stored. The comparison below
                                             // can set it to false.
-                                            bool sameConfig = writer.GetFirstVideoKeyFrame().Payload == null;
+                                            bool sameConfig = writer.GetFirstVideoSequenceHeader().Payload == null;
                                             // The configuration comparison runs only for AVC
                                             // header records when the recursive option is set and
                                             // the writer reports a finished state.
@@ -736,7 +736,7 @@ internal sealed class Downloader
                                                 writerState = writer.GetFinished();
                                                 if (writerState != null)
                                                 {
-                                                    var firstInfo = BitstreamParser.ParsePacket(writer.GetFirstVideoKeyFrame().Payload);
+                                                    var firstInfo = BitstreamParser.ParsePacket(writer.GetFirstVideoSequenceHeader().Payload);
                                                     var currentInfo = BitstreamParser.ParsePacket(record.Payload);
                                                     // Both packets must parse, be enabled and share the
                                                     // same Quality. Otherwise sameConfig keeps the value

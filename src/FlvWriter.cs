@@ -31,9 +31,9 @@ sealed class FlvWriter
     bool bufferingEnabled = false;
     int bufferSize;
     RecordHeader pendingMetadata;
+    RecordHeader firstVideoSequenceHeader;
     RecordHeader firstVideoKeyFrame;
-    RecordHeader firstAudioKeyFrame;
-    RecordHeader firstVideoHeader;
+    RecordHeader firstAudioSequenceHeader;
     Stream stream;
     byte[] headerData = null;
     RecordHeader metadataTag;
@@ -305,36 +305,36 @@ sealed class FlvWriter
         this.pendingMetadata = value;
     }
     #endregion
+    #region FirstVideoSequenceHeader
+    internal RecordHeader GetFirstVideoSequenceHeader()
+    {
+        return this.firstVideoSequenceHeader;
+    }
+
+    private void SetFirstVideoSequenceHeader(RecordHeader value)
+    {
+        this.firstVideoSequenceHeader = value;
+    }
+    #endregion
+
     #region FirstVideoKeyFrame
     internal RecordHeader GetFirstVideoKeyFrame()
     {
         return this.firstVideoKeyFrame;
     }
-
     private void SetFirstVideoKeyFrame(RecordHeader value)
     {
         this.firstVideoKeyFrame = value;
     }
     #endregion
-
-    #region FirstAudioKeyFrame
-    internal RecordHeader GetFirstAudioKeyFrame()
+    #region FirstAudioSequenceHeader
+    internal RecordHeader GetFirstAudioSequenceHeader()
     {
-        return this.firstAudioKeyFrame;
+        return this.firstAudioSequenceHeader;
     }
-    private void SetFirstAudioKeyFrame(RecordHeader value)
+    private void SetFirstAudioSequenceHeader(RecordHeader value)
     {
-        this.firstAudioKeyFrame = value;
-    }
-    #endregion
-    #region FirstVideoHeader
-    internal RecordHeader GetFirstVideoHeader()
-    {
-        return this.firstVideoHeader;
-    }
-    private void SetFirstVideoHeader(RecordHeader value)
-    {
-        this.firstVideoHeader = value;
+        this.firstAudioSequenceHeader = value;
     }
     #endregion
     #region SyncCounter
@@ -1163,16 +1163,16 @@ sealed class FlvWriter
                 {
                     if (this.GetVideoEnabled() == true)
                     {
-                        if (GetFirstAudioKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Audio)
+                        if (GetFirstVideoKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Audio)
                         {
                             this.SetSyncCounter(this.GetSyncCounter() + 1);
                             this.SetSyncTimestamp(tagInput.Timestamp);
                             this.SetSyncFlags(SyncFlags.VideoAudioSync_AudioBeforeVideoKeyFrame);
-                            if (GetFirstVideoKeyFrame().IsEmpty())
+                            if (GetFirstVideoSequenceHeader().IsEmpty())
                             {
                                 SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitVideoHeader);
                             }
-                            if (GetFirstVideoHeader().IsEmpty())
+                            if (GetFirstAudioSequenceHeader().IsEmpty())
                             {
                                 SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitAudioHeader);
                             }
@@ -1183,11 +1183,11 @@ sealed class FlvWriter
                             this.SetSyncCounter(this.GetSyncCounter() + 1);
                             this.SetSyncTimestamp(tagInput.Timestamp);
                             this.SetSyncFlags(SyncFlags.VideoAudioSync_WaitAudioFrame);
-                            if (GetFirstVideoKeyFrame().IsEmpty())
+                            if (GetFirstVideoSequenceHeader().IsEmpty())
                             {
                                 SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitVideoHeader);
                             }
-                            if (GetFirstVideoHeader().IsEmpty())
+                            if (GetFirstAudioSequenceHeader().IsEmpty())
                             {
                                 SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitAudioHeader);
                             }
@@ -1195,7 +1195,7 @@ sealed class FlvWriter
                         }
                         if (this.waitingForKeyFrame == true)
                         {
-                            if (!GetFirstVideoKeyFrame().IsEmpty() && !GetFirstVideoHeader().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.KeyFrame) == ItemFlags.KeyFrame)
+                            if (!GetFirstVideoSequenceHeader().IsEmpty() && !GetFirstAudioSequenceHeader().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.KeyFrame) == ItemFlags.KeyFrame)
                             {
                                 this.waitingForKeyFrame = false;
                                 this.timestampOffset = tagInput.Timestamp;
@@ -1205,11 +1205,11 @@ sealed class FlvWriter
                                 this.SetSyncCounter(this.GetSyncCounter() + 1);
                                 this.SetSyncTimestamp(tagInput.Timestamp);
                                 this.SetSyncFlags(SyncFlags.VideoAudioSync_WaitVideoKeyFrame);
-                                if (GetFirstVideoKeyFrame().IsEmpty())
+                                if (GetFirstVideoSequenceHeader().IsEmpty())
                                 {
                                     SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitVideoHeader);
                                 }
-                                if (GetFirstVideoHeader().IsEmpty())
+                                if (GetFirstAudioSequenceHeader().IsEmpty())
                                 {
                                     SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitAudioHeader);
                                 }
@@ -1272,20 +1272,17 @@ sealed class FlvWriter
             {
                 this.SetPendingMetadata(tagInput);
             }
-            // The getters' names do not match what they store. The "first video key frame" is the
-            // first video sequence header, the "first audio key frame" is the first video key
-            // frame, and the "first video header" is the first audio sequence header.
-            if (this.GetFirstVideoKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+            if (this.GetFirstVideoSequenceHeader().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+            {
+                this.SetFirstVideoSequenceHeader(tagInput);
+            }
+            if (this.GetFirstVideoKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.KeyFrame) == ItemFlags.KeyFrame)
             {
                 this.SetFirstVideoKeyFrame(tagInput);
             }
-            if (this.GetFirstAudioKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.KeyFrame) == ItemFlags.KeyFrame)
+            if (this.GetFirstAudioSequenceHeader().IsEmpty() && tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
             {
-                this.SetFirstAudioKeyFrame(tagInput);
-            }
-            if (this.GetFirstVideoHeader().IsEmpty() && tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
-            {
-                this.SetFirstVideoHeader(tagInput);
+                this.SetFirstAudioSequenceHeader(tagInput);
             }
             if (tagInput.Kind == ItemKind.Video)
             {
