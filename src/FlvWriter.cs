@@ -18,7 +18,7 @@ sealed class FlvWriter
     bool? headerWritten = null;
     bool? tagWritten = null;
     bool? finished = null;
-    bool? keyFrameWritten = null;
+    bool? audioHeaderWritten = null;
     int videoCount = 0;
     int audioCount = 0;
     bool? closed = null;
@@ -30,7 +30,7 @@ sealed class FlvWriter
     bool useRelativeTimestamps = false;
     bool bufferingEnabled = false;
     int bufferSize;
-    RecordHeader pendingMetadata;
+    RecordHeader writtenScriptTag;
     RecordHeader firstVideoSequenceHeader;
     RecordHeader firstVideoKeyFrame;
     RecordHeader firstAudioSequenceHeader;
@@ -131,14 +131,14 @@ sealed class FlvWriter
     }
     #endregion
 
-    #region KeyFrameWritten
-    internal bool? GetKeyFrameWritten()
+    #region AudioHeaderWritten
+    internal bool? GetAudioHeaderWritten()
     {
-        return this.keyFrameWritten;
+        return this.audioHeaderWritten;
     }
-    private void SetKeyFrameWritten(bool? value)
+    private void SetAudioHeaderWritten(bool? value)
     {
-        this.keyFrameWritten = value;
+        this.audioHeaderWritten = value;
     }
     #endregion
 
@@ -274,19 +274,19 @@ sealed class FlvWriter
     /// </summary>
     internal uint GetElapsedMs()
     {
-        uint durationByMinmax = 0;
+        uint elapsed = 0;
         if (this.GetLatestTimestamp().HasValue)
         {
             if (this.GetFirstTimestamp().HasValue)
             {
-                durationByMinmax = NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u);
+                elapsed = NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u);
             }
         }
-        if (durationByMinmax < 0)
+        if (elapsed < 0)
         {
-            durationByMinmax = 0;
+            elapsed = 0;
         }
-        return durationByMinmax;
+        return elapsed;
     }
     #endregion
     #region Length
@@ -295,14 +295,14 @@ sealed class FlvWriter
         return this.stream.Length;
     }
     #endregion
-    #region PendingMetadata
-    internal RecordHeader GetPendingMetadata()
+    #region WrittenScriptTag
+    internal RecordHeader GetWrittenScriptTag()
     {
-        return this.pendingMetadata;
+        return this.writtenScriptTag;
     }
-    private void SetPendingMetadata(RecordHeader value)
+    private void SetWrittenScriptTag(RecordHeader value)
     {
-        this.pendingMetadata = value;
+        this.writtenScriptTag = value;
     }
     #endregion
     #region FirstVideoSequenceHeader
@@ -564,7 +564,7 @@ sealed class FlvWriter
                                 this.alignAndBufferTag(ref heldTag);
                                 if (heldTag.Kind == ItemKind.Audio && (heldTag.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
                                 {
-                                    this.SetKeyFrameWritten(true);
+                                    this.SetAudioHeaderWritten(true);
                                 }
                             }
                             this.startupTags.Clear();
@@ -594,7 +594,7 @@ sealed class FlvWriter
                                     this.alignAndBufferTag(ref heldTag);
                                     if (heldTag.Kind == ItemKind.Audio && (heldTag.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
                                     {
-                                        this.SetKeyFrameWritten(true);
+                                        this.SetAudioHeaderWritten(true);
                                     }
                                 }
                                 this.startupTags.Clear();
@@ -614,7 +614,7 @@ sealed class FlvWriter
             // header here refreshes the stored width and height.
             if (tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
             {
-                this.SetKeyFrameWritten(true);
+                this.SetAudioHeaderWritten(true);
             }
             if (tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
             {
@@ -659,7 +659,7 @@ sealed class FlvWriter
                 this.alignAndBufferTag(ref heldTag);
                 if (heldTag.Kind == ItemKind.Audio && (heldTag.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
                 {
-                    this.SetKeyFrameWritten(true);
+                    this.SetAudioHeaderWritten(true);
                 }
             }
             this.startupTags.Clear();
@@ -680,8 +680,8 @@ sealed class FlvWriter
         if (this.GetClosed() != true)
         {
             this.drainBufferedTags();
-            RecordHeader headerAudioTag = new RecordHeader() { Payload = new byte[4] };
-            this.addToPreview(ref headerAudioTag, false);
+            RecordHeader endMarker = new RecordHeader() { Payload = new byte[4] };
+            this.addToPreview(ref endMarker, false);
             try
             {
                 this.rewriteMetadataTag();
@@ -815,7 +815,7 @@ sealed class FlvWriter
     {
         if (this.GetAudioEnabled() == true)
         {
-            if (this.GetKeyFrameWritten() != true && tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader && this.audioHeaderTag.Payload != null && this.audioHeaderTag.Payload.Length != 0)
+            if (this.GetAudioHeaderWritten() != true && tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader && this.audioHeaderTag.Payload != null && this.audioHeaderTag.Payload.Length != 0)
             {
                 if (this.GetLatestTimestamp().HasValue)
                 {
@@ -845,7 +845,7 @@ sealed class FlvWriter
                 }
                 byte[] tagHeader = this.audioHeaderTag.Serialize();
                 Array.Copy(tagHeader, 0, this.audioHeaderTag.Payload, 0, tagHeader.Length);
-                this.SetKeyFrameWritten(true);
+                this.SetAudioHeaderWritten(true);
                 this.bufferTag(ref this.audioHeaderTag);
             }
         }
@@ -969,7 +969,7 @@ sealed class FlvWriter
             }
             if (this.bufferedTags.Count > this.GetBufferSize())
             {
-                uint droppedTimestamp;
+                uint nextMediaTimestamp;
                 RecordHeader dropTag = new RecordHeader();
                 foreach (RecordHeader key in bufferedTags.Keys)
                 {
@@ -979,7 +979,7 @@ sealed class FlvWriter
                 this.bufferedTags.RemoveAt(0);
                 if (dropTag.Kind == ItemKind.Script)
                 {
-                    droppedTimestamp = 0;
+                    nextMediaTimestamp = 0;
                     bool foundNextTimestamp = false;
                     foreach (RecordHeader key in bufferedTags.Keys)
                     {
@@ -988,23 +988,23 @@ sealed class FlvWriter
                             if ((key.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
                             {
                                 foundNextTimestamp = true;
-                                droppedTimestamp = key.Timestamp;
+                                nextMediaTimestamp = key.Timestamp;
                                 break;
                             }
                         }
                     }
                     if (foundNextTimestamp)
                     {
-                        if (dropTag.Timestamp != droppedTimestamp)
+                        if (dropTag.Timestamp != nextMediaTimestamp)
                         {
-                            dropTag.Timestamp = droppedTimestamp;
+                            dropTag.Timestamp = nextMediaTimestamp;
                             dropTag.UpdatePayloadHeader();
                         }
                         if (this.metadataTag.Payload != null && this.metadataTag.Payload.Length != 0)
                         {
-                            if (this.metadataTag.Timestamp != droppedTimestamp)
+                            if (this.metadataTag.Timestamp != nextMediaTimestamp)
                             {
-                                this.metadataTag.Timestamp = droppedTimestamp;
+                                this.metadataTag.Timestamp = nextMediaTimestamp;
                                 this.metadataTag.UpdatePayloadHeader();
                             }
                         }
@@ -1015,7 +1015,7 @@ sealed class FlvWriter
                             {
                                 break;
                             }
-                            if (key.Timestamp != droppedTimestamp)
+                            if (key.Timestamp != nextMediaTimestamp)
                             {
                                 tagsToMove.Add(key);
                             }
@@ -1024,7 +1024,7 @@ sealed class FlvWriter
                         {
                             foreach (RecordHeader key in tagsToMove)
                             {
-                                if (key.Timestamp != droppedTimestamp)
+                                if (key.Timestamp != nextMediaTimestamp)
                                 {
                                     int removeIndex = -1;
                                     int index = 0;
@@ -1052,7 +1052,7 @@ sealed class FlvWriter
                                         }
                                     }
                                     RecordHeader movedTag = key;
-                                    movedTag.Timestamp = droppedTimestamp;
+                                    movedTag.Timestamp = nextMediaTimestamp;
                                     movedTag.UpdatePayloadHeader();
                                     if (movedTag.Payload.Length > 4)
                                     {
@@ -1235,7 +1235,7 @@ sealed class FlvWriter
             // Only the first script tag is written; later ones are skipped.
             if (tagInput.Kind == ItemKind.Script)
             {
-                if (!this.GetPendingMetadata().IsEmpty())
+                if (!this.GetWrittenScriptTag().IsEmpty())
                 {
                     return;
                 }
@@ -1268,9 +1268,9 @@ sealed class FlvWriter
                 catch { }
                 this.SetClosed(true);
             }
-            if (this.GetPendingMetadata().IsEmpty() && tagInput.Kind == ItemKind.Script)
+            if (this.GetWrittenScriptTag().IsEmpty() && tagInput.Kind == ItemKind.Script)
             {
-                this.SetPendingMetadata(tagInput);
+                this.SetWrittenScriptTag(tagInput);
             }
             if (this.GetFirstVideoSequenceHeader().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
             {
