@@ -40,7 +40,7 @@ internal struct RecordHeader
     /// </summary>
     internal int StreamId;
     /// <summary>
-    /// flagsHeader.
+    /// What the first bytes of the tag body say about it.
     /// </summary>
     internal ItemFlags Flags;
 
@@ -54,35 +54,35 @@ internal struct RecordHeader
         try
         {
             // 直前のタグサイズ
-            var arr = BitConverter.GetBytes(this.PreviousTagSize);
+            var previousSizeBytes = BitConverter.GetBytes(this.PreviousTagSize);
             // GetBytes follows machine order, so on little-endian hosts the bytes are reversed to
             // give big-endian output.
-            if (BitConverter.IsLittleEndian) Array.Reverse(arr);
-            ms.Write(arr, 0, arr.Length);
+            if (BitConverter.IsLittleEndian) Array.Reverse(previousSizeBytes);
+            ms.Write(previousSizeBytes, 0, previousSizeBytes.Length);
 
             // タグ種類
             ms.WriteByte((byte)this.Kind);
 
             // タグサイズ
-            var size = BitConverter.GetBytes(this.DataSize);
-            if (BitConverter.IsLittleEndian) Array.Reverse(size);
+            var dataSizeBytes = BitConverter.GetBytes(this.DataSize);
+            if (BitConverter.IsLittleEndian) Array.Reverse(dataSizeBytes);
             // Skips the first big-endian byte, so only the low 24 bits are written; any higher
             // bits of the value are dropped.
-            ms.Write(size, 1, size.Length - 1);
+            ms.Write(dataSizeBytes, 1, dataSizeBytes.Length - 1);
 
             // 表示可能時間
-            var ts = BitConverter.GetBytes(this.Timestamp);
-            if (BitConverter.IsLittleEndian) Array.Reverse(ts);
+            var timestampBytes = BitConverter.GetBytes(this.Timestamp);
+            if (BitConverter.IsLittleEndian) Array.Reverse(timestampBytes);
             // Reorders the big-endian bytes so the low 24 bits come first and the top byte last,
             // e.g. 0x12345678 becomes 34 56 78 12.
-            var ppts = new byte[] { ts[1], ts[2], ts[3], ts[0] };
-            ms.Write(ppts, 0, ppts.Length);
+            var flvTimestampBytes = new byte[] { timestampBytes[1], timestampBytes[2], timestampBytes[3], timestampBytes[0] };
+            ms.Write(flvTimestampBytes, 0, flvTimestampBytes.Length);
 
             // StreamID
-            var sid = BitConverter.GetBytes(this.StreamId);
-            if (BitConverter.IsLittleEndian) Array.Reverse(sid);
+            var streamIdBytes = BitConverter.GetBytes(this.StreamId);
+            if (BitConverter.IsLittleEndian) Array.Reverse(streamIdBytes);
             // Writes only the low 24 bits, as with the tag size.
-            ms.Write(sid, 1, sid.Length - 1);
+            ms.Write(streamIdBytes, 1, streamIdBytes.Length - 1);
 
             // The result is always 4+1+3+4+3 = 15 bytes.
             return ms.ToArray();
@@ -98,14 +98,14 @@ internal struct RecordHeader
     /// </summary>
     internal void UpdatePayloadHeader()
     {
-        var arr = this.Serialize();
+        var header = this.Serialize();
         // The copy happens only when the payload is strictly longer than the header, so a payload
         // of exactly 15 bytes or less is left unchanged.
-        if (arr != null && arr.Length != 0 && this.Payload != null && arr.Length < this.Payload.Length)
+        if (header != null && header.Length != 0 && this.Payload != null && header.Length < this.Payload.Length)
         {
             // Only the first header-length bytes of the payload are overwritten; the rest keeps
             // its content.
-            Array.Copy(arr, 0, this.Payload, 0, arr.Length);
+            Array.Copy(header, 0, this.Payload, 0, header.Length);
         }
     }
 
@@ -114,7 +114,7 @@ internal struct RecordHeader
     /// </summary>
     internal string Describe()
     {
-        return string.Format(ResourceStrings.GetString(-1150867454), this.GetTagTypeStr(),
+        return string.Format(ResourceStrings.GetString(-1150867454), this.GetKindName(),
             ((this.Flags & ItemFlags.IsAudioBuffer) == ItemFlags.IsAudioBuffer) ? ResourceStrings.GetString(-1150867007) : ResourceStrings.GetString(-1150867399),
             ((this.Flags & ItemFlags.IsVideoBuffer) == ItemFlags.IsVideoBuffer) ? ResourceStrings.GetString(-1150866999) : ResourceStrings.GetString(-1150867399),
             ((this.Flags & ItemFlags.IsSkip) == ItemFlags.IsSkip) ? ResourceStrings.GetString(-1150866991) : ResourceStrings.GetString(-1150867399),
@@ -125,25 +125,25 @@ internal struct RecordHeader
     /// <summary>
     /// FLVタグヘッダの種類を文字列に置き換える。
     /// </summary>
-    private string GetTagTypeStr()
+    private string GetKindName()
     {
-        var str = ResourceStrings.GetString(-1150866975);
+        var name = ResourceStrings.GetString(-1150866975);
 
         // Kinds other than these three keep the default string set above.
         switch(Kind)
         {
             case ItemKind.Audio:
-                str = ResourceStrings.GetString(-1150866967);
+                name = ResourceStrings.GetString(-1150866967);
                 break;
             case ItemKind.Video:
-                str = ResourceStrings.GetString(-1150866959);
+                name = ResourceStrings.GetString(-1150866959);
                 break;
             case ItemKind.Script:
-                str = ResourceStrings.GetString(-1150866951);
+                name = ResourceStrings.GetString(-1150866951);
                 break;
         }
 
-        return str;
+        return name;
     }
 
     /// <summary>
