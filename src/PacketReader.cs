@@ -122,38 +122,38 @@ internal sealed class PacketReader {
 		var record = new RecordHeader();
 		record.Sequence = this.sequence++;
 		record.Position = this.position;
-		var size = this.read(4);
-		if (size.Length == 0) {
+		var previousSizeBytes = this.read(4);
+		if (previousSizeBytes.Length == 0) {
 			state = true;
 			return record;
 		}
-		if (size.Length < 4) {
+		if (previousSizeBytes.Length < 4) {
 			state = null;
 			return new RecordHeader();
 		}
-		record.PreviousTagSize = (size[0] << 24) | (size[1] << 16) | (size[2] << 8) | size[3];
-		var tag = this.read(11);
-		if (tag.Length == 0) {
-			record.Payload = size;
+		record.PreviousTagSize = (previousSizeBytes[0] << 24) | (previousSizeBytes[1] << 16) | (previousSizeBytes[2] << 8) | previousSizeBytes[3];
+		var tagHeader = this.read(11);
+		if (tagHeader.Length == 0) {
+			record.Payload = previousSizeBytes;
 			state = true;
 			return record;
 		}
-		if (tag.Length < 11) {
+		if (tagHeader.Length < 11) {
 			state = null;
 			return new RecordHeader();
 		}
-		record.Kind = (ItemKind)(tag[0] & 0x1F);
-		record.DataSize = (tag[1] << 16) | (tag[2] << 8) | tag[3];
-		record.Timestamp = (uint)((tag[7] << 24) | (tag[4] << 16) | (tag[5] << 8) | tag[6]);
-		record.StreamId = (tag[8] << 16) | (tag[9] << 8) | tag[10];
+		record.Kind = (ItemKind)(tagHeader[0] & 0x1F);
+		record.DataSize = (tagHeader[1] << 16) | (tagHeader[2] << 8) | tagHeader[3];
+		record.Timestamp = (uint)((tagHeader[7] << 24) | (tagHeader[4] << 16) | (tagHeader[5] << 8) | tagHeader[6]);
+		record.StreamId = (tagHeader[8] << 16) | (tagHeader[9] << 8) | tagHeader[10];
 		var body = this.read(record.DataSize);
 		if (body.Length < record.DataSize) {
 			state = null;
 			return new RecordHeader();
 		}
 		record.Payload = new byte[15 + body.Length];
-		Array.Copy(size, 0, record.Payload, 0, 4);
-		Array.Copy(tag, 0, record.Payload, 4, 11);
+		Array.Copy(previousSizeBytes, 0, record.Payload, 0, 4);
+		Array.Copy(tagHeader, 0, record.Payload, 4, 11);
 		Array.Copy(body, 0, record.Payload, 15, body.Length);
 		record.Flags = GetFlags(record.Kind, body);
 		state = false;
