@@ -1,15 +1,15 @@
 internal static class TimingExtensions {
 	/// <summary>
-	/// The primary start and end take precedence. A negative value means unset. If neither pair is
-	/// complete, the result is 0.
+	/// The video start and end take precedence over the audio ones. A negative value means unset.
+	/// If neither pair is complete, the result is 0.
 	/// </summary>
 	internal static long GetDuration(this TimedSample sample) {
-		var start = sample.GetVideoStart();
-		var end = sample.GetVideoEnd();
-		var alternateStart = sample.GetAudioStart();
-		var alternateEnd = sample.GetAudioEnd();
-		if (start >= 0 && end >= 0) { return end - start; }
-		if (alternateStart >= 0 && alternateEnd >= 0) { return alternateEnd - alternateStart; }
+		var videoStart = sample.GetVideoStart();
+		var videoEnd = sample.GetVideoEnd();
+		var audioStart = sample.GetAudioStart();
+		var audioEnd = sample.GetAudioEnd();
+		if (videoStart >= 0 && videoEnd >= 0) { return videoEnd - videoStart; }
+		if (audioStart >= 0 && audioEnd >= 0) { return audioEnd - audioStart; }
 		return 0;
 	}
 }
