@@ -18,7 +18,7 @@ sealed class FlvWriter
     bool? headerWritten = null;
     bool? tagWritten = null;
     bool? finished = null;
-    bool? keyFrameWritten = null;
+    bool? audioHeaderWritten = null;
     int videoCount = 0;
     int audioCount = 0;
     bool? closed = null;
@@ -30,10 +30,10 @@ sealed class FlvWriter
     bool useRelativeTimestamps = false;
     bool bufferingEnabled = false;
     int bufferSize;
-    RecordHeader pendingMetadata;
+    RecordHeader writtenScriptTag;
+    RecordHeader firstVideoSequenceHeader;
     RecordHeader firstVideoKeyFrame;
-    RecordHeader firstAudioKeyFrame;
-    RecordHeader firstVideoHeader;
+    RecordHeader firstAudioSequenceHeader;
     Stream stream;
     byte[] headerData = null;
     RecordHeader metadataTag;
@@ -49,26 +49,25 @@ sealed class FlvWriter
     /// <summary>
     /// Ordered by DescriptorComparer; a second tag that compares equal would make Add throw.
     /// </summary>
-    SortedList<RecordHeader, uint> uploadHistory = new SortedList<RecordHeader, uint>(new DescriptorComparer());
+    SortedList<RecordHeader, uint> bufferedTags = new SortedList<RecordHeader, uint>(new DescriptorComparer());
     SyncFlags syncFlags;
     /// <summary>
     /// Upper bound on the preview window and on the count of startup tags held before they are
     /// flushed anyway.
     /// </summary>
     int previewLimit = 36;
-    RecordHeader emptyTag;
     int previewIndex = 0;
     SortedList<int, RecordHeader> previewTags = new SortedList<int, RecordHeader>();
     #region Constructor
     /// <summary>
     /// A buffer size of zero or less falls back to 120 entries.
     /// </summary>
-    internal FlvWriter(Stream inputStream, bool isLocal, bool isHttpLive, int previewMergeDurationInSec)
+    internal FlvWriter(Stream output, bool useRelativeTimestamps, bool bufferingEnabled, int bufferSize)
     {
-        this.stream = inputStream;
-        this.SetUseRelativeTimestamps(isLocal);
-        this.SetBufferingEnabled(isHttpLive);
-        this.SetBufferSize(previewMergeDurationInSec);
+        this.stream = output;
+        this.SetUseRelativeTimestamps(useRelativeTimestamps);
+        this.SetBufferingEnabled(bufferingEnabled);
+        this.SetBufferSize(bufferSize);
         if (this.GetBufferSize() <= 0)
         {
             this.SetBufferSize(120);
@@ -132,14 +131,14 @@ sealed class FlvWriter
     }
     #endregion
 
-    #region KeyFrameWritten
-    internal bool? GetKeyFrameWritten()
+    #region AudioHeaderWritten
+    internal bool? GetAudioHeaderWritten()
     {
-        return this.keyFrameWritten;
+        return this.audioHeaderWritten;
     }
-    private void SetKeyFrameWritten(bool? value)
+    private void SetAudioHeaderWritten(bool? value)
     {
-        this.keyFrameWritten = value;
+        this.audioHeaderWritten = value;
     }
     #endregion
 
@@ -275,19 +274,19 @@ sealed class FlvWriter
     /// </summary>
     internal uint GetElapsedMs()
     {
-        uint durationByMinmax = 0;
+        uint elapsed = 0;
         if (this.GetLatestTimestamp().HasValue)
         {
             if (this.GetFirstTimestamp().HasValue)
             {
-                durationByMinmax = NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u);
+                elapsed = NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u);
             }
         }
-        if (durationByMinmax < 0)
+        if (elapsed < 0)
         {
-            durationByMinmax = 0;
+            elapsed = 0;
         }
-        return durationByMinmax;
+        return elapsed;
     }
     #endregion
     #region Length
@@ -296,46 +295,46 @@ sealed class FlvWriter
         return this.stream.Length;
     }
     #endregion
-    #region PendingMetadata
-    internal RecordHeader GetPendingMetadata()
+    #region WrittenScriptTag
+    internal RecordHeader GetWrittenScriptTag()
     {
-        return this.pendingMetadata;
+        return this.writtenScriptTag;
     }
-    private void SetPendingMetadata(RecordHeader value)
+    private void SetWrittenScriptTag(RecordHeader value)
     {
-        this.pendingMetadata = value;
+        this.writtenScriptTag = value;
     }
     #endregion
+    #region FirstVideoSequenceHeader
+    internal RecordHeader GetFirstVideoSequenceHeader()
+    {
+        return this.firstVideoSequenceHeader;
+    }
+
+    private void SetFirstVideoSequenceHeader(RecordHeader value)
+    {
+        this.firstVideoSequenceHeader = value;
+    }
+    #endregion
+
     #region FirstVideoKeyFrame
     internal RecordHeader GetFirstVideoKeyFrame()
     {
         return this.firstVideoKeyFrame;
     }
-
     private void SetFirstVideoKeyFrame(RecordHeader value)
     {
         this.firstVideoKeyFrame = value;
     }
     #endregion
-
-    #region FirstAudioKeyFrame
-    internal RecordHeader GetFirstAudioKeyFrame()
+    #region FirstAudioSequenceHeader
+    internal RecordHeader GetFirstAudioSequenceHeader()
     {
-        return this.firstAudioKeyFrame;
+        return this.firstAudioSequenceHeader;
     }
-    private void SetFirstAudioKeyFrame(RecordHeader value)
+    private void SetFirstAudioSequenceHeader(RecordHeader value)
     {
-        this.firstAudioKeyFrame = value;
-    }
-    #endregion
-    #region FirstVideoHeader
-    internal RecordHeader GetFirstVideoHeader()
-    {
-        return this.firstVideoHeader;
-    }
-    private void SetFirstVideoHeader(RecordHeader value)
-    {
-        this.firstVideoHeader = value;
+        this.firstAudioSequenceHeader = value;
     }
     #endregion
     #region SyncCounter
@@ -438,7 +437,6 @@ sealed class FlvWriter
     /// </summary>
     internal void WriteTag(ref RecordHeader tagInput)
     {
-        bool _rf_pq = true;
         if (tagInput.Payload != null && tagInput.Payload.Length != 0)
         {
             int i;
@@ -447,11 +445,11 @@ sealed class FlvWriter
             int l;
             // When a script tag arrives after the start has been written, the buffered window is
             // flushed so the new tag comes after everything already queued.
-            if (this.GetTagWritten() == _rf_pq)
+            if (this.GetTagWritten() == true)
             {
                 if (tagInput.Kind == ItemKind.Script)
                 {
-                    this.fillUploadHistory();
+                    this.drainBufferedTags();
                 }
             }
 
@@ -474,12 +472,12 @@ sealed class FlvWriter
                     {
                         if ((tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader) || (tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader && (this.videoHeaderTag.Payload != null && this.videoHeaderTag.Payload.Length != 0)))
                         {
-                            RecordHeader tagVideo2 = tagInput;
+                            RecordHeader videoHeader = tagInput;
                             // Puts the cached video sequence header ahead of the frame so the
                             // decoder configuration comes first.
                             if (tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader && (this.videoHeaderTag.Payload != null && this.videoHeaderTag.Payload.Length != 0))
                             {
-                                tagVideo2 = this.videoHeaderTag;
+                                videoHeader = this.videoHeaderTag;
                                 this.startupTags.Add(this.videoHeaderTag);
                             }
                             this.startupTags.Add(tagInput);
@@ -489,25 +487,25 @@ sealed class FlvWriter
                             {
                                 try
                                 {
-                                    int video_width = -1;
-                                    int video_height = -1;
+                                    int videoWidth = -1;
+                                    int videoHeight = -1;
                                     int rotation = -1;
-                                    this.getVideoSize(ref tagVideo2, out video_width, out video_height, out rotation);
-                                    if (video_width > 0 && video_height > 0)
+                                    this.getVideoSize(ref videoHeader, out videoWidth, out videoHeight, out rotation);
+                                    if (videoWidth > 0 && videoHeight > 0)
                                     {
                                         int oldVideoWidth = this.GetWidth();
                                         int oldVideoHeight = this.GetHeight();
-                                        this.SetWidth(video_width);
-                                        this.SetHeight(video_height);
+                                        this.SetWidth(videoWidth);
+                                        this.SetHeight(videoHeight);
                                         if (oldVideoWidth <= 0 && oldVideoHeight <= 0)
                                         {
                                             this.SetMetadataNeedsUpdate(false);
                                         }
                                         // Rounds dimensions down to a multiple of 10 for the
                                         // metadata. For example, 1366x768 becomes 1360x760.
-                                        int meta_width = video_width / 10 * 10;
-                                        int meta_height = video_height / 10 * 10;
-                                        this.updateMetadata(ref this.metadataTag, new Dictionary<string, object>() { { ResourceStrings.GetString(-1150866629), meta_width }, { ResourceStrings.GetString(-1150867249), meta_height }, { ResourceStrings.GetString(-1150867246), meta_width }, { ResourceStrings.GetString(-1150867217), meta_height } });
+                                        int metaWidth = videoWidth / 10 * 10;
+                                        int metaHeight = videoHeight / 10 * 10;
+                                        this.updateMetadata(ref this.metadataTag, new Dictionary<string, object>() { { ResourceStrings.GetString(-1150866629), metaWidth }, { ResourceStrings.GetString(-1150867249), metaHeight }, { ResourceStrings.GetString(-1150867246), metaWidth }, { ResourceStrings.GetString(-1150867217), metaHeight } });
                                     }
                                 }
                                 catch { }
@@ -551,7 +549,7 @@ sealed class FlvWriter
                                 catch { }
                                 try
                                 {
-                                    this.wrtTag(ref this.metadataTag);
+                                    this.alignAndBufferTag(ref this.metadataTag);
                                     this.SetTagWritten(true);
                                 }
                                 catch
@@ -562,11 +560,11 @@ sealed class FlvWriter
                             else { this.SetTagWritten(false); }
                             for (k = 0; k < this.startupTags.Count; k++)
                             {
-                                RecordHeader _this_tagInfo = this.startupTags[k];
-                                this.wrtTag(ref _this_tagInfo);
-                                if (_this_tagInfo.Kind == ItemKind.Audio && (_this_tagInfo.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+                                RecordHeader heldTag = this.startupTags[k];
+                                this.alignAndBufferTag(ref heldTag);
+                                if (heldTag.Kind == ItemKind.Audio && (heldTag.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
                                 {
-                                    this.SetKeyFrameWritten(true);
+                                    this.SetAudioHeaderWritten(true);
                                 }
                             }
                             this.startupTags.Clear();
@@ -583,7 +581,7 @@ sealed class FlvWriter
                                 this.startupTags.Add(tagInput);
                                 try
                                 {
-                                    this.wrtTag(ref this.metadataTag);
+                                    this.alignAndBufferTag(ref this.metadataTag);
                                     this.SetTagWritten(true);
                                 }
                                 catch
@@ -592,11 +590,11 @@ sealed class FlvWriter
                                 }
                                 for (l = 0; l < this.startupTags.Count; l++)
                                 {
-                                    RecordHeader _this_tagInfo2 = this.startupTags[l];
-                                    this.wrtTag(ref _this_tagInfo2);
-                                    if (_this_tagInfo2.Kind == ItemKind.Audio && (_this_tagInfo2.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+                                    RecordHeader heldTag = this.startupTags[l];
+                                    this.alignAndBufferTag(ref heldTag);
+                                    if (heldTag.Kind == ItemKind.Audio && (heldTag.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
                                     {
-                                        this.SetKeyFrameWritten(true);
+                                        this.SetAudioHeaderWritten(true);
                                     }
                                 }
                                 this.startupTags.Clear();
@@ -612,27 +610,27 @@ sealed class FlvWriter
                     return;
                 }
             }
-            // After the start phase every tag goes straight to wrtTag. A video sequence header
-            // here refreshes the stored width and height.
+            // After the start phase every tag goes straight to alignAndBufferTag. A video sequence
+            // header here refreshes the stored width and height.
             if (tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
             {
-                this.SetKeyFrameWritten(true);
+                this.SetAudioHeaderWritten(true);
             }
             if (tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
             {
                 this.SetFinished(true);
                 try
                 {
-                    int video_width2 = -1;
-                    int video_height2 = -1;
+                    int videoWidth = -1;
+                    int videoHeight = -1;
                     int rotation = -1;
-                    this.getVideoSize(ref tagInput, out video_width2, out video_height2, out rotation);
-                    if (video_width2 > 0 && video_height2 > 0)
+                    this.getVideoSize(ref tagInput, out videoWidth, out videoHeight, out rotation);
+                    if (videoWidth > 0 && videoHeight > 0)
                     {
                         int oldVideoWidth = this.GetWidth();
                         int oldVideoHeight = this.GetHeight();
-                        this.SetWidth(video_width2);
-                        this.SetHeight(video_height2);
+                        this.SetWidth(videoWidth);
+                        this.SetHeight(videoHeight);
                         if (oldVideoWidth <= 0 && oldVideoHeight <= 0)
                         {
                             this.SetMetadataNeedsUpdate(false);
@@ -641,7 +639,7 @@ sealed class FlvWriter
                 }
                 catch { }
             }
-            this.wrtTag(ref tagInput);
+            this.alignAndBufferTag(ref tagInput);
         }
     }
     #endregion
@@ -657,17 +655,17 @@ sealed class FlvWriter
         {
             for (int k = 0; k < this.startupTags.Count; k++)
             {
-                RecordHeader _this_tagInfo2 = this.startupTags[k];
-                this.wrtTag(ref _this_tagInfo2);
-                if (_this_tagInfo2.Kind == ItemKind.Audio && (_this_tagInfo2.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+                RecordHeader heldTag = this.startupTags[k];
+                this.alignAndBufferTag(ref heldTag);
+                if (heldTag.Kind == ItemKind.Audio && (heldTag.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
                 {
-                    this.SetKeyFrameWritten(true);
+                    this.SetAudioHeaderWritten(true);
                 }
             }
             this.startupTags.Clear();
         }
-        this.fillUploadHistory();
-        this.wrtTagVideo1stKeyFrameAndHeader();
+        this.drainBufferedTags();
+        this.drainPreviewTags();
         this.stream.Flush();
     }
     #endregion
@@ -679,15 +677,14 @@ sealed class FlvWriter
     /// </summary>
     internal void WriteStreamEnd()
     {
-        bool _rg = true;
-        if (this.GetClosed() != _rg)
+        if (this.GetClosed() != true)
         {
-            this.fillUploadHistory();
-            RecordHeader headerAudioTag = new RecordHeader() { Payload = new byte[4] };
-            this.wrtTag_historyPreview(ref headerAudioTag, false);
+            this.drainBufferedTags();
+            RecordHeader endMarker = new RecordHeader() { Payload = new byte[4] };
+            this.addToPreview(ref endMarker, false);
             try
             {
-                this.wrtMetadataTag();
+                this.rewriteMetadataTag();
             }
             catch { }
         }
@@ -701,16 +698,15 @@ sealed class FlvWriter
     /// </summary>
     internal void UpdateHeaderFlags()
     {
-        bool _rf = true;
-        if (this.GetAudioEnabled() == _rf)
+        if (this.GetAudioEnabled() == true)
         {
             return;
         }
-        long position_old = this.stream.Position;
+        long oldPosition = this.stream.Position;
         this.headerData[4] |= 4;
         this.stream.Position = 0;
         this.stream.Write(this.headerData, 0, 9);
-        this.stream.Position = position_old;
+        this.stream.Position = oldPosition;
         this.stream.Flush();
         this.SetAudioEnabled((this.headerData[4] & 4) == 4);
     }
@@ -721,27 +717,27 @@ sealed class FlvWriter
     /// file offset recorded when it was written, which works only if the new bytes keep the same
     /// length.
     /// </summary>
-    private void wrtMetadataTag()
+    private void rewriteMetadataTag()
     {
         if (this.metadataTag.Payload != null && this.metadataTag.Payload.Length != 0)
         {
-            Dictionary<string, object>  metaMapNewData = new Dictionary<string, object>();
+            Dictionary<string, object> newValues = new Dictionary<string, object>();
             // The result is rounded to 3 places and then to 1. For example, timestamps 500 and
             // 12840 give 12.34, stored as 12.3.
             double duration = Math.Round((NumberConverter.Convert(this.GetLatestTimestamp(), 0u) - NumberConverter.Convert(this.GetFirstTimestamp(), 0u)) / 1000.0, 3);
             if (duration >= 0)
             {
-                metaMapNewData[ResourceStrings.GetString(-1150866663)] = Math.Round(duration, 1);
+                newValues[ResourceStrings.GetString(-1150866663)] = Math.Round(duration, 1);
             }
             long fileSize = this.stream.Length;
             if (fileSize >= 0)
             {
-                metaMapNewData[ResourceStrings.GetString(-1150866646)] = fileSize;
+                newValues[ResourceStrings.GetString(-1150866646)] = fileSize;
             }
-            if (metaMapNewData.Count > 0)
+            if (newValues.Count > 0)
             {
-                int rs = this.updateMetadata(ref this.metadataTag, metaMapNewData);
-                if (rs > 0)
+                int changedCount = this.updateMetadata(ref this.metadataTag, newValues);
+                if (changedCount > 0)
                 {
                     this.stream.Position = this.metadataTag.Position;
                     this.stream.Write(this.metadataTag.Payload, 0, this.metadataTag.Payload.Length);
@@ -765,26 +761,26 @@ sealed class FlvWriter
             {
                 // The payload starts with 4 bytes of previous tag size and an 11-byte tag header,
                 // so the body is at offset 15.
-                byte[] tagData_Metadata = new byte[tagInput.Payload.Length -  4 - 11];
-                Array.Copy(tagInput.Payload, 15, tagData_Metadata, 0, tagData_Metadata.Length);
-                AmfDocument jsMeta_Old = AmfDocument.Parse(tagData_Metadata);
-                if (jsMeta_Old != null && jsMeta_Old.GetName() != null && jsMeta_Old.GetName().Text == ResourceStrings.GetString(-1150867205) && jsMeta_Old.GetProperties() != null && jsMeta_Old.GetProperties().Count > 0)
+                byte[] body = new byte[tagInput.Payload.Length - 4 - 11];
+                Array.Copy(tagInput.Payload, 15, body, 0, body.Length);
+                AmfDocument document = AmfDocument.Parse(body);
+                if (document != null && document.GetName() != null && document.GetName().Text == ResourceStrings.GetString(-1150867205) && document.GetProperties() != null && document.GetProperties().Count > 0)
                 {
-                    foreach (string keyN in meta.Keys)
+                    foreach (string key in meta.Keys)
                     {
                         try
                         {
-                            if (jsMeta_Old.GetProperties().ContainsKey(keyN))
+                            if (document.GetProperties().ContainsKey(key))
                             {
-                                ValueKind vType = jsMeta_Old.GetProperties()[keyN].Kind;
-                                if (vType == ValueKind.Number)
+                                ValueKind kind = document.GetProperties()[key].Kind;
+                                if (kind == ValueKind.Number)
                                 {
-                                    ((NumberValue)jsMeta_Old.GetProperties()[keyN]).Number = Math.Round(NumberConverter.Convert(meta[keyN], 0d), 3);
+                                    ((NumberValue)document.GetProperties()[key]).Number = Math.Round(NumberConverter.Convert(meta[key], 0d), 3);
                                     result++;
                                 }
-                                else if (vType == ValueKind.String)
+                                else if (kind == ValueKind.String)
                                 {
-                                    ((StringValue2)jsMeta_Old.GetProperties()[keyN]).Text = NumberConverter.Convert(meta[keyN], (string)null);
+                                    ((StringValue2)document.GetProperties()[key]).Text = NumberConverter.Convert(meta[key], null);
                                     result++;
                                 }
                             }
@@ -793,17 +789,17 @@ sealed class FlvWriter
                     }
                     if (result > 0)
                     {
-                        byte[] rs = jsMeta_Old.ToBytes();
-                        if (rs.Length != 0)
+                        byte[] newBody = document.ToBytes();
+                        if (newBody.Length != 0)
                         {
                             // DataSize carries the body length that Serialize puts into the
                             // rebuilt tag header.
-                            tagInput.DataSize = rs.Length;
-                            byte[] lenRS = tagInput.Serialize();
-                            byte[] ts = new byte[lenRS.Length + rs.Length];
-                            Array.Copy(lenRS, 0, ts, 0, lenRS.Length);
-                            Array.Copy(rs, 0, ts, lenRS.Length, rs.Length);
-                            tagInput.Payload = ts;
+                            tagInput.DataSize = newBody.Length;
+                            byte[] header = tagInput.Serialize();
+                            byte[] payload = new byte[header.Length + newBody.Length];
+                            Array.Copy(header, 0, payload, 0, header.Length);
+                            Array.Copy(newBody, 0, payload, header.Length, newBody.Length);
+                            tagInput.Payload = payload;
                         }
                     }
                 }
@@ -815,11 +811,11 @@ sealed class FlvWriter
     /// Before the first audio frame, the cached audio sequence header is written again with a
     /// matching timestamp, so players get the codec config first.
     /// </summary>
-    private void wrtTag(ref RecordHeader tagInput)
+    private void alignAndBufferTag(ref RecordHeader tagInput)
     {
         if (this.GetAudioEnabled() == true)
         {
-            if (this.GetKeyFrameWritten() != true && tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader && this.audioHeaderTag.Payload != null && this.audioHeaderTag.Payload.Length != 0)
+            if (this.GetAudioHeaderWritten() != true && tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader && this.audioHeaderTag.Payload != null && this.audioHeaderTag.Payload.Length != 0)
             {
                 if (this.GetLatestTimestamp().HasValue)
                 {
@@ -847,20 +843,20 @@ sealed class FlvWriter
                 {
                     this.audioHeaderTag.Timestamp = tagInput.Timestamp;
                 }
-                byte[] headerData = this.audioHeaderTag.Serialize();
-                Array.Copy(headerData, 0, this.audioHeaderTag.Payload, 0, headerData.Length);
-                this.SetKeyFrameWritten(true);
-                this.writeTag(ref this.audioHeaderTag);
+                byte[] tagHeader = this.audioHeaderTag.Serialize();
+                Array.Copy(tagHeader, 0, this.audioHeaderTag.Payload, 0, tagHeader.Length);
+                this.SetAudioHeaderWritten(true);
+                this.bufferTag(ref this.audioHeaderTag);
             }
         }
-        this.alignTS(ref tagInput);
-        this.writeTag(ref tagInput);
+        this.alignTimestamp(ref tagInput);
+        this.bufferTag(ref tagInput);
     }
     /// <summary>
     /// Gives script tags and sequence headers the current stream time. It records the first and
     /// latest media timestamps, and in relative mode shifts media frames so the first one is 0.
     /// </summary>
-    private void alignTS(ref RecordHeader tagInput)
+    private void alignTimestamp(ref RecordHeader tagInput)
     {
         if (tagInput.Kind == ItemKind.Script || ((tagInput.Kind == ItemKind.Audio || tagInput.Kind == ItemKind.Video) && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader))
         {
@@ -902,8 +898,8 @@ sealed class FlvWriter
             {
                 tagInput.Timestamp = 0;
             }
-            byte[] tsData = tagInput.Serialize();
-            Array.Copy(tsData, 0, tagInput.Payload, 0, tsData.Length);
+            byte[] tagHeader = tagInput.Serialize();
+            Array.Copy(tagHeader, 0, tagInput.Payload, 0, tagHeader.Length);
         }
         if (this.GetFirstTimestamp() == null)
         {
@@ -925,18 +921,18 @@ sealed class FlvWriter
             {
                 if ((tagInput.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
                 {
-                    long ts = (long)tagInput.Timestamp - this.GetFirstTimestamp().Value;
+                    long relativeTimestamp = (long)tagInput.Timestamp - this.GetFirstTimestamp().Value;
                     // Frames more than 3 s before the first timestamp keep their raw offset.
                     // Frames between -3000 and 0 ms are clamped to 0.
-                    if (ts > -3000)
+                    if (relativeTimestamp > -3000)
                     {
-                        if (ts < 0)
+                        if (relativeTimestamp < 0)
                         {
-                            ts = 0;
+                            relativeTimestamp = 0;
                         }
-                        tagInput.Timestamp = NumberConverter.Convert(ts, 0u);
-                        byte[] tsData = tagInput.Serialize();
-                        Array.Copy(tsData, 0, tagInput.Payload, 0, tsData.Length);
+                        tagInput.Timestamp = NumberConverter.Convert(relativeTimestamp, 0u);
+                        byte[] tagHeader = tagInput.Serialize();
+                        Array.Copy(tagHeader, 0, tagInput.Payload, 0, tagHeader.Length);
                     }
                 }
             }
@@ -945,17 +941,17 @@ sealed class FlvWriter
     /// <summary>
     /// Drains the whole buffered window through the preview stage, in comparer order.
     /// </summary>
-    private void fillUploadHistory()
+    private void drainBufferedTags()
     {
-        if (this.GetBufferingEnabled() == true && this.GetBufferSize() > 0 && this.uploadHistory.Count > 0)
+        if (this.GetBufferingEnabled() == true && this.GetBufferSize() > 0 && this.bufferedTags.Count > 0)
         {
-            RecordHeader[] keysUpload = (from k in this.uploadHistory.Keys select k).ToArray<RecordHeader>();
-            foreach (RecordHeader keyUpload in keysUpload)
+            RecordHeader[] tags = (from k in this.bufferedTags.Keys select k).ToArray<RecordHeader>();
+            foreach (RecordHeader tag in tags)
             {
-                RecordHeader _keyUpload = keyUpload;
-                this.wrtTag_historyPreview(ref _keyUpload, true);
+                RecordHeader current = tag;
+                this.addToPreview(ref current, true);
             }
-            this.uploadHistory.Clear();
+            this.bufferedTags.Clear();
         }
     }
     /// <summary>
@@ -963,125 +959,125 @@ sealed class FlvWriter
     /// passed. A script tag that drops out takes the timestamp of the next media frame, and the
     /// sequence headers directly after it are moved to that timestamp as well.
     /// </summary>
-    private void writeTag(ref RecordHeader tagInput)
+    private void bufferTag(ref RecordHeader tagInput)
     {
         if (this.GetBufferingEnabled() == true && this.GetBufferSize() > 0)
         {
             if (tagInput.Payload.Length > 4)
             {
-                this.uploadHistory.Add(tagInput, tagInput.Timestamp);
+                this.bufferedTags.Add(tagInput, tagInput.Timestamp);
             }
-            if (this.uploadHistory.Count > this.GetBufferSize())
+            if (this.bufferedTags.Count > this.GetBufferSize())
             {
-                uint droppedTimestamp;
-                RecordHeader dropTag = this.emptyTag;
-                foreach (RecordHeader key in uploadHistory.Keys)
+                uint nextMediaTimestamp;
+                RecordHeader dropTag = new RecordHeader();
+                foreach (RecordHeader key in bufferedTags.Keys)
                 {
                     dropTag = key;
                     break;
                 }
-                this.uploadHistory.RemoveAt(0);
+                this.bufferedTags.RemoveAt(0);
                 if (dropTag.Kind == ItemKind.Script)
                 {
-                    droppedTimestamp = 0;
-                    bool findNextTimestamp = false;
-                    foreach (RecordHeader key in uploadHistory.Keys)
+                    nextMediaTimestamp = 0;
+                    bool foundNextTimestamp = false;
+                    foreach (RecordHeader key in bufferedTags.Keys)
                     {
                         if (key.Kind == ItemKind.Video || key.Kind == ItemKind.Audio)
                         {
                             if ((key.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
                             {
-                                findNextTimestamp = true;
-                                droppedTimestamp = key.Timestamp;
+                                foundNextTimestamp = true;
+                                nextMediaTimestamp = key.Timestamp;
                                 break;
                             }
                         }
                     }
-                    if (findNextTimestamp)
+                    if (foundNextTimestamp)
                     {
-                        if (dropTag.Timestamp != droppedTimestamp)
+                        if (dropTag.Timestamp != nextMediaTimestamp)
                         {
-                            dropTag.Timestamp = droppedTimestamp;
+                            dropTag.Timestamp = nextMediaTimestamp;
                             dropTag.UpdatePayloadHeader();
                         }
                         if (this.metadataTag.Payload != null && this.metadataTag.Payload.Length != 0)
                         {
-                            if (this.metadataTag.Timestamp != droppedTimestamp)
+                            if (this.metadataTag.Timestamp != nextMediaTimestamp)
                             {
-                                this.metadataTag.Timestamp = droppedTimestamp;
+                                this.metadataTag.Timestamp = nextMediaTimestamp;
                                 this.metadataTag.UpdatePayloadHeader();
                             }
                         }
-                        List<RecordHeader> tmp = new List<RecordHeader>();
-                        foreach (RecordHeader key in uploadHistory.Keys)
+                        List<RecordHeader> tagsToMove = new List<RecordHeader>();
+                        foreach (RecordHeader key in bufferedTags.Keys)
                         {
                             if (key.Kind != ItemKind.Script && ((key.Kind != ItemKind.Video && key.Kind != ItemKind.Audio) || (key.Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader))
                             {
                                 break;
                             }
-                            if (key.Timestamp != droppedTimestamp)
+                            if (key.Timestamp != nextMediaTimestamp)
                             {
-                                tmp.Add(key);
+                                tagsToMove.Add(key);
                             }
                         }
-                        if (tmp.Count > 0)
+                        if (tagsToMove.Count > 0)
                         {
-                            foreach (RecordHeader key in tmp)
+                            foreach (RecordHeader key in tagsToMove)
                             {
-                                if (key.Timestamp != droppedTimestamp)
+                                if (key.Timestamp != nextMediaTimestamp)
                                 {
                                     int removeIndex = -1;
-                                    int _i = 0;
+                                    int index = 0;
                                     // Changing Timestamp may change the key's sort position, so
                                     // Remove can miss it. The entry is then found by Sequence, and
                                     // it is an error if it is not there.
-                                    if (!this.uploadHistory.Remove(key))
+                                    if (!this.bufferedTags.Remove(key))
                                     {
-                                        foreach (RecordHeader key2 in uploadHistory.Keys)
+                                        foreach (RecordHeader entry in bufferedTags.Keys)
                                         {
-                                            if (key2.Sequence == key.Sequence)
+                                            if (entry.Sequence == key.Sequence)
                                             {
-                                                removeIndex = _i;
+                                                removeIndex = index;
                                                 break;
                                             }
-                                            _i++;
+                                            index++;
                                         }
                                         if (removeIndex >= 0)
                                         {
-                                            uploadHistory.RemoveAt(removeIndex);
+                                            bufferedTags.RemoveAt(removeIndex);
                                         }
                                         else
                                         {
                                             throw new Exception(ResourceStrings.GetString(-1150867318));
                                         }
                                     }
-                                    RecordHeader _key = key;
-                                    _key.Timestamp = droppedTimestamp;
-                                    _key.UpdatePayloadHeader();
-                                    if (_key.Payload.Length > 4)
+                                    RecordHeader movedTag = key;
+                                    movedTag.Timestamp = nextMediaTimestamp;
+                                    movedTag.UpdatePayloadHeader();
+                                    if (movedTag.Payload.Length > 4)
                                     {
-                                        this.uploadHistory.Add(_key, _key.Timestamp);
+                                        this.bufferedTags.Add(movedTag, movedTag.Timestamp);
                                     }
                                 }
                             }
                         }
                     }
                 }
-                this.wrtTag_historyPreview(ref dropTag, false);
+                this.addToPreview(ref dropTag, false);
             }
         }
         else
         {
-            this.wrtTag_historyPreview(ref tagInput, false);
+            this.addToPreview(ref tagInput, false);
         }
     }
-    private void wrtTagVideo1stKeyFrameAndHeader()
+    private void drainPreviewTags()
     {
-        RecordHeader[] keysUploadPreview = (from k in this.previewTags.Values select k).ToArray<RecordHeader>();
-        foreach (RecordHeader keyUploadPreview in keysUploadPreview)
+        RecordHeader[] tags = (from k in this.previewTags.Values select k).ToArray<RecordHeader>();
+        foreach (RecordHeader tag in tags)
         {
-            RecordHeader _keyUploadPreview = keyUploadPreview;
-            this.wrtTag_history(ref _keyUploadPreview, true);
+            RecordHeader current = tag;
+            this.writeTagToStream(ref current, true);
         }
         this.previewTags.Clear();
     }
@@ -1089,21 +1085,21 @@ sealed class FlvWriter
     /// True when an audio frame lies within 100 ms after nearTimestamp among the preview tags. A
     /// preview earlier than nearTimestamp wraps to a large unsigned value and ends the scan.
     /// </summary>
-    private bool findHasKeyFrame(uint nearTimestamp)
+    private bool hasAudioFrameNear(uint nearTimestamp)
     {
         bool result = false;
         if (this.previewTags.Count > 0)
         {
-            RecordHeader[] tmp = (from k in this.previewTags.Values select k).ToArray<RecordHeader>();
-            for (int i = 0; i < tmp.Length; i++)
+            RecordHeader[] tags = (from k in this.previewTags.Values select k).ToArray<RecordHeader>();
+            for (int i = 0; i < tags.Length; i++)
             {
-                if ((tmp[i].Timestamp - nearTimestamp) > 100)
+                if ((tags[i].Timestamp - nearTimestamp) > 100)
                 {
                     break;
                 }
                 else
                 {
-                    if (tmp[i].Kind == ItemKind.Audio && (tmp[i].Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
+                    if (tags[i].Kind == ItemKind.Audio && (tags[i].Flags & ItemFlags.SequenceHeader) != ItemFlags.SequenceHeader)
                     {
                         result = true;
                         break;
@@ -1117,19 +1113,18 @@ sealed class FlvWriter
     /// A 4-byte payload is the end marker. It flushes all previews before being written itself.
     /// Other tags enter a FIFO of previewLimit tags.
     /// </summary>
-    private void wrtTag_historyPreview(ref RecordHeader tagInput, bool defaultUploadedValue)
+    private void addToPreview(ref RecordHeader tagInput, bool drainingBuffer)
     {
-        bool _rh = true;
-        if (this.GetClosed() != _rh)
+        if (this.GetClosed() != true)
         {
-            if (tagInput.Payload.Length == 4 && defaultUploadedValue != true)
+            if (tagInput.Payload.Length == 4 && drainingBuffer != true)
             {
-                fillUploadHistory();
+                drainBufferedTags();
             }
             if (tagInput.Payload.Length == 4)
             {
-                this.wrtTagVideo1stKeyFrameAndHeader();
-                this.wrtTag_history(ref tagInput, true);
+                this.drainPreviewTags();
+                this.writeTagToStream(ref tagInput, true);
                 return;
             }
             if (tagInput.Payload.Length > 4)
@@ -1138,14 +1133,14 @@ sealed class FlvWriter
             }
             if (this.previewTags.Count > this.previewLimit)
             {
-                RecordHeader dropTag = this.emptyTag;
+                RecordHeader dropTag = new RecordHeader();
                 foreach (RecordHeader key in previewTags.Values)
                 {
                     dropTag = key;
                     break;
                 }
                 this.previewTags.RemoveAt(0);
-                this.wrtTag_history(ref dropTag, false);
+                this.writeTagToStream(ref dropTag, false);
             }
         }
     }
@@ -1154,7 +1149,7 @@ sealed class FlvWriter
     /// sync rules pass, and each drop records its counter, timestamp and reason. Once those rules
     /// pass, timestamps are rebased on the first accepted video key frame.
     /// </summary>
-    private void wrtTag_history(ref RecordHeader tagInput, bool defaultUploadedValue = false)
+    private void writeTagToStream(ref RecordHeader tagInput, bool draining = false)
     {
         if (this.GetClosed() != true)
         {
@@ -1166,34 +1161,33 @@ sealed class FlvWriter
             {
                 if (this.GetAudioEnabled() == true)
                 {
-                    bool? _rf = this.GetVideoEnabled();
-                    if (_rf == true)
+                    if (this.GetVideoEnabled() == true)
                     {
-                        if (GetFirstAudioKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Audio)
+                        if (GetFirstVideoKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Audio)
                         {
                             this.SetSyncCounter(this.GetSyncCounter() + 1);
                             this.SetSyncTimestamp(tagInput.Timestamp);
                             this.SetSyncFlags(SyncFlags.VideoAudioSync_AudioBeforeVideoKeyFrame);
-                            if (GetFirstVideoKeyFrame().IsEmpty())
+                            if (GetFirstVideoSequenceHeader().IsEmpty())
                             {
                                 SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitVideoHeader);
                             }
-                            if (GetFirstVideoHeader().IsEmpty())
+                            if (GetFirstAudioSequenceHeader().IsEmpty())
                             {
                                 SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitAudioHeader);
                             }
                             return;
                         }
-                        if (audioFrameCount == 0 && !findHasKeyFrame(tagInput.Timestamp))
+                        if (audioFrameCount == 0 && !hasAudioFrameNear(tagInput.Timestamp))
                         {
                             this.SetSyncCounter(this.GetSyncCounter() + 1);
                             this.SetSyncTimestamp(tagInput.Timestamp);
                             this.SetSyncFlags(SyncFlags.VideoAudioSync_WaitAudioFrame);
-                            if (GetFirstVideoKeyFrame().IsEmpty())
+                            if (GetFirstVideoSequenceHeader().IsEmpty())
                             {
                                 SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitVideoHeader);
                             }
-                            if (GetFirstVideoHeader().IsEmpty())
+                            if (GetFirstAudioSequenceHeader().IsEmpty())
                             {
                                 SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitAudioHeader);
                             }
@@ -1201,7 +1195,7 @@ sealed class FlvWriter
                         }
                         if (this.waitingForKeyFrame == true)
                         {
-                            if (!GetFirstVideoKeyFrame().IsEmpty() && !GetFirstVideoHeader().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.KeyFrame) == ItemFlags.KeyFrame)
+                            if (!GetFirstVideoSequenceHeader().IsEmpty() && !GetFirstAudioSequenceHeader().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.KeyFrame) == ItemFlags.KeyFrame)
                             {
                                 this.waitingForKeyFrame = false;
                                 this.timestampOffset = tagInput.Timestamp;
@@ -1211,11 +1205,11 @@ sealed class FlvWriter
                                 this.SetSyncCounter(this.GetSyncCounter() + 1);
                                 this.SetSyncTimestamp(tagInput.Timestamp);
                                 this.SetSyncFlags(SyncFlags.VideoAudioSync_WaitVideoKeyFrame);
-                                if (GetFirstVideoKeyFrame().IsEmpty())
+                                if (GetFirstVideoSequenceHeader().IsEmpty())
                                 {
                                     SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitVideoHeader);
                                 }
-                                if (GetFirstVideoHeader().IsEmpty())
+                                if (GetFirstAudioSequenceHeader().IsEmpty())
                                 {
                                     SetSyncFlags(this.GetSyncFlags() | SyncFlags.VideoAudioSync_WaitAudioHeader);
                                 }
@@ -1229,19 +1223,19 @@ sealed class FlvWriter
             // A rebased value below zero is clamped to 0.
             if (this.timestampOffset > 0)
             {
-                long s = (long)tagInput.Timestamp - this.timestampOffset;
-                if (s < 0)
+                long rebased = (long)tagInput.Timestamp - this.timestampOffset;
+                if (rebased < 0)
                 {
-                    s = 0;
+                    rebased = 0;
                 }
-                tagInput.Timestamp = NumberConverter.Convert(s.ToString(), 0u);
+                tagInput.Timestamp = NumberConverter.Convert(rebased, 0u);
                 tagInput.UpdatePayloadHeader();
             }
 
             // Only the first script tag is written; later ones are skipped.
             if (tagInput.Kind == ItemKind.Script)
             {
-                if (!this.GetPendingMetadata().IsEmpty())
+                if (!this.GetWrittenScriptTag().IsEmpty())
                 {
                     return;
                 }
@@ -1249,8 +1243,8 @@ sealed class FlvWriter
 
             // Every tag starts with the big-endian size of the tag before it, which comes from the
             // last write.
-            byte[] _ckb4 = NetworkOrderExtensions.ToNetworkOrder(BitConverter.GetBytes(this.previousTagSize));
-            Array.Copy(_ckb4, 0, tagInput.Payload, 0, _ckb4.Length);
+            byte[] previousSizeBytes = NetworkOrderExtensions.ToNetworkOrder(BitConverter.GetBytes(this.previousTagSize));
+            Array.Copy(previousSizeBytes, 0, tagInput.Payload, 0, previousSizeBytes.Length);
             // Records the file offset so the metadata can be rewritten in place later.
             tagInput.Position = this.stream.Position;
             if (tagInput.Kind == ItemKind.Script)
@@ -1269,29 +1263,26 @@ sealed class FlvWriter
             {
                 try
                 {
-                    this.wrtMetadataTag();
+                    this.rewriteMetadataTag();
                 }
                 catch { }
                 this.SetClosed(true);
             }
-            if (this.GetPendingMetadata().IsEmpty() && tagInput.Kind == ItemKind.Script)
+            if (this.GetWrittenScriptTag().IsEmpty() && tagInput.Kind == ItemKind.Script)
             {
-                this.SetPendingMetadata(tagInput);
+                this.SetWrittenScriptTag(tagInput);
             }
-            // The getters' names do not match what they store. The "first video key frame" is the
-            // first video sequence header, the "first audio key frame" is the first video key
-            // frame, and the "first video header" is the first audio sequence header.
-            if (this.GetFirstVideoKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+            if (this.GetFirstVideoSequenceHeader().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
+            {
+                this.SetFirstVideoSequenceHeader(tagInput);
+            }
+            if (this.GetFirstVideoKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.KeyFrame) == ItemFlags.KeyFrame)
             {
                 this.SetFirstVideoKeyFrame(tagInput);
             }
-            if (this.GetFirstAudioKeyFrame().IsEmpty() && tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.KeyFrame) == ItemFlags.KeyFrame)
+            if (this.GetFirstAudioSequenceHeader().IsEmpty() && tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
             {
-                this.SetFirstAudioKeyFrame(tagInput);
-            }
-            if (this.GetFirstVideoHeader().IsEmpty() && tagInput.Kind == ItemKind.Audio && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
-            {
-                this.SetFirstVideoHeader(tagInput);
+                this.SetFirstAudioSequenceHeader(tagInput);
             }
             if (tagInput.Kind == ItemKind.Video)
             {
@@ -1303,40 +1294,40 @@ sealed class FlvWriter
             }
         }
     }
-    private void getVideoSize(ref RecordHeader tagInput, out int tag_vVideo_Width, out int tag_vVideo_Height, out int tag_vVideo_Rotation)
+    private void getVideoSize(ref RecordHeader tagInput, out int videoWidth, out int videoHeight, out int rotation)
     {
-        tag_vVideo_Width = -1;
-        tag_vVideo_Height = -1;
-        tag_vVideo_Rotation = -1;
+        videoWidth = -1;
+        videoHeight = -1;
+        rotation = -1;
         if (tagInput.Kind == ItemKind.Video && (tagInput.Flags & ItemFlags.SequenceHeader) == ItemFlags.SequenceHeader)
         {
-            this.parseVideoSize(ref tagInput, out tag_vVideo_Width, out tag_vVideo_Height, out tag_vVideo_Rotation);
+            this.parseVideoSize(ref tagInput, out videoWidth, out videoHeight, out rotation);
         }
     }
-    private void parseVideoSize(ref RecordHeader tagInput, out int tag_vVideo_Width, out int tag_vVideo_Height, out int tag_vVideo_Rotation)
+    private void parseVideoSize(ref RecordHeader tagInput, out int videoWidth, out int videoHeight, out int rotation)
     {
-        tag_vVideo_Width = -1;
-        tag_vVideo_Height = -1;
-        tag_vVideo_Rotation = -1;
+        videoWidth = -1;
+        videoHeight = -1;
+        rotation = -1;
         if (tagInput.Payload.Length > 11)
         {
-            int videoSPS_Width = 0;
-            int videoSPS_Height = 0;
-            int videoSPS_Rotation = 0;
-            MediaInfoBase sviEx = BitstreamParser.ParsePacket(tagInput.Payload);
-            if (sviEx != null && sviEx.IsValid == true)
+            int parsedWidth = 0;
+            int parsedHeight = 0;
+            int parsedRotation = 0;
+            MediaInfoBase info = BitstreamParser.ParsePacket(tagInput.Payload);
+            if (info != null && info.IsValid == true)
             {
-                videoSPS_Width = sviEx.Width;
-                videoSPS_Height = sviEx.Height;
+                parsedWidth = info.Width;
+                parsedHeight = info.Height;
                 // The rotation value is read from FrameRate. It is only passed out, and
                 // callers here ignore it.
-                videoSPS_Rotation = sviEx.FrameRate;
+                parsedRotation = info.FrameRate;
             }
-            if (videoSPS_Width > 0 && videoSPS_Height > 0)
+            if (parsedWidth > 0 && parsedHeight > 0)
             {
-                tag_vVideo_Width = videoSPS_Width;
-                tag_vVideo_Height = videoSPS_Height;
-                tag_vVideo_Rotation = videoSPS_Rotation;
+                videoWidth = parsedWidth;
+                videoHeight = parsedHeight;
+                rotation = parsedRotation;
             }
         }
     }
