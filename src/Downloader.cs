@@ -372,7 +372,7 @@ internal sealed class Downloader
 
                                         segmentStream = new FileStream(segmentPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
 
-                                        writer = new FlvWriter(segmentStream, LaunchOptions.GetRelativeTimestamps(), LaunchOptions.GetReorderWindow(), LaunchOptions.GetReorderWindowSeconds());
+                                        writer = new FlvWriter(segmentStream, LaunchOptions.GetRelativeTimestamps(), LaunchOptions.GetReorderWindow(), LaunchOptions.GetReorderWindowSize());
                                         // Each segment re-reads the stream header from the reader,
                                         // so every file gets a complete file header.
                                         writer.WriteFileHeader(reader.ReadHeader());

@@ -87,7 +87,7 @@ internal static class LaunchOptions
     internal static string GetFirstExtraHeader() { return GetText("key-file"); }
     internal static string GetSecondExtraHeader() { return GetText("certificate-path"); }
     internal static int GetTimeoutMilliseconds() { return GetInt("timeout-milliseconds", 30000); }
-    internal static int GetReorderWindowSeconds() { return GetInt("interval-seconds", 0); }
+    internal static int GetReorderWindowSize() { return GetInt("interval-seconds", 0); }
     internal static int GetAudioShift() { return GetInt("priority", 0); }
     internal static int GetVideoShift() { return GetInt("retries", 0); }
     internal static int GetCutMode() { return GetInt("port", 0); }
