@@ -19,7 +19,7 @@ internal sealed class BitReader : IDisposable
     /// <summary>
     /// Reads one byte, or gives -1 when none is left.
     /// </summary>
-    internal int nx()
+    internal int ReadByte()
     {
         if (this.position >= this.end)
         {
@@ -31,20 +31,20 @@ internal sealed class BitReader : IDisposable
     /// <summary>
     /// Skips count bytes, at most to the end. A negative count moves nothing.
     /// </summary>
-    internal void nx(int count)
+    internal void Skip(int count)
     {
         if (count > 0)
         {
-            this.position += Math.Min(count, this.ob());
+            this.position += Math.Min(count, this.GetRemaining());
         }
     }
 
     /// <summary>
     /// Reads a big-endian 16-bit value, or gives -1 when fewer than 2 bytes are left.
     /// </summary>
-    internal int ny()
+    internal int ReadUInt16()
     {
-        var value = this.nz();
+        var value = this.PeekUInt16();
         if (value >= 0)
         {
             this.position += 2;
@@ -55,9 +55,9 @@ internal sealed class BitReader : IDisposable
     /// <summary>
     /// Peeks a big-endian 16-bit value, or gives -1 when fewer than 2 bytes are left.
     /// </summary>
-    internal int nz()
+    internal int PeekUInt16()
     {
-        if (this.ob() < 2)
+        if (this.GetRemaining() < 2)
         {
             return -1;
         }
@@ -67,9 +67,9 @@ internal sealed class BitReader : IDisposable
     /// <summary>
     /// Peeks a big-endian 24-bit value, or gives -1 when fewer than 3 bytes are left.
     /// </summary>
-    internal int oa()
+    internal int PeekUInt24()
     {
-        if (this.ob() < 3)
+        if (this.GetRemaining() < 3)
         {
             return -1;
         }
@@ -79,7 +79,7 @@ internal sealed class BitReader : IDisposable
     /// <summary>
     /// Bytes left.
     /// </summary>
-    internal int ob()
+    internal int GetRemaining()
     {
         return this.end - this.position;
     }
@@ -87,7 +87,7 @@ internal sealed class BitReader : IDisposable
     /// <summary>
     /// Position in data.
     /// </summary>
-    internal int oc()
+    internal int GetPosition()
     {
         return this.position;
     }
@@ -95,13 +95,13 @@ internal sealed class BitReader : IDisposable
     /// <summary>
     /// A copy of the next count bytes, shorter when fewer are left, null for a negative count.
     /// </summary>
-    internal byte[] aic(int count)
+    internal byte[] CopyBytes(int count)
     {
         if (count < 0)
         {
             return null;
         }
-        var copy = new byte[Math.Min(count, this.ob())];
+        var copy = new byte[Math.Min(count, this.GetRemaining())];
         Array.Copy(this.data, this.position, copy, 0, copy.Length);
         return copy;
     }
@@ -109,9 +109,9 @@ internal sealed class BitReader : IDisposable
     /// <summary>
     /// A copy of all bytes that remain.
     /// </summary>
-    internal byte[] aib()
+    internal byte[] CopyRemaining()
     {
-        return this.aic(this.ob());
+        return this.CopyBytes(this.GetRemaining());
     }
 
     public void Dispose()

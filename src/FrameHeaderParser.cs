@@ -49,27 +49,27 @@ static class FrameHeaderParser
                 packed = 1;
                 // Skips the fixed 21-byte record head. The next byte's low two bits give the unit
                 // length size minus one, so 0x03 means 4 bytes.
-                reader.nx(21);
-                var unitLengthSize = (reader.nx() & 3) + 1;
-                var arrayCount = reader.nx();
+                reader.Skip(21);
+                var unitLengthSize = (reader.ReadByte() & 3) + 1;
+                var arrayCount = reader.ReadByte();
                 // Units inside the record carry a 2-byte length prefix, so parsing uses 2 here.
                 // The stream's own prefix size is published only after every array has been read.
                 lengthSize = 2;
                 for (var arrayIndex = 0; arrayIndex < arrayCount; arrayIndex++)
                 {
-                    reader.nx();
-                    var unitCount = reader.ny();
+                    reader.ReadByte();
+                    var unitCount = reader.ReadUInt16();
                     for (var j = 0; j < unitCount; j++)
                     {
                         // The 16-bit length is read without being consumed, so 2 is added to cover
                         // the prefix itself. ParseUnits then sees the prefix and the body together
                         // as one packed unit.
-                        var unitLength = reader.nz() + 2;
-                        if (reader.ob() < unitLength)
+                        var unitLength = reader.PeekUInt16() + 2;
+                        if (reader.GetRemaining() < unitLength)
                         {
                             return -1501;
                         }
-                        var unit = reader.aic(unitLength);
+                        var unit = reader.CopyBytes(unitLength);
                         if (unit == null || unit.Length != unitLength)
                         {
                             return -1502;
@@ -81,7 +81,7 @@ static class FrameHeaderParser
                         }
                         // Advances past the prefix and the body together, which keeps the reader
                         // aligned on the next unit's length field.
-                        reader.nx(unitLength);
+                        reader.Skip(unitLength);
                     }
                 }
                 // Replaces the temporary 2 with the size taken from the header byte. Later frames
@@ -166,7 +166,7 @@ static class FrameHeaderParser
 
             session.Index.Length = 0;
             session.Major = 0;
-            while (reader.ob() >= 4)
+            while (reader.GetRemaining() >= 4)
             {
                 var unit = new TagBuffer();
                 var unitLength = 0;
@@ -174,11 +174,11 @@ static class FrameHeaderParser
                 // For packed data, a unit boundary is reached when the reader sits exactly on
                 // unitEnd. The prefix there is read from a copy of the remaining bytes, so the
                 // reader is only moved after the value has been checked.
-                if (reader.oc() == unitEnd)
+                if (reader.GetPosition() == unitEnd)
                 {
                     var position = 0;
-                    var remaining = reader.ob();
-                    var rest = reader.aic(remaining);
+                    var remaining = reader.GetRemaining();
+                    var rest = reader.CopyBytes(remaining);
                     if (rest == null || rest.Length != remaining)
                     {
                         return -1;
@@ -188,23 +188,23 @@ static class FrameHeaderParser
                     {
                         return unitLength;
                     }
-                    reader.nx(lengthSize);
+                    reader.Skip(lengthSize);
                     // The next unit begins immediately after this unit's body.
-                    unitEnd = reader.oc() + unitLength;
+                    unitEnd = reader.GetPosition() + unitLength;
                 }
                 else
                 {
-                    var pending = reader.aib();
+                    var pending = reader.CopyRemaining();
                     if (pending == null || pending.Length == 0)
                     {
                         return -1;
                     }
                     // FindStartCode returns the index just past 00 00 01, or -1 when no start code
-                    // is found. Skipping by -1 depends on how BitReader.nx treats a negative
+                    // is found. Skipping by -1 depends on how BitReader.Skip treats a negative
                     // count.
                     var start = FindStartCode(pending, 0);
-                    reader.nx(start);
-                    if (reader.ob() <= 0)
+                    reader.Skip(start);
+                    if (reader.GetRemaining() <= 0)
                     {
                         // Running out of bytes after at least one unit counts as success. Running
                         // out before any unit was found is an error.
@@ -214,10 +214,10 @@ static class FrameHeaderParser
                         }
                         return -1;
                     }
-                    unitLength = Math.Min(reader.ob(), unitEnd - reader.oc());
-                    if (reader.oc() >= unitEnd)
+                    unitLength = Math.Min(reader.GetRemaining(), unitEnd - reader.GetPosition());
+                    if (reader.GetPosition() >= unitEnd)
                     {
-                        reader.nx(unitEnd - reader.oc());
+                        reader.Skip(unitEnd - reader.GetPosition());
                         continue;
                     }
                 }
@@ -225,7 +225,7 @@ static class FrameHeaderParser
                 // The unit is added before it is parsed. If it is later rejected, it is removed
                 // again and Major is decremented, so the list and the count stay in step.
                 session.Segments.Add(unit);
-                var payload = reader.aic(unitLength);
+                var payload = reader.CopyBytes(unitLength);
                 if (payload == null || payload.Length != unitLength)
                 {
                     return -1;
@@ -236,11 +236,11 @@ static class FrameHeaderParser
                     return consumed;
                 }
                 session.Major++;
-                reader.nx(consumed);
+                reader.Skip(consumed);
                 // A following 24-bit value of 480 (00 01 E0) means the next start code is near.
                 // Trailing zero bytes are then kept rather than trimmed, because they belong to
                 // that code's prefix.
-                if (reader.ob() >= 4 && reader.oa() == 480)
+                if (reader.GetRemaining() >= 4 && reader.PeekUInt24() == 480)
                 {
                     trimZeros = 0;
                 }
