@@ -110,7 +110,7 @@ static class FrameHeaderParser
     {
         var session = new SessionState();
         // Passing 12 as the kind makes SplitUnits read the two-byte unit header. Without it,
-        // unit.Offset stays unset and the type switch never matches.
+        // unit.UnitType stays unset and the type switch never matches.
         if (SplitUnits(session, data, length, packed, lengthSize, 12, 1, 0) >= 0)
         {
             for (var i = 0; i < session.Major; i++)
@@ -118,7 +118,7 @@ static class FrameHeaderParser
                 var unit = session.Segments[i];
                 // Type 33 is the only one that falls through to the sequence header parser. The
                 // listed neighbours 32 and 34 to 40 skip exactly as the default case does.
-                switch (unit.Offset)
+                switch (unit.UnitType)
                 {
                     case 32:
                     case 34:
@@ -134,7 +134,7 @@ static class FrameHeaderParser
                     default:
                         continue;
                 }
-                ParseSequenceHeader(unit.Handler, unit.Payload, bundle.Entries);
+                ParseSequenceHeader(unit.Reader, unit.Payload, bundle.Entries);
             }
         }
 
@@ -244,9 +244,9 @@ static class FrameHeaderParser
                 {
                     trimZeros = 0;
                 }
-                unit.PayloadLength = GetPayloadBitLength(unit, trimZeros);
-                unit.Handler = new BitReader2(unit.Payload, unit.PayloadLength);
-                if (unit.Handler.GetBitsLeft() <= 0)
+                unit.PayloadBitLength = GetPayloadBitLength(unit, trimZeros);
+                unit.Reader = new BitReader2(unit.Payload, unit.PayloadBitLength);
+                if (unit.Reader.GetBitsLeft() <= 0)
                 {
                     return -1;
                 }
@@ -256,7 +256,7 @@ static class FrameHeaderParser
                 }
                 // Units with a bad header, an empty unescaped payload, or no bits after the
                 // trailing stop bit are dropped. This happens quietly, and splitting continues.
-                if (status < 0 || unit.Index <= 0 || unit.PayloadLength <= 0)
+                if (status < 0 || unit.PayloadByteLength <= 0 || unit.PayloadBitLength <= 0)
                 {
                     session.Segments.Remove(unit);
                     session.Major--;
@@ -299,7 +299,7 @@ static class FrameHeaderParser
     /// </summary>
     static int ExtractUnit(byte[] data, int length, Segment segment, TagBuffer unit, int keepRaw)
     {
-        unit.Depth = 0;
+        unit.EscapeCount = 0;
         var scan = 0;
         while (scan + 1 < length)
         {
@@ -337,8 +337,8 @@ static class FrameHeaderParser
         // without copying.
         if (scan >= length - 1 && keepRaw > 0)
         {
-            unit.Payload = (unit.Buffer = data);
-            unit.Index = (unit.Level = length);
+            unit.Payload = (unit.Source = data);
+            unit.PayloadByteLength = (unit.SourceLength = length);
             return length;
         }
         if (scan > length)
@@ -366,13 +366,13 @@ static class FrameHeaderParser
                     unescaped[target++] = 0;
                     unescaped[target++] = 0;
                     source += 3;
-                    if (unit.Positions != null)
+                    if (unit.EscapePositions != null)
                     {
-                        unit.Depth++;
+                        unit.EscapeCount++;
                         // Records the output position of the second zero of each removed escape.
-                        // This happens only when unit.Positions is non-null.
+                        // This happens only when unit.EscapePositions is non-null.
                         var item = target - 1;
-                        unit.Positions.Add(item);
+                        unit.EscapePositions.Add(item);
                     }
                     continue;
                 }
@@ -393,9 +393,9 @@ static class FrameHeaderParser
         var trimmed = new byte[target];
         Array.Copy(unescaped, 0, trimmed, 0, trimmed.Length);
         unit.Payload = trimmed;
-        unit.Index = target;
-        unit.Buffer = data;
-        unit.Level = source;
+        unit.PayloadByteLength = target;
+        unit.Source = data;
+        unit.SourceLength = source;
         // Adds the consumed source bytes to the running total in session.Index.Length.
         segment.Length += source;
         return source;
@@ -454,20 +454,20 @@ static class FrameHeaderParser
     }
 
     /// <summary>
-    /// Reads the two-byte unit header. The forbidden bit must be 0, the 6-bit type goes to Offset,
-    /// layer id must be 0, and the temporal id plus one must be at least 1.
+    /// Reads the two-byte unit header. The forbidden bit must be 0, the 6-bit type goes to
+    /// UnitType, layer id must be 0, and the temporal id plus one must be at least 1.
     /// </summary>
     static int ParseUnitHeader(TagBuffer unit)
     {
-        var reader = unit.Handler;
+        var reader = unit.Reader;
         if (reader.ReadBit() != 0)
         {
             return -1;
         }
-        unit.Offset = reader.ReadBits(6);
+        unit.UnitType = reader.ReadBits(6);
         var layerId = reader.ReadBits(6);
-        unit.Count = reader.ReadBits(3) - 1;
-        if (unit.Count < 0)
+        unit.TemporalId = reader.ReadBits(3) - 1;
+        if (unit.TemporalId < 0)
         {
             return -1;
         }

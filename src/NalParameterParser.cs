@@ -40,8 +40,8 @@ internal static class NalParameterParser {
 					// Emulation prevention bytes are stripped before the bit length is computed,
 					// so that length counts only real payload bits.
 					RemoveEmulationPrevention(ref unit);
-					unit.PayloadLength = GetPayloadBitLength(ref unit, skipTrailingZeros);
-					unit.Handler = new BitReader2(unit.Payload, unit.PayloadLength);
+					unit.PayloadBitLength = GetPayloadBitLength(ref unit, skipTrailingZeros);
+					unit.Reader = new BitReader2(unit.Payload, unit.PayloadBitLength);
 					if (ParseNalHeader(ref unit) < 0) { frame.Depth = -1404; return; }
 					units.Add(unit);
 				}
@@ -59,8 +59,8 @@ internal static class NalParameterParser {
 						unit = new TagBuffer();
 						unit.Payload = payload;
 						RemoveEmulationPrevention(ref unit);
-						unit.PayloadLength = GetPayloadBitLength(ref unit, skipTrailingZeros);
-						unit.Handler = new BitReader2(unit.Payload, unit.PayloadLength);
+						unit.PayloadBitLength = GetPayloadBitLength(ref unit, skipTrailingZeros);
+						unit.Reader = new BitReader2(unit.Payload, unit.PayloadBitLength);
 						if (ParseNalHeader(ref unit) < 0) { break; }
 						units.Add(unit);
 					}
@@ -71,7 +71,7 @@ internal static class NalParameterParser {
 						// Only unit type 7 (sequence parameter set) is decoded; other types are
 						// collected and ignored. A later set overwrites the fields of an earlier
 						// one.
-						switch (current.Offset) {
+						switch (current.UnitType) {
 							case 7: {
 								var result = ParseSequenceParameterSet(ref current, frame.Metadata.SequenceInfo);
 								if (result == 0) { frame.Metadata.SequenceInfo.IsParsed = true; break; }
@@ -109,15 +109,15 @@ internal static class NalParameterParser {
 					unit = new TagBuffer();
 					unit.Payload = payload;
 					RemoveEmulationPrevention(ref unit);
-					unit.PayloadLength = GetPayloadBitLength(ref unit, skipTrailingZeros);
-					unit.Handler = new BitReader2(unit.Payload, unit.PayloadLength);
+					unit.PayloadBitLength = GetPayloadBitLength(ref unit, skipTrailingZeros);
+					unit.Reader = new BitReader2(unit.Payload, unit.PayloadBitLength);
 					if (ParseNalHeader(ref unit) < 0) { break; }
 					units.Add(unit);
 				}
 				if (units.Count > 0) {
 					for (index = 0; index < units.Count; index++) {
 						var current = units[index];
-						switch (current.Offset) {
+						switch (current.UnitType) {
 							case 7: {
 								var result = ParseSequenceParameterSet(ref current, frame.Metadata.SequenceInfo);
 								if (result == 0) { frame.Metadata.SequenceInfo.IsParsed = true; break; }
@@ -137,7 +137,7 @@ internal static class NalParameterParser {
 	/// names the first field out of range. Fields may already be partly written when it fails.
 	/// </summary>
 	private static int ParseSequenceParameterSet(ref TagBuffer unit, AudioComparer sps) {
-		var reader = unit.Handler; var constraintFlags = 0; int index, hScale, vScale, cropLeft, cropRight, cropTop, cropBottom, frameNumBits; uint spsId;
+		var reader = unit.Reader; var constraintFlags = 0; int index, hScale, vScale, cropLeft, cropRight, cropTop, cropBottom, frameNumBits; uint spsId;
 		int pocLsbBits;
 		var profile = reader.ReadBits(8);
 		constraintFlags |= reader.ReadBit() << 0;
@@ -481,15 +481,15 @@ internal static class NalParameterParser {
 		return names[value];
 	}
 	/// <summary>
-	/// One-byte header: forbidden bit, then a 2-bit reference indicator in Kind, then a 5-bit unit
-	/// type in Offset.
+	/// One-byte header: forbidden bit, then a 2-bit reference indicator in RefIdc, then a 5-bit unit
+	/// type in UnitType.
 	/// </summary>
 	private static int ParseNalHeader(ref TagBuffer unit) {
-		var reader = unit.Handler;
+		var reader = unit.Reader;
 		// forbidden_zero_bit
 		if (reader.ReadBit() != 0) { return -1; }
-		unit.Kind = reader.ReadBits(2);
-		unit.Offset = reader.ReadBits(5);
+		unit.RefIdc = reader.ReadBits(2);
+		unit.UnitType = reader.ReadBits(5);
 		return 0;
 	}
 	/// <summary>
