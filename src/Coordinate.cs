@@ -8,11 +8,11 @@ internal sealed class Coordinate
     /// <summary>
     /// 横幅
     /// </summary>
-    internal int Row;
+    internal int Width;
     /// <summary>
     /// 高さ
     /// </summary>
-    internal int Column;
+    internal int Height;
 
     /// <summary>
     /// 初期化処理
@@ -28,7 +28,7 @@ internal sealed class Coordinate
     /// <returns>デバッグ用文字列。</returns>
     public override string ToString()
     {
-        return string.Format(ResourceStrings.GetString(-1150869056), this.Row, this.Column);
+        return string.Format(ResourceStrings.GetString(-1150869056), this.Width, this.Height);
     }
 
     /// <summary>
@@ -40,8 +40,8 @@ internal sealed class Coordinate
         var result = new Dictionary<string, object>();
         // Keys come from resource strings, so two equal keys would let the second write replace
         // the first.
-        result[ResourceStrings.GetString(-1150869030)] = this.Row;
-        result[ResourceStrings.GetString(-1150869024)] = this.Column;
+        result[ResourceStrings.GetString(-1150869030)] = this.Width;
+        result[ResourceStrings.GetString(-1150869024)] = this.Height;
 
         return result;
     }
@@ -64,7 +64,7 @@ internal sealed class Coordinate
         else if (x != null && y != null)
         {
             // Both fields must match; reference identity plays no part.
-            result = (x.Row == y.Row && x.Column == y.Column);
+            result = (x.Width == y.Width && x.Height == y.Height);
         }
         else
         {

@@ -602,8 +602,8 @@ internal sealed class SequenceParameters
     internal SequenceParameters Clone()
     {
         SequenceParameters copy = new SequenceParameters();
-        copy.Origin.Row = this.Origin.Row;
-        copy.Origin.Column = this.Origin.Column;
+        copy.Origin.Width = this.Origin.Width;
+        copy.Origin.Height = this.Origin.Height;
         copy.Level = this.Level;
         copy.Profile = this.Profile;
         copy.ChromaFormat = this.ChromaFormat;

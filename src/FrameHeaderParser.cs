@@ -667,8 +667,8 @@ static class FrameHeaderParser
         // Sets the default aspect ratio before the usability info, which may overwrite it.
         config.Meta.Origin = new Coordinate
         {
-            Row = 0,
-            Column = 1
+            Width = 0,
+            Height = 1
         };
         if ((byte)reader.ReadBit() > 0)
         {
@@ -779,88 +779,88 @@ static class FrameHeaderParser
             {
                 new Coordinate
                 {
-                    Row = 0,
-                    Column = 1
+                    Width = 0,
+                    Height = 1
                 },
                 new Coordinate
                 {
-                    Row = 1,
-                    Column = 1
+                    Width = 1,
+                    Height = 1
                 },
                 new Coordinate
                 {
-                    Row = 12,
-                    Column = 11
+                    Width = 12,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 10,
-                    Column = 11
+                    Width = 10,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 16,
-                    Column = 11
+                    Width = 16,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 40,
-                    Column = 33
+                    Width = 40,
+                    Height = 33
                 },
                 new Coordinate
                 {
-                    Row = 24,
-                    Column = 11
+                    Width = 24,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 20,
-                    Column = 11
+                    Width = 20,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 32,
-                    Column = 11
+                    Width = 32,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 80,
-                    Column = 33
+                    Width = 80,
+                    Height = 33
                 },
                 new Coordinate
                 {
-                    Row = 18,
-                    Column = 11
+                    Width = 18,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 15,
-                    Column = 11
+                    Width = 15,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 64,
-                    Column = 33
+                    Width = 64,
+                    Height = 33
                 },
                 new Coordinate
                 {
-                    Row = 160,
-                    Column = 99
+                    Width = 160,
+                    Height = 99
                 },
                 new Coordinate
                 {
-                    Row = 4,
-                    Column = 3
+                    Width = 4,
+                    Height = 3
                 },
                 new Coordinate
                 {
-                    Row = 3,
-                    Column = 2
+                    Width = 3,
+                    Height = 2
                 },
                 new Coordinate
                 {
-                    Row = 2,
-                    Column = 1
+                    Width = 2,
+                    Height = 1
                 }
             };
             var aspectIndex = (byte)reader.ReadBits(8);
@@ -874,8 +874,8 @@ static class FrameHeaderParser
             {
                 if (aspectIndex == 255)
                 {
-                    parameters.Origin.Row = reader.ReadBits(16);
-                    parameters.Origin.Column = reader.ReadBits(16);
+                    parameters.Origin.Width = reader.ReadBits(16);
+                    parameters.Origin.Height = reader.ReadBits(16);
                 }
             }
         }

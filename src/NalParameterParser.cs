@@ -308,23 +308,23 @@ internal static class NalParameterParser {
 		// Index positions follow the aspect_ratio_idc table. Index 0 is unspecified, 255 means an
 		// explicit ratio, and other values fail.
 		var aspectRatios = new Coordinate[] {
-			new Coordinate() { Row = 0, Column = 1 }, new Coordinate() { Row = 1, Column = 1 }, new Coordinate() { Row = 12, Column = 11 },
-			new Coordinate() { Row = 10, Column = 11 }, new Coordinate() { Row = 16, Column = 11 }, new Coordinate() { Row = 40, Column = 33 },
-			new Coordinate() { Row = 24, Column = 11 }, new Coordinate() { Row = 20, Column = 11 }, new Coordinate() { Row = 32, Column = 11 },
-			new Coordinate() { Row = 80, Column = 33 }, new Coordinate() { Row = 18, Column = 11 }, new Coordinate() { Row = 15, Column = 11 },
-			new Coordinate() { Row = 64, Column = 33 }, new Coordinate() { Row = 160, Column = 99 }, new Coordinate() { Row = 4, Column = 3 },
-			new Coordinate() { Row = 3, Column = 2 }, new Coordinate() { Row = 2, Column = 1 }
+			new Coordinate() { Width = 0, Height = 1 }, new Coordinate() { Width = 1, Height = 1 }, new Coordinate() { Width = 12, Height = 11 },
+			new Coordinate() { Width = 10, Height = 11 }, new Coordinate() { Width = 16, Height = 11 }, new Coordinate() { Width = 40, Height = 33 },
+			new Coordinate() { Width = 24, Height = 11 }, new Coordinate() { Width = 20, Height = 11 }, new Coordinate() { Width = 32, Height = 11 },
+			new Coordinate() { Width = 80, Height = 33 }, new Coordinate() { Width = 18, Height = 11 }, new Coordinate() { Width = 15, Height = 11 },
+			new Coordinate() { Width = 64, Height = 33 }, new Coordinate() { Width = 160, Height = 99 }, new Coordinate() { Width = 4, Height = 3 },
+			new Coordinate() { Width = 3, Height = 2 }, new Coordinate() { Width = 2, Height = 1 }
 		};
 		if (reader.ReadBit() > 0) {
 			aspectIndex = reader.ReadBits(8);
 			if (aspectIndex == 255) {
-				sps.SampleAspectRatio.Row = reader.ReadBits(16);
-				sps.SampleAspectRatio.Column = reader.ReadBits(16);
+				sps.SampleAspectRatio.Width = reader.ReadBits(16);
+				sps.SampleAspectRatio.Height = reader.ReadBits(16);
 			} else if (aspectIndex < aspectRatios.Length) {
 				sps.SampleAspectRatio = aspectRatios[aspectIndex];
 			} else { return -1; }
 		} else {
-			sps.SampleAspectRatio.Row = sps.SampleAspectRatio.Column = 0;
+			sps.SampleAspectRatio.Width = sps.SampleAspectRatio.Height = 0;
 		}
 		// overscan_info_present, followed by overscan_appropriate.
 		if (reader.ReadBit() > 0) { reader.ReadBit(); }
