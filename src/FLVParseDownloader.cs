@@ -501,17 +501,15 @@ internal static class BitstreamParser
 
 internal sealed class SessionState
 {
-    internal List<TagBuffer> Segments;
-    internal Segment Index;
-    internal int Major;
+    internal List<TagBuffer> Units;
+    internal Segment Consumed;
+    internal int UnitCount;
     internal int Minor;
 
     public SessionState()
     {
-        List<TagBuffer> segments = new List<TagBuffer>();
-        this.Segments = segments;
-        Segment index = new Segment();
-        this.Index = index;
+        this.Units = new List<TagBuffer>();
+        this.Consumed = new Segment();
     }
 }
 

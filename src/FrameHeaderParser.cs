@@ -113,9 +113,9 @@ static class FrameHeaderParser
         // unit.UnitType stays unset and the type switch never matches.
         if (SplitUnits(session, data, length, packed, lengthSize, 12, 1, 0) >= 0)
         {
-            for (var i = 0; i < session.Major; i++)
+            for (var i = 0; i < session.UnitCount; i++)
             {
-                var unit = session.Segments[i];
+                var unit = session.Units[i];
                 // Type 33 is the only one that falls through to the sequence header parser. The
                 // listed neighbours 32 and 34 to 40 skip exactly as the default case does.
                 switch (unit.UnitType)
@@ -142,7 +142,7 @@ static class FrameHeaderParser
     }
 
     /// <summary>
-    /// Cuts the data into units and appends each usable one to session.Segments, with session.Major
+    /// Cuts the data into units and appends each usable one to session.Units, with session.UnitCount
     /// counting them. When packed is positive, each unit is found through a length prefix of
     /// lengthSize bytes. Otherwise units are found by scanning for 00 00 01.
     /// </summary>
@@ -164,8 +164,8 @@ static class FrameHeaderParser
                 unitEnd = 0;
             }
 
-            session.Index.Length = 0;
-            session.Major = 0;
+            session.Consumed.Length = 0;
+            session.UnitCount = 0;
             while (reader.GetRemaining() >= 4)
             {
                 var unit = new TagBuffer();
@@ -208,7 +208,7 @@ static class FrameHeaderParser
                     {
                         // Running out of bytes after at least one unit counts as success. Running
                         // out before any unit was found is an error.
-                        if (session.Major > 0)
+                        if (session.UnitCount > 0)
                         {
                             return 0;
                         }
@@ -223,19 +223,19 @@ static class FrameHeaderParser
                 }
 
                 // The unit is added before it is parsed. If it is later rejected, it is removed
-                // again and Major is decremented, so the list and the count stay in step.
-                session.Segments.Add(unit);
+                // again and UnitCount is decremented, so the list and the count stay in step.
+                session.Units.Add(unit);
                 var payload = reader.CopyBytes(unitLength);
                 if (payload == null || payload.Length != unitLength)
                 {
                     return -1;
                 }
-                var consumed = ExtractUnit(payload, unitLength, session.Index, unit, keepRaw);
+                var consumed = ExtractUnit(payload, unitLength, session.Consumed, unit, keepRaw);
                 if (consumed < 0)
                 {
                     return consumed;
                 }
-                session.Major++;
+                session.UnitCount++;
                 reader.Skip(consumed);
                 // A following 24-bit value of 480 (00 01 E0) means the next start code is near.
                 // Trailing zero bytes are then kept rather than trimmed, because they belong to
@@ -258,8 +258,8 @@ static class FrameHeaderParser
                 // trailing stop bit are dropped. This happens quietly, and splitting continues.
                 if (status < 0 || unit.PayloadByteLength <= 0 || unit.PayloadBitLength <= 0)
                 {
-                    session.Segments.Remove(unit);
-                    session.Major--;
+                    session.Units.Remove(unit);
+                    session.UnitCount--;
                 }
             }
         }
@@ -396,7 +396,7 @@ static class FrameHeaderParser
         unit.PayloadByteLength = target;
         unit.Source = data;
         unit.SourceLength = source;
-        // Adds the consumed source bytes to the running total in session.Index.Length.
+        // Adds the consumed source bytes to the running total in session.Consumed.Length.
         segment.Length += source;
         return source;
     }
