@@ -778,12 +778,12 @@ internal sealed class Downloader
                                                         {
                                                             MediaTrackInfo firstTrack = (MediaTrackInfo)firstInfo;
                                                             MediaTrackInfo currentTrack = (MediaTrackInfo)currentInfo;
-                                                            if (firstTrack.Media.Entries != null && currentTrack.Media.Entries != null)
+                                                            if (firstTrack.Media.SequenceParameterSet != null && currentTrack.Media.SequenceParameterSet != null)
                                                             {
                                                                 var ignoredNames = new List<string>();
                                                                 ignoredNames.AddRange(LaunchOptions.GetFileNames());
 
-                                                                var comparison = ConfigState.Compare(firstTrack.Media.Entries, currentTrack.Media.Entries, ignoredNames);
+                                                                var comparison = ConfigState.Compare(firstTrack.Media.SequenceParameterSet, currentTrack.Media.SequenceParameterSet, ignoredNames);
                                                                 if (comparison != null)
                                                                 {
                                                                     sameConfig = comparison.GetFlag();

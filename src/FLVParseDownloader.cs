@@ -516,17 +516,14 @@ internal sealed class SessionState
 internal sealed class ProfileBundle
 {
     internal FlagSet Model;
-    internal ConfigState Entries;
+    internal ConfigState SequenceParameterSet;
     internal StreamFlags Report;
 
     internal ProfileBundle()
     {
-        FlagSet model = new FlagSet();
-        this.Model = model;
-        ConfigState entries = new ConfigState();
-        this.Entries = entries;
-        StreamFlags report = new StreamFlags();
-        this.Report = report;
+        this.Model = new FlagSet();
+        this.SequenceParameterSet = new ConfigState();
+        this.Report = new StreamFlags();
     }
 
     internal Dictionary<string, object> ToMap()
@@ -534,7 +531,7 @@ internal sealed class ProfileBundle
         Dictionary<string, object> dictionary = new Dictionary<string, object>();
         dictionary[ResourceStrings.GetString(-1150867525)] = this.Model.ToMap();
         dictionary[ResourceStrings.GetString(-1150869002)] = this.Report.ToDictionary();
-        dictionary[ResourceStrings.GetString(-1150868996)] = this.Entries.ToDictionary();
+        dictionary[ResourceStrings.GetString(-1150868996)] = this.SequenceParameterSet.ToDictionary();
         return dictionary;
     }
 }
@@ -591,10 +588,8 @@ internal sealed class SequenceParameters
 
     internal SequenceParameters()
     {
-        Coordinate origin = new Coordinate();
-        this.Origin = origin;
-        CropRegion scaling = new CropRegion();
-        this.Scaling = scaling;
+        this.Origin = new Coordinate();
+        this.Scaling = new CropRegion();
     }
 
     internal SequenceParameters Clone()

@@ -18,15 +18,15 @@ static class FrameHeaderParser
             track.Depth = -500;
         }
 
-        if (track.Media.Entries.IsEnabled)
+        if (track.Media.SequenceParameterSet.IsEnabled)
         {
             track.Enabled = true;
         }
         else
         {
-            if (track.Media.Entries.Revision < 0)
+            if (track.Media.SequenceParameterSet.Revision < 0)
             {
-                track.Depth = track.Media.Entries.Revision;
+                track.Depth = track.Media.SequenceParameterSet.Revision;
             }
         }
     }
@@ -134,7 +134,7 @@ static class FrameHeaderParser
                     default:
                         continue;
                 }
-                ParseSequenceHeader(unit.Reader, unit.Payload, bundle.Entries);
+                ParseSequenceHeader(unit.Reader, unit.Payload, bundle.SequenceParameterSet);
             }
         }
 

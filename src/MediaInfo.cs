@@ -92,7 +92,7 @@ internal sealed class SequenceBundle
 }
 
 /// <summary>
-/// H.265: FrameHeaderParser fills Media.Entries; Index and Offset receive whether units are
+/// H.265: FrameHeaderParser fills Media.SequenceParameterSet; Index and Offset receive whether units are
 /// length-prefixed and the prefix size.
 /// </summary>
 internal sealed class MediaTrackInfo : MediaInfoBase
@@ -103,12 +103,12 @@ internal sealed class MediaTrackInfo : MediaInfoBase
 
     internal override int Width
     {
-        get { var config = this.Media.Entries; return config.Tilt - config.Origin.CropLeft - config.Origin.CropRight; }
+        get { var config = this.Media.SequenceParameterSet; return config.Tilt - config.Origin.CropLeft - config.Origin.CropRight; }
     }
 
     internal override int Height
     {
-        get { var config = this.Media.Entries; return config.XOffset - config.Origin.CropTop - config.Origin.CropBottom; }
+        get { var config = this.Media.SequenceParameterSet; return config.XOffset - config.Origin.CropTop - config.Origin.CropBottom; }
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ internal sealed class MediaTrackInfo : MediaInfoBase
     {
         get
         {
-            var meta = this.Media.Entries.Meta;
+            var meta = this.Media.SequenceParameterSet.Meta;
             if (meta.MaxFrameNum <= 0 || meta.TimeScale == 0)
             {
                 return 0;
