@@ -552,270 +552,269 @@ internal sealed class FlagSet
 
 internal sealed class SequenceParameters
 {
-    internal byte FrameMbsOnly;
-    internal byte Direct8x8;
-    internal byte MbAdaptive;
-    internal CropRegion Scaling;
-    internal Coordinate Origin;
-    internal int Level;
-    internal int Profile;
-    internal int ChromaFormat;
-    internal int BitDepthLuma;
-    internal int BitDepthChroma;
-    internal int PocType;
-    internal int RefFrames;
-    internal int PicWidth;
-    internal int PicHeight;
-    internal int CropLeft;
-    internal int CropRight;
-    internal int CropTop;
-    internal int CropBottom;
-    internal int MaxFrameNum;
+    internal byte ColourPrimaries;
+    internal byte TransferCharacteristic;
+    internal byte MatrixCoeffs;
+    internal CropRegion DefaultDisplayWindow;
+    internal Coordinate SampleAspectRatio;
+    internal int OverscanInfoPresent;
+    internal int OverscanAppropriate;
+    internal int VideoSignalTypePresent;
+    internal int VideoFormat;
+    internal int VideoFullRange;
+    internal int ColourDescriptionPresent;
+    internal int ChromaLocInfoPresent;
+    internal int ChromaSampleLocTypeTopField;
+    internal int ChromaSampleLocTypeBottomField;
+    internal int NeutralChromaIndication;
+    internal int FieldSeq;
+    internal int FrameFieldInfoPresent;
+    internal int DefaultDisplayWindowPresent;
+    internal int TimingInfoPresent;
+    internal uint NumUnitsInTick;
     internal uint TimeScale;
-    internal uint UnitsInTick;
-    internal int PocLsbBits;
-    internal int LogMaxFrameNum;
-    internal int RefFrameCount;
-    internal int Qp;
-    internal int Weighted;
-    internal int Deblocking;
-    internal int NumSlices;
-    internal int SliceType;
-    internal int Transform8x8;
-    internal int Entropy;
-    internal int Interlaced;
-    internal int Constrained;
+    internal int PocProportionalToTiming;
+    internal int NumTicksPocDiffOneMinus1;
+    internal int HrdParametersPresent;
+    internal int BitstreamRestriction;
+    internal int TilesFixedStructure;
+    internal int MotionVectorsOverPicBoundaries;
+    internal int RestrictedRefPicLists;
+    internal int MinSpatialSegmentationIdc;
+    internal int MaxBytesPerPicDenom;
+    internal int MaxBitsPerMinCuDenom;
+    internal int Log2MaxMvLengthHorizontal;
+    internal int Log2MaxMvLengthVertical;
 
     internal SequenceParameters()
     {
-        this.Origin = new Coordinate();
-        this.Scaling = new CropRegion();
+        this.SampleAspectRatio = new Coordinate();
+        this.DefaultDisplayWindow = new CropRegion();
     }
 
     internal SequenceParameters Clone()
     {
         SequenceParameters copy = new SequenceParameters();
-        copy.Origin.Width = this.Origin.Width;
-        copy.Origin.Height = this.Origin.Height;
-        copy.Level = this.Level;
-        copy.Profile = this.Profile;
-        copy.ChromaFormat = this.ChromaFormat;
-        copy.BitDepthLuma = this.BitDepthLuma;
-        copy.BitDepthChroma = this.BitDepthChroma;
-        copy.PocType = this.PocType;
-        copy.FrameMbsOnly = this.FrameMbsOnly;
-        copy.Direct8x8 = this.Direct8x8;
-        copy.MbAdaptive = this.MbAdaptive;
-        copy.RefFrames = this.RefFrames;
-        copy.PicWidth = this.PicWidth;
-        copy.PicHeight = this.PicHeight;
-        copy.CropLeft = this.CropLeft;
-        copy.CropRight = this.CropRight;
-        copy.CropTop = this.CropTop;
-        copy.CropBottom = this.CropBottom;
-        copy.Scaling.CropLeft = this.Scaling.CropLeft;
-        copy.Scaling.CropRight = this.Scaling.CropRight;
-        copy.Scaling.CropTop = this.Scaling.CropTop;
-        copy.Scaling.CropBottom = this.Scaling.CropBottom;
-        copy.MaxFrameNum = this.MaxFrameNum;
+        copy.SampleAspectRatio.Width = this.SampleAspectRatio.Width;
+        copy.SampleAspectRatio.Height = this.SampleAspectRatio.Height;
+        copy.OverscanInfoPresent = this.OverscanInfoPresent;
+        copy.OverscanAppropriate = this.OverscanAppropriate;
+        copy.VideoSignalTypePresent = this.VideoSignalTypePresent;
+        copy.VideoFormat = this.VideoFormat;
+        copy.VideoFullRange = this.VideoFullRange;
+        copy.ColourDescriptionPresent = this.ColourDescriptionPresent;
+        copy.ColourPrimaries = this.ColourPrimaries;
+        copy.TransferCharacteristic = this.TransferCharacteristic;
+        copy.MatrixCoeffs = this.MatrixCoeffs;
+        copy.ChromaLocInfoPresent = this.ChromaLocInfoPresent;
+        copy.ChromaSampleLocTypeTopField = this.ChromaSampleLocTypeTopField;
+        copy.ChromaSampleLocTypeBottomField = this.ChromaSampleLocTypeBottomField;
+        copy.NeutralChromaIndication = this.NeutralChromaIndication;
+        copy.FieldSeq = this.FieldSeq;
+        copy.FrameFieldInfoPresent = this.FrameFieldInfoPresent;
+        copy.DefaultDisplayWindowPresent = this.DefaultDisplayWindowPresent;
+        copy.DefaultDisplayWindow.CropLeft = this.DefaultDisplayWindow.CropLeft;
+        copy.DefaultDisplayWindow.CropRight = this.DefaultDisplayWindow.CropRight;
+        copy.DefaultDisplayWindow.CropTop = this.DefaultDisplayWindow.CropTop;
+        copy.DefaultDisplayWindow.CropBottom = this.DefaultDisplayWindow.CropBottom;
+        copy.TimingInfoPresent = this.TimingInfoPresent;
+        copy.NumUnitsInTick = this.NumUnitsInTick;
         copy.TimeScale = this.TimeScale;
-        copy.UnitsInTick = this.UnitsInTick;
-        copy.PocLsbBits = this.PocLsbBits;
-        copy.LogMaxFrameNum = this.LogMaxFrameNum;
-        copy.RefFrameCount = this.RefFrameCount;
-        copy.Qp = this.Qp;
-        copy.Weighted = this.Weighted;
-        copy.Deblocking = this.Deblocking;
-        copy.NumSlices = this.NumSlices;
-        copy.SliceType = this.SliceType;
-        copy.Transform8x8 = this.Transform8x8;
-        copy.Entropy = this.Entropy;
-        copy.Interlaced = this.Interlaced;
-        copy.Constrained = this.Constrained;
+        copy.PocProportionalToTiming = this.PocProportionalToTiming;
+        copy.NumTicksPocDiffOneMinus1 = this.NumTicksPocDiffOneMinus1;
+        copy.HrdParametersPresent = this.HrdParametersPresent;
+        copy.BitstreamRestriction = this.BitstreamRestriction;
+        copy.TilesFixedStructure = this.TilesFixedStructure;
+        copy.MotionVectorsOverPicBoundaries = this.MotionVectorsOverPicBoundaries;
+        copy.RestrictedRefPicLists = this.RestrictedRefPicLists;
+        copy.MinSpatialSegmentationIdc = this.MinSpatialSegmentationIdc;
+        copy.MaxBytesPerPicDenom = this.MaxBytesPerPicDenom;
+        copy.MaxBitsPerMinCuDenom = this.MaxBitsPerMinCuDenom;
+        copy.Log2MaxMvLengthHorizontal = this.Log2MaxMvLengthHorizontal;
+        copy.Log2MaxMvLengthVertical = this.Log2MaxMvLengthVertical;
         return copy;
     }
 
     internal Dictionary<string, object> ToValues()
     {
         Dictionary<string, object> dictionary = new Dictionary<string, object>();
-        dictionary[ResourceStrings.GetString(-1150872321)] = this.Origin.AsDictionary();
-        dictionary[ResourceStrings.GetString(-1150874610)] = this.Level;
-        dictionary[ResourceStrings.GetString(-1150874579)] = this.Profile;
-        dictionary[ResourceStrings.GetString(-1150872443)] = this.ChromaFormat;
-        dictionary[ResourceStrings.GetString(-1150874163)] = this.BitDepthLuma;
-        dictionary[ResourceStrings.GetString(-1150874150)] = this.BitDepthChroma;
-        dictionary[ResourceStrings.GetString(-1150872385)] = this.PocType;
-        dictionary[ResourceStrings.GetString(-1150874114)] = this.FrameMbsOnly;
-        dictionary[ResourceStrings.GetString(-1150874217)] = this.Direct8x8;
-        dictionary[ResourceStrings.GetString(-1150874199)] = this.MbAdaptive;
-        dictionary[ResourceStrings.GetString(-1150874299)] = this.RefFrames;
-        dictionary[ResourceStrings.GetString(-1150874270)] = this.PicWidth;
-        dictionary[ResourceStrings.GetString(-1150874357)] = this.PicHeight;
-        dictionary[ResourceStrings.GetString(-1150874319)] = this.CropLeft;
-        dictionary[ResourceStrings.GetString(-1150876963)] = this.CropRight;
-        dictionary[ResourceStrings.GetString(-1150876952)] = this.CropTop;
-        dictionary[ResourceStrings.GetString(-1150877036)] = this.CropBottom;
-        dictionary[ResourceStrings.GetString(-1150877006)] = this.Scaling.ToDictionary();
-        dictionary[ResourceStrings.GetString(-1150877105)] = this.MaxFrameNum;
-        dictionary[ResourceStrings.GetString(-1150877076)] = this.TimeScale;
-        dictionary[ResourceStrings.GetString(-1150877184)] = this.UnitsInTick;
-        dictionary[ResourceStrings.GetString(-1150877157)] = this.PocLsbBits;
-        dictionary[ResourceStrings.GetString(-1150876735)] = this.LogMaxFrameNum;
-        dictionary[ResourceStrings.GetString(-1150876695)] = this.RefFrameCount;
-        dictionary[ResourceStrings.GetString(-1150872173)] = this.Qp;
-        dictionary[ResourceStrings.GetString(-1150876781)] = this.Weighted;
-        dictionary[ResourceStrings.GetString(-1150876750)] = this.Deblocking;
-        dictionary[ResourceStrings.GetString(-1150876828)] = this.NumSlices;
-        dictionary[ResourceStrings.GetString(-1150876928)] = this.SliceType;
-        dictionary[ResourceStrings.GetString(-1150876883)] = this.Transform8x8;
-        dictionary[ResourceStrings.GetString(-1150877489)] = this.Entropy;
-        dictionary[ResourceStrings.GetString(-1150877457)] = this.Interlaced;
-        dictionary[ResourceStrings.GetString(-1150877557)] = this.Constrained;
+        dictionary[ResourceStrings.GetString(-1150872321)] = this.SampleAspectRatio.AsDictionary();
+        dictionary[ResourceStrings.GetString(-1150874610)] = this.OverscanInfoPresent;
+        dictionary[ResourceStrings.GetString(-1150874579)] = this.OverscanAppropriate;
+        dictionary[ResourceStrings.GetString(-1150872443)] = this.VideoSignalTypePresent;
+        dictionary[ResourceStrings.GetString(-1150874163)] = this.VideoFormat;
+        dictionary[ResourceStrings.GetString(-1150874150)] = this.VideoFullRange;
+        dictionary[ResourceStrings.GetString(-1150872385)] = this.ColourDescriptionPresent;
+        dictionary[ResourceStrings.GetString(-1150874114)] = this.ColourPrimaries;
+        dictionary[ResourceStrings.GetString(-1150874217)] = this.TransferCharacteristic;
+        dictionary[ResourceStrings.GetString(-1150874199)] = this.MatrixCoeffs;
+        dictionary[ResourceStrings.GetString(-1150874299)] = this.ChromaLocInfoPresent;
+        dictionary[ResourceStrings.GetString(-1150874270)] = this.ChromaSampleLocTypeTopField;
+        dictionary[ResourceStrings.GetString(-1150874357)] = this.ChromaSampleLocTypeBottomField;
+        dictionary[ResourceStrings.GetString(-1150874319)] = this.NeutralChromaIndication;
+        dictionary[ResourceStrings.GetString(-1150876963)] = this.FieldSeq;
+        dictionary[ResourceStrings.GetString(-1150876952)] = this.FrameFieldInfoPresent;
+        dictionary[ResourceStrings.GetString(-1150877036)] = this.DefaultDisplayWindowPresent;
+        dictionary[ResourceStrings.GetString(-1150877006)] = this.DefaultDisplayWindow.ToDictionary();
+        dictionary[ResourceStrings.GetString(-1150877105)] = this.TimingInfoPresent;
+        dictionary[ResourceStrings.GetString(-1150877076)] = this.NumUnitsInTick;
+        dictionary[ResourceStrings.GetString(-1150877184)] = this.TimeScale;
+        dictionary[ResourceStrings.GetString(-1150877157)] = this.PocProportionalToTiming;
+        dictionary[ResourceStrings.GetString(-1150876735)] = this.NumTicksPocDiffOneMinus1;
+        dictionary[ResourceStrings.GetString(-1150876695)] = this.HrdParametersPresent;
+        dictionary[ResourceStrings.GetString(-1150872173)] = this.BitstreamRestriction;
+        dictionary[ResourceStrings.GetString(-1150876781)] = this.TilesFixedStructure;
+        dictionary[ResourceStrings.GetString(-1150876750)] = this.MotionVectorsOverPicBoundaries;
+        dictionary[ResourceStrings.GetString(-1150876828)] = this.RestrictedRefPicLists;
+        dictionary[ResourceStrings.GetString(-1150876928)] = this.MinSpatialSegmentationIdc;
+        dictionary[ResourceStrings.GetString(-1150876883)] = this.MaxBytesPerPicDenom;
+        dictionary[ResourceStrings.GetString(-1150877489)] = this.MaxBitsPerMinCuDenom;
+        dictionary[ResourceStrings.GetString(-1150877457)] = this.Log2MaxMvLengthHorizontal;
+        dictionary[ResourceStrings.GetString(-1150877557)] = this.Log2MaxMvLengthVertical;
         return dictionary;
     }
 
     internal static ObjectMeta Compare(SequenceParameters left, SequenceParameters right)
     {
-        ObjectMeta meta = new ObjectMeta();
-        meta.SetFlag(true);
-        ObjectMeta result = meta;
+        ObjectMeta result = new ObjectMeta();
+        result.SetFlag(true);
         if (((left == null) && (right == null)))
         {
             result.GetProperties()[ResourceStrings.GetString(-1150877527)] = null;
         }
         else if (((left != null) && (right != null)))
         {
-            if (!Coordinate.AreEqual(left.Origin, right.Origin))
+            if (!Coordinate.AreEqual(left.SampleAspectRatio, right.SampleAspectRatio))
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877629)] = string.Format(ResourceStrings.GetString(-1150867032), left.Origin, right.Origin);
+                result.GetProperties()[ResourceStrings.GetString(-1150877629)] = string.Format(ResourceStrings.GetString(-1150867032), left.SampleAspectRatio, right.SampleAspectRatio);
             }
-            if (left.Level != right.Level)
+            if (left.OverscanInfoPresent != right.OverscanInfoPresent)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877614)] = string.Format(ResourceStrings.GetString(-1150867032), left.Level, right.Level);
+                result.GetProperties()[ResourceStrings.GetString(-1150877614)] = string.Format(ResourceStrings.GetString(-1150867032), left.OverscanInfoPresent, right.OverscanInfoPresent);
             }
-            if (left.Profile != right.Profile)
+            if (left.OverscanAppropriate != right.OverscanAppropriate)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877574)] = string.Format(ResourceStrings.GetString(-1150867032), left.Profile, right.Profile);
+                result.GetProperties()[ResourceStrings.GetString(-1150877574)] = string.Format(ResourceStrings.GetString(-1150867032), left.OverscanAppropriate, right.OverscanAppropriate);
             }
-            if (left.ChromaFormat != right.ChromaFormat)
+            if (left.VideoSignalTypePresent != right.VideoSignalTypePresent)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877661)] = string.Format(ResourceStrings.GetString(-1150867032), left.ChromaFormat, right.ChromaFormat);
+                result.GetProperties()[ResourceStrings.GetString(-1150877661)] = string.Format(ResourceStrings.GetString(-1150867032), left.VideoSignalTypePresent, right.VideoSignalTypePresent);
             }
-            if (left.BitDepthLuma != right.BitDepthLuma)
+            if (left.VideoFormat != right.VideoFormat)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877225)] = string.Format(ResourceStrings.GetString(-1150867032), left.BitDepthLuma, right.BitDepthLuma);
+                result.GetProperties()[ResourceStrings.GetString(-1150877225)] = string.Format(ResourceStrings.GetString(-1150867032), left.VideoFormat, right.VideoFormat);
             }
-            if (left.BitDepthChroma != right.BitDepthChroma)
+            if (left.VideoFullRange != right.VideoFullRange)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877203)] = string.Format(ResourceStrings.GetString(-1150867032), left.BitDepthChroma, right.BitDepthChroma);
+                result.GetProperties()[ResourceStrings.GetString(-1150877203)] = string.Format(ResourceStrings.GetString(-1150867032), left.VideoFullRange, right.VideoFullRange);
             }
-            if (left.PocType != right.PocType)
+            if (left.ColourDescriptionPresent != right.ColourDescriptionPresent)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877302)] = string.Format(ResourceStrings.GetString(-1150867032), left.PocType, right.PocType);
+                result.GetProperties()[ResourceStrings.GetString(-1150877302)] = string.Format(ResourceStrings.GetString(-1150867032), left.ColourDescriptionPresent, right.ColourDescriptionPresent);
             }
-            if (left.FrameMbsOnly != right.FrameMbsOnly)
+            if (left.ColourPrimaries != right.ColourPrimaries)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877251)] = string.Format(ResourceStrings.GetString(-1150867032), left.FrameMbsOnly, right.FrameMbsOnly);
+                result.GetProperties()[ResourceStrings.GetString(-1150877251)] = string.Format(ResourceStrings.GetString(-1150867032), left.ColourPrimaries, right.ColourPrimaries);
             }
-            if (left.Direct8x8 != right.Direct8x8)
+            if (left.TransferCharacteristic != right.TransferCharacteristic)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877345)] = string.Format(ResourceStrings.GetString(-1150867032), left.Direct8x8, right.Direct8x8);
+                result.GetProperties()[ResourceStrings.GetString(-1150877345)] = string.Format(ResourceStrings.GetString(-1150867032), left.TransferCharacteristic, right.TransferCharacteristic);
             }
-            if (left.MbAdaptive != right.MbAdaptive)
+            if (left.MatrixCoeffs != right.MatrixCoeffs)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877318)] = string.Format(ResourceStrings.GetString(-1150867032), left.MbAdaptive, right.MbAdaptive);
+                result.GetProperties()[ResourceStrings.GetString(-1150877318)] = string.Format(ResourceStrings.GetString(-1150867032), left.MatrixCoeffs, right.MatrixCoeffs);
             }
-            if (left.RefFrames != right.RefFrames)
+            if (left.ChromaLocInfoPresent != right.ChromaLocInfoPresent)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877409)] = string.Format(ResourceStrings.GetString(-1150867032), left.RefFrames, right.RefFrames);
+                result.GetProperties()[ResourceStrings.GetString(-1150877409)] = string.Format(ResourceStrings.GetString(-1150867032), left.ChromaLocInfoPresent, right.ChromaLocInfoPresent);
             }
-            if (left.PicWidth != right.PicWidth)
+            if (left.ChromaSampleLocTypeTopField != right.ChromaSampleLocTypeTopField)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150875963)] = string.Format(ResourceStrings.GetString(-1150867032), left.PicWidth, right.PicWidth);
+                result.GetProperties()[ResourceStrings.GetString(-1150875963)] = string.Format(ResourceStrings.GetString(-1150867032), left.ChromaSampleLocTypeTopField, right.ChromaSampleLocTypeTopField);
             }
-            if (left.PicHeight != right.PicHeight)
+            if (left.ChromaSampleLocTypeBottomField != right.ChromaSampleLocTypeBottomField)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150875913)] = string.Format(ResourceStrings.GetString(-1150867032), left.PicHeight, right.PicHeight);
+                result.GetProperties()[ResourceStrings.GetString(-1150875913)] = string.Format(ResourceStrings.GetString(-1150867032), left.ChromaSampleLocTypeBottomField, right.ChromaSampleLocTypeBottomField);
             }
-            if (left.CropLeft != right.CropLeft)
+            if (left.NeutralChromaIndication != right.NeutralChromaIndication)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150875994)] = string.Format(ResourceStrings.GetString(-1150867032), left.CropLeft, right.CropLeft);
+                result.GetProperties()[ResourceStrings.GetString(-1150875994)] = string.Format(ResourceStrings.GetString(-1150867032), left.NeutralChromaIndication, right.NeutralChromaIndication);
             }
-            if (left.CropRight != right.CropRight)
+            if (left.FieldSeq != right.FieldSeq)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150876085)] = string.Format(ResourceStrings.GetString(-1150867032), left.CropRight, right.CropRight);
+                result.GetProperties()[ResourceStrings.GetString(-1150876085)] = string.Format(ResourceStrings.GetString(-1150867032), left.FieldSeq, right.FieldSeq);
             }
-            if (left.CropTop != right.CropTop)
+            if (left.FrameFieldInfoPresent != right.FrameFieldInfoPresent)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150876049)] = string.Format(ResourceStrings.GetString(-1150867032), left.CropTop, right.CropTop);
+                result.GetProperties()[ResourceStrings.GetString(-1150876049)] = string.Format(ResourceStrings.GetString(-1150867032), left.FrameFieldInfoPresent, right.FrameFieldInfoPresent);
             }
-            if (left.CropBottom != right.CropBottom)
+            if (left.DefaultDisplayWindowPresent != right.DefaultDisplayWindowPresent)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150876140)] = string.Format(ResourceStrings.GetString(-1150867032), left.CropBottom, right.CropBottom);
+                result.GetProperties()[ResourceStrings.GetString(-1150876140)] = string.Format(ResourceStrings.GetString(-1150867032), left.DefaultDisplayWindowPresent, right.DefaultDisplayWindowPresent);
             }
-            if (!CropRegion.AreEqual(left.Scaling, right.Scaling))
+            if (!CropRegion.AreEqual(left.DefaultDisplayWindow, right.DefaultDisplayWindow))
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150876101)] = string.Format(ResourceStrings.GetString(-1150867032), left.Scaling, right.Scaling);
+                result.GetProperties()[ResourceStrings.GetString(-1150876101)] = string.Format(ResourceStrings.GetString(-1150867032), left.DefaultDisplayWindow, right.DefaultDisplayWindow);
             }
-            if (left.MaxFrameNum != right.MaxFrameNum)
+            if (left.TimingInfoPresent != right.TimingInfoPresent)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150875695)] = string.Format(ResourceStrings.GetString(-1150867032), left.MaxFrameNum, right.MaxFrameNum);
+                result.GetProperties()[ResourceStrings.GetString(-1150875695)] = string.Format(ResourceStrings.GetString(-1150867032), left.TimingInfoPresent, right.TimingInfoPresent);
+            }
+            if (left.NumUnitsInTick != right.NumUnitsInTick)
+            {
+                result.GetProperties()[ResourceStrings.GetString(-1150875769)] = string.Format(ResourceStrings.GetString(-1150867032), left.NumUnitsInTick, right.NumUnitsInTick);
             }
             if (left.TimeScale != right.TimeScale)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150875769)] = string.Format(ResourceStrings.GetString(-1150867032), left.TimeScale, right.TimeScale);
+                result.GetProperties()[ResourceStrings.GetString(-1150875740)] = string.Format(ResourceStrings.GetString(-1150867032), left.TimeScale, right.TimeScale);
             }
-            if (left.UnitsInTick != right.UnitsInTick)
+            if (left.PocProportionalToTiming != right.PocProportionalToTiming)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150875740)] = string.Format(ResourceStrings.GetString(-1150867032), left.UnitsInTick, right.UnitsInTick);
+                result.GetProperties()[ResourceStrings.GetString(-1150875720)] = string.Format(ResourceStrings.GetString(-1150867032), left.PocProportionalToTiming, right.PocProportionalToTiming);
             }
-            if (left.PocLsbBits != right.PocLsbBits)
+            if (left.NumTicksPocDiffOneMinus1 != right.NumTicksPocDiffOneMinus1)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150875720)] = string.Format(ResourceStrings.GetString(-1150867032), left.PocLsbBits, right.PocLsbBits);
+                result.GetProperties()[ResourceStrings.GetString(-1150875785)] = string.Format(ResourceStrings.GetString(-1150867032), left.NumTicksPocDiffOneMinus1, right.NumTicksPocDiffOneMinus1);
             }
-            if (left.LogMaxFrameNum != right.LogMaxFrameNum)
+            if (left.HrdParametersPresent != right.HrdParametersPresent)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150875785)] = string.Format(ResourceStrings.GetString(-1150867032), left.LogMaxFrameNum, right.LogMaxFrameNum);
+                result.GetProperties()[ResourceStrings.GetString(-1150875880)] = string.Format(ResourceStrings.GetString(-1150867032), left.HrdParametersPresent, right.HrdParametersPresent);
             }
-            if (left.RefFrameCount != right.RefFrameCount)
+            if (left.BitstreamRestriction != right.BitstreamRestriction)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150875880)] = string.Format(ResourceStrings.GetString(-1150867032), left.RefFrameCount, right.RefFrameCount);
+                result.GetProperties()[ResourceStrings.GetString(-1150876469)] = string.Format(ResourceStrings.GetString(-1150867032), left.BitstreamRestriction, right.BitstreamRestriction);
             }
-            if (left.Qp != right.Qp)
+            if (left.TilesFixedStructure != right.TilesFixedStructure)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150876469)] = string.Format(ResourceStrings.GetString(-1150867032), left.Qp, right.Qp);
+                result.GetProperties()[ResourceStrings.GetString(-1150876429)] = string.Format(ResourceStrings.GetString(-1150867032), left.TilesFixedStructure, right.TilesFixedStructure);
             }
-            if (left.Weighted != right.Weighted)
+            if (left.MotionVectorsOverPicBoundaries != right.MotionVectorsOverPicBoundaries)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150876429)] = string.Format(ResourceStrings.GetString(-1150867032), left.Weighted, right.Weighted);
+                result.GetProperties()[ResourceStrings.GetString(-1150876517)] = string.Format(ResourceStrings.GetString(-1150867032), left.MotionVectorsOverPicBoundaries, right.MotionVectorsOverPicBoundaries);
             }
-            if (left.Deblocking != right.Deblocking)
+            if (left.RestrictedRefPicLists != right.RestrictedRefPicLists)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150876517)] = string.Format(ResourceStrings.GetString(-1150867032), left.Deblocking, right.Deblocking);
+                result.GetProperties()[ResourceStrings.GetString(-1150876586)] = string.Format(ResourceStrings.GetString(-1150867032), left.RestrictedRefPicLists, right.RestrictedRefPicLists);
             }
-            if (left.NumSlices != right.NumSlices)
+            if (left.MinSpatialSegmentationIdc != right.MinSpatialSegmentationIdc)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150876586)] = string.Format(ResourceStrings.GetString(-1150867032), left.NumSlices, right.NumSlices);
+                result.GetProperties()[ResourceStrings.GetString(-1150876549)] = string.Format(ResourceStrings.GetString(-1150867032), left.MinSpatialSegmentationIdc, right.MinSpatialSegmentationIdc);
             }
-            if (left.SliceType != right.SliceType)
+            if (left.MaxBytesPerPicDenom != right.MaxBytesPerPicDenom)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150876549)] = string.Format(ResourceStrings.GetString(-1150867032), left.SliceType, right.SliceType);
+                result.GetProperties()[ResourceStrings.GetString(-1150876639)] = string.Format(ResourceStrings.GetString(-1150867032), left.MaxBytesPerPicDenom, right.MaxBytesPerPicDenom);
             }
-            if (left.Transform8x8 != right.Transform8x8)
+            if (left.MaxBitsPerMinCuDenom != right.MaxBitsPerMinCuDenom)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150876639)] = string.Format(ResourceStrings.GetString(-1150867032), left.Transform8x8, right.Transform8x8);
+                result.GetProperties()[ResourceStrings.GetString(-1150876212)] = string.Format(ResourceStrings.GetString(-1150867032), left.MaxBitsPerMinCuDenom, right.MaxBitsPerMinCuDenom);
             }
-            if (left.Entropy != right.Entropy)
+            if (left.Log2MaxMvLengthHorizontal != right.Log2MaxMvLengthHorizontal)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150876212)] = string.Format(ResourceStrings.GetString(-1150867032), left.Entropy, right.Entropy);
+                result.GetProperties()[ResourceStrings.GetString(-1150876171)] = string.Format(ResourceStrings.GetString(-1150867032), left.Log2MaxMvLengthHorizontal, right.Log2MaxMvLengthHorizontal);
             }
-            if (left.Interlaced != right.Interlaced)
+            if (left.Log2MaxMvLengthVertical != right.Log2MaxMvLengthVertical)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150876171)] = string.Format(ResourceStrings.GetString(-1150867032), left.Interlaced, right.Interlaced);
-            }
-            if (left.Constrained != right.Constrained)
-            {
-                result.GetProperties()[ResourceStrings.GetString(-1150876262)] = string.Format(ResourceStrings.GetString(-1150867032), left.Constrained, right.Constrained);
+                result.GetProperties()[ResourceStrings.GetString(-1150876262)] = string.Format(ResourceStrings.GetString(-1150867032), left.Log2MaxMvLengthVertical, right.Log2MaxMvLengthVertical);
             }
         }
         else

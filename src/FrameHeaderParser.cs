@@ -665,7 +665,7 @@ static class FrameHeaderParser
         config.Rate = (byte)reader.ReadBit();
         config.Pitch = (byte)reader.ReadBit();
         // Sets the default aspect ratio before the usability info, which may overwrite it.
-        config.Meta.Origin = new Coordinate
+        config.Meta.SampleAspectRatio = new Coordinate
         {
             Width = 0,
             Height = 1
@@ -698,10 +698,10 @@ static class FrameHeaderParser
         }
         // Conformance cropping and the usability-info default window are added together to give
         // the final crop in Origin.
-        config.Origin.CropLeft += config.Meta.Scaling.CropLeft;
-        config.Origin.CropRight += config.Meta.Scaling.CropRight;
-        config.Origin.CropTop += config.Meta.Scaling.CropTop;
-        config.Origin.CropBottom += config.Meta.Scaling.CropBottom;
+        config.Origin.CropLeft += config.Meta.DefaultDisplayWindow.CropLeft;
+        config.Origin.CropRight += config.Meta.DefaultDisplayWindow.CropRight;
+        config.Origin.CropTop += config.Meta.DefaultDisplayWindow.CropTop;
+        config.Origin.CropBottom += config.Meta.DefaultDisplayWindow.CropBottom;
         config.Front = config.Left + config.Right;
         config.Back = config.Left - 1;
         if (config.Front > 6)
@@ -868,52 +868,52 @@ static class FrameHeaderParser
             // width and height.
             if (aspectIndex < aspectRatios.Length)
             {
-                parameters.Origin = aspectRatios[(int)aspectIndex];
+                parameters.SampleAspectRatio = aspectRatios[(int)aspectIndex];
             }
             else
             {
                 if (aspectIndex == 255)
                 {
-                    parameters.Origin.Width = reader.ReadBits(16);
-                    parameters.Origin.Height = reader.ReadBits(16);
+                    parameters.SampleAspectRatio.Width = reader.ReadBits(16);
+                    parameters.SampleAspectRatio.Height = reader.ReadBits(16);
                 }
             }
         }
-        parameters.Level = reader.ReadBit();
-        if (parameters.Level > 0)
+        parameters.OverscanInfoPresent = reader.ReadBit();
+        if (parameters.OverscanInfoPresent > 0)
         {
-            parameters.Profile = reader.ReadBit();
+            parameters.OverscanAppropriate = reader.ReadBit();
         }
-        parameters.ChromaFormat = reader.ReadBit();
-        if (parameters.ChromaFormat > 0)
+        parameters.VideoSignalTypePresent = reader.ReadBit();
+        if (parameters.VideoSignalTypePresent > 0)
         {
-            parameters.BitDepthLuma = reader.ReadBits(3);
-            parameters.BitDepthChroma = reader.ReadBit();
-            parameters.PocType = reader.ReadBit();
-            if (parameters.BitDepthChroma > 0 && config.Depth == 0)
+            parameters.VideoFormat = reader.ReadBits(3);
+            parameters.VideoFullRange = reader.ReadBit();
+            parameters.ColourDescriptionPresent = reader.ReadBit();
+            if (parameters.VideoFullRange > 0 && config.Depth == 0)
             {
                 config.Depth = 12;
             }
-            if (parameters.PocType > 0)
+            if (parameters.ColourDescriptionPresent > 0)
             {
-                parameters.FrameMbsOnly = (byte)reader.ReadBits(8);
-                parameters.Direct8x8 = (byte)reader.ReadBits(8);
-                parameters.MbAdaptive = (byte)reader.ReadBits(8);
+                parameters.ColourPrimaries = (byte)reader.ReadBits(8);
+                parameters.TransferCharacteristic = (byte)reader.ReadBits(8);
+                parameters.MatrixCoeffs = (byte)reader.ReadBits(8);
                 // Colour codes that have no name, which includes any value of the table size or
                 // above, are replaced with 2.
-                if (string.IsNullOrEmpty(GetPrimariesName((ColorPrimaries)((int)parameters.FrameMbsOnly))))
+                if (string.IsNullOrEmpty(GetPrimariesName((ColorPrimaries)((int)parameters.ColourPrimaries))))
                 {
-                    parameters.FrameMbsOnly = 2;
+                    parameters.ColourPrimaries = 2;
                 }
-                if (string.IsNullOrEmpty(GetTransferName((TransferCharacteristics)((int)parameters.Direct8x8))))
+                if (string.IsNullOrEmpty(GetTransferName((TransferCharacteristics)((int)parameters.TransferCharacteristic))))
                 {
-                    parameters.Direct8x8 = 2;
+                    parameters.TransferCharacteristic = 2;
                 }
-                if (string.IsNullOrEmpty(GetColorSpaceName((ColorSpace)((int)parameters.MbAdaptive))))
+                if (string.IsNullOrEmpty(GetColorSpaceName((ColorSpace)((int)parameters.MatrixCoeffs))))
                 {
-                    parameters.MbAdaptive = 2;
+                    parameters.MatrixCoeffs = 2;
                 }
-                if (parameters.MbAdaptive == 0)
+                if (parameters.MatrixCoeffs == 0)
                 {
                     switch (config.Depth)
                     {
@@ -930,15 +930,15 @@ static class FrameHeaderParser
                 }
             }
         }
-        parameters.RefFrames = reader.ReadBit();
-        if (parameters.RefFrames > 0)
+        parameters.ChromaLocInfoPresent = reader.ReadBit();
+        if (parameters.ChromaLocInfoPresent > 0)
         {
-            parameters.PicWidth = (int)reader.ReadLongUnsignedGolomb();
-            parameters.PicHeight = (int)reader.ReadLongUnsignedGolomb();
+            parameters.ChromaSampleLocTypeTopField = (int)reader.ReadLongUnsignedGolomb();
+            parameters.ChromaSampleLocTypeBottomField = (int)reader.ReadLongUnsignedGolomb();
         }
-        parameters.CropLeft = reader.ReadBit();
-        parameters.CropRight = reader.ReadBit();
-        parameters.CropTop = reader.ReadBit();
+        parameters.NeutralChromaIndication = reader.ReadBit();
+        parameters.FieldSeq = reader.ReadBit();
+        parameters.FrameFieldInfoPresent = reader.ReadBit();
         // Saves both the reader and the parameters so that the loop below can rewind to this point
         // exactly once.
         var savedReader = reader.Clone();
@@ -947,27 +947,27 @@ static class FrameHeaderParser
         // seen, the display window is treated as absent and is not read.
         if (reader.GetBitsLeft() >= 68 && reader.PeekBits(21) == 1048576)
         {
-            parameters.CropBottom = 0;
+            parameters.DefaultDisplayWindowPresent = 0;
         }
         else
         {
-            parameters.CropBottom = reader.ReadBit();
+            parameters.DefaultDisplayWindowPresent = reader.ReadBit();
         }
-        if (parameters.CropBottom > 0)
+        if (parameters.DefaultDisplayWindowPresent > 0)
         {
             var horizontalFactors = new byte[] { 1, 2, 2, 1 };
             var verticalFactors = new byte[] { 1, 2, 1, 1 };
             var vertical = verticalFactors[config.Slot];
             var horizontal = horizontalFactors[config.Slot];
-            parameters.Scaling.CropLeft = (int)reader.ReadLongUnsignedGolomb() * horizontal;
-            parameters.Scaling.CropRight = (int)reader.ReadLongUnsignedGolomb() * horizontal;
-            parameters.Scaling.CropTop = (int)reader.ReadLongUnsignedGolomb() * vertical;
-            parameters.Scaling.CropBottom = (int)reader.ReadLongUnsignedGolomb() * vertical;
+            parameters.DefaultDisplayWindow.CropLeft = (int)reader.ReadLongUnsignedGolomb() * horizontal;
+            parameters.DefaultDisplayWindow.CropRight = (int)reader.ReadLongUnsignedGolomb() * horizontal;
+            parameters.DefaultDisplayWindow.CropTop = (int)reader.ReadLongUnsignedGolomb() * vertical;
+            parameters.DefaultDisplayWindow.CropBottom = (int)reader.ReadLongUnsignedGolomb() * vertical;
         }
         while (true)
         {
-            parameters.MaxFrameNum = reader.ReadBit();
-            if (parameters.MaxFrameNum > 0)
+            parameters.TimingInfoPresent = reader.ReadBit();
+            if (parameters.TimingInfoPresent > 0)
             {
                 // When fewer than 66 bits remain for the two 32-bit timing fields and their flags,
                 // the read is retried from the saved point. This happens only once.
@@ -978,15 +978,15 @@ static class FrameHeaderParser
                     retried = 1;
                     continue;
                 }
+                parameters.NumUnitsInTick = (uint)reader.ReadLongBits(32);
                 parameters.TimeScale = (uint)reader.ReadLongBits(32);
-                parameters.UnitsInTick = (uint)reader.ReadLongBits(32);
-                parameters.PocLsbBits = reader.ReadBit();
-                if (parameters.PocLsbBits > 0)
+                parameters.PocProportionalToTiming = reader.ReadBit();
+                if (parameters.PocProportionalToTiming > 0)
                 {
-                    parameters.LogMaxFrameNum = (int)reader.ReadLongUnsignedGolomb();
+                    parameters.NumTicksPocDiffOneMinus1 = (int)reader.ReadLongUnsignedGolomb();
                 }
-                parameters.RefFrameCount = reader.ReadBit();
-                if (parameters.RefFrameCount > 0)
+                parameters.HrdParametersPresent = reader.ReadBit();
+                if (parameters.HrdParametersPresent > 0)
                 {
                     var status = ParseHrdParameters(1, config.Limit, reader);
                     if (status < 0)
@@ -996,8 +996,8 @@ static class FrameHeaderParser
                     }
                 }
             }
-            parameters.Qp = reader.ReadBit();
-            if (parameters.Qp > 0)
+            parameters.BitstreamRestriction = reader.ReadBit();
+            if (parameters.BitstreamRestriction > 0)
             {
                 if (reader.GetBitsLeft() < 8 && retried <= 0)
                 {
@@ -1006,14 +1006,14 @@ static class FrameHeaderParser
                     retried = 1;
                     continue;
                 }
-                parameters.Weighted = reader.ReadBit();
-                parameters.Deblocking = reader.ReadBit();
-                parameters.NumSlices = reader.ReadBit();
-                parameters.SliceType = (int)reader.ReadLongUnsignedGolomb();
-                parameters.Transform8x8 = (int)reader.ReadLongUnsignedGolomb();
-                parameters.Entropy = (int)reader.ReadLongUnsignedGolomb();
-                parameters.Interlaced = (int)reader.ReadLongUnsignedGolomb();
-                parameters.Constrained = (int)reader.ReadLongUnsignedGolomb();
+                parameters.TilesFixedStructure = reader.ReadBit();
+                parameters.MotionVectorsOverPicBoundaries = reader.ReadBit();
+                parameters.RestrictedRefPicLists = reader.ReadBit();
+                parameters.MinSpatialSegmentationIdc = (int)reader.ReadLongUnsignedGolomb();
+                parameters.MaxBytesPerPicDenom = (int)reader.ReadLongUnsignedGolomb();
+                parameters.MaxBitsPerMinCuDenom = (int)reader.ReadLongUnsignedGolomb();
+                parameters.Log2MaxMvLengthHorizontal = (int)reader.ReadLongUnsignedGolomb();
+                parameters.Log2MaxMvLengthVertical = (int)reader.ReadLongUnsignedGolomb();
             }
             // Running out of bits on the first pass triggers one retry. After the retry, the
             // result is accepted whatever it is.

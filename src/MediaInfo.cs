@@ -112,19 +112,18 @@ internal sealed class MediaTrackInfo : MediaInfoBase
     }
 
     /// <summary>
-    /// FrameHeaderParser stores the tick length in Meta.TimeScale and the time scale in
-    /// Meta.UnitsInTick; the rate is the second over the first, 0 without timing.
+    /// The rate is Meta.TimeScale over Meta.NumUnitsInTick, 0 without timing.
     /// </summary>
     internal override int AverageBitrate
     {
         get
         {
             var meta = this.Media.SequenceParameterSet.Meta;
-            if (meta.MaxFrameNum <= 0 || meta.TimeScale == 0)
+            if (meta.TimingInfoPresent <= 0 || meta.NumUnitsInTick == 0)
             {
                 return 0;
             }
-            return (int)((double)meta.UnitsInTick / meta.TimeScale);
+            return (int)((double)meta.TimeScale / meta.NumUnitsInTick);
         }
     }
 
