@@ -124,7 +124,7 @@ internal sealed class ConfigState
             {"acr", this.Meta.ToValues()},
             {"acs", this.Header.ToDictionary()},
             {"act", this.Variant},
-            {"acu", this.Tag.me()},
+            {"acu", this.Tag.ToDictionary()},
             {"acv", this.Count},
             {"acw", ScalingMatrix.ToDictionaries(this.Items)},
             {"acx", this.Quality},

@@ -1,46 +1,46 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// The H.265 profile, tier and level: the general block in Header, one block per sub-layer in
-/// Blocks, with the sub-layer profile-present flags in Signature and level-present flags in
-/// Checksum.
+/// The H.265 profile, tier and level: the general block in General, one block per sub-layer in
+/// SubLayers, with the sub-layer profile-present flags in SubLayerProfilePresent and level-present
+/// flags in SubLayerLevelPresent.
 /// </summary>
 internal sealed class ContainerState
 {
-    internal FrameState Header;
-    internal FrameState[] Blocks;
-    internal byte[] Signature = new byte[8];
-    internal byte[] Checksum = new byte[8];
+    internal FrameState General;
+    internal FrameState[] SubLayers;
+    internal byte[] SubLayerProfilePresent = new byte[8];
+    internal byte[] SubLayerLevelPresent = new byte[8];
 
     /// <summary>
-    /// Header and every block are filled, Key arrays included, so that the parser, ToDictionary
-    /// and AreEqual can reach into them without null checks.
+    /// General and every sub-layer block are filled, CompatibilityFlags arrays included, so that the
+    /// parser, ToDictionary and AreEqual can reach into them without null checks.
     /// </summary>
     internal ContainerState()
     {
-        Header = new FrameState();
-        Header.Key = new byte[32];
-        Blocks = new FrameState[8];
-        for (int i = 0; i < Blocks.Length; i++)
+        General = new FrameState();
+        General.CompatibilityFlags = new byte[32];
+        SubLayers = new FrameState[8];
+        for (int i = 0; i < SubLayers.Length; i++)
         {
-            Blocks[i] = new FrameState();
-            Blocks[i].Key = new byte[32];
+            SubLayers[i] = new FrameState();
+            SubLayers[i].CompatibilityFlags = new byte[32];
         }
     }
 
     internal Dictionary<string, object> ToDictionary()
     {
-        var blocks = new Dictionary<string, object>[Blocks.Length];
-        for (int i = 0; i < Blocks.Length; i++)
+        var blocks = new Dictionary<string, object>[SubLayers.Length];
+        for (int i = 0; i < SubLayers.Length; i++)
         {
-            blocks[i] = Blocks[i] == null ? null : Blocks[i].ToDictionary();
+            blocks[i] = SubLayers[i] == null ? null : SubLayers[i].ToDictionary();
         }
         return new Dictionary<string, object>()
         {
-            {"Header", this.Header.ToDictionary()},
+            {"Header", this.General.ToDictionary()},
             {"Blocks", blocks},
-            {"Signature", this.Signature},
-            {"Checksum", this.Checksum}
+            {"Signature", this.SubLayerProfilePresent},
+            {"Checksum", this.SubLayerLevelPresent}
         };
     }
 
@@ -57,10 +57,10 @@ internal sealed class ContainerState
         }
         else if (first != null && second != null)
         {
-            b = FrameState.AreEqual(first.Header, second.Header) && ScalingMatrix.ArraysEqual(first.Signature, second.Signature) && ScalingMatrix.ArraysEqual(first.Checksum, second.Checksum) && first.Blocks.Length == second.Blocks.Length;
-            for (int i = 0; b && i < first.Blocks.Length; i++)
+            b = FrameState.AreEqual(first.General, second.General) && ScalingMatrix.ArraysEqual(first.SubLayerProfilePresent, second.SubLayerProfilePresent) && ScalingMatrix.ArraysEqual(first.SubLayerLevelPresent, second.SubLayerLevelPresent) && first.SubLayers.Length == second.SubLayers.Length;
+            for (int i = 0; b && i < first.SubLayers.Length; i++)
             {
-                b = FrameState.AreEqual(first.Blocks[i], second.Blocks[i]);
+                b = FrameState.AreEqual(first.SubLayers[i], second.SubLayers[i]);
             }
         }
         else
@@ -72,35 +72,34 @@ internal sealed class ContainerState
 }
 
 /// <summary>
-/// One profile-tier-level block: profile space (Mode), tier (Flags), profile (Level), the 32
-/// compatibility flags (Key), the progressive, interlaced, non-packed and frame-only flags
-/// (Volume, Balance, Mask, Tag) and the level (Gain).
+/// One profile-tier-level block: profile space, tier, profile, the 32 compatibility flags, the
+/// progressive, interlaced, non-packed and frame-only flags and the level.
 /// </summary>
 internal sealed class FrameState
 {
-    internal byte Mode;
-    internal byte Flags;
-    internal byte Level;
-    internal byte[] Key;
-    internal byte Volume;
-    internal byte Balance;
-    internal byte Mask;
-    internal byte Tag;
-    internal byte Gain;
+    internal byte ProfileSpace;
+    internal byte Tier;
+    internal byte ProfileIdc;
+    internal byte[] CompatibilityFlags;
+    internal byte ProgressiveSource;
+    internal byte InterlacedSource;
+    internal byte NonPackedConstraint;
+    internal byte FrameOnlyConstraint;
+    internal byte LevelIdc;
 
     internal Dictionary<string, object> ToDictionary()
     {
         return new Dictionary<string, object>()
         {
-            {"Mode", this.Mode},
-            {"Flags", this.Flags},
-            {"Level", this.Level},
-            {"Key", this.Key},
-            {"Volume", this.Volume},
-            {"Balance", this.Balance},
-            {"Mask", this.Mask},
-            {"Tag", this.Tag},
-            {"Gain", this.Gain}
+            {"Mode", this.ProfileSpace},
+            {"Flags", this.Tier},
+            {"Level", this.ProfileIdc},
+            {"Key", this.CompatibilityFlags},
+            {"Volume", this.ProgressiveSource},
+            {"Balance", this.InterlacedSource},
+            {"Mask", this.NonPackedConstraint},
+            {"Tag", this.FrameOnlyConstraint},
+            {"Gain", this.LevelIdc}
         };
     }
 
@@ -116,7 +115,7 @@ internal sealed class FrameState
         }
         else if (first != null && second != null)
         {
-            b = (first.Mode == second.Mode && first.Flags == second.Flags && first.Level == second.Level && ScalingMatrix.ArraysEqual(first.Key, second.Key) && first.Volume == second.Volume && first.Balance == second.Balance && first.Mask == second.Mask && first.Tag == second.Tag && first.Gain == second.Gain);
+            b = (first.ProfileSpace == second.ProfileSpace && first.Tier == second.Tier && first.ProfileIdc == second.ProfileIdc && ScalingMatrix.ArraysEqual(first.CompatibilityFlags, second.CompatibilityFlags) && first.ProgressiveSource == second.ProgressiveSource && first.InterlacedSource == second.InterlacedSource && first.NonPackedConstraint == second.NonPackedConstraint && first.FrameOnlyConstraint == second.FrameOnlyConstraint && first.LevelIdc == second.LevelIdc);
         }
         else
         {
@@ -127,20 +126,20 @@ internal sealed class FrameState
 }
 
 /// <summary>
-/// The scaling lists: mc holds the coefficients by size, matrix and position, md the DC values of
-/// sizes 2 and 3.
+/// The scaling lists: Coefficients holds the coefficients by size, matrix and position,
+/// DcCoefficients the DC values of sizes 2 and 3.
 /// </summary>
 internal sealed class CoefficientProbabilities
 {
-    internal byte[,,] mc = new byte[4, 6, 64];
-    internal byte[,] md = new byte[2, 6];
+    internal byte[,,] Coefficients = new byte[4, 6, 64];
+    internal byte[,] DcCoefficients = new byte[2, 6];
 
-    internal Dictionary<string, object> me()
+    internal Dictionary<string, object> ToDictionary()
     {
         return new Dictionary<string, object>()
         {
-            {"mc", this.mc},
-            {"md", this.md}
+            {"mc", this.Coefficients},
+            {"md", this.DcCoefficients}
         };
     }
 }

@@ -1527,9 +1527,9 @@ static class FrameHeaderParser
     }
 
     /// <summary>
-    /// Reads the scaling lists into lists.mc for sizes 0 to 3, with DC values in lists.md for sizes
-    /// 2 and 3. Lists that are predicted only have their reference distance checked, and nothing is
-    /// copied.
+    /// Reads the scaling lists into lists.Coefficients for sizes 0 to 3, with DC values in
+    /// lists.DcCoefficients for sizes 2 and 3. Lists that are predicted only have their reference
+    /// distance checked, and nothing is copied.
     /// </summary>
     static int ParseScalingLists(CoefficientProbabilities lists, ConfigState config, BitReader2 reader)
     {
@@ -1561,7 +1561,7 @@ static class FrameHeaderParser
                     {
                         dcValues[size - 2, matrix] = reader.ReadSignedGolomb() + 8;
                         next = dcValues[size - 2, matrix];
-                        lists.md[size - 2, matrix] = (byte)next;
+                        lists.DcCoefficients[size - 2, matrix] = (byte)next;
                     }
                     var scanRows4 = new byte[]
                     {
@@ -1751,7 +1751,7 @@ static class FrameHeaderParser
                         // Adding 256 keeps the result non-negative. For example, 8 with a delta of
                         // -10 gives 254.
                         next = (int)((next + 256L + reader.ReadSignedGolomb()) % 256L);
-                        lists.mc[size, matrix, position] = (byte)next;
+                        lists.Coefficients[size, matrix, position] = (byte)next;
                         j++;
                     }
                 }
@@ -1763,15 +1763,15 @@ static class FrameHeaderParser
         {
             for (var k = 0; k < 64; k++)
             {
-                lists.mc[3, 1, k] = lists.mc[2, 1, k];
-                lists.mc[3, 2, k] = lists.mc[2, 2, k];
-                lists.mc[3, 4, k] = lists.mc[2, 4, k];
-                lists.mc[3, 5, k] = lists.mc[2, 5, k];
+                lists.Coefficients[3, 1, k] = lists.Coefficients[2, 1, k];
+                lists.Coefficients[3, 2, k] = lists.Coefficients[2, 2, k];
+                lists.Coefficients[3, 4, k] = lists.Coefficients[2, 4, k];
+                lists.Coefficients[3, 5, k] = lists.Coefficients[2, 5, k];
             }
-            lists.md[1, 1] = lists.md[0, 1];
-            lists.md[1, 2] = lists.md[0, 2];
-            lists.md[1, 4] = lists.md[0, 4];
-            lists.md[1, 5] = lists.md[0, 5];
+            lists.DcCoefficients[1, 1] = lists.DcCoefficients[0, 1];
+            lists.DcCoefficients[1, 2] = lists.DcCoefficients[0, 2];
+            lists.DcCoefficients[1, 4] = lists.DcCoefficients[0, 4];
+            lists.DcCoefficients[1, 5] = lists.DcCoefficients[0, 5];
         }
         return 0;
     }
@@ -1780,15 +1780,15 @@ static class FrameHeaderParser
     {
         // Besides the profile block, the code needs 8 level bits, plus 16 sub-layer flag bits when
         // more than one layer is present.
-        if (ParseProfileTier(ref container.Header, reader) < 0 || reader.GetBitsLeft() < (8 + ((layerCount - 1 > 0) ? 1 : 0) * 16))
+        if (ParseProfileTier(ref container.General, reader) < 0 || reader.GetBitsLeft() < (8 + ((layerCount - 1 > 0) ? 1 : 0) * 16))
         {
             return -1;
         }
-        container.Header.Gain = (byte)reader.ReadBits(8);
+        container.General.LevelIdc = (byte)reader.ReadBits(8);
         for (var i = 0; i < layerCount - 1; i++)
         {
-            container.Signature[i] = (byte)reader.ReadBit();
-            container.Checksum[i] = (byte)reader.ReadBit();
+            container.SubLayerProfilePresent[i] = (byte)reader.ReadBit();
+            container.SubLayerLevelPresent[i] = (byte)reader.ReadBit();
         }
         if (layerCount - 1 > 0)
         {
@@ -1800,17 +1800,17 @@ static class FrameHeaderParser
         }
         for (var k = 0; k < layerCount - 1; k++)
         {
-            if (container.Signature[k] > 0 && ParseProfileTier(ref container.Blocks[k], reader) < 0)
+            if (container.SubLayerProfilePresent[k] > 0 && ParseProfileTier(ref container.SubLayers[k], reader) < 0)
             {
                 return -1;
             }
-            if (container.Checksum[k] > 0)
+            if (container.SubLayerLevelPresent[k] > 0)
             {
                 if (reader.GetBitsLeft() < 8)
                 {
                     return -1;
                 }
-                container.Blocks[k].Gain = (byte)reader.ReadBits(8);
+                container.SubLayers[k].LevelIdc = (byte)reader.ReadBits(8);
             }
         }
         return 0;
@@ -1818,7 +1818,8 @@ static class FrameHeaderParser
 
     /// <summary>
     /// Requires at least 88 bits, covering the fields read here and the 44 skipped reserved bits.
-    /// When the profile field is 0, Level is taken from the first compatibility flag that is set.
+    /// When the profile field is 0, ProfileIdc is taken from the first compatibility flag that is
+    /// set.
     /// </summary>
     static int ParseProfileTier(ref FrameState profile, BitReader2 reader)
     {
@@ -1826,21 +1827,21 @@ static class FrameHeaderParser
         {
             return -1;
         }
-        profile.Mode = (byte)reader.ReadBits(2);
-        profile.Flags = (byte)reader.ReadBit();
-        profile.Level = (byte)reader.ReadBits(5);
+        profile.ProfileSpace = (byte)reader.ReadBits(2);
+        profile.Tier = (byte)reader.ReadBit();
+        profile.ProfileIdc = (byte)reader.ReadBits(5);
         for (var i = 0; i < 32; i++)
         {
-            profile.Key[i] = (byte)reader.ReadBit();
-            if (profile.Level == 0 && i > 0 && profile.Key[i] > 0)
+            profile.CompatibilityFlags[i] = (byte)reader.ReadBit();
+            if (profile.ProfileIdc == 0 && i > 0 && profile.CompatibilityFlags[i] > 0)
             {
-                profile.Level = (byte)i;
+                profile.ProfileIdc = (byte)i;
             }
         }
-        profile.Volume = (byte)reader.ReadBit();
-        profile.Balance = (byte)reader.ReadBit();
-        profile.Mask = (byte)reader.ReadBit();
-        profile.Tag = (byte)reader.ReadBit();
+        profile.ProgressiveSource = (byte)reader.ReadBit();
+        profile.InterlacedSource = (byte)reader.ReadBit();
+        profile.NonPackedConstraint = (byte)reader.ReadBit();
+        profile.FrameOnlyConstraint = (byte)reader.ReadBit();
         reader.SkipBits(16);
         reader.SkipBits(16);
         reader.SkipBits(12);
