@@ -1353,9 +1353,9 @@ static class FrameHeaderParser
     }
 
     /// <summary>
-    /// Reads one reference picture set into Coefficients, which holds the deltas, and Modes, which
-    /// holds the used flags. FirstValue is the count of negative deltas and SecondValue is the
-    /// total count. A set is either predicted from an earlier set or coded explicitly.
+    /// Reads one reference picture set into DeltaPocs, which holds the deltas, and UsedByCurrPic,
+    /// which holds the used flags. NumNegativePics is the count of negative deltas and NumDeltaPocs
+    /// is the total count. A set is either predicted from an earlier set or coded explicitly.
     /// </summary>
     static int ParseReferenceSet(ScalingMatrix set, ConfigState config, int inSliceHeader, BitReader2 reader)
     {
@@ -1379,7 +1379,7 @@ static class FrameHeaderParser
                     return -1;
                 }
                 reference = config.Items[config.Count - deltaIndex];
-                set.ThirdValue = reference.SecondValue;
+                set.RpsIdxNumDeltaPocs = reference.NumDeltaPocs;
             }
             else
             {
@@ -1402,11 +1402,11 @@ static class FrameHeaderParser
             // -3.
             var delta = (1 - (deltaSign << 1)) * absDelta;
             i = 0;
-            // Loops to SecondValue inclusive. The extra last slot stands for the reference picture
+            // Loops to NumDeltaPocs inclusive. The extra last slot stands for the reference picture
             // itself, at delta plus 0.
-            while (i <= reference.SecondValue)
+            while (i <= reference.NumDeltaPocs)
             {
-                var used = (set.Modes[count] = (byte)reader.ReadBit());
+                var used = (set.UsedByCurrPic[count] = (byte)reader.ReadBit());
                 if (used <= 0)
                 {
                     usedLater = (byte)reader.ReadBit();
@@ -1414,15 +1414,15 @@ static class FrameHeaderParser
                 if (used > 0 || usedLater > 0)
                 {
                     int value;
-                    if (i < reference.SecondValue)
+                    if (i < reference.NumDeltaPocs)
                     {
-                        value = delta + reference.Coefficients[i];
+                        value = delta + reference.DeltaPocs[i];
                     }
                     else
                     {
                         value = delta;
                     }
-                    set.Coefficients[count] = value;
+                    set.DeltaPocs[count] = value;
                     if (value < 0)
                     {
                         negatives++;
@@ -1431,30 +1431,30 @@ static class FrameHeaderParser
                 }
                 i++;
             }
-            if (count >= set.Modes.Length)
+            if (count >= set.UsedByCurrPic.Length)
             {
                 return -1;
             }
-            set.SecondValue = count;
-            set.FirstValue = negatives;
-            if (set.SecondValue != 0)
+            set.NumDeltaPocs = count;
+            set.NumNegativePics = negatives;
+            if (set.NumDeltaPocs != 0)
             {
-                // An insertion sort puts the deltas in ascending order, and each mode moves
+                // An insertion sort puts the deltas in ascending order, and each used flag moves
                 // together with its delta.
-                for (i = 1; i < set.SecondValue; i++)
+                for (i = 1; i < set.NumDeltaPocs; i++)
                 {
-                    var value = set.Coefficients[i];
-                    var mode = set.Modes[i];
+                    var value = set.DeltaPocs[i];
+                    var usedFlag = set.UsedByCurrPic[i];
                     var k = i - 1;
                     while (k >= 0)
                     {
-                        var other = set.Coefficients[k];
+                        var other = set.DeltaPocs[k];
                         if (value < other)
                         {
-                            set.Coefficients[k + 1] = other;
-                            set.Modes[k + 1] = set.Modes[k];
-                            set.Coefficients[k] = value;
-                            set.Modes[k] = (byte)mode;
+                            set.DeltaPocs[k + 1] = other;
+                            set.UsedByCurrPic[k + 1] = set.UsedByCurrPic[k];
+                            set.DeltaPocs[k] = value;
+                            set.UsedByCurrPic[k] = (byte)usedFlag;
                         }
                         k--;
                     }
@@ -1462,18 +1462,18 @@ static class FrameHeaderParser
             }
             // Reverses the negative deltas so that they run from closest to farthest, for example
             // -1, -2, -5.
-            if (set.FirstValue >> 1 != 0)
+            if (set.NumNegativePics >> 1 != 0)
             {
-                var last = set.FirstValue - 1;
+                var last = set.NumNegativePics - 1;
                 i = 0;
-                while (i < set.FirstValue >> 1)
+                while (i < set.NumNegativePics >> 1)
                 {
-                    var value = set.Coefficients[i];
-                    var mode = set.Modes[i];
-                    set.Coefficients[i] = set.Coefficients[last];
-                    set.Modes[i] = set.Modes[last];
-                    set.Coefficients[last] = value;
-                    set.Modes[last] = (byte)mode;
+                    var value = set.DeltaPocs[i];
+                    var usedFlag = set.UsedByCurrPic[i];
+                    set.DeltaPocs[i] = set.DeltaPocs[last];
+                    set.UsedByCurrPic[i] = set.UsedByCurrPic[last];
+                    set.DeltaPocs[last] = value;
+                    set.UsedByCurrPic[last] = (byte)usedFlag;
                     last--;
                     i++;
                 }
@@ -1481,20 +1481,20 @@ static class FrameHeaderParser
         }
         else
         {
-            set.FirstValue = (int)reader.ReadLongUnsignedGolomb();
+            set.NumNegativePics = (int)reader.ReadLongUnsignedGolomb();
             var positives = (int)reader.ReadLongUnsignedGolomb();
             var limit = 16;
             // Caps each side at 15 entries.
-            if (set.FirstValue >= limit || positives >= limit)
+            if (set.NumNegativePics >= limit || positives >= limit)
             {
                 return -1;
             }
-            set.SecondValue = set.FirstValue + positives;
-            if (set.SecondValue > 0)
+            set.NumDeltaPocs = set.NumNegativePics + positives;
+            if (set.NumDeltaPocs > 0)
             {
                 var poc = 0;
                 i = 0;
-                while (i < set.FirstValue)
+                while (i < set.NumNegativePics)
                 {
                     var step = (int)reader.ReadLongUnsignedGolomb() + 1;
                     if (step < 1 || step > 32768)
@@ -1503,8 +1503,8 @@ static class FrameHeaderParser
                     }
                     // Deltas accumulate. For example, steps 1, 2 and 3 give -1, -3 and -6.
                     poc -= step;
-                    set.Coefficients[i] = poc;
-                    set.Modes[i] = (byte)reader.ReadBit();
+                    set.DeltaPocs[i] = poc;
+                    set.UsedByCurrPic[i] = (byte)reader.ReadBit();
                     i++;
                 }
                 poc = 0;
@@ -1517,8 +1517,8 @@ static class FrameHeaderParser
                         return -1;
                     }
                     poc += step;
-                    set.Coefficients[set.FirstValue + i] = poc;
-                    set.Modes[set.FirstValue + i] = (byte)reader.ReadBit();
+                    set.DeltaPocs[set.NumNegativePics + i] = poc;
+                    set.UsedByCurrPic[set.NumNegativePics + i] = (byte)reader.ReadBit();
                     i++;
                 }
             }

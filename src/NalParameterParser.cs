@@ -566,19 +566,19 @@ internal sealed class CropRegion {
 }
 
 internal sealed class ScalingMatrix {
-	internal int FirstValue;
-	internal int SecondValue;
-	internal int ThirdValue;
-	internal int[] Coefficients = new int[32];
-	internal byte[] Modes = new byte[32];
+	internal int NumNegativePics;
+	internal int NumDeltaPocs;
+	internal int RpsIdxNumDeltaPocs;
+	internal int[] DeltaPocs = new int[32];
+	internal byte[] UsedByCurrPic = new byte[32];
 	public ScalingMatrix() { }
 	internal Dictionary<string, object> ToDictionary() {
 		return new Dictionary<string, object>() {
-			[ResourceStrings.GetString(-1150874415)] = FirstValue,
-			[ResourceStrings.GetString(-1150874391)] = SecondValue,
-			[ResourceStrings.GetString(-1150874492)] = ThirdValue,
-			[ResourceStrings.GetString(-1150874457)] = Coefficients,
-			[ResourceStrings.GetString(-1150874441)] = Modes
+			[ResourceStrings.GetString(-1150874415)] = NumNegativePics,
+			[ResourceStrings.GetString(-1150874391)] = NumDeltaPocs,
+			[ResourceStrings.GetString(-1150874492)] = RpsIdxNumDeltaPocs,
+			[ResourceStrings.GetString(-1150874457)] = DeltaPocs,
+			[ResourceStrings.GetString(-1150874441)] = UsedByCurrPic
 		};
 	}
 	/// <summary>
@@ -589,7 +589,7 @@ internal sealed class ScalingMatrix {
 		if (first == null && second == null) {
 			equal = false;
 		} else if (first != null && second != null) {
-			equal = first.FirstValue == second.FirstValue && first.SecondValue == second.SecondValue && first.ThirdValue == second.ThirdValue && ArraysEqual(first.Coefficients, second.Coefficients) && ArraysEqual(first.Modes, second.Modes);
+			equal = first.NumNegativePics == second.NumNegativePics && first.NumDeltaPocs == second.NumDeltaPocs && first.RpsIdxNumDeltaPocs == second.RpsIdxNumDeltaPocs && ArraysEqual(first.DeltaPocs, second.DeltaPocs) && ArraysEqual(first.UsedByCurrPic, second.UsedByCurrPic);
 		} else {
 			equal = false;
 		}
