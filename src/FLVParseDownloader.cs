@@ -552,16 +552,16 @@ internal sealed class FlagSet
 
 internal sealed class SequenceParameters
 {
-    internal byte ColourPrimaries;
-    internal byte TransferCharacteristic;
-    internal byte MatrixCoeffs;
+    internal byte Primaries;
+    internal byte Transfer;
+    internal byte MatrixCoefficients;
     internal CropRegion DefaultDisplayWindow;
     internal Coordinate SampleAspectRatio;
     internal int OverscanInfoPresent;
     internal int OverscanAppropriate;
     internal int VideoSignalTypePresent;
     internal int VideoFormat;
-    internal int VideoFullRange;
+    internal int FullRange;
     internal int ColourDescriptionPresent;
     internal int ChromaLocInfoPresent;
     internal int ChromaSampleLocTypeTopField;
@@ -601,11 +601,11 @@ internal sealed class SequenceParameters
         copy.OverscanAppropriate = this.OverscanAppropriate;
         copy.VideoSignalTypePresent = this.VideoSignalTypePresent;
         copy.VideoFormat = this.VideoFormat;
-        copy.VideoFullRange = this.VideoFullRange;
+        copy.FullRange = this.FullRange;
         copy.ColourDescriptionPresent = this.ColourDescriptionPresent;
-        copy.ColourPrimaries = this.ColourPrimaries;
-        copy.TransferCharacteristic = this.TransferCharacteristic;
-        copy.MatrixCoeffs = this.MatrixCoeffs;
+        copy.Primaries = this.Primaries;
+        copy.Transfer = this.Transfer;
+        copy.MatrixCoefficients = this.MatrixCoefficients;
         copy.ChromaLocInfoPresent = this.ChromaLocInfoPresent;
         copy.ChromaSampleLocTypeTopField = this.ChromaSampleLocTypeTopField;
         copy.ChromaSampleLocTypeBottomField = this.ChromaSampleLocTypeBottomField;
@@ -643,11 +643,11 @@ internal sealed class SequenceParameters
         dictionary[ResourceStrings.GetString(-1150874579)] = this.OverscanAppropriate;
         dictionary[ResourceStrings.GetString(-1150872443)] = this.VideoSignalTypePresent;
         dictionary[ResourceStrings.GetString(-1150874163)] = this.VideoFormat;
-        dictionary[ResourceStrings.GetString(-1150874150)] = this.VideoFullRange;
+        dictionary[ResourceStrings.GetString(-1150874150)] = this.FullRange;
         dictionary[ResourceStrings.GetString(-1150872385)] = this.ColourDescriptionPresent;
-        dictionary[ResourceStrings.GetString(-1150874114)] = this.ColourPrimaries;
-        dictionary[ResourceStrings.GetString(-1150874217)] = this.TransferCharacteristic;
-        dictionary[ResourceStrings.GetString(-1150874199)] = this.MatrixCoeffs;
+        dictionary[ResourceStrings.GetString(-1150874114)] = this.Primaries;
+        dictionary[ResourceStrings.GetString(-1150874217)] = this.Transfer;
+        dictionary[ResourceStrings.GetString(-1150874199)] = this.MatrixCoefficients;
         dictionary[ResourceStrings.GetString(-1150874299)] = this.ChromaLocInfoPresent;
         dictionary[ResourceStrings.GetString(-1150874270)] = this.ChromaSampleLocTypeTopField;
         dictionary[ResourceStrings.GetString(-1150874357)] = this.ChromaSampleLocTypeBottomField;
@@ -704,25 +704,25 @@ internal sealed class SequenceParameters
             {
                 result.GetProperties()[ResourceStrings.GetString(-1150877225)] = string.Format(ResourceStrings.GetString(-1150867032), left.VideoFormat, right.VideoFormat);
             }
-            if (left.VideoFullRange != right.VideoFullRange)
+            if (left.FullRange != right.FullRange)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877203)] = string.Format(ResourceStrings.GetString(-1150867032), left.VideoFullRange, right.VideoFullRange);
+                result.GetProperties()[ResourceStrings.GetString(-1150877203)] = string.Format(ResourceStrings.GetString(-1150867032), left.FullRange, right.FullRange);
             }
             if (left.ColourDescriptionPresent != right.ColourDescriptionPresent)
             {
                 result.GetProperties()[ResourceStrings.GetString(-1150877302)] = string.Format(ResourceStrings.GetString(-1150867032), left.ColourDescriptionPresent, right.ColourDescriptionPresent);
             }
-            if (left.ColourPrimaries != right.ColourPrimaries)
+            if (left.Primaries != right.Primaries)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877251)] = string.Format(ResourceStrings.GetString(-1150867032), left.ColourPrimaries, right.ColourPrimaries);
+                result.GetProperties()[ResourceStrings.GetString(-1150877251)] = string.Format(ResourceStrings.GetString(-1150867032), left.Primaries, right.Primaries);
             }
-            if (left.TransferCharacteristic != right.TransferCharacteristic)
+            if (left.Transfer != right.Transfer)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877345)] = string.Format(ResourceStrings.GetString(-1150867032), left.TransferCharacteristic, right.TransferCharacteristic);
+                result.GetProperties()[ResourceStrings.GetString(-1150877345)] = string.Format(ResourceStrings.GetString(-1150867032), left.Transfer, right.Transfer);
             }
-            if (left.MatrixCoeffs != right.MatrixCoeffs)
+            if (left.MatrixCoefficients != right.MatrixCoefficients)
             {
-                result.GetProperties()[ResourceStrings.GetString(-1150877318)] = string.Format(ResourceStrings.GetString(-1150867032), left.MatrixCoeffs, right.MatrixCoeffs);
+                result.GetProperties()[ResourceStrings.GetString(-1150877318)] = string.Format(ResourceStrings.GetString(-1150867032), left.MatrixCoefficients, right.MatrixCoefficients);
             }
             if (left.ChromaLocInfoPresent != right.ChromaLocInfoPresent)
             {

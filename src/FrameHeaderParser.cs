@@ -888,32 +888,32 @@ static class FrameHeaderParser
         if (parameters.VideoSignalTypePresent > 0)
         {
             parameters.VideoFormat = reader.ReadBits(3);
-            parameters.VideoFullRange = reader.ReadBit();
+            parameters.FullRange = reader.ReadBit();
             parameters.ColourDescriptionPresent = reader.ReadBit();
-            if (parameters.VideoFullRange > 0 && config.Depth == 0)
+            if (parameters.FullRange > 0 && config.Depth == 0)
             {
                 config.Depth = 12;
             }
             if (parameters.ColourDescriptionPresent > 0)
             {
-                parameters.ColourPrimaries = (byte)reader.ReadBits(8);
-                parameters.TransferCharacteristic = (byte)reader.ReadBits(8);
-                parameters.MatrixCoeffs = (byte)reader.ReadBits(8);
+                parameters.Primaries = (byte)reader.ReadBits(8);
+                parameters.Transfer = (byte)reader.ReadBits(8);
+                parameters.MatrixCoefficients = (byte)reader.ReadBits(8);
                 // Colour codes that have no name, which includes any value of the table size or
                 // above, are replaced with 2.
-                if (string.IsNullOrEmpty(GetPrimariesName((ColorPrimaries)((int)parameters.ColourPrimaries))))
+                if (string.IsNullOrEmpty(GetPrimariesName((ColorPrimaries)((int)parameters.Primaries))))
                 {
-                    parameters.ColourPrimaries = 2;
+                    parameters.Primaries = 2;
                 }
-                if (string.IsNullOrEmpty(GetTransferName((TransferCharacteristics)((int)parameters.TransferCharacteristic))))
+                if (string.IsNullOrEmpty(GetTransferName((TransferCharacteristics)((int)parameters.Transfer))))
                 {
-                    parameters.TransferCharacteristic = 2;
+                    parameters.Transfer = 2;
                 }
-                if (string.IsNullOrEmpty(GetColorSpaceName((ColorSpace)((int)parameters.MatrixCoeffs))))
+                if (string.IsNullOrEmpty(GetColorSpaceName((ColorSpace)((int)parameters.MatrixCoefficients))))
                 {
-                    parameters.MatrixCoeffs = 2;
+                    parameters.MatrixCoefficients = 2;
                 }
-                if (parameters.MatrixCoeffs == 0)
+                if (parameters.MatrixCoefficients == 0)
                 {
                     switch (config.Depth)
                     {
