@@ -6,18 +6,18 @@ sealed class AudioSettings
 {
     #region this_public_var
 
-    internal int Channels = 0;
-    internal int SampleRate = 0;
-    internal int SampleSize = 0;
+    internal int MaxDecPicBuffering = 0;
+    internal int NumReorderPics = 0;
+    internal int MaxLatencyIncrease = 0;
 
     #endregion
 
     internal System.Collections.Generic.Dictionary<string, object> ToDictionary()
     {
         System.Collections.Generic.Dictionary<string, object> results = new System.Collections.Generic.Dictionary<string, object> {
-                { ResourceStrings.GetString(-1150874436) , this.Channels},
-                { ResourceStrings.GetString(-1150874544) , this.SampleRate},
-                { ResourceStrings.GetString(-1150874519) , this.SampleSize}
+                { ResourceStrings.GetString(-1150874436) , this.MaxDecPicBuffering},
+                { ResourceStrings.GetString(-1150874544) , this.NumReorderPics},
+                { ResourceStrings.GetString(-1150874519) , this.MaxLatencyIncrease}
             };
         return results;
     }
@@ -34,7 +34,7 @@ sealed class AudioSettings
         }
         else if (first != null && second != null)
         {
-            b = (first.Channels == second.Channels && first.SampleRate == second.SampleRate && first.SampleSize == second.SampleSize);
+            b = (first.MaxDecPicBuffering == second.MaxDecPicBuffering && first.NumReorderPics == second.NumReorderPics && first.MaxLatencyIncrease == second.MaxLatencyIncrease);
         }
         else
         {
@@ -45,18 +45,18 @@ sealed class AudioSettings
     /// <summary>
     /// Returns null for a null or empty array. Null entries stay null in the result.
     /// </summary>
-    internal static System.Collections.Generic.Dictionary<string, object>[] ToDictionaries(AudioSettings[] keyFrames)
+    internal static System.Collections.Generic.Dictionary<string, object>[] ToDictionaries(AudioSettings[] layers)
     {
-        if (keyFrames == null || keyFrames.Length == 0)
+        if (layers == null || layers.Length == 0)
         {
             return null;
         }
-        System.Collections.Generic.Dictionary<string, object>[] results = new System.Collections.Generic.Dictionary<string, object>[keyFrames.Length];
-        for (int i = 0; i < keyFrames.Length; i++)
+        System.Collections.Generic.Dictionary<string, object>[] results = new System.Collections.Generic.Dictionary<string, object>[layers.Length];
+        for (int i = 0; i < layers.Length; i++)
         {
-            if (keyFrames[i] != null)
+            if (layers[i] != null)
             {
-                results[i] = keyFrames[i].ToDictionary();
+                results[i] = layers[i].ToDictionary();
             }
         }
         return results;

@@ -547,24 +547,24 @@ static class FrameHeaderParser
         var layer = firstLayer;
         while (layer < config.Limit)
         {
-            config.Segments[layer].Channels = (int)reader.ReadLongUnsignedGolomb() + 1;
-            config.Segments[layer].SampleRate = (int)reader.ReadLongUnsignedGolomb();
-            config.Segments[layer].SampleSize = (int)reader.ReadLongUnsignedGolomb() - 1;
-            if (config.Segments[layer].Channels > 16)
+            config.Segments[layer].MaxDecPicBuffering = (int)reader.ReadLongUnsignedGolomb() + 1;
+            config.Segments[layer].NumReorderPics = (int)reader.ReadLongUnsignedGolomb();
+            config.Segments[layer].MaxLatencyIncrease = (int)reader.ReadLongUnsignedGolomb() - 1;
+            if (config.Segments[layer].MaxDecPicBuffering > 16)
             {
                 config.Revision = -1507;
                 return;
             }
             // When the reorder count exceeds the buffer size minus one, the buffer size is raised
             // to fit. This is allowed up to a reorder count of 15.
-            if (config.Segments[layer].SampleRate > config.Segments[layer].Channels - 1)
+            if (config.Segments[layer].NumReorderPics > config.Segments[layer].MaxDecPicBuffering - 1)
             {
-                if (config.Segments[layer].SampleRate > 15)
+                if (config.Segments[layer].NumReorderPics > 15)
                 {
                     config.Revision = -1508;
                     return;
                 }
-                config.Segments[layer].Channels = config.Segments[layer].SampleRate + 1;
+                config.Segments[layer].MaxDecPicBuffering = config.Segments[layer].NumReorderPics + 1;
             }
             layer++;
         }
@@ -572,9 +572,9 @@ static class FrameHeaderParser
         {
             for (var i = 0; i < firstLayer; i++)
             {
-                config.Segments[i].Channels = config.Segments[firstLayer].Channels;
-                config.Segments[i].SampleRate = config.Segments[firstLayer].SampleRate;
-                config.Segments[i].SampleSize = config.Segments[firstLayer].SampleSize;
+                config.Segments[i].MaxDecPicBuffering = config.Segments[firstLayer].MaxDecPicBuffering;
+                config.Segments[i].NumReorderPics = config.Segments[firstLayer].NumReorderPics;
+                config.Segments[i].MaxLatencyIncrease = config.Segments[firstLayer].MaxLatencyIncrease;
             }
         }
 
@@ -620,16 +620,16 @@ static class FrameHeaderParser
         config.Height = reader.ReadBit();
         if (config.Height > 0)
         {
-            config.Options.Profile = (byte)(reader.ReadBits(4) + 1);
-            config.Options.Level = (byte)(reader.ReadBits(4) + 1);
-            config.Options.Width = (int)reader.ReadLongUnsignedGolomb() + 3;
-            config.Options.Height = config.Options.Width + (int)reader.ReadLongUnsignedGolomb();
-            if (Math.Max(config.Options.Profile, config.Options.Level) > config.Offset)
+            config.Options.LumaBitDepth = (byte)(reader.ReadBits(4) + 1);
+            config.Options.ChromaBitDepth = (byte)(reader.ReadBits(4) + 1);
+            config.Options.Log2MinCbSize = (int)reader.ReadLongUnsignedGolomb() + 3;
+            config.Options.Log2MaxCbSize = config.Options.Log2MinCbSize + (int)reader.ReadLongUnsignedGolomb();
+            if (Math.Max(config.Options.LumaBitDepth, config.Options.ChromaBitDepth) > config.Offset)
             {
                 config.Revision = -1514;
                 return;
             }
-            config.Options.Flags = (byte)reader.ReadBit();
+            config.Options.LoopFilterDisabled = (byte)reader.ReadBit();
         }
         config.Count = (int)reader.ReadLongUnsignedGolomb();
         if (config.Count > 64)

@@ -7,22 +7,22 @@ sealed class VideoSettings
 {
     #region this_public_var
 
-    internal byte Profile = 0;
-    internal byte Level = 0;
-    internal int Width = 0;
-    internal int Height = 0;
-    internal byte Flags = 0;
+    internal byte LumaBitDepth = 0;
+    internal byte ChromaBitDepth = 0;
+    internal int Log2MinCbSize = 0;
+    internal int Log2MaxCbSize = 0;
+    internal byte LoopFilterDisabled = 0;
 
     #endregion
 
     internal System.Collections.Generic.Dictionary<string, object> ToDictionary()
     {
         System.Collections.Generic.Dictionary<string, object> results = new System.Collections.Generic.Dictionary<string, object> {
-                { ResourceStrings.GetString(-1150867660) , this.Profile},
-                { ResourceStrings.GetString(-1150868284) , this.Level},
-                { ResourceStrings.GetString(-1150873595) , this.Width},
-                { ResourceStrings.GetString(-1150873574) , this.Height},
-                { ResourceStrings.GetString(-1150873537), this.Flags}
+                { ResourceStrings.GetString(-1150867660) , this.LumaBitDepth},
+                { ResourceStrings.GetString(-1150868284) , this.ChromaBitDepth},
+                { ResourceStrings.GetString(-1150873595) , this.Log2MinCbSize},
+                { ResourceStrings.GetString(-1150873574) , this.Log2MaxCbSize},
+                { ResourceStrings.GetString(-1150873537), this.LoopFilterDisabled}
             };
         return results;
     }
@@ -40,7 +40,7 @@ sealed class VideoSettings
         }
         else if (first != null && second != null)
         {
-            b = (first.Profile == second.Profile && first.Level == second.Level && first.Width == second.Width && first.Height == second.Height && first.Flags == second.Flags);
+            b = (first.LumaBitDepth == second.LumaBitDepth && first.ChromaBitDepth == second.ChromaBitDepth && first.Log2MinCbSize == second.Log2MinCbSize && first.Log2MaxCbSize == second.Log2MaxCbSize && first.LoopFilterDisabled == second.LoopFilterDisabled);
         }
         else
         {
