@@ -4,96 +4,97 @@ using System.Collections.Generic;
 internal sealed class ConfigState
 {
     internal bool IsEnabled;
-    internal int Revision;
-    internal int Channel;
-    internal int Slot;
-    internal byte Kind;
-    internal CropRegion Origin;
-    internal CropRegion Target;
-    internal int Offset;
-    internal int Length;
+    internal int ErrorCode;
+    internal int VpsId;
+    internal int ChromaFormatIdc;
+    internal byte SeparateColourPlane;
+    internal CropRegion OutputWindow;
+    internal CropRegion ConformanceWindow;
+    internal int LumaBitDepth;
+    internal int ChromaBitDepth;
     internal int Stride;
-    internal int Depth;
-    internal int Weight;
-    internal int Height;
-    internal int Limit;
-    internal AudioSettings[] Segments;
-    internal byte Mode;
+    internal int PixelFormat;
+    internal int Log2MaxPocLsb;
+    internal int PcmEnabled;
+    internal int MaxSubLayers;
+    internal AudioSettings[] TemporalLayers;
+    internal byte TemporalIdNesting;
     internal uint Checksum;
-    internal SequenceParameters Meta;
-    internal ContainerState Header;
-    internal byte Variant;
-    internal CoefficientProbabilities Tag;
-    internal int Count;
-    internal ScalingMatrix[] Items;
-    internal byte Quality;
-    internal byte Gain;
-    internal byte Bias;
-    internal byte Style;
-    internal VideoSettings Options;
-    internal byte Rate;
-    internal byte Pitch;
-    internal int Left;
-    internal int Right;
-    internal int Top;
-    internal int Bottom;
-    internal int Front;
-    internal int Back;
-    internal int Start;
-    internal int End;
-    internal int Anchor;
-    internal int Cursor;
-    internal int Span;
-    internal int Shift;
-    internal int Radius;
-    internal int Ordinal;
-    internal int Position;
-    internal int Ratio;
-    internal int Scale;
-    internal int Rotation;
-    internal int Tilt;
-    internal int XOffset;
-    internal int YOffset;
-    internal int ZOffset;
-    internal int Width;
-    internal int Alpha;
-    internal int Beta;
-    internal int Gamma;
-    internal int Delta;
-    internal int Epsilon;
-    internal int Zeta;
-    internal int Eta;
-    internal byte Theta;
-    internal int Iota;
+    internal SequenceParameters Vui;
+    internal ContainerState ProfileTierLevel;
+    internal byte ScalingListEnabled;
+    internal CoefficientProbabilities ScalingList;
+    internal int NumShortTermRefPicSets;
+    internal ScalingMatrix[] ShortTermRefPicSets;
+    internal byte AmpEnabled;
+    internal byte SaoEnabled;
+    internal byte LongTermRefPicsPresent;
+    internal byte NumLongTermRefPicsSps;
+    internal VideoSettings Pcm;
+    internal byte TemporalMvpEnabled;
+    internal byte StrongIntraSmoothingEnabled;
+    internal int Log2MinCbSize;
+    internal int Log2DiffMaxMinCbSize;
+    internal int Log2MinTbSize;
+    internal int Log2MaxTbSize;
+    internal int Log2CtbSize;
+    internal int Log2MinPuSize;
+    internal int MaxTransformHierarchyDepthInter;
+    internal int MaxTransformHierarchyDepthIntra;
+    internal int RangeExtension;
+    internal int TransformSkipRotationEnabled;
+    internal int TransformSkipContextEnabled;
+    internal int ImplicitRdpcmEnabled;
+    internal int ExplicitRdpcmEnabled;
+    internal int ExtendedPrecisionProcessing;
+    internal int IntraSmoothingDisabled;
+    internal int HighPrecisionOffsetsEnabled;
+    internal int PersistentRiceAdaptationEnabled;
+    internal int CabacBypassAlignmentEnabled;
+    internal int PicWidth;
+    internal int PicHeight;
+    internal int PicWidthInCtbs;
+    internal int PicHeightInCtbs;
+    internal int PicSizeInCtbs;
+    internal int PicWidthInMinCbs;
+    internal int PicHeightInMinCbs;
+    internal int PicWidthInMinTbs;
+    internal int PicHeightInMinTbs;
+    internal int PicWidthInMinPus;
+    internal int PicHeightInMinPus;
+    internal int TbMask;
+    internal byte ConformanceWindowPresent;
+    internal int QpBdOffset;
     /// <summary>
     /// Fixed at 32 entries. AreEqual treats arrays of different lengths as unequal, so replacing
     /// one with a different size counts as a change.
     /// </summary>
-    internal ushort[] Codes = new ushort[32];
-    internal byte[] Flags = new byte[32];
+    internal ushort[] LtRefPicPocLsbSps = new ushort[32];
+    internal byte[] UsedByCurrPicLtSps = new byte[32];
 
     /// <summary>
     /// Nested objects and every array slot are filled so that ToDictionary and Compare can reach
-    /// into them without null checks. Segments always has 7 entries and Items has 64.
+    /// into them without null checks. TemporalLayers always has 7 entries and ShortTermRefPicSets
+    /// has 64.
     /// </summary>
     internal ConfigState()
     {
-        Origin = new CropRegion();
-        Target = new CropRegion();
-        Segments = new AudioSettings[7];
-        for (int i = 0; i < Segments.Length; i++)
+        OutputWindow = new CropRegion();
+        ConformanceWindow = new CropRegion();
+        TemporalLayers = new AudioSettings[7];
+        for (int i = 0; i < TemporalLayers.Length; i++)
         {
-            Segments[i] = new AudioSettings();
+            TemporalLayers[i] = new AudioSettings();
         }
-        Meta = new SequenceParameters();
-        Header = new ContainerState();
-        Tag = new CoefficientProbabilities();
-        Items = new ScalingMatrix[64];
-        for (int i = 0; i < Items.Length; i++)
+        Vui = new SequenceParameters();
+        ProfileTierLevel = new ContainerState();
+        ScalingList = new CoefficientProbabilities();
+        ShortTermRefPicSets = new ScalingMatrix[64];
+        for (int i = 0; i < ShortTermRefPicSets.Length; i++)
         {
-            Items[i] = new ScalingMatrix();
+            ShortTermRefPicSets[i] = new ScalingMatrix();
         }
-        Options = new VideoSettings();
+        Pcm = new VideoSettings();
     }
 
     /// <summary>
@@ -105,69 +106,69 @@ internal sealed class ConfigState
         return new Dictionary<string, object>()
         {
             {"aca", this.IsEnabled},
-            {"acb", this.Revision},
-            {"acc", this.Channel},
-            {"acd", this.Slot},
-            {"ace", this.Kind},
-            {"acf", this.Origin.ToDictionary()},
-            {"acg", this.Target.ToDictionary()},
-            {"ach", this.Offset},
-            {"aci", this.Length},
+            {"acb", this.ErrorCode},
+            {"acc", this.VpsId},
+            {"acd", this.ChromaFormatIdc},
+            {"ace", this.SeparateColourPlane},
+            {"acf", this.OutputWindow.ToDictionary()},
+            {"acg", this.ConformanceWindow.ToDictionary()},
+            {"ach", this.LumaBitDepth},
+            {"aci", this.ChromaBitDepth},
             {"acj", this.Stride},
-            {"ack", this.Depth},
-            {"acl", this.Weight},
-            {"acm", this.Height},
-            {"acn", this.Limit},
-            {"aco", AudioSettings.ToDictionaries(this.Segments)},
-            {"acp", this.Mode},
+            {"ack", this.PixelFormat},
+            {"acl", this.Log2MaxPocLsb},
+            {"acm", this.PcmEnabled},
+            {"acn", this.MaxSubLayers},
+            {"aco", AudioSettings.ToDictionaries(this.TemporalLayers)},
+            {"acp", this.TemporalIdNesting},
             {"acq", this.Checksum},
-            {"acr", this.Meta.ToValues()},
-            {"acs", this.Header.ToDictionary()},
-            {"act", this.Variant},
-            {"acu", this.Tag.ToDictionary()},
-            {"acv", this.Count},
-            {"acw", ScalingMatrix.ToDictionaries(this.Items)},
-            {"acx", this.Quality},
-            {"acy", this.Gain},
-            {"acz", this.Bias},
-            {"ada", this.Codes},
-            {"adb", this.Flags},
-            {"adc", this.Style},
-            {"ade", this.Options.ToDictionary()},
-            {"adf", this.Rate},
-            {"adg", this.Pitch},
-            {"adh", this.Left},
-            {"adi", this.Right},
-            {"adj", this.Top},
-            {"adk", this.Bottom},
-            {"adl", this.Front},
-            {"adm", this.Back},
-            {"adn", this.Start},
-            {"ado", this.End},
-            {"adp", this.Anchor},
-            {"adq", this.Cursor},
-            {"adr", this.Span},
-            {"ads", this.Shift},
-            {"adt", this.Radius},
-            {"adu", this.Ordinal},
-            {"adv", this.Position},
-            {"adw", this.Ratio},
-            {"adx", this.Scale},
-            {"ady", this.Rotation},
-            {"adz", this.Tilt},
-            {"aea", this.XOffset},
-            {"aeb", this.YOffset},
-            {"aec", this.ZOffset},
-            {"aed", this.Width},
-            {"aee", this.Alpha},
-            {"aef", this.Beta},
-            {"aeg", this.Gamma},
-            {"aeh", this.Delta},
-            {"aei", this.Epsilon},
-            {"aej", this.Zeta},
-            {"aek", this.Eta},
-            {"ael", this.Theta},
-            {"aem", this.Iota}
+            {"acr", this.Vui.ToValues()},
+            {"acs", this.ProfileTierLevel.ToDictionary()},
+            {"act", this.ScalingListEnabled},
+            {"acu", this.ScalingList.ToDictionary()},
+            {"acv", this.NumShortTermRefPicSets},
+            {"acw", ScalingMatrix.ToDictionaries(this.ShortTermRefPicSets)},
+            {"acx", this.AmpEnabled},
+            {"acy", this.SaoEnabled},
+            {"acz", this.LongTermRefPicsPresent},
+            {"ada", this.LtRefPicPocLsbSps},
+            {"adb", this.UsedByCurrPicLtSps},
+            {"adc", this.NumLongTermRefPicsSps},
+            {"ade", this.Pcm.ToDictionary()},
+            {"adf", this.TemporalMvpEnabled},
+            {"adg", this.StrongIntraSmoothingEnabled},
+            {"adh", this.Log2MinCbSize},
+            {"adi", this.Log2DiffMaxMinCbSize},
+            {"adj", this.Log2MinTbSize},
+            {"adk", this.Log2MaxTbSize},
+            {"adl", this.Log2CtbSize},
+            {"adm", this.Log2MinPuSize},
+            {"adn", this.MaxTransformHierarchyDepthInter},
+            {"ado", this.MaxTransformHierarchyDepthIntra},
+            {"adp", this.RangeExtension},
+            {"adq", this.TransformSkipRotationEnabled},
+            {"adr", this.TransformSkipContextEnabled},
+            {"ads", this.ImplicitRdpcmEnabled},
+            {"adt", this.ExplicitRdpcmEnabled},
+            {"adu", this.ExtendedPrecisionProcessing},
+            {"adv", this.IntraSmoothingDisabled},
+            {"adw", this.HighPrecisionOffsetsEnabled},
+            {"adx", this.PersistentRiceAdaptationEnabled},
+            {"ady", this.CabacBypassAlignmentEnabled},
+            {"adz", this.PicWidth},
+            {"aea", this.PicHeight},
+            {"aeb", this.PicWidthInCtbs},
+            {"aec", this.PicHeightInCtbs},
+            {"aed", this.PicSizeInCtbs},
+            {"aee", this.PicWidthInMinCbs},
+            {"aef", this.PicHeightInMinCbs},
+            {"aeg", this.PicWidthInMinTbs},
+            {"aeh", this.PicHeightInMinTbs},
+            {"aei", this.PicWidthInMinPus},
+            {"aej", this.PicHeightInMinPus},
+            {"aek", this.TbMask},
+            {"ael", this.ConformanceWindowPresent},
+            {"aem", this.QpBdOffset}
         };
     }
 
@@ -188,81 +189,81 @@ internal sealed class ConfigState
         }
         else if (null != previous && null != current)
         {
-            // Revision is never compared, so a state that differs only in Revision reports no
+            // ErrorCode is never compared, so a state that differs only in ErrorCode reports no
             // change.
             if (previous.IsEnabled && current.IsEnabled)
             {
-                if (previous.Channel != current.Channel)
+                if (previous.VpsId != current.VpsId)
                 {
                     // Every changed-value message uses this same format, keyed by the same short
                     // name that ToDictionary uses for the field. Keep the two maps in step when
                     // adding or renaming a field.
-                    objInfo.GetProperties()["acc"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Channel, current.Channel);
+                    objInfo.GetProperties()["acc"] = string.Format("原值:[{0}] 新值:[{1}]", previous.VpsId, current.VpsId);
                 }
-                if (previous.Slot != current.Slot)
+                if (previous.ChromaFormatIdc != current.ChromaFormatIdc)
                 {
-                    objInfo.GetProperties()["acd"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Slot, current.Slot);
+                    objInfo.GetProperties()["acd"] = string.Format("原值:[{0}] 新值:[{1}]", previous.ChromaFormatIdc, current.ChromaFormatIdc);
                 }
-                if (previous.Kind != current.Kind)
+                if (previous.SeparateColourPlane != current.SeparateColourPlane)
                 {
-                    objInfo.GetProperties()["ace"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Kind, current.Kind);
+                    objInfo.GetProperties()["ace"] = string.Format("原值:[{0}] 新值:[{1}]", previous.SeparateColourPlane, current.SeparateColourPlane);
                 }
-                if (!CropRegion.AreEqual(previous.Origin, current.Origin))
+                if (!CropRegion.AreEqual(previous.OutputWindow, current.OutputWindow))
                 {
                     // This uses CropRegion's string form, which prints a readable value only if
                     // that type overrides ToString.
-                    objInfo.GetProperties()["acf"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Origin, current.Origin);
+                    objInfo.GetProperties()["acf"] = string.Format("原值:[{0}] 新值:[{1}]", previous.OutputWindow, current.OutputWindow);
                 }
-                if (!CropRegion.AreEqual(previous.Target, current.Target))
+                if (!CropRegion.AreEqual(previous.ConformanceWindow, current.ConformanceWindow))
                 {
-                    objInfo.GetProperties()["acg"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Target, current.Target);
+                    objInfo.GetProperties()["acg"] = string.Format("原值:[{0}] 新值:[{1}]", previous.ConformanceWindow, current.ConformanceWindow);
                 }
-                if (previous.Offset != current.Offset)
+                if (previous.LumaBitDepth != current.LumaBitDepth)
                 {
-                    objInfo.GetProperties()["ach"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Offset, current.Offset);
+                    objInfo.GetProperties()["ach"] = string.Format("原值:[{0}] 新值:[{1}]", previous.LumaBitDepth, current.LumaBitDepth);
                 }
-                if (previous.Length != current.Length)
+                if (previous.ChromaBitDepth != current.ChromaBitDepth)
                 {
-                    objInfo.GetProperties()["aci"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Length, current.Length);
+                    objInfo.GetProperties()["aci"] = string.Format("原值:[{0}] 新值:[{1}]", previous.ChromaBitDepth, current.ChromaBitDepth);
                 }
                 if (previous.Stride != current.Stride)
                 {
                     objInfo.GetProperties()["acj"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Stride, current.Stride);
                 }
-                if (previous.Depth != current.Depth)
+                if (previous.PixelFormat != current.PixelFormat)
                 {
-                    objInfo.GetProperties()["ack"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Depth, current.Depth);
+                    objInfo.GetProperties()["ack"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PixelFormat, current.PixelFormat);
                 }
-                if (previous.Weight != current.Weight)
+                if (previous.Log2MaxPocLsb != current.Log2MaxPocLsb)
                 {
-                    objInfo.GetProperties()["acl"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Weight, current.Weight);
+                    objInfo.GetProperties()["acl"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Log2MaxPocLsb, current.Log2MaxPocLsb);
                 }
-                if (previous.Height != current.Height)
+                if (previous.PcmEnabled != current.PcmEnabled)
                 {
-                    objInfo.GetProperties()["acm"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Height, current.Height);
+                    objInfo.GetProperties()["acm"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PcmEnabled, current.PcmEnabled);
                 }
-                if (previous.Limit != current.Limit)
+                if (previous.MaxSubLayers != current.MaxSubLayers)
                 {
-                    objInfo.GetProperties()["acn"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Limit, current.Limit);
+                    objInfo.GetProperties()["acn"] = string.Format("原值:[{0}] 新值:[{1}]", previous.MaxSubLayers, current.MaxSubLayers);
                 }
                 // For arrays and nested objects only the key is recorded, with both values empty.
                 // The difference shows up as a key, not as readable values.
-                if (!ConfigState.AreEqual(previous.Segments, current.Segments))
+                if (!ConfigState.AreEqual(previous.TemporalLayers, current.TemporalLayers))
                 {
                     objInfo.GetProperties()["aco"] = string.Format("原值:[{0}] 新值:[{1}]", string.Empty, string.Empty);
                 }
-                if (previous.Mode != current.Mode)
+                if (previous.TemporalIdNesting != current.TemporalIdNesting)
                 {
-                    objInfo.GetProperties()["acp"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Mode, current.Mode);
+                    objInfo.GetProperties()["acp"] = string.Format("原值:[{0}] 新值:[{1}]", previous.TemporalIdNesting, current.TemporalIdNesting);
                 }
                 if (previous.Checksum != current.Checksum)
                 {
                     objInfo.GetProperties()["acq"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Checksum, current.Checksum);
                 }
-                // Meta changes are merged key by key under whatever names
+                // Vui changes are merged key by key under whatever names
                 // SequenceParameters.Compare uses. They are not grouped under "acr", so
                 // allowedModifiedProperties must list those names.
-                var objCompareInfo = SequenceParameters.Compare(previous.Meta, current.Meta);
+                var objCompareInfo = SequenceParameters.Compare(previous.Vui, current.Vui);
                 // The merge happens only when the nested result has keys and its flag is false. A
                 // nested result whose flag is true contributes nothing, even if it has keys.
                 if (!objCompareInfo.GetFlag() && objCompareInfo.GetProperties().Count > 0)
@@ -273,186 +274,186 @@ internal sealed class ConfigState
                         objInfo.GetProperties()[strOnePropertyName] = objCompareInfo.GetProperties()[strOnePropertyName];
                     }
                 }
-                if (!ContainerState.AreEqual(previous.Header, current.Header))
+                if (!ContainerState.AreEqual(previous.ProfileTierLevel, current.ProfileTierLevel))
                 {
                     objInfo.GetProperties()["acs"] = string.Format("原值:[{0}] 新值:[{1}]", string.Empty, string.Empty);
                 }
-                if (previous.Variant != current.Variant)
+                if (previous.ScalingListEnabled != current.ScalingListEnabled)
                 {
-                    objInfo.GetProperties()["act"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Variant, current.Variant);
+                    objInfo.GetProperties()["act"] = string.Format("原值:[{0}] 新值:[{1}]", previous.ScalingListEnabled, current.ScalingListEnabled);
                 }
-                // Tag ("acu") is never compared, so a change there is not reported.
-                if (previous.Count != current.Count)
+                // ScalingList ("acu") is never compared, so a change there is not reported.
+                if (previous.NumShortTermRefPicSets != current.NumShortTermRefPicSets)
                 {
-                    objInfo.GetProperties()["acv"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Count, current.Count);
+                    objInfo.GetProperties()["acv"] = string.Format("原值:[{0}] 新值:[{1}]", previous.NumShortTermRefPicSets, current.NumShortTermRefPicSets);
                 }
-                if (!ConfigState.AreEqual(previous.Items, current.Items))
+                if (!ConfigState.AreEqual(previous.ShortTermRefPicSets, current.ShortTermRefPicSets))
                 {
                     objInfo.GetProperties()["acw"] = string.Format("原值:[{0}] 新值:[{1}]", string.Empty, string.Empty);
                 }
-                if (previous.Quality != current.Quality)
+                if (previous.AmpEnabled != current.AmpEnabled)
                 {
-                    objInfo.GetProperties()["acx"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Quality, current.Quality);
+                    objInfo.GetProperties()["acx"] = string.Format("原值:[{0}] 新值:[{1}]", previous.AmpEnabled, current.AmpEnabled);
                 }
-                if (previous.Gain != current.Gain)
+                if (previous.SaoEnabled != current.SaoEnabled)
                 {
-                    objInfo.GetProperties()["acy"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Gain, current.Gain);
+                    objInfo.GetProperties()["acy"] = string.Format("原值:[{0}] 新值:[{1}]", previous.SaoEnabled, current.SaoEnabled);
                 }
-                if (previous.Bias != current.Bias)
+                if (previous.LongTermRefPicsPresent != current.LongTermRefPicsPresent)
                 {
-                    objInfo.GetProperties()["acz"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Bias, current.Bias);
+                    objInfo.GetProperties()["acz"] = string.Format("原值:[{0}] 新值:[{1}]", previous.LongTermRefPicsPresent, current.LongTermRefPicsPresent);
                 }
-                if (!ConfigState.AreEqual(previous.Codes, current.Codes))
+                if (!ConfigState.AreEqual(previous.LtRefPicPocLsbSps, current.LtRefPicPocLsbSps))
                 {
                     objInfo.GetProperties()["ada"] = string.Format("原值:[{0}] 新值:[{1}]", string.Empty, string.Empty);
                 }
-                if (!ConfigState.AreEqual(previous.Flags, current.Flags))
+                if (!ConfigState.AreEqual(previous.UsedByCurrPicLtSps, current.UsedByCurrPicLtSps))
                 {
                     objInfo.GetProperties()["adb"] = string.Format("原值:[{0}] 新值:[{1}]", string.Empty, string.Empty);
                 }
-                if (previous.Style != current.Style)
+                if (previous.NumLongTermRefPicsSps != current.NumLongTermRefPicsSps)
                 {
-                    objInfo.GetProperties()["adc"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Style, current.Style);
+                    objInfo.GetProperties()["adc"] = string.Format("原值:[{0}] 新值:[{1}]", previous.NumLongTermRefPicsSps, current.NumLongTermRefPicsSps);
                 }
-                if (!VideoSettings.AreEqual(previous.Options, current.Options))
+                if (!VideoSettings.AreEqual(previous.Pcm, current.Pcm))
                 {
                     objInfo.GetProperties()["ade"] = string.Format("原值:[{0}] 新值:[{1}]", string.Empty, string.Empty);
                 }
-                if (previous.Rate != current.Rate)
+                if (previous.TemporalMvpEnabled != current.TemporalMvpEnabled)
                 {
-                    objInfo.GetProperties()["adf"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Rate, current.Rate);
+                    objInfo.GetProperties()["adf"] = string.Format("原值:[{0}] 新值:[{1}]", previous.TemporalMvpEnabled, current.TemporalMvpEnabled);
                 }
-                if (previous.Pitch != current.Pitch)
+                if (previous.StrongIntraSmoothingEnabled != current.StrongIntraSmoothingEnabled)
                 {
-                    objInfo.GetProperties()["adg"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Pitch, current.Pitch);
+                    objInfo.GetProperties()["adg"] = string.Format("原值:[{0}] 新值:[{1}]", previous.StrongIntraSmoothingEnabled, current.StrongIntraSmoothingEnabled);
                 }
-                if (previous.Left != current.Left)
+                if (previous.Log2MinCbSize != current.Log2MinCbSize)
                 {
-                    objInfo.GetProperties()["adh"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Left, current.Left);
+                    objInfo.GetProperties()["adh"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Log2MinCbSize, current.Log2MinCbSize);
                 }
-                if (previous.Right != current.Right)
+                if (previous.Log2DiffMaxMinCbSize != current.Log2DiffMaxMinCbSize)
                 {
-                    objInfo.GetProperties()["adi"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Right, current.Right);
+                    objInfo.GetProperties()["adi"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Log2DiffMaxMinCbSize, current.Log2DiffMaxMinCbSize);
                 }
-                if (previous.Top != current.Top)
+                if (previous.Log2MinTbSize != current.Log2MinTbSize)
                 {
-                    objInfo.GetProperties()["adj"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Top, current.Top);
+                    objInfo.GetProperties()["adj"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Log2MinTbSize, current.Log2MinTbSize);
                 }
-                if (previous.Bottom != current.Bottom)
+                if (previous.Log2MaxTbSize != current.Log2MaxTbSize)
                 {
-                    objInfo.GetProperties()["adk"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Bottom, current.Bottom);
+                    objInfo.GetProperties()["adk"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Log2MaxTbSize, current.Log2MaxTbSize);
                 }
-                if (previous.Front != current.Front)
+                if (previous.Log2CtbSize != current.Log2CtbSize)
                 {
-                    objInfo.GetProperties()["adl"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Front, current.Front);
+                    objInfo.GetProperties()["adl"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Log2CtbSize, current.Log2CtbSize);
                 }
-                if (previous.Back != current.Back)
+                if (previous.Log2MinPuSize != current.Log2MinPuSize)
                 {
-                    objInfo.GetProperties()["adm"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Back, current.Back);
+                    objInfo.GetProperties()["adm"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Log2MinPuSize, current.Log2MinPuSize);
                 }
-                if (previous.Start != current.Start)
+                if (previous.MaxTransformHierarchyDepthInter != current.MaxTransformHierarchyDepthInter)
                 {
-                    objInfo.GetProperties()["adn"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Start, current.Start);
+                    objInfo.GetProperties()["adn"] = string.Format("原值:[{0}] 新值:[{1}]", previous.MaxTransformHierarchyDepthInter, current.MaxTransformHierarchyDepthInter);
                 }
-                if (previous.End != current.End)
+                if (previous.MaxTransformHierarchyDepthIntra != current.MaxTransformHierarchyDepthIntra)
                 {
-                    objInfo.GetProperties()["ado"] = string.Format("原值:[{0}] 新值:[{1}]", previous.End, current.End);
+                    objInfo.GetProperties()["ado"] = string.Format("原值:[{0}] 新值:[{1}]", previous.MaxTransformHierarchyDepthIntra, current.MaxTransformHierarchyDepthIntra);
                 }
-                if (previous.Anchor != current.Anchor)
+                if (previous.RangeExtension != current.RangeExtension)
                 {
-                    objInfo.GetProperties()["adp"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Anchor, current.Anchor);
+                    objInfo.GetProperties()["adp"] = string.Format("原值:[{0}] 新值:[{1}]", previous.RangeExtension, current.RangeExtension);
                 }
-                if (previous.Cursor != current.Cursor)
+                if (previous.TransformSkipRotationEnabled != current.TransformSkipRotationEnabled)
                 {
-                    objInfo.GetProperties()["adq"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Cursor, current.Cursor);
+                    objInfo.GetProperties()["adq"] = string.Format("原值:[{0}] 新值:[{1}]", previous.TransformSkipRotationEnabled, current.TransformSkipRotationEnabled);
                 }
-                if (previous.Span != current.Span)
+                if (previous.TransformSkipContextEnabled != current.TransformSkipContextEnabled)
                 {
-                    objInfo.GetProperties()["adr"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Span, current.Span);
+                    objInfo.GetProperties()["adr"] = string.Format("原值:[{0}] 新值:[{1}]", previous.TransformSkipContextEnabled, current.TransformSkipContextEnabled);
                 }
-                if (previous.Shift != current.Shift)
+                if (previous.ImplicitRdpcmEnabled != current.ImplicitRdpcmEnabled)
                 {
-                    objInfo.GetProperties()["ads"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Shift, current.Shift);
+                    objInfo.GetProperties()["ads"] = string.Format("原值:[{0}] 新值:[{1}]", previous.ImplicitRdpcmEnabled, current.ImplicitRdpcmEnabled);
                 }
-                if (previous.Radius != current.Radius)
+                if (previous.ExplicitRdpcmEnabled != current.ExplicitRdpcmEnabled)
                 {
-                    objInfo.GetProperties()["adt"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Radius, current.Radius);
+                    objInfo.GetProperties()["adt"] = string.Format("原值:[{0}] 新值:[{1}]", previous.ExplicitRdpcmEnabled, current.ExplicitRdpcmEnabled);
                 }
-                if (previous.Ordinal != current.Ordinal)
+                if (previous.ExtendedPrecisionProcessing != current.ExtendedPrecisionProcessing)
                 {
-                    objInfo.GetProperties()["adu"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Ordinal, current.Ordinal);
+                    objInfo.GetProperties()["adu"] = string.Format("原值:[{0}] 新值:[{1}]", previous.ExtendedPrecisionProcessing, current.ExtendedPrecisionProcessing);
                 }
-                if (previous.Position != current.Position)
+                if (previous.IntraSmoothingDisabled != current.IntraSmoothingDisabled)
                 {
-                    objInfo.GetProperties()["adv"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Position, current.Position);
+                    objInfo.GetProperties()["adv"] = string.Format("原值:[{0}] 新值:[{1}]", previous.IntraSmoothingDisabled, current.IntraSmoothingDisabled);
                 }
-                if (previous.Ratio != current.Ratio)
+                if (previous.HighPrecisionOffsetsEnabled != current.HighPrecisionOffsetsEnabled)
                 {
-                    objInfo.GetProperties()["adw"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Ratio, current.Ratio);
+                    objInfo.GetProperties()["adw"] = string.Format("原值:[{0}] 新值:[{1}]", previous.HighPrecisionOffsetsEnabled, current.HighPrecisionOffsetsEnabled);
                 }
-                if (previous.Scale != current.Scale)
+                if (previous.PersistentRiceAdaptationEnabled != current.PersistentRiceAdaptationEnabled)
                 {
-                    objInfo.GetProperties()["adx"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Scale, current.Scale);
+                    objInfo.GetProperties()["adx"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PersistentRiceAdaptationEnabled, current.PersistentRiceAdaptationEnabled);
                 }
-                if (previous.Rotation != current.Rotation)
+                if (previous.CabacBypassAlignmentEnabled != current.CabacBypassAlignmentEnabled)
                 {
-                    objInfo.GetProperties()["ady"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Rotation, current.Rotation);
+                    objInfo.GetProperties()["ady"] = string.Format("原值:[{0}] 新值:[{1}]", previous.CabacBypassAlignmentEnabled, current.CabacBypassAlignmentEnabled);
                 }
-                if (previous.Tilt != current.Tilt)
+                if (previous.PicWidth != current.PicWidth)
                 {
-                    objInfo.GetProperties()["adz"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Tilt, current.Tilt);
+                    objInfo.GetProperties()["adz"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PicWidth, current.PicWidth);
                 }
-                if (previous.XOffset != current.XOffset)
+                if (previous.PicHeight != current.PicHeight)
                 {
-                    objInfo.GetProperties()["aea"] = string.Format("原值:[{0}] 新值:[{1}]", previous.XOffset, current.XOffset);
+                    objInfo.GetProperties()["aea"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PicHeight, current.PicHeight);
                 }
-                if (previous.YOffset != current.YOffset)
+                if (previous.PicWidthInCtbs != current.PicWidthInCtbs)
                 {
-                    objInfo.GetProperties()["aeb"] = string.Format("原值:[{0}] 新值:[{1}]", previous.YOffset, current.YOffset);
+                    objInfo.GetProperties()["aeb"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PicWidthInCtbs, current.PicWidthInCtbs);
                 }
-                if (previous.ZOffset != current.ZOffset)
+                if (previous.PicHeightInCtbs != current.PicHeightInCtbs)
                 {
-                    objInfo.GetProperties()["aec"] = string.Format("原值:[{0}] 新值:[{1}]", previous.ZOffset, current.ZOffset);
+                    objInfo.GetProperties()["aec"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PicHeightInCtbs, current.PicHeightInCtbs);
                 }
-                if (previous.Width != current.Width)
+                if (previous.PicSizeInCtbs != current.PicSizeInCtbs)
                 {
-                    objInfo.GetProperties()["aed"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Width, current.Width);
+                    objInfo.GetProperties()["aed"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PicSizeInCtbs, current.PicSizeInCtbs);
                 }
-                if (previous.Alpha != current.Alpha)
+                if (previous.PicWidthInMinCbs != current.PicWidthInMinCbs)
                 {
-                    objInfo.GetProperties()["aee"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Alpha, current.Alpha);
+                    objInfo.GetProperties()["aee"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PicWidthInMinCbs, current.PicWidthInMinCbs);
                 }
-                if (previous.Beta != current.Beta)
+                if (previous.PicHeightInMinCbs != current.PicHeightInMinCbs)
                 {
-                    objInfo.GetProperties()["aef"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Beta, current.Beta);
+                    objInfo.GetProperties()["aef"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PicHeightInMinCbs, current.PicHeightInMinCbs);
                 }
-                if (previous.Gamma != current.Gamma)
+                if (previous.PicWidthInMinTbs != current.PicWidthInMinTbs)
                 {
-                    objInfo.GetProperties()["aeg"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Gamma, current.Gamma);
+                    objInfo.GetProperties()["aeg"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PicWidthInMinTbs, current.PicWidthInMinTbs);
                 }
-                if (previous.Delta != current.Delta)
+                if (previous.PicHeightInMinTbs != current.PicHeightInMinTbs)
                 {
-                    objInfo.GetProperties()["aeh"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Delta, current.Delta);
+                    objInfo.GetProperties()["aeh"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PicHeightInMinTbs, current.PicHeightInMinTbs);
                 }
-                if (previous.Epsilon != current.Epsilon)
+                if (previous.PicWidthInMinPus != current.PicWidthInMinPus)
                 {
-                    objInfo.GetProperties()["aei"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Epsilon, current.Epsilon);
+                    objInfo.GetProperties()["aei"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PicWidthInMinPus, current.PicWidthInMinPus);
                 }
-                if (previous.Zeta != current.Zeta)
+                if (previous.PicHeightInMinPus != current.PicHeightInMinPus)
                 {
-                    objInfo.GetProperties()["aej"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Zeta, current.Zeta);
+                    objInfo.GetProperties()["aej"] = string.Format("原值:[{0}] 新值:[{1}]", previous.PicHeightInMinPus, current.PicHeightInMinPus);
                 }
-                if (previous.Eta != current.Eta)
+                if (previous.TbMask != current.TbMask)
                 {
-                    objInfo.GetProperties()["aek"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Eta, current.Eta);
+                    objInfo.GetProperties()["aek"] = string.Format("原值:[{0}] 新值:[{1}]", previous.TbMask, current.TbMask);
                 }
-                if (previous.Theta != current.Theta)
+                if (previous.ConformanceWindowPresent != current.ConformanceWindowPresent)
                 {
-                    objInfo.GetProperties()["ael"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Theta, current.Theta);
+                    objInfo.GetProperties()["ael"] = string.Format("原值:[{0}] 新值:[{1}]", previous.ConformanceWindowPresent, current.ConformanceWindowPresent);
                 }
-                if (previous.Iota != current.Iota)
+                if (previous.QpBdOffset != current.QpBdOffset)
                 {
-                    objInfo.GetProperties()["aem"] = string.Format("原值:[{0}] 新值:[{1}]", previous.Iota, current.Iota);
+                    objInfo.GetProperties()["aem"] = string.Format("原值:[{0}] 新值:[{1}]", previous.QpBdOffset, current.QpBdOffset);
                 }
             }
             else

@@ -24,9 +24,9 @@ static class FrameHeaderParser
         }
         else
         {
-            if (track.Media.SequenceParameterSet.Revision < 0)
+            if (track.Media.SequenceParameterSet.ErrorCode < 0)
             {
-                track.Depth = track.Media.SequenceParameterSet.Revision;
+                track.Depth = track.Media.SequenceParameterSet.ErrorCode;
             }
         }
     }
@@ -480,91 +480,91 @@ static class FrameHeaderParser
 
     /// <summary>
     /// Decodes a sequence header into config. Each failed range check stores a distinct negative
-    /// code in config.Revision and stops. IsEnabled is set only when every check passes.
+    /// code in config.ErrorCode and stops. IsEnabled is set only when every check passes.
     /// </summary>
     static void ParseSequenceHeader(BitReader2 reader, byte[] data, ConfigState config)
     {
-        config.Channel = reader.ReadBits(4);
-        config.Limit = reader.ReadBits(3) + 1;
-        config.Mode = (byte)reader.ReadBit();
-        if (ParseContainerHeader(config.Header, reader, config.Limit) < 0)
+        config.VpsId = reader.ReadBits(4);
+        config.MaxSubLayers = reader.ReadBits(3) + 1;
+        config.TemporalIdNesting = (byte)reader.ReadBit();
+        if (ParseContainerHeader(config.ProfileTierLevel, reader, config.MaxSubLayers) < 0)
         {
-            config.Revision = -1504;
+            config.ErrorCode = -1504;
             return;
         }
         reader.ReadLongUnsignedGolomb();
-        config.Slot = (int)reader.ReadLongUnsignedGolomb();
+        config.ChromaFormatIdc = (int)reader.ReadLongUnsignedGolomb();
         // The separate-planes flag is present only when the chroma format is 3. Setting it makes
-        // the code treat the picture as monochrome by forcing Slot to 0.
-        if (config.Slot == 3)
+        // the code treat the picture as monochrome by forcing ChromaFormatIdc to 0.
+        if (config.ChromaFormatIdc == 3)
         {
-            config.Kind = (byte)reader.ReadBit();
+            config.SeparateColourPlane = (byte)reader.ReadBit();
         }
-        if (config.Kind > 0)
+        if (config.SeparateColourPlane > 0)
         {
-            config.Slot = 0;
+            config.ChromaFormatIdc = 0;
         }
-        config.Tilt = (int)reader.ReadLongUnsignedGolomb();
-        config.XOffset = (int)reader.ReadLongUnsignedGolomb();
-        config.Theta = (byte)reader.ReadBit();
-        if (config.Theta > 0)
+        config.PicWidth = (int)reader.ReadLongUnsignedGolomb();
+        config.PicHeight = (int)reader.ReadLongUnsignedGolomb();
+        config.ConformanceWindowPresent = (byte)reader.ReadBit();
+        if (config.ConformanceWindowPresent > 0)
         {
-            // These are the chroma subsampling factors indexed by Slot, which is in 0 to 3. Crop
-            // offsets are coded in chroma units, so for Slot 1 each offset is doubled in both
-            // directions.
+            // These are the chroma subsampling factors indexed by ChromaFormatIdc, which is in 0 to
+            // 3. Crop offsets are coded in chroma units, so for ChromaFormatIdc 1 each offset is
+            // doubled in both directions.
             var verticalFactors = new byte[] { 1, 2, 1, 1 };
             var horizontalFactors = new byte[] { 1, 2, 2, 1 };
-            // Slot comes straight from the stream, and a value above 3 would fall outside these
-            // four-entry tables.
-            var vertical = verticalFactors[config.Slot];
-            var horizontal = horizontalFactors[config.Slot];
-            config.Target.CropLeft = (int)reader.ReadLongUnsignedGolomb() * horizontal;
-            config.Target.CropRight = (int)reader.ReadLongUnsignedGolomb() * horizontal;
-            config.Target.CropTop = (int)reader.ReadLongUnsignedGolomb() * vertical;
-            config.Target.CropBottom = (int)reader.ReadLongUnsignedGolomb() * vertical;
-            config.Origin = config.Target;
+            // ChromaFormatIdc comes straight from the stream, and a value above 3 would fall
+            // outside these four-entry tables.
+            var vertical = verticalFactors[config.ChromaFormatIdc];
+            var horizontal = horizontalFactors[config.ChromaFormatIdc];
+            config.ConformanceWindow.CropLeft = (int)reader.ReadLongUnsignedGolomb() * horizontal;
+            config.ConformanceWindow.CropRight = (int)reader.ReadLongUnsignedGolomb() * horizontal;
+            config.ConformanceWindow.CropTop = (int)reader.ReadLongUnsignedGolomb() * vertical;
+            config.ConformanceWindow.CropBottom = (int)reader.ReadLongUnsignedGolomb() * vertical;
+            config.OutputWindow = config.ConformanceWindow;
         }
         // Luma and chroma bit depths are coded minus 8. When chroma is present, the two depths
         // must be equal, or the header is rejected.
-        config.Offset = (int)reader.ReadLongUnsignedGolomb() + 8;
+        config.LumaBitDepth = (int)reader.ReadLongUnsignedGolomb() + 8;
         var chromaDepth = (int)reader.ReadLongUnsignedGolomb() + 8;
-        if (config.Slot > 0 && chromaDepth != config.Offset)
+        if (config.ChromaFormatIdc > 0 && chromaDepth != config.LumaBitDepth)
         {
-            config.Revision = -1505;
+            config.ErrorCode = -1505;
             return;
         }
-        config.Length = chromaDepth;
-        config.Weight = (int)reader.ReadLongUnsignedGolomb() + 4;
-        if (config.Weight > 16)
+        config.ChromaBitDepth = chromaDepth;
+        config.Log2MaxPocLsb = (int)reader.ReadLongUnsignedGolomb() + 4;
+        if (config.Log2MaxPocLsb > 16)
         {
-            config.Revision = -1506;
+            config.ErrorCode = -1506;
             return;
         }
         var perLayer = (byte)reader.ReadBit();
         // When per-layer values are absent, only the top layer is coded, and its values are copied
         // to the lower layers afterwards.
-        var firstLayer = ((perLayer <= 0) ? (config.Limit - 1) : 0);
+        var firstLayer = ((perLayer <= 0) ? (config.MaxSubLayers - 1) : 0);
         var layer = firstLayer;
-        while (layer < config.Limit)
+        while (layer < config.MaxSubLayers)
         {
-            config.Segments[layer].MaxDecPicBuffering = (int)reader.ReadLongUnsignedGolomb() + 1;
-            config.Segments[layer].NumReorderPics = (int)reader.ReadLongUnsignedGolomb();
-            config.Segments[layer].MaxLatencyIncrease = (int)reader.ReadLongUnsignedGolomb() - 1;
-            if (config.Segments[layer].MaxDecPicBuffering > 16)
+            config.TemporalLayers[layer].MaxDecPicBuffering = (int)reader.ReadLongUnsignedGolomb() + 1;
+            config.TemporalLayers[layer].NumReorderPics = (int)reader.ReadLongUnsignedGolomb();
+            config.TemporalLayers[layer].MaxLatencyIncrease = (int)reader.ReadLongUnsignedGolomb() - 1;
+            if (config.TemporalLayers[layer].MaxDecPicBuffering > 16)
             {
-                config.Revision = -1507;
+                config.ErrorCode = -1507;
                 return;
             }
             // When the reorder count exceeds the buffer size minus one, the buffer size is raised
             // to fit. This is allowed up to a reorder count of 15.
-            if (config.Segments[layer].NumReorderPics > config.Segments[layer].MaxDecPicBuffering - 1)
+            if (config.TemporalLayers[layer].NumReorderPics > config.TemporalLayers[layer].MaxDecPicBuffering - 1)
             {
-                if (config.Segments[layer].NumReorderPics > 15)
+                if (config.TemporalLayers[layer].NumReorderPics > 15)
                 {
-                    config.Revision = -1508;
+                    config.ErrorCode = -1508;
                     return;
                 }
-                config.Segments[layer].MaxDecPicBuffering = config.Segments[layer].NumReorderPics + 1;
+                config.TemporalLayers[layer].MaxDecPicBuffering = config.TemporalLayers[layer].NumReorderPics + 1;
             }
             layer++;
         }
@@ -572,100 +572,100 @@ static class FrameHeaderParser
         {
             for (var i = 0; i < firstLayer; i++)
             {
-                config.Segments[i].MaxDecPicBuffering = config.Segments[firstLayer].MaxDecPicBuffering;
-                config.Segments[i].NumReorderPics = config.Segments[firstLayer].NumReorderPics;
-                config.Segments[i].MaxLatencyIncrease = config.Segments[firstLayer].MaxLatencyIncrease;
+                config.TemporalLayers[i].MaxDecPicBuffering = config.TemporalLayers[firstLayer].MaxDecPicBuffering;
+                config.TemporalLayers[i].NumReorderPics = config.TemporalLayers[firstLayer].NumReorderPics;
+                config.TemporalLayers[i].MaxLatencyIncrease = config.TemporalLayers[firstLayer].MaxLatencyIncrease;
             }
         }
 
-        // Block sizes are coded as log2 values minus an offset. The largest size is Left + Right,
-        // and it must fall in 4 to 6, meaning 16 to 64 samples.
-        config.Left = (int)reader.ReadLongUnsignedGolomb() + 3;
-        config.Right = (int)reader.ReadLongUnsignedGolomb();
-        config.Top = (int)reader.ReadLongUnsignedGolomb() + 2;
+        // Block sizes are coded as log2 values minus an offset. The largest size is Log2MinCbSize +
+        // Log2DiffMaxMinCbSize, and it must fall in 4 to 6, meaning 16 to 64 samples.
+        config.Log2MinCbSize = (int)reader.ReadLongUnsignedGolomb() + 3;
+        config.Log2DiffMaxMinCbSize = (int)reader.ReadLongUnsignedGolomb();
+        config.Log2MinTbSize = (int)reader.ReadLongUnsignedGolomb() + 2;
         var sizeDelta = (int)reader.ReadLongUnsignedGolomb();
-        config.Bottom = sizeDelta + config.Top;
-        if (config.Left < 3 || config.Left > 30)
+        config.Log2MaxTbSize = sizeDelta + config.Log2MinTbSize;
+        if (config.Log2MinCbSize < 3 || config.Log2MinCbSize > 30)
         {
-            config.Revision = -1509;
+            config.ErrorCode = -1509;
             return;
         }
-        if (config.Right > 30)
+        if (config.Log2DiffMaxMinCbSize > 30)
         {
-            config.Revision = -1510;
+            config.ErrorCode = -1510;
             return;
         }
-        if (config.Top >= config.Left || config.Top < 2)
+        if (config.Log2MinTbSize >= config.Log2MinCbSize || config.Log2MinTbSize < 2)
         {
-            config.Revision = -1511;
+            config.ErrorCode = -1511;
             return;
         }
         if (sizeDelta < 0 || sizeDelta > 30)
         {
-            config.Revision = -1512;
+            config.ErrorCode = -1512;
             return;
         }
-        config.Start = (int)reader.ReadLongUnsignedGolomb();
-        config.End = (int)reader.ReadLongUnsignedGolomb();
-        config.Variant = (byte)reader.ReadBit();
+        config.MaxTransformHierarchyDepthInter = (int)reader.ReadLongUnsignedGolomb();
+        config.MaxTransformHierarchyDepthIntra = (int)reader.ReadLongUnsignedGolomb();
+        config.ScalingListEnabled = (byte)reader.ReadBit();
         // Scaling lists are read only when both the enable flag and the data-present flag are set.
         // The && keeps the second flag from being read when scaling is disabled.
-        if (config.Variant > 0 && (byte)reader.ReadBit() > 0 && ParseScalingLists(config.Tag, config, reader) < 0)
+        if (config.ScalingListEnabled > 0 && (byte)reader.ReadBit() > 0 && ParseScalingLists(config.ScalingList, config, reader) < 0)
         {
-            config.Revision = -1513;
+            config.ErrorCode = -1513;
             return;
         }
-        config.Quality = (byte)reader.ReadBit();
-        config.Gain = (byte)reader.ReadBit();
-        config.Height = reader.ReadBit();
-        if (config.Height > 0)
+        config.AmpEnabled = (byte)reader.ReadBit();
+        config.SaoEnabled = (byte)reader.ReadBit();
+        config.PcmEnabled = reader.ReadBit();
+        if (config.PcmEnabled > 0)
         {
-            config.Options.LumaBitDepth = (byte)(reader.ReadBits(4) + 1);
-            config.Options.ChromaBitDepth = (byte)(reader.ReadBits(4) + 1);
-            config.Options.Log2MinCbSize = (int)reader.ReadLongUnsignedGolomb() + 3;
-            config.Options.Log2MaxCbSize = config.Options.Log2MinCbSize + (int)reader.ReadLongUnsignedGolomb();
-            if (Math.Max(config.Options.LumaBitDepth, config.Options.ChromaBitDepth) > config.Offset)
+            config.Pcm.LumaBitDepth = (byte)(reader.ReadBits(4) + 1);
+            config.Pcm.ChromaBitDepth = (byte)(reader.ReadBits(4) + 1);
+            config.Pcm.Log2MinCbSize = (int)reader.ReadLongUnsignedGolomb() + 3;
+            config.Pcm.Log2MaxCbSize = config.Pcm.Log2MinCbSize + (int)reader.ReadLongUnsignedGolomb();
+            if (Math.Max(config.Pcm.LumaBitDepth, config.Pcm.ChromaBitDepth) > config.LumaBitDepth)
             {
-                config.Revision = -1514;
+                config.ErrorCode = -1514;
                 return;
             }
-            config.Options.LoopFilterDisabled = (byte)reader.ReadBit();
+            config.Pcm.LoopFilterDisabled = (byte)reader.ReadBit();
         }
-        config.Count = (int)reader.ReadLongUnsignedGolomb();
-        if (config.Count > 64)
+        config.NumShortTermRefPicSets = (int)reader.ReadLongUnsignedGolomb();
+        if (config.NumShortTermRefPicSets > 64)
         {
-            config.Revision = -1515;
+            config.ErrorCode = -1515;
             return;
         }
-        for (var j = 0; j < config.Count; j++)
+        for (var j = 0; j < config.NumShortTermRefPicSets; j++)
         {
-            if (ParseReferenceSet(config.Items[j], config, 0, reader) < 0)
+            if (ParseReferenceSet(config.ShortTermRefPicSets[j], config, 0, reader) < 0)
             {
-                config.Revision = -1516;
+                config.ErrorCode = -1516;
                 return;
             }
         }
-        config.Bias = (byte)reader.ReadBit();
-        if (config.Bias > 0)
+        config.LongTermRefPicsPresent = (byte)reader.ReadBit();
+        if (config.LongTermRefPicsPresent > 0)
         {
-            config.Style = (byte)reader.ReadLongUnsignedGolomb();
-            if (config.Style > 32)
+            config.NumLongTermRefPicsSps = (byte)reader.ReadLongUnsignedGolomb();
+            if (config.NumLongTermRefPicsSps > 32)
             {
-                config.Revision = -1517;
+                config.ErrorCode = -1517;
                 return;
             }
             var k = 0;
-            while (k < config.Style)
+            while (k < config.NumLongTermRefPicsSps)
             {
-                config.Codes[k] = (ushort)reader.ReadBits(config.Weight);
-                config.Flags[k] = (byte)reader.ReadBit();
+                config.LtRefPicPocLsbSps[k] = (ushort)reader.ReadBits(config.Log2MaxPocLsb);
+                config.UsedByCurrPicLtSps[k] = (byte)reader.ReadBit();
                 k++;
             }
         }
-        config.Rate = (byte)reader.ReadBit();
-        config.Pitch = (byte)reader.ReadBit();
+        config.TemporalMvpEnabled = (byte)reader.ReadBit();
+        config.StrongIntraSmoothingEnabled = (byte)reader.ReadBit();
         // Sets the default aspect ratio before the usability info, which may overwrite it.
-        config.Meta.SampleAspectRatio = new Coordinate
+        config.Vui.SampleAspectRatio = new Coordinate
         {
             Width = 0,
             Height = 1
@@ -673,87 +673,87 @@ static class FrameHeaderParser
         if ((byte)reader.ReadBit() > 0)
         {
             ParseVideoUsability(config, 1, ref reader);
-            if (config.Revision < 0)
+            if (config.ErrorCode < 0)
             {
                 return;
             }
         }
         if ((byte)reader.ReadBit() > 0)
         {
-            config.Anchor = reader.ReadBit();
+            config.RangeExtension = reader.ReadBit();
             // Skips the 7 remaining extension bits when the extension flag was set.
             reader.SkipBits(7);
-            if (config.Anchor > 0)
+            if (config.RangeExtension > 0)
             {
-                config.Cursor = reader.ReadBit();
-                config.Span = reader.ReadBit();
-                config.Shift = reader.ReadBit();
-                config.Radius = reader.ReadBit();
-                config.Ordinal = reader.ReadBit();
-                config.Position = reader.ReadBit();
-                config.Ratio = reader.ReadBit();
-                config.Scale = reader.ReadBit();
-                config.Rotation = reader.ReadBit();
+                config.TransformSkipRotationEnabled = reader.ReadBit();
+                config.TransformSkipContextEnabled = reader.ReadBit();
+                config.ImplicitRdpcmEnabled = reader.ReadBit();
+                config.ExplicitRdpcmEnabled = reader.ReadBit();
+                config.ExtendedPrecisionProcessing = reader.ReadBit();
+                config.IntraSmoothingDisabled = reader.ReadBit();
+                config.HighPrecisionOffsetsEnabled = reader.ReadBit();
+                config.PersistentRiceAdaptationEnabled = reader.ReadBit();
+                config.CabacBypassAlignmentEnabled = reader.ReadBit();
             }
         }
         // Conformance cropping and the usability-info default window are added together to give
-        // the final crop in Origin.
-        config.Origin.CropLeft += config.Meta.DefaultDisplayWindow.CropLeft;
-        config.Origin.CropRight += config.Meta.DefaultDisplayWindow.CropRight;
-        config.Origin.CropTop += config.Meta.DefaultDisplayWindow.CropTop;
-        config.Origin.CropBottom += config.Meta.DefaultDisplayWindow.CropBottom;
-        config.Front = config.Left + config.Right;
-        config.Back = config.Left - 1;
-        if (config.Front > 6)
+        // the final crop in OutputWindow.
+        config.OutputWindow.CropLeft += config.Vui.DefaultDisplayWindow.CropLeft;
+        config.OutputWindow.CropRight += config.Vui.DefaultDisplayWindow.CropRight;
+        config.OutputWindow.CropTop += config.Vui.DefaultDisplayWindow.CropTop;
+        config.OutputWindow.CropBottom += config.Vui.DefaultDisplayWindow.CropBottom;
+        config.Log2CtbSize = config.Log2MinCbSize + config.Log2DiffMaxMinCbSize;
+        config.Log2MinPuSize = config.Log2MinCbSize - 1;
+        if (config.Log2CtbSize > 6)
         {
-            config.Revision = -1518;
+            config.ErrorCode = -1518;
             return;
         }
-        if (config.Front < 4)
+        if (config.Log2CtbSize < 4)
         {
-            config.Revision = -1519;
+            config.ErrorCode = -1519;
             return;
         }
         // This is a ceiling division by the largest block size. For example, a width of 1920 with
-        // Front 6 gives (1920 + 63) >> 6 = 31 blocks.
-        config.YOffset = config.Tilt + (1 << config.Front) - 1 >> config.Front;
-        config.ZOffset = config.XOffset + (1 << config.Front) - 1 >> config.Front;
-        config.Width = config.YOffset * config.ZOffset;
-        config.Alpha = config.Tilt >> config.Left;
-        config.Beta = config.XOffset >> config.Left;
-        config.Gamma = config.Tilt >> config.Top;
-        config.Delta = config.XOffset >> config.Top;
-        config.Epsilon = config.Tilt >> config.Back;
-        config.Zeta = config.XOffset >> config.Back;
+        // Log2CtbSize 6 gives (1920 + 63) >> 6 = 31 blocks.
+        config.PicWidthInCtbs = config.PicWidth + (1 << config.Log2CtbSize) - 1 >> config.Log2CtbSize;
+        config.PicHeightInCtbs = config.PicHeight + (1 << config.Log2CtbSize) - 1 >> config.Log2CtbSize;
+        config.PicSizeInCtbs = config.PicWidthInCtbs * config.PicHeightInCtbs;
+        config.PicWidthInMinCbs = config.PicWidth >> config.Log2MinCbSize;
+        config.PicHeightInMinCbs = config.PicHeight >> config.Log2MinCbSize;
+        config.PicWidthInMinTbs = config.PicWidth >> config.Log2MinTbSize;
+        config.PicHeightInMinTbs = config.PicHeight >> config.Log2MinTbSize;
+        config.PicWidthInMinPus = config.PicWidth >> config.Log2MinPuSize;
+        config.PicHeightInMinPus = config.PicHeight >> config.Log2MinPuSize;
         // The result is the number of minimum transform blocks along one side of a coding block,
-        // minus one. For example, with Front 6 and Top 2 it gives 15.
-        config.Eta = (1 << config.Front - config.Top) - 1;
-        config.Iota = 6 * (config.Offset - 8);
+        // minus one. For example, with Log2CtbSize 6 and Log2MinTbSize 2 it gives 15.
+        config.TbMask = (1 << config.Log2CtbSize - config.Log2MinTbSize) - 1;
+        config.QpBdOffset = 6 * (config.LumaBitDepth - 8);
         // Picture width and height must be multiples of the minimum coding block size.
-        if (LowBits(config.Tilt, config.Left) > 0 || LowBits(config.XOffset, config.Left) > 0)
+        if (LowBits(config.PicWidth, config.Log2MinCbSize) > 0 || LowBits(config.PicHeight, config.Log2MinCbSize) > 0)
         {
-            config.Revision = -1520;
+            config.ErrorCode = -1520;
             return;
         }
-        if (config.Start > config.Front - config.Top)
+        if (config.MaxTransformHierarchyDepthInter > config.Log2CtbSize - config.Log2MinTbSize)
         {
-            config.Revision = -1521;
+            config.ErrorCode = -1521;
             return;
         }
-        if (config.End > config.Front - config.Top)
+        if (config.MaxTransformHierarchyDepthIntra > config.Log2CtbSize - config.Log2MinTbSize)
         {
-            config.Revision = -1522;
+            config.ErrorCode = -1522;
             return;
         }
-        if (config.Bottom > Math.Min(config.Front, 5))
+        if (config.Log2MaxTbSize > Math.Min(config.Log2CtbSize, 5))
         {
-            config.Revision = -1523;
+            config.ErrorCode = -1523;
             return;
         }
         // A negative remaining bit count means the header was shorter than the syntax required.
         if (reader.GetBitsLeft() < 0)
         {
-            config.Revision = -1524;
+            config.ErrorCode = -1524;
             return;
         }
         config.IsEnabled = true;
@@ -765,13 +765,13 @@ static class FrameHeaderParser
     }
 
     /// <summary>
-    /// Decodes the usability info into config.Meta. Some streams carry a short default display
+    /// Decodes the usability info into config.Vui. Some streams carry a short default display
     /// window, and this code reparses from the saved point once, with the window treated as absent,
     /// when timing or bitstream fields would overrun the data.
     /// </summary>
     static void ParseVideoUsability(ConfigState config, int hasLayers, ref BitReader2 reader)
     {
-        var parameters = config.Meta;
+        var parameters = config.Vui;
         var retried = 0;
         if (reader.ReadBit() > 0)
         {
@@ -890,9 +890,9 @@ static class FrameHeaderParser
             parameters.VideoFormat = reader.ReadBits(3);
             parameters.FullRange = reader.ReadBit();
             parameters.ColourDescriptionPresent = reader.ReadBit();
-            if (parameters.FullRange > 0 && config.Depth == 0)
+            if (parameters.FullRange > 0 && config.PixelFormat == 0)
             {
-                config.Depth = 12;
+                config.PixelFormat = 12;
             }
             if (parameters.ColourDescriptionPresent > 0)
             {
@@ -915,16 +915,16 @@ static class FrameHeaderParser
                 }
                 if (parameters.MatrixCoefficients == 0)
                 {
-                    switch (config.Depth)
+                    switch (config.PixelFormat)
                     {
                         case 5:
-                            config.Depth = 73;
+                            config.PixelFormat = 73;
                             break;
                         case 70:
-                            config.Depth = 77;
+                            config.PixelFormat = 77;
                             break;
                         case 133:
-                            config.Depth = 137;
+                            config.PixelFormat = 137;
                             break;
                     }
                 }
@@ -957,8 +957,8 @@ static class FrameHeaderParser
         {
             var horizontalFactors = new byte[] { 1, 2, 2, 1 };
             var verticalFactors = new byte[] { 1, 2, 1, 1 };
-            var vertical = verticalFactors[config.Slot];
-            var horizontal = horizontalFactors[config.Slot];
+            var vertical = verticalFactors[config.ChromaFormatIdc];
+            var horizontal = horizontalFactors[config.ChromaFormatIdc];
             parameters.DefaultDisplayWindow.CropLeft = (int)reader.ReadLongUnsignedGolomb() * horizontal;
             parameters.DefaultDisplayWindow.CropRight = (int)reader.ReadLongUnsignedGolomb() * horizontal;
             parameters.DefaultDisplayWindow.CropTop = (int)reader.ReadLongUnsignedGolomb() * vertical;
@@ -974,7 +974,7 @@ static class FrameHeaderParser
                 if (reader.GetBitsLeft() < 66 && retried <= 0)
                 {
                     reader = savedReader;
-                    config.Meta = parameters = saved.Clone();
+                    config.Vui = parameters = saved.Clone();
                     retried = 1;
                     continue;
                 }
@@ -988,10 +988,10 @@ static class FrameHeaderParser
                 parameters.HrdParametersPresent = reader.ReadBit();
                 if (parameters.HrdParametersPresent > 0)
                 {
-                    var status = ParseHrdParameters(1, config.Limit, reader);
+                    var status = ParseHrdParameters(1, config.MaxSubLayers, reader);
                     if (status < 0)
                     {
-                        config.Revision = status;
+                        config.ErrorCode = status;
                         return;
                     }
                 }
@@ -1002,7 +1002,7 @@ static class FrameHeaderParser
                 if (reader.GetBitsLeft() < 8 && retried <= 0)
                 {
                     reader = savedReader;
-                    config.Meta = parameters = saved.Clone();
+                    config.Vui = parameters = saved.Clone();
                     retried = 1;
                     continue;
                 }
@@ -1022,7 +1022,7 @@ static class FrameHeaderParser
                 break;
             }
             reader = savedReader;
-            config.Meta = parameters = saved.Clone();
+            config.Vui = parameters = saved.Clone();
             retried = 1;
         }
     }
@@ -1363,7 +1363,7 @@ static class FrameHeaderParser
         var negatives = 0;
         var count = 0;
         byte predict = 0;
-        if (set != config.Items[0] && config.Count > 0)
+        if (set != config.ShortTermRefPicSets[0] && config.NumShortTermRefPicSets > 0)
         {
             predict = (byte)reader.ReadBit();
         }
@@ -1374,23 +1374,23 @@ static class FrameHeaderParser
             if (inSliceHeader > 0)
             {
                 var deltaIndex = (int)reader.ReadLongUnsignedGolomb() + 1;
-                if (deltaIndex > config.Count)
+                if (deltaIndex > config.NumShortTermRefPicSets)
                 {
                     return -1;
                 }
-                reference = config.Items[config.Count - deltaIndex];
+                reference = config.ShortTermRefPicSets[config.NumShortTermRefPicSets - deltaIndex];
                 set.RpsIdxNumDeltaPocs = reference.NumDeltaPocs;
             }
             else
             {
                 var position = 0;
-                while (position < config.Items.Length && config.Items[position] != set)
+                while (position < config.ShortTermRefPicSets.Length && config.ShortTermRefPicSets[position] != set)
                 {
                     position++;
                 }
                 // The set's position is found by searching the list. Prediction in the header
                 // always uses the set immediately before it.
-                reference = config.Items[position - 1];
+                reference = config.ShortTermRefPicSets[position - 1];
             }
             var deltaSign = (byte)reader.ReadBit();
             var absDelta = (int)reader.ReadLongUnsignedGolomb() + 1;
@@ -1759,7 +1759,7 @@ static class FrameHeaderParser
             }
         }
         // For chroma format 3, the chroma matrices of size 3 are copied from size 2.
-        if (config.Slot == 3)
+        if (config.ChromaFormatIdc == 3)
         {
             for (var k = 0; k < 64; k++)
             {

@@ -103,22 +103,22 @@ internal sealed class MediaTrackInfo : MediaInfoBase
 
     internal override int Width
     {
-        get { var config = this.Media.SequenceParameterSet; return config.Tilt - config.Origin.CropLeft - config.Origin.CropRight; }
+        get { var config = this.Media.SequenceParameterSet; return config.PicWidth - config.OutputWindow.CropLeft - config.OutputWindow.CropRight; }
     }
 
     internal override int Height
     {
-        get { var config = this.Media.SequenceParameterSet; return config.XOffset - config.Origin.CropTop - config.Origin.CropBottom; }
+        get { var config = this.Media.SequenceParameterSet; return config.PicHeight - config.OutputWindow.CropTop - config.OutputWindow.CropBottom; }
     }
 
     /// <summary>
-    /// The rate is Meta.TimeScale over Meta.NumUnitsInTick, 0 without timing.
+    /// The rate is Vui.TimeScale over Vui.NumUnitsInTick, 0 without timing.
     /// </summary>
     internal override int AverageBitrate
     {
         get
         {
-            var meta = this.Media.SequenceParameterSet.Meta;
+            var meta = this.Media.SequenceParameterSet.Vui;
             if (meta.TimingInfoPresent <= 0 || meta.NumUnitsInTick == 0)
             {
                 return 0;
