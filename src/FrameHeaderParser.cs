@@ -7,7 +7,7 @@ static class FrameHeaderParser
     {
         try
         {
-            var status = ParsePacket(data, data.Length, track.Media, ref track.Index, ref track.Offset, 0, 1);
+            var status = ParsePacket(data, data.Length, track.Media, ref track.LengthPrefixed, ref track.LengthSize, 0, 1);
             if (status < 0)
             {
                 track.Depth = status;

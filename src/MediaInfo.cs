@@ -92,14 +92,14 @@ internal sealed class SequenceBundle
 }
 
 /// <summary>
-/// H.265: FrameHeaderParser fills Media.SequenceParameterSet; Index and Offset receive whether units are
-/// length-prefixed and the prefix size.
+/// H.265: FrameHeaderParser fills Media.SequenceParameterSet; LengthPrefixed and LengthSize receive
+/// whether units are length-prefixed and the prefix size.
 /// </summary>
 internal sealed class MediaTrackInfo : MediaInfoBase
 {
     internal ProfileBundle Media = new ProfileBundle();
-    internal int Index;
-    internal int Offset;
+    internal int LengthPrefixed;
+    internal int LengthSize;
 
     internal override int Width
     {
@@ -118,12 +118,12 @@ internal sealed class MediaTrackInfo : MediaInfoBase
     {
         get
         {
-            var meta = this.Media.SequenceParameterSet.Vui;
-            if (meta.TimingInfoPresent <= 0 || meta.NumUnitsInTick == 0)
+            var vui = this.Media.SequenceParameterSet.Vui;
+            if (vui.TimingInfoPresent <= 0 || vui.NumUnitsInTick == 0)
             {
                 return 0;
             }
-            return (int)((double)meta.TimeScale / meta.NumUnitsInTick);
+            return (int)((double)vui.TimeScale / vui.NumUnitsInTick);
         }
     }
 
@@ -131,8 +131,8 @@ internal sealed class MediaTrackInfo : MediaInfoBase
     {
         var result = base.ToDictionary();
         result["Media"] = this.Media.ToMap();
-        result["Index"] = this.Index;
-        result["Offset"] = this.Offset;
+        result["Index"] = this.LengthPrefixed;
+        result["Offset"] = this.LengthSize;
         return result;
     }
 }
