@@ -487,7 +487,7 @@ static class FrameHeaderParser
         config.VpsId = reader.ReadBits(4);
         config.MaxSubLayers = reader.ReadBits(3) + 1;
         config.TemporalIdNesting = (byte)reader.ReadBit();
-        if (ParseContainerHeader(config.ProfileTierLevel, reader, config.MaxSubLayers) < 0)
+        if (ParseProfileTierLevel(config.ProfileTierLevel, reader, config.MaxSubLayers) < 0)
         {
             config.ErrorCode = -1504;
             return;
@@ -1776,19 +1776,19 @@ static class FrameHeaderParser
         return 0;
     }
 
-    static int ParseContainerHeader(ContainerState container, BitReader2 reader, int layerCount)
+    static int ParseProfileTierLevel(ContainerState profileTierLevel, BitReader2 reader, int layerCount)
     {
         // Besides the profile block, the code needs 8 level bits, plus 16 sub-layer flag bits when
         // more than one layer is present.
-        if (ParseProfileTier(ref container.General, reader) < 0 || reader.GetBitsLeft() < (8 + ((layerCount - 1 > 0) ? 1 : 0) * 16))
+        if (ParseProfileTier(ref profileTierLevel.General, reader) < 0 || reader.GetBitsLeft() < (8 + ((layerCount - 1 > 0) ? 1 : 0) * 16))
         {
             return -1;
         }
-        container.General.LevelIdc = (byte)reader.ReadBits(8);
+        profileTierLevel.General.LevelIdc = (byte)reader.ReadBits(8);
         for (var i = 0; i < layerCount - 1; i++)
         {
-            container.SubLayerProfilePresent[i] = (byte)reader.ReadBit();
-            container.SubLayerLevelPresent[i] = (byte)reader.ReadBit();
+            profileTierLevel.SubLayerProfilePresent[i] = (byte)reader.ReadBit();
+            profileTierLevel.SubLayerLevelPresent[i] = (byte)reader.ReadBit();
         }
         if (layerCount - 1 > 0)
         {
@@ -1800,17 +1800,17 @@ static class FrameHeaderParser
         }
         for (var k = 0; k < layerCount - 1; k++)
         {
-            if (container.SubLayerProfilePresent[k] > 0 && ParseProfileTier(ref container.SubLayers[k], reader) < 0)
+            if (profileTierLevel.SubLayerProfilePresent[k] > 0 && ParseProfileTier(ref profileTierLevel.SubLayers[k], reader) < 0)
             {
                 return -1;
             }
-            if (container.SubLayerLevelPresent[k] > 0)
+            if (profileTierLevel.SubLayerLevelPresent[k] > 0)
             {
                 if (reader.GetBitsLeft() < 8)
                 {
                     return -1;
                 }
-                container.SubLayers[k].LevelIdc = (byte)reader.ReadBits(8);
+                profileTierLevel.SubLayers[k].LevelIdc = (byte)reader.ReadBits(8);
             }
         }
         return 0;
