@@ -371,8 +371,7 @@ static class FrameHeaderParser
                         unit.EscapeCount++;
                         // Records the output position of the second zero of each removed escape.
                         // This happens only when unit.EscapePositions is non-null.
-                        var item = target - 1;
-                        unit.EscapePositions.Add(item);
+                        unit.EscapePositions.Add(target - 1);
                     }
                     continue;
                 }
@@ -610,7 +609,7 @@ static class FrameHeaderParser
         config.ScalingListEnabled = (byte)reader.ReadBit();
         // Scaling lists are read only when both the enable flag and the data-present flag are set.
         // The && keeps the second flag from being read when scaling is disabled.
-        if (config.ScalingListEnabled > 0 && (byte)reader.ReadBit() > 0 && ParseScalingLists(config.ScalingList, config, reader) < 0)
+        if (config.ScalingListEnabled > 0 && reader.ReadBit() > 0 && ParseScalingLists(config.ScalingList, config, reader) < 0)
         {
             config.ErrorCode = -1513;
             return;
@@ -670,7 +669,7 @@ static class FrameHeaderParser
             Width = 0,
             Height = 1
         };
-        if ((byte)reader.ReadBit() > 0)
+        if (reader.ReadBit() > 0)
         {
             ParseVideoUsability(config, 1, ref reader);
             if (config.ErrorCode < 0)
@@ -678,7 +677,7 @@ static class FrameHeaderParser
                 return;
             }
         }
-        if ((byte)reader.ReadBit() > 0)
+        if (reader.ReadBit() > 0)
         {
             config.RangeExtension = reader.ReadBit();
             // Skips the 7 remaining extension bits when the extension flag was set.
@@ -868,7 +867,7 @@ static class FrameHeaderParser
             // width and height.
             if (aspectIndex < aspectRatios.Length)
             {
-                parameters.SampleAspectRatio = aspectRatios[(int)aspectIndex];
+                parameters.SampleAspectRatio = aspectRatios[aspectIndex];
             }
             else
             {
@@ -901,15 +900,15 @@ static class FrameHeaderParser
                 parameters.MatrixCoefficients = (byte)reader.ReadBits(8);
                 // Colour codes that have no name, which includes any value of the table size or
                 // above, are replaced with 2.
-                if (string.IsNullOrEmpty(GetPrimariesName((ColorPrimaries)((int)parameters.Primaries))))
+                if (string.IsNullOrEmpty(GetPrimariesName((ColorPrimaries)parameters.Primaries)))
                 {
                     parameters.Primaries = 2;
                 }
-                if (string.IsNullOrEmpty(GetTransferName((TransferCharacteristics)((int)parameters.Transfer))))
+                if (string.IsNullOrEmpty(GetTransferName((TransferCharacteristics)parameters.Transfer)))
                 {
                     parameters.Transfer = 2;
                 }
-                if (string.IsNullOrEmpty(GetColorSpaceName((ColorSpace)((int)parameters.MatrixCoefficients))))
+                if (string.IsNullOrEmpty(GetColorSpaceName((ColorSpace)parameters.MatrixCoefficients)))
                 {
                     parameters.MatrixCoefficients = 2;
                 }
@@ -978,8 +977,8 @@ static class FrameHeaderParser
                     retried = 1;
                     continue;
                 }
-                parameters.NumUnitsInTick = (uint)reader.ReadLongBits(32);
-                parameters.TimeScale = (uint)reader.ReadLongBits(32);
+                parameters.NumUnitsInTick = reader.ReadLongBits(32);
+                parameters.TimeScale = reader.ReadLongBits(32);
                 parameters.PocProportionalToTiming = reader.ReadBit();
                 if (parameters.PocProportionalToTiming > 0)
                 {
@@ -1454,7 +1453,7 @@ static class FrameHeaderParser
                             set.DeltaPocs[k + 1] = other;
                             set.UsedByCurrPic[k + 1] = set.UsedByCurrPic[k];
                             set.DeltaPocs[k] = value;
-                            set.UsedByCurrPic[k] = (byte)usedFlag;
+                            set.UsedByCurrPic[k] = usedFlag;
                         }
                         k--;
                     }
@@ -1473,7 +1472,7 @@ static class FrameHeaderParser
                     set.DeltaPocs[i] = set.DeltaPocs[last];
                     set.UsedByCurrPic[i] = set.UsedByCurrPic[last];
                     set.DeltaPocs[last] = value;
-                    set.UsedByCurrPic[last] = (byte)usedFlag;
+                    set.UsedByCurrPic[last] = usedFlag;
                     last--;
                     i++;
                 }
@@ -1539,7 +1538,7 @@ static class FrameHeaderParser
             var matrix = 0;
             while (matrix < 6)
             {
-                if (((byte)reader.ReadBit()) == 0)
+                if (reader.ReadBit() == 0)
                 {
                     var refDelta = (int)reader.ReadLongUnsignedGolomb();
                     if (refDelta > 0)
