@@ -899,20 +899,20 @@ static class FrameHeaderParser
                 parameters.Transfer = (byte)reader.ReadBits(8);
                 parameters.MatrixCoefficients = (byte)reader.ReadBits(8);
                 // Colour codes that have no name, which includes any value of the table size or
-                // above, are replaced with 2.
+                // above, are replaced with 2 (unspecified).
                 if (string.IsNullOrEmpty(GetPrimariesName((ColorPrimaries)parameters.Primaries)))
                 {
-                    parameters.Primaries = 2;
+                    parameters.Primaries = (byte)ColorPrimaries.AVCOL_PRI_UNSPECIFIED;
                 }
                 if (string.IsNullOrEmpty(GetTransferName((TransferCharacteristics)parameters.Transfer)))
                 {
-                    parameters.Transfer = 2;
+                    parameters.Transfer = (byte)TransferCharacteristics.AVCOL_TRC_UNSPECIFIED;
                 }
                 if (string.IsNullOrEmpty(GetColorSpaceName((ColorSpace)parameters.MatrixCoefficients)))
                 {
-                    parameters.MatrixCoefficients = 2;
+                    parameters.MatrixCoefficients = (byte)ColorSpace.AVCOL_SPC_UNSPECIFIED;
                 }
-                if (parameters.MatrixCoefficients == 0)
+                if ((ColorSpace)parameters.MatrixCoefficients == ColorSpace.AVCOL_SPC_RGB)
                 {
                     switch (config.PixelFormat)
                     {
@@ -1180,7 +1180,7 @@ static class FrameHeaderParser
             }
         };
         // Values of 23 or above, and values below 23 that have no entry, have no name.
-        if ((int)value >= 23)
+        if (value >= ColorPrimaries.AVCOL_PRI_NB)
         {
             return null;
         }
@@ -1270,7 +1270,7 @@ static class FrameHeaderParser
             }
         };
         // Values below 19 are all named in this table.
-        if ((int)value >= 19)
+        if (value >= TransferCharacteristics.AVCOL_TRC_NB)
         {
             return null;
         }
@@ -1344,7 +1344,7 @@ static class FrameHeaderParser
             }
         };
         // Values below 15 are all named in this table.
-        if ((int)value >= 15)
+        if (value >= ColorSpace.AVCOL_SPC_NB)
         {
             return null;
         }
