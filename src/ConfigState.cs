@@ -474,26 +474,26 @@ internal sealed class ConfigState
         // them by name.
         if (objInfo.GetProperties().Count > 0)
         {
-            // Despite its name, this counts the recorded keys that are not allowed to change.
-            int intCanbeModifiedPropertysCount = 0;
+            // This counts the recorded keys that are not allowed to change.
+            int disallowedCount = 0;
             if (null != allowedModifiedProperties && allowedModifiedProperties.Count > 0)
             {
                 foreach (string strOnePropertyName in objInfo.GetProperties().Keys)
                 {
                     if (!allowedModifiedProperties.Contains(strOnePropertyName))
                     {
-                        intCanbeModifiedPropertysCount++;
+                        disallowedCount++;
                     }
                 }
             }
             else
             {
-                intCanbeModifiedPropertysCount = objInfo.GetProperties().Count;
+                disallowedCount = objInfo.GetProperties().Count;
             }
             // Set the flag to true only when no recorded key falls outside the allowed list. For
             // example, changes to "acc" and "adh" with only "acc" allowed give a count of 1, so
             // the flag is false.
-            objInfo.SetFlag(0 >= intCanbeModifiedPropertysCount);
+            objInfo.SetFlag(0 >= disallowedCount);
         }
         return objInfo;
     }
