@@ -7,7 +7,7 @@ static class FrameHeaderParser
     {
         try
         {
-            var status = ParsePacket(data, data.Length, track.Media, ref track.Index, ref track.Offset, 0, 1);
+            var status = ParsePacket(data, data.Length, track.Media, ref track.LengthPrefixed, ref track.LengthSize, 0, 1);
             if (status < 0)
             {
                 track.ErrorCode = status;
@@ -18,15 +18,15 @@ static class FrameHeaderParser
             track.ErrorCode = -500;
         }
 
-        if (track.Media.Entries.IsEnabled)
+        if (track.Media.SequenceParameterSet.IsEnabled)
         {
             track.IsValid = true;
         }
         else
         {
-            if (track.Media.Entries.Revision < 0)
+            if (track.Media.SequenceParameterSet.ErrorCode < 0)
             {
-                track.ErrorCode = track.Media.Entries.Revision;
+                track.ErrorCode = track.Media.SequenceParameterSet.ErrorCode;
             }
         }
     }
@@ -49,27 +49,27 @@ static class FrameHeaderParser
                 packed = 1;
                 // Skips the fixed 21-byte record head. The next byte's low two bits give the unit
                 // length size minus one, so 0x03 means 4 bytes.
-                reader.nx(21);
-                var unitLengthSize = (reader.nx() & 3) + 1;
-                var arrayCount = reader.nx();
+                reader.Skip(21);
+                var unitLengthSize = (reader.ReadByte() & 3) + 1;
+                var arrayCount = reader.ReadByte();
                 // Units inside the record carry a 2-byte length prefix, so parsing uses 2 here.
                 // The stream's own prefix size is published only after every array has been read.
                 lengthSize = 2;
                 for (var arrayIndex = 0; arrayIndex < arrayCount; arrayIndex++)
                 {
-                    reader.nx();
-                    var unitCount = reader.ny();
+                    reader.ReadByte();
+                    var unitCount = reader.ReadUInt16();
                     for (var j = 0; j < unitCount; j++)
                     {
                         // The 16-bit length is read without being consumed, so 2 is added to cover
                         // the prefix itself. ParseUnits then sees the prefix and the body together
                         // as one packed unit.
-                        var unitLength = reader.nz() + 2;
-                        if (reader.ob() < unitLength)
+                        var unitLength = reader.PeekUInt16() + 2;
+                        if (reader.GetRemaining() < unitLength)
                         {
                             return -1501;
                         }
-                        var unit = reader.aic(unitLength);
+                        var unit = reader.CopyBytes(unitLength);
                         if (unit == null || unit.Length != unitLength)
                         {
                             return -1502;
@@ -81,7 +81,7 @@ static class FrameHeaderParser
                         }
                         // Advances past the prefix and the body together, which keeps the reader
                         // aligned on the next unit's length field.
-                        reader.nx(unitLength);
+                        reader.Skip(unitLength);
                     }
                 }
                 // Replaces the temporary 2 with the size taken from the header byte. Later frames
@@ -110,15 +110,15 @@ static class FrameHeaderParser
     {
         var session = new SessionState();
         // Passing 12 as the kind makes SplitUnits read the two-byte unit header. Without it,
-        // unit.Offset stays unset and the type switch never matches.
+        // unit.UnitType stays unset and the type switch never matches.
         if (SplitUnits(session, data, length, packed, lengthSize, 12, 1, 0) >= 0)
         {
-            for (var i = 0; i < session.Major; i++)
+            for (var i = 0; i < session.UnitCount; i++)
             {
-                var unit = session.Segments[i];
+                var unit = session.Units[i];
                 // Type 33 is the only one that falls through to the sequence header parser. The
                 // listed neighbours 32 and 34 to 40 skip exactly as the default case does.
-                switch (unit.Offset)
+                switch (unit.UnitType)
                 {
                     case 32:
                     case 34:
@@ -134,7 +134,7 @@ static class FrameHeaderParser
                     default:
                         continue;
                 }
-                ParseSequenceHeader(unit.Handler, unit.Payload, bundle.Entries);
+                ParseSequenceHeader(unit.Reader, unit.Payload, bundle.SequenceParameterSet);
             }
         }
 
@@ -142,7 +142,7 @@ static class FrameHeaderParser
     }
 
     /// <summary>
-    /// Cuts the data into units and appends each usable one to session.Segments, with session.Major
+    /// Cuts the data into units and appends each usable one to session.Units, with session.UnitCount
     /// counting them. When packed is positive, each unit is found through a length prefix of
     /// lengthSize bytes. Otherwise units are found by scanning for 00 00 01.
     /// </summary>
@@ -164,9 +164,9 @@ static class FrameHeaderParser
                 unitEnd = 0;
             }
 
-            session.Index.Length = 0;
-            session.Major = 0;
-            while (reader.ob() >= 4)
+            session.Consumed.Length = 0;
+            session.UnitCount = 0;
+            while (reader.GetRemaining() >= 4)
             {
                 var unit = new TagBuffer();
                 var unitLength = 0;
@@ -174,11 +174,11 @@ static class FrameHeaderParser
                 // For packed data, a unit boundary is reached when the reader sits exactly on
                 // unitEnd. The prefix there is read from a copy of the remaining bytes, so the
                 // reader is only moved after the value has been checked.
-                if (reader.oc() == unitEnd)
+                if (reader.GetPosition() == unitEnd)
                 {
                     var position = 0;
-                    var remaining = reader.ob();
-                    var rest = reader.aic(remaining);
+                    var remaining = reader.GetRemaining();
+                    var rest = reader.CopyBytes(remaining);
                     if (rest == null || rest.Length != remaining)
                     {
                         return -1;
@@ -188,65 +188,65 @@ static class FrameHeaderParser
                     {
                         return unitLength;
                     }
-                    reader.nx(lengthSize);
+                    reader.Skip(lengthSize);
                     // The next unit begins immediately after this unit's body.
-                    unitEnd = reader.oc() + unitLength;
+                    unitEnd = reader.GetPosition() + unitLength;
                 }
                 else
                 {
-                    var pending = reader.aib();
+                    var pending = reader.CopyRemaining();
                     if (pending == null || pending.Length == 0)
                     {
                         return -1;
                     }
                     // FindStartCode returns the index just past 00 00 01, or -1 when no start code
-                    // is found. Skipping by -1 depends on how BitReader.nx treats a negative
+                    // is found. Skipping by -1 depends on how BitReader.Skip treats a negative
                     // count.
                     var start = FindStartCode(pending, 0);
-                    reader.nx(start);
-                    if (reader.ob() <= 0)
+                    reader.Skip(start);
+                    if (reader.GetRemaining() <= 0)
                     {
                         // Running out of bytes after at least one unit counts as success. Running
                         // out before any unit was found is an error.
-                        if (session.Major > 0)
+                        if (session.UnitCount > 0)
                         {
                             return 0;
                         }
                         return -1;
                     }
-                    unitLength = Math.Min(reader.ob(), unitEnd - reader.oc());
-                    if (reader.oc() >= unitEnd)
+                    unitLength = Math.Min(reader.GetRemaining(), unitEnd - reader.GetPosition());
+                    if (reader.GetPosition() >= unitEnd)
                     {
-                        reader.nx(unitEnd - reader.oc());
+                        reader.Skip(unitEnd - reader.GetPosition());
                         continue;
                     }
                 }
 
                 // The unit is added before it is parsed. If it is later rejected, it is removed
-                // again and Major is decremented, so the list and the count stay in step.
-                session.Segments.Add(unit);
-                var payload = reader.aic(unitLength);
+                // again and UnitCount is decremented, so the list and the count stay in step.
+                session.Units.Add(unit);
+                var payload = reader.CopyBytes(unitLength);
                 if (payload == null || payload.Length != unitLength)
                 {
                     return -1;
                 }
-                var consumed = ExtractUnit(payload, unitLength, session.Index, unit, keepRaw);
+                var consumed = ExtractUnit(payload, unitLength, session.Consumed, unit, keepRaw);
                 if (consumed < 0)
                 {
                     return consumed;
                 }
-                session.Major++;
-                reader.nx(consumed);
+                session.UnitCount++;
+                reader.Skip(consumed);
                 // A following 24-bit value of 480 (00 01 E0) means the next start code is near.
                 // Trailing zero bytes are then kept rather than trimmed, because they belong to
                 // that code's prefix.
-                if (reader.ob() >= 4 && reader.oa() == 480)
+                if (reader.GetRemaining() >= 4 && reader.PeekUInt24() == 480)
                 {
                     trimZeros = 0;
                 }
-                unit.PayloadLength = GetPayloadBitLength(unit, trimZeros);
-                unit.Handler = new BitReader2(unit.Payload, unit.PayloadLength);
-                if (unit.Handler.GetBitsLeft() <= 0)
+                unit.PayloadBitLength = GetPayloadBitLength(unit, trimZeros);
+                unit.Reader = new BitReader2(unit.Payload, unit.PayloadBitLength);
+                if (unit.Reader.GetBitsLeft() <= 0)
                 {
                     return -1;
                 }
@@ -256,10 +256,10 @@ static class FrameHeaderParser
                 }
                 // Units with a bad header, an empty unescaped payload, or no bits after the
                 // trailing stop bit are dropped. This happens quietly, and splitting continues.
-                if (status < 0 || unit.Index <= 0 || unit.PayloadLength <= 0)
+                if (status < 0 || unit.PayloadByteLength <= 0 || unit.PayloadBitLength <= 0)
                 {
-                    session.Segments.Remove(unit);
-                    session.Major--;
+                    session.Units.Remove(unit);
+                    session.UnitCount--;
                 }
             }
         }
@@ -299,7 +299,7 @@ static class FrameHeaderParser
     /// </summary>
     static int ExtractUnit(byte[] data, int length, Segment segment, TagBuffer unit, int keepRaw)
     {
-        unit.Depth = 0;
+        unit.EscapeCount = 0;
         var scan = 0;
         while (scan + 1 < length)
         {
@@ -337,8 +337,8 @@ static class FrameHeaderParser
         // without copying.
         if (scan >= length - 1 && keepRaw > 0)
         {
-            unit.Payload = (unit.Buffer = data);
-            unit.Index = (unit.Level = length);
+            unit.Payload = (unit.Source = data);
+            unit.PayloadByteLength = (unit.SourceLength = length);
             return length;
         }
         if (scan > length)
@@ -366,13 +366,12 @@ static class FrameHeaderParser
                     unescaped[target++] = 0;
                     unescaped[target++] = 0;
                     source += 3;
-                    if (unit.Positions != null)
+                    if (unit.EscapePositions != null)
                     {
-                        unit.Depth++;
+                        unit.EscapeCount++;
                         // Records the output position of the second zero of each removed escape.
-                        // This happens only when unit.Positions is non-null.
-                        var item = target - 1;
-                        unit.Positions.Add(item);
+                        // This happens only when unit.EscapePositions is non-null.
+                        unit.EscapePositions.Add(target - 1);
                     }
                     continue;
                 }
@@ -393,10 +392,10 @@ static class FrameHeaderParser
         var trimmed = new byte[target];
         Array.Copy(unescaped, 0, trimmed, 0, trimmed.Length);
         unit.Payload = trimmed;
-        unit.Index = target;
-        unit.Buffer = data;
-        unit.Level = source;
-        // Adds the consumed source bytes to the running total in session.Index.Length.
+        unit.PayloadByteLength = target;
+        unit.Source = data;
+        unit.SourceLength = source;
+        // Adds the consumed source bytes to the running total in session.Consumed.Length.
         segment.Length += source;
         return source;
     }
@@ -454,20 +453,20 @@ static class FrameHeaderParser
     }
 
     /// <summary>
-    /// Reads the two-byte unit header. The forbidden bit must be 0, the 6-bit type goes to Offset,
-    /// layer id must be 0, and the temporal id plus one must be at least 1.
+    /// Reads the two-byte unit header. The forbidden bit must be 0, the 6-bit type goes to
+    /// UnitType, layer id must be 0, and the temporal id plus one must be at least 1.
     /// </summary>
     static int ParseUnitHeader(TagBuffer unit)
     {
-        var reader = unit.Handler;
+        var reader = unit.Reader;
         if (reader.ReadBit() != 0)
         {
             return -1;
         }
-        unit.Offset = reader.ReadBits(6);
+        unit.UnitType = reader.ReadBits(6);
         var layerId = reader.ReadBits(6);
-        unit.Count = reader.ReadBits(3) - 1;
-        if (unit.Count < 0)
+        unit.TemporalId = reader.ReadBits(3) - 1;
+        if (unit.TemporalId < 0)
         {
             return -1;
         }
@@ -480,91 +479,91 @@ static class FrameHeaderParser
 
     /// <summary>
     /// Decodes a sequence header into config. Each failed range check stores a distinct negative
-    /// code in config.Revision and stops. IsEnabled is set only when every check passes.
+    /// code in config.ErrorCode and stops. IsEnabled is set only when every check passes.
     /// </summary>
     static void ParseSequenceHeader(BitReader2 reader, byte[] data, ConfigState config)
     {
-        config.Channel = reader.ReadBits(4);
-        config.Limit = reader.ReadBits(3) + 1;
-        config.Mode = (byte)reader.ReadBit();
-        if (ParseContainerHeader(config.Header, reader, config.Limit) < 0)
+        config.VpsId = reader.ReadBits(4);
+        config.MaxSubLayers = reader.ReadBits(3) + 1;
+        config.TemporalIdNesting = (byte)reader.ReadBit();
+        if (ParseProfileTierLevel(config.ProfileTierLevel, reader, config.MaxSubLayers) < 0)
         {
-            config.Revision = -1504;
+            config.ErrorCode = -1504;
             return;
         }
         reader.ReadLongUnsignedGolomb();
-        config.Slot = (int)reader.ReadLongUnsignedGolomb();
+        config.ChromaFormatIdc = (int)reader.ReadLongUnsignedGolomb();
         // The separate-planes flag is present only when the chroma format is 3. Setting it makes
-        // the code treat the picture as monochrome by forcing Slot to 0.
-        if (config.Slot == 3)
+        // the code treat the picture as monochrome by forcing ChromaFormatIdc to 0.
+        if (config.ChromaFormatIdc == 3)
         {
-            config.Kind = (byte)reader.ReadBit();
+            config.SeparateColourPlane = (byte)reader.ReadBit();
         }
-        if (config.Kind > 0)
+        if (config.SeparateColourPlane > 0)
         {
-            config.Slot = 0;
+            config.ChromaFormatIdc = 0;
         }
-        config.Tilt = (int)reader.ReadLongUnsignedGolomb();
-        config.XOffset = (int)reader.ReadLongUnsignedGolomb();
-        config.Theta = (byte)reader.ReadBit();
-        if (config.Theta > 0)
+        config.PicWidth = (int)reader.ReadLongUnsignedGolomb();
+        config.PicHeight = (int)reader.ReadLongUnsignedGolomb();
+        config.ConformanceWindowPresent = (byte)reader.ReadBit();
+        if (config.ConformanceWindowPresent > 0)
         {
-            // These are the chroma subsampling factors indexed by Slot, which is in 0 to 3. Crop
-            // offsets are coded in chroma units, so for Slot 1 each offset is doubled in both
-            // directions.
+            // These are the chroma subsampling factors indexed by ChromaFormatIdc, which is in 0 to
+            // 3. Crop offsets are coded in chroma units, so for ChromaFormatIdc 1 each offset is
+            // doubled in both directions.
             var verticalFactors = new byte[] { 1, 2, 1, 1 };
             var horizontalFactors = new byte[] { 1, 2, 2, 1 };
-            // Slot comes straight from the stream, and a value above 3 would fall outside these
-            // four-entry tables.
-            var vertical = verticalFactors[config.Slot];
-            var horizontal = horizontalFactors[config.Slot];
-            config.Target.CropLeft = (int)reader.ReadLongUnsignedGolomb() * horizontal;
-            config.Target.CropRight = (int)reader.ReadLongUnsignedGolomb() * horizontal;
-            config.Target.CropTop = (int)reader.ReadLongUnsignedGolomb() * vertical;
-            config.Target.CropBottom = (int)reader.ReadLongUnsignedGolomb() * vertical;
-            config.Origin = config.Target;
+            // ChromaFormatIdc comes straight from the stream, and a value above 3 would fall
+            // outside these four-entry tables.
+            var vertical = verticalFactors[config.ChromaFormatIdc];
+            var horizontal = horizontalFactors[config.ChromaFormatIdc];
+            config.ConformanceWindow.CropLeft = (int)reader.ReadLongUnsignedGolomb() * horizontal;
+            config.ConformanceWindow.CropRight = (int)reader.ReadLongUnsignedGolomb() * horizontal;
+            config.ConformanceWindow.CropTop = (int)reader.ReadLongUnsignedGolomb() * vertical;
+            config.ConformanceWindow.CropBottom = (int)reader.ReadLongUnsignedGolomb() * vertical;
+            config.OutputWindow = config.ConformanceWindow;
         }
         // Luma and chroma bit depths are coded minus 8. When chroma is present, the two depths
         // must be equal, or the header is rejected.
-        config.Offset = (int)reader.ReadLongUnsignedGolomb() + 8;
+        config.LumaBitDepth = (int)reader.ReadLongUnsignedGolomb() + 8;
         var chromaDepth = (int)reader.ReadLongUnsignedGolomb() + 8;
-        if (config.Slot > 0 && chromaDepth != config.Offset)
+        if (config.ChromaFormatIdc > 0 && chromaDepth != config.LumaBitDepth)
         {
-            config.Revision = -1505;
+            config.ErrorCode = -1505;
             return;
         }
-        config.Length = chromaDepth;
-        config.Weight = (int)reader.ReadLongUnsignedGolomb() + 4;
-        if (config.Weight > 16)
+        config.ChromaBitDepth = chromaDepth;
+        config.Log2MaxPocLsb = (int)reader.ReadLongUnsignedGolomb() + 4;
+        if (config.Log2MaxPocLsb > 16)
         {
-            config.Revision = -1506;
+            config.ErrorCode = -1506;
             return;
         }
         var perLayer = (byte)reader.ReadBit();
         // When per-layer values are absent, only the top layer is coded, and its values are copied
         // to the lower layers afterwards.
-        var firstLayer = ((perLayer <= 0) ? (config.Limit - 1) : 0);
+        var firstLayer = ((perLayer <= 0) ? (config.MaxSubLayers - 1) : 0);
         var layer = firstLayer;
-        while (layer < config.Limit)
+        while (layer < config.MaxSubLayers)
         {
-            config.Segments[layer].Channels = (int)reader.ReadLongUnsignedGolomb() + 1;
-            config.Segments[layer].SampleRate = (int)reader.ReadLongUnsignedGolomb();
-            config.Segments[layer].SampleSize = (int)reader.ReadLongUnsignedGolomb() - 1;
-            if (config.Segments[layer].Channels > 16)
+            config.TemporalLayers[layer].MaxDecPicBuffering = (int)reader.ReadLongUnsignedGolomb() + 1;
+            config.TemporalLayers[layer].NumReorderPics = (int)reader.ReadLongUnsignedGolomb();
+            config.TemporalLayers[layer].MaxLatencyIncrease = (int)reader.ReadLongUnsignedGolomb() - 1;
+            if (config.TemporalLayers[layer].MaxDecPicBuffering > 16)
             {
-                config.Revision = -1507;
+                config.ErrorCode = -1507;
                 return;
             }
             // When the reorder count exceeds the buffer size minus one, the buffer size is raised
             // to fit. This is allowed up to a reorder count of 15.
-            if (config.Segments[layer].SampleRate > config.Segments[layer].Channels - 1)
+            if (config.TemporalLayers[layer].NumReorderPics > config.TemporalLayers[layer].MaxDecPicBuffering - 1)
             {
-                if (config.Segments[layer].SampleRate > 15)
+                if (config.TemporalLayers[layer].NumReorderPics > 15)
                 {
-                    config.Revision = -1508;
+                    config.ErrorCode = -1508;
                     return;
                 }
-                config.Segments[layer].Channels = config.Segments[layer].SampleRate + 1;
+                config.TemporalLayers[layer].MaxDecPicBuffering = config.TemporalLayers[layer].NumReorderPics + 1;
             }
             layer++;
         }
@@ -572,188 +571,188 @@ static class FrameHeaderParser
         {
             for (var i = 0; i < firstLayer; i++)
             {
-                config.Segments[i].Channels = config.Segments[firstLayer].Channels;
-                config.Segments[i].SampleRate = config.Segments[firstLayer].SampleRate;
-                config.Segments[i].SampleSize = config.Segments[firstLayer].SampleSize;
+                config.TemporalLayers[i].MaxDecPicBuffering = config.TemporalLayers[firstLayer].MaxDecPicBuffering;
+                config.TemporalLayers[i].NumReorderPics = config.TemporalLayers[firstLayer].NumReorderPics;
+                config.TemporalLayers[i].MaxLatencyIncrease = config.TemporalLayers[firstLayer].MaxLatencyIncrease;
             }
         }
 
-        // Block sizes are coded as log2 values minus an offset. The largest size is Left + Right,
-        // and it must fall in 4 to 6, meaning 16 to 64 samples.
-        config.Left = (int)reader.ReadLongUnsignedGolomb() + 3;
-        config.Right = (int)reader.ReadLongUnsignedGolomb();
-        config.Top = (int)reader.ReadLongUnsignedGolomb() + 2;
+        // Block sizes are coded as log2 values minus an offset. The largest size is Log2MinCbSize +
+        // Log2DiffMaxMinCbSize, and it must fall in 4 to 6, meaning 16 to 64 samples.
+        config.Log2MinCbSize = (int)reader.ReadLongUnsignedGolomb() + 3;
+        config.Log2DiffMaxMinCbSize = (int)reader.ReadLongUnsignedGolomb();
+        config.Log2MinTbSize = (int)reader.ReadLongUnsignedGolomb() + 2;
         var sizeDelta = (int)reader.ReadLongUnsignedGolomb();
-        config.Bottom = sizeDelta + config.Top;
-        if (config.Left < 3 || config.Left > 30)
+        config.Log2MaxTbSize = sizeDelta + config.Log2MinTbSize;
+        if (config.Log2MinCbSize < 3 || config.Log2MinCbSize > 30)
         {
-            config.Revision = -1509;
+            config.ErrorCode = -1509;
             return;
         }
-        if (config.Right > 30)
+        if (config.Log2DiffMaxMinCbSize > 30)
         {
-            config.Revision = -1510;
+            config.ErrorCode = -1510;
             return;
         }
-        if (config.Top >= config.Left || config.Top < 2)
+        if (config.Log2MinTbSize >= config.Log2MinCbSize || config.Log2MinTbSize < 2)
         {
-            config.Revision = -1511;
+            config.ErrorCode = -1511;
             return;
         }
         if (sizeDelta < 0 || sizeDelta > 30)
         {
-            config.Revision = -1512;
+            config.ErrorCode = -1512;
             return;
         }
-        config.Start = (int)reader.ReadLongUnsignedGolomb();
-        config.End = (int)reader.ReadLongUnsignedGolomb();
-        config.Variant = (byte)reader.ReadBit();
+        config.MaxTransformHierarchyDepthInter = (int)reader.ReadLongUnsignedGolomb();
+        config.MaxTransformHierarchyDepthIntra = (int)reader.ReadLongUnsignedGolomb();
+        config.ScalingListEnabled = (byte)reader.ReadBit();
         // Scaling lists are read only when both the enable flag and the data-present flag are set.
         // The && keeps the second flag from being read when scaling is disabled.
-        if (config.Variant > 0 && (byte)reader.ReadBit() > 0 && ParseScalingLists(config.Tag, config, reader) < 0)
+        if (config.ScalingListEnabled > 0 && reader.ReadBit() > 0 && ParseScalingLists(config.ScalingList, config, reader) < 0)
         {
-            config.Revision = -1513;
+            config.ErrorCode = -1513;
             return;
         }
-        config.Quality = (byte)reader.ReadBit();
-        config.Gain = (byte)reader.ReadBit();
-        config.Height = reader.ReadBit();
-        if (config.Height > 0)
+        config.AmpEnabled = (byte)reader.ReadBit();
+        config.SaoEnabled = (byte)reader.ReadBit();
+        config.PcmEnabled = reader.ReadBit();
+        if (config.PcmEnabled > 0)
         {
-            config.Options.Profile = (byte)(reader.ReadBits(4) + 1);
-            config.Options.Level = (byte)(reader.ReadBits(4) + 1);
-            config.Options.Width = (int)reader.ReadLongUnsignedGolomb() + 3;
-            config.Options.Height = config.Options.Width + (int)reader.ReadLongUnsignedGolomb();
-            if (Math.Max(config.Options.Profile, config.Options.Level) > config.Offset)
+            config.Pcm.LumaBitDepth = (byte)(reader.ReadBits(4) + 1);
+            config.Pcm.ChromaBitDepth = (byte)(reader.ReadBits(4) + 1);
+            config.Pcm.Log2MinCbSize = (int)reader.ReadLongUnsignedGolomb() + 3;
+            config.Pcm.Log2MaxCbSize = config.Pcm.Log2MinCbSize + (int)reader.ReadLongUnsignedGolomb();
+            if (Math.Max(config.Pcm.LumaBitDepth, config.Pcm.ChromaBitDepth) > config.LumaBitDepth)
             {
-                config.Revision = -1514;
+                config.ErrorCode = -1514;
                 return;
             }
-            config.Options.Flags = (byte)reader.ReadBit();
+            config.Pcm.LoopFilterDisabled = (byte)reader.ReadBit();
         }
-        config.Count = (int)reader.ReadLongUnsignedGolomb();
-        if (config.Count > 64)
+        config.NumShortTermRefPicSets = (int)reader.ReadLongUnsignedGolomb();
+        if (config.NumShortTermRefPicSets > 64)
         {
-            config.Revision = -1515;
+            config.ErrorCode = -1515;
             return;
         }
-        for (var j = 0; j < config.Count; j++)
+        for (var j = 0; j < config.NumShortTermRefPicSets; j++)
         {
-            if (ParseReferenceSet(config.Items[j], config, 0, reader) < 0)
+            if (ParseReferenceSet(config.ShortTermRefPicSets[j], config, 0, reader) < 0)
             {
-                config.Revision = -1516;
+                config.ErrorCode = -1516;
                 return;
             }
         }
-        config.Bias = (byte)reader.ReadBit();
-        if (config.Bias > 0)
+        config.LongTermRefPicsPresent = (byte)reader.ReadBit();
+        if (config.LongTermRefPicsPresent > 0)
         {
-            config.Style = (byte)reader.ReadLongUnsignedGolomb();
-            if (config.Style > 32)
+            config.NumLongTermRefPicsSps = (byte)reader.ReadLongUnsignedGolomb();
+            if (config.NumLongTermRefPicsSps > 32)
             {
-                config.Revision = -1517;
+                config.ErrorCode = -1517;
                 return;
             }
             var k = 0;
-            while (k < config.Style)
+            while (k < config.NumLongTermRefPicsSps)
             {
-                config.Codes[k] = (ushort)reader.ReadBits(config.Weight);
-                config.Flags[k] = (byte)reader.ReadBit();
+                config.LtRefPicPocLsbSps[k] = (ushort)reader.ReadBits(config.Log2MaxPocLsb);
+                config.UsedByCurrPicLtSps[k] = (byte)reader.ReadBit();
                 k++;
             }
         }
-        config.Rate = (byte)reader.ReadBit();
-        config.Pitch = (byte)reader.ReadBit();
+        config.TemporalMvpEnabled = (byte)reader.ReadBit();
+        config.StrongIntraSmoothingEnabled = (byte)reader.ReadBit();
         // Sets the default aspect ratio before the usability info, which may overwrite it.
-        config.Meta.Origin = new Coordinate
+        config.Vui.SampleAspectRatio = new Coordinate
         {
-            Row = 0,
-            Column = 1
+            Width = 0,
+            Height = 1
         };
-        if ((byte)reader.ReadBit() > 0)
+        if (reader.ReadBit() > 0)
         {
             ParseVideoUsability(config, 1, ref reader);
-            if (config.Revision < 0)
+            if (config.ErrorCode < 0)
             {
                 return;
             }
         }
-        if ((byte)reader.ReadBit() > 0)
+        if (reader.ReadBit() > 0)
         {
-            config.Anchor = reader.ReadBit();
+            config.RangeExtension = reader.ReadBit();
             // Skips the 7 remaining extension bits when the extension flag was set.
             reader.SkipBits(7);
-            if (config.Anchor > 0)
+            if (config.RangeExtension > 0)
             {
-                config.Cursor = reader.ReadBit();
-                config.Span = reader.ReadBit();
-                config.Shift = reader.ReadBit();
-                config.Radius = reader.ReadBit();
-                config.Ordinal = reader.ReadBit();
-                config.Position = reader.ReadBit();
-                config.Ratio = reader.ReadBit();
-                config.Scale = reader.ReadBit();
-                config.Rotation = reader.ReadBit();
+                config.TransformSkipRotationEnabled = reader.ReadBit();
+                config.TransformSkipContextEnabled = reader.ReadBit();
+                config.ImplicitRdpcmEnabled = reader.ReadBit();
+                config.ExplicitRdpcmEnabled = reader.ReadBit();
+                config.ExtendedPrecisionProcessing = reader.ReadBit();
+                config.IntraSmoothingDisabled = reader.ReadBit();
+                config.HighPrecisionOffsetsEnabled = reader.ReadBit();
+                config.PersistentRiceAdaptationEnabled = reader.ReadBit();
+                config.CabacBypassAlignmentEnabled = reader.ReadBit();
             }
         }
         // Conformance cropping and the usability-info default window are added together to give
-        // the final crop in Origin.
-        config.Origin.CropLeft += config.Meta.Scaling.CropLeft;
-        config.Origin.CropRight += config.Meta.Scaling.CropRight;
-        config.Origin.CropTop += config.Meta.Scaling.CropTop;
-        config.Origin.CropBottom += config.Meta.Scaling.CropBottom;
-        config.Front = config.Left + config.Right;
-        config.Back = config.Left - 1;
-        if (config.Front > 6)
+        // the final crop in OutputWindow.
+        config.OutputWindow.CropLeft += config.Vui.DefaultDisplayWindow.CropLeft;
+        config.OutputWindow.CropRight += config.Vui.DefaultDisplayWindow.CropRight;
+        config.OutputWindow.CropTop += config.Vui.DefaultDisplayWindow.CropTop;
+        config.OutputWindow.CropBottom += config.Vui.DefaultDisplayWindow.CropBottom;
+        config.Log2CtbSize = config.Log2MinCbSize + config.Log2DiffMaxMinCbSize;
+        config.Log2MinPuSize = config.Log2MinCbSize - 1;
+        if (config.Log2CtbSize > 6)
         {
-            config.Revision = -1518;
+            config.ErrorCode = -1518;
             return;
         }
-        if (config.Front < 4)
+        if (config.Log2CtbSize < 4)
         {
-            config.Revision = -1519;
+            config.ErrorCode = -1519;
             return;
         }
         // This is a ceiling division by the largest block size. For example, a width of 1920 with
-        // Front 6 gives (1920 + 63) >> 6 = 31 blocks.
-        config.YOffset = config.Tilt + (1 << config.Front) - 1 >> config.Front;
-        config.ZOffset = config.XOffset + (1 << config.Front) - 1 >> config.Front;
-        config.Width = config.YOffset * config.ZOffset;
-        config.Alpha = config.Tilt >> config.Left;
-        config.Beta = config.XOffset >> config.Left;
-        config.Gamma = config.Tilt >> config.Top;
-        config.Delta = config.XOffset >> config.Top;
-        config.Epsilon = config.Tilt >> config.Back;
-        config.Zeta = config.XOffset >> config.Back;
+        // Log2CtbSize 6 gives (1920 + 63) >> 6 = 31 blocks.
+        config.PicWidthInCtbs = config.PicWidth + (1 << config.Log2CtbSize) - 1 >> config.Log2CtbSize;
+        config.PicHeightInCtbs = config.PicHeight + (1 << config.Log2CtbSize) - 1 >> config.Log2CtbSize;
+        config.PicSizeInCtbs = config.PicWidthInCtbs * config.PicHeightInCtbs;
+        config.PicWidthInMinCbs = config.PicWidth >> config.Log2MinCbSize;
+        config.PicHeightInMinCbs = config.PicHeight >> config.Log2MinCbSize;
+        config.PicWidthInMinTbs = config.PicWidth >> config.Log2MinTbSize;
+        config.PicHeightInMinTbs = config.PicHeight >> config.Log2MinTbSize;
+        config.PicWidthInMinPus = config.PicWidth >> config.Log2MinPuSize;
+        config.PicHeightInMinPus = config.PicHeight >> config.Log2MinPuSize;
         // The result is the number of minimum transform blocks along one side of a coding block,
-        // minus one. For example, with Front 6 and Top 2 it gives 15.
-        config.Eta = (1 << config.Front - config.Top) - 1;
-        config.Iota = 6 * (config.Offset - 8);
+        // minus one. For example, with Log2CtbSize 6 and Log2MinTbSize 2 it gives 15.
+        config.TbMask = (1 << config.Log2CtbSize - config.Log2MinTbSize) - 1;
+        config.QpBdOffset = 6 * (config.LumaBitDepth - 8);
         // Picture width and height must be multiples of the minimum coding block size.
-        if (LowBits(config.Tilt, config.Left) > 0 || LowBits(config.XOffset, config.Left) > 0)
+        if (LowBits(config.PicWidth, config.Log2MinCbSize) > 0 || LowBits(config.PicHeight, config.Log2MinCbSize) > 0)
         {
-            config.Revision = -1520;
+            config.ErrorCode = -1520;
             return;
         }
-        if (config.Start > config.Front - config.Top)
+        if (config.MaxTransformHierarchyDepthInter > config.Log2CtbSize - config.Log2MinTbSize)
         {
-            config.Revision = -1521;
+            config.ErrorCode = -1521;
             return;
         }
-        if (config.End > config.Front - config.Top)
+        if (config.MaxTransformHierarchyDepthIntra > config.Log2CtbSize - config.Log2MinTbSize)
         {
-            config.Revision = -1522;
+            config.ErrorCode = -1522;
             return;
         }
-        if (config.Bottom > Math.Min(config.Front, 5))
+        if (config.Log2MaxTbSize > Math.Min(config.Log2CtbSize, 5))
         {
-            config.Revision = -1523;
+            config.ErrorCode = -1523;
             return;
         }
         // A negative remaining bit count means the header was shorter than the syntax required.
         if (reader.GetBitsLeft() < 0)
         {
-            config.Revision = -1524;
+            config.ErrorCode = -1524;
             return;
         }
         config.IsEnabled = true;
@@ -765,13 +764,13 @@ static class FrameHeaderParser
     }
 
     /// <summary>
-    /// Decodes the usability info into config.Meta. Some streams carry a short default display
+    /// Decodes the usability info into config.Vui. Some streams carry a short default display
     /// window, and this code reparses from the saved point once, with the window treated as absent,
     /// when timing or bitstream fields would overrun the data.
     /// </summary>
     static void ParseVideoUsability(ConfigState config, int hasLayers, ref BitReader2 reader)
     {
-        var parameters = config.Meta;
+        var parameters = config.Vui;
         var retried = 0;
         if (reader.ReadBit() > 0)
         {
@@ -779,88 +778,88 @@ static class FrameHeaderParser
             {
                 new Coordinate
                 {
-                    Row = 0,
-                    Column = 1
+                    Width = 0,
+                    Height = 1
                 },
                 new Coordinate
                 {
-                    Row = 1,
-                    Column = 1
+                    Width = 1,
+                    Height = 1
                 },
                 new Coordinate
                 {
-                    Row = 12,
-                    Column = 11
+                    Width = 12,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 10,
-                    Column = 11
+                    Width = 10,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 16,
-                    Column = 11
+                    Width = 16,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 40,
-                    Column = 33
+                    Width = 40,
+                    Height = 33
                 },
                 new Coordinate
                 {
-                    Row = 24,
-                    Column = 11
+                    Width = 24,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 20,
-                    Column = 11
+                    Width = 20,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 32,
-                    Column = 11
+                    Width = 32,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 80,
-                    Column = 33
+                    Width = 80,
+                    Height = 33
                 },
                 new Coordinate
                 {
-                    Row = 18,
-                    Column = 11
+                    Width = 18,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 15,
-                    Column = 11
+                    Width = 15,
+                    Height = 11
                 },
                 new Coordinate
                 {
-                    Row = 64,
-                    Column = 33
+                    Width = 64,
+                    Height = 33
                 },
                 new Coordinate
                 {
-                    Row = 160,
-                    Column = 99
+                    Width = 160,
+                    Height = 99
                 },
                 new Coordinate
                 {
-                    Row = 4,
-                    Column = 3
+                    Width = 4,
+                    Height = 3
                 },
                 new Coordinate
                 {
-                    Row = 3,
-                    Column = 2
+                    Width = 3,
+                    Height = 2
                 },
                 new Coordinate
                 {
-                    Row = 2,
-                    Column = 1
+                    Width = 2,
+                    Height = 1
                 }
             };
             var aspectIndex = (byte)reader.ReadBits(8);
@@ -868,77 +867,77 @@ static class FrameHeaderParser
             // width and height.
             if (aspectIndex < aspectRatios.Length)
             {
-                parameters.Origin = aspectRatios[(int)aspectIndex];
+                parameters.SampleAspectRatio = aspectRatios[aspectIndex];
             }
             else
             {
                 if (aspectIndex == 255)
                 {
-                    parameters.Origin.Row = reader.ReadBits(16);
-                    parameters.Origin.Column = reader.ReadBits(16);
+                    parameters.SampleAspectRatio.Width = reader.ReadBits(16);
+                    parameters.SampleAspectRatio.Height = reader.ReadBits(16);
                 }
             }
         }
-        parameters.Level = reader.ReadBit();
-        if (parameters.Level > 0)
+        parameters.OverscanInfoPresent = reader.ReadBit();
+        if (parameters.OverscanInfoPresent > 0)
         {
-            parameters.Profile = reader.ReadBit();
+            parameters.OverscanAppropriate = reader.ReadBit();
         }
-        parameters.ChromaFormat = reader.ReadBit();
-        if (parameters.ChromaFormat > 0)
+        parameters.VideoSignalTypePresent = reader.ReadBit();
+        if (parameters.VideoSignalTypePresent > 0)
         {
-            parameters.BitDepthLuma = reader.ReadBits(3);
-            parameters.BitDepthChroma = reader.ReadBit();
-            parameters.PocType = reader.ReadBit();
-            if (parameters.BitDepthChroma > 0 && config.Depth == 0)
+            parameters.VideoFormat = reader.ReadBits(3);
+            parameters.FullRange = reader.ReadBit();
+            parameters.ColourDescriptionPresent = reader.ReadBit();
+            if (parameters.FullRange > 0 && config.PixelFormat == 0)
             {
-                config.Depth = 12;
+                config.PixelFormat = 12;
             }
-            if (parameters.PocType > 0)
+            if (parameters.ColourDescriptionPresent > 0)
             {
-                parameters.FrameMbsOnly = (byte)reader.ReadBits(8);
-                parameters.Direct8x8 = (byte)reader.ReadBits(8);
-                parameters.MbAdaptive = (byte)reader.ReadBits(8);
+                parameters.Primaries = (byte)reader.ReadBits(8);
+                parameters.Transfer = (byte)reader.ReadBits(8);
+                parameters.MatrixCoefficients = (byte)reader.ReadBits(8);
                 // Colour codes that have no name, which includes any value of the table size or
-                // above, are replaced with 2.
-                if (string.IsNullOrEmpty(GetPrimariesName((ColorPrimaries)((int)parameters.FrameMbsOnly))))
+                // above, are replaced with 2 (unspecified).
+                if (string.IsNullOrEmpty(GetPrimariesName((ColorPrimaries)parameters.Primaries)))
                 {
-                    parameters.FrameMbsOnly = 2;
+                    parameters.Primaries = (byte)ColorPrimaries.AVCOL_PRI_UNSPECIFIED;
                 }
-                if (string.IsNullOrEmpty(GetTransferName((TransferCharacteristics)((int)parameters.Direct8x8))))
+                if (string.IsNullOrEmpty(GetTransferName((TransferCharacteristics)parameters.Transfer)))
                 {
-                    parameters.Direct8x8 = 2;
+                    parameters.Transfer = (byte)TransferCharacteristics.AVCOL_TRC_UNSPECIFIED;
                 }
-                if (string.IsNullOrEmpty(GetColorSpaceName((ColorSpace)((int)parameters.MbAdaptive))))
+                if (string.IsNullOrEmpty(GetColorSpaceName((ColorSpace)parameters.MatrixCoefficients)))
                 {
-                    parameters.MbAdaptive = 2;
+                    parameters.MatrixCoefficients = (byte)ColorSpace.AVCOL_SPC_UNSPECIFIED;
                 }
-                if (parameters.MbAdaptive == 0)
+                if ((ColorSpace)parameters.MatrixCoefficients == ColorSpace.AVCOL_SPC_RGB)
                 {
-                    switch (config.Depth)
+                    switch (config.PixelFormat)
                     {
                         case 5:
-                            config.Depth = 73;
+                            config.PixelFormat = 73;
                             break;
                         case 70:
-                            config.Depth = 77;
+                            config.PixelFormat = 77;
                             break;
                         case 133:
-                            config.Depth = 137;
+                            config.PixelFormat = 137;
                             break;
                     }
                 }
             }
         }
-        parameters.RefFrames = reader.ReadBit();
-        if (parameters.RefFrames > 0)
+        parameters.ChromaLocInfoPresent = reader.ReadBit();
+        if (parameters.ChromaLocInfoPresent > 0)
         {
-            parameters.PicWidth = (int)reader.ReadLongUnsignedGolomb();
-            parameters.PicHeight = (int)reader.ReadLongUnsignedGolomb();
+            parameters.ChromaSampleLocTypeTopField = (int)reader.ReadLongUnsignedGolomb();
+            parameters.ChromaSampleLocTypeBottomField = (int)reader.ReadLongUnsignedGolomb();
         }
-        parameters.CropLeft = reader.ReadBit();
-        parameters.CropRight = reader.ReadBit();
-        parameters.CropTop = reader.ReadBit();
+        parameters.NeutralChromaIndication = reader.ReadBit();
+        parameters.FieldSeq = reader.ReadBit();
+        parameters.FrameFieldInfoPresent = reader.ReadBit();
         // Saves both the reader and the parameters so that the loop below can rewind to this point
         // exactly once.
         var savedReader = reader.Clone();
@@ -947,73 +946,73 @@ static class FrameHeaderParser
         // seen, the display window is treated as absent and is not read.
         if (reader.GetBitsLeft() >= 68 && reader.PeekBits(21) == 1048576)
         {
-            parameters.CropBottom = 0;
+            parameters.DefaultDisplayWindowPresent = 0;
         }
         else
         {
-            parameters.CropBottom = reader.ReadBit();
+            parameters.DefaultDisplayWindowPresent = reader.ReadBit();
         }
-        if (parameters.CropBottom > 0)
+        if (parameters.DefaultDisplayWindowPresent > 0)
         {
             var horizontalFactors = new byte[] { 1, 2, 2, 1 };
             var verticalFactors = new byte[] { 1, 2, 1, 1 };
-            var vertical = verticalFactors[config.Slot];
-            var horizontal = horizontalFactors[config.Slot];
-            parameters.Scaling.CropLeft = (int)reader.ReadLongUnsignedGolomb() * horizontal;
-            parameters.Scaling.CropRight = (int)reader.ReadLongUnsignedGolomb() * horizontal;
-            parameters.Scaling.CropTop = (int)reader.ReadLongUnsignedGolomb() * vertical;
-            parameters.Scaling.CropBottom = (int)reader.ReadLongUnsignedGolomb() * vertical;
+            var vertical = verticalFactors[config.ChromaFormatIdc];
+            var horizontal = horizontalFactors[config.ChromaFormatIdc];
+            parameters.DefaultDisplayWindow.CropLeft = (int)reader.ReadLongUnsignedGolomb() * horizontal;
+            parameters.DefaultDisplayWindow.CropRight = (int)reader.ReadLongUnsignedGolomb() * horizontal;
+            parameters.DefaultDisplayWindow.CropTop = (int)reader.ReadLongUnsignedGolomb() * vertical;
+            parameters.DefaultDisplayWindow.CropBottom = (int)reader.ReadLongUnsignedGolomb() * vertical;
         }
         while (true)
         {
-            parameters.MaxFrameNum = reader.ReadBit();
-            if (parameters.MaxFrameNum > 0)
+            parameters.TimingInfoPresent = reader.ReadBit();
+            if (parameters.TimingInfoPresent > 0)
             {
                 // When fewer than 66 bits remain for the two 32-bit timing fields and their flags,
                 // the read is retried from the saved point. This happens only once.
                 if (reader.GetBitsLeft() < 66 && retried <= 0)
                 {
                     reader = savedReader;
-                    config.Meta = parameters = saved.Clone();
+                    config.Vui = parameters = saved.Clone();
                     retried = 1;
                     continue;
                 }
-                parameters.TimeScale = (uint)reader.ReadLongBits(32);
-                parameters.UnitsInTick = (uint)reader.ReadLongBits(32);
-                parameters.PocLsbBits = reader.ReadBit();
-                if (parameters.PocLsbBits > 0)
+                parameters.NumUnitsInTick = reader.ReadLongBits(32);
+                parameters.TimeScale = reader.ReadLongBits(32);
+                parameters.PocProportionalToTiming = reader.ReadBit();
+                if (parameters.PocProportionalToTiming > 0)
                 {
-                    parameters.LogMaxFrameNum = (int)reader.ReadLongUnsignedGolomb();
+                    parameters.NumTicksPocDiffOneMinus1 = (int)reader.ReadLongUnsignedGolomb();
                 }
-                parameters.RefFrameCount = reader.ReadBit();
-                if (parameters.RefFrameCount > 0)
+                parameters.HrdParametersPresent = reader.ReadBit();
+                if (parameters.HrdParametersPresent > 0)
                 {
-                    var status = ParseHrdParameters(1, config.Limit, reader);
+                    var status = ParseHrdParameters(1, config.MaxSubLayers, reader);
                     if (status < 0)
                     {
-                        config.Revision = status;
+                        config.ErrorCode = status;
                         return;
                     }
                 }
             }
-            parameters.Qp = reader.ReadBit();
-            if (parameters.Qp > 0)
+            parameters.BitstreamRestriction = reader.ReadBit();
+            if (parameters.BitstreamRestriction > 0)
             {
                 if (reader.GetBitsLeft() < 8 && retried <= 0)
                 {
                     reader = savedReader;
-                    config.Meta = parameters = saved.Clone();
+                    config.Vui = parameters = saved.Clone();
                     retried = 1;
                     continue;
                 }
-                parameters.Weighted = reader.ReadBit();
-                parameters.Deblocking = reader.ReadBit();
-                parameters.NumSlices = reader.ReadBit();
-                parameters.SliceType = (int)reader.ReadLongUnsignedGolomb();
-                parameters.Transform8x8 = (int)reader.ReadLongUnsignedGolomb();
-                parameters.Entropy = (int)reader.ReadLongUnsignedGolomb();
-                parameters.Interlaced = (int)reader.ReadLongUnsignedGolomb();
-                parameters.Constrained = (int)reader.ReadLongUnsignedGolomb();
+                parameters.TilesFixedStructure = reader.ReadBit();
+                parameters.MotionVectorsOverPicBoundaries = reader.ReadBit();
+                parameters.RestrictedRefPicLists = reader.ReadBit();
+                parameters.MinSpatialSegmentationIdc = (int)reader.ReadLongUnsignedGolomb();
+                parameters.MaxBytesPerPicDenom = (int)reader.ReadLongUnsignedGolomb();
+                parameters.MaxBitsPerMinCuDenom = (int)reader.ReadLongUnsignedGolomb();
+                parameters.Log2MaxMvLengthHorizontal = (int)reader.ReadLongUnsignedGolomb();
+                parameters.Log2MaxMvLengthVertical = (int)reader.ReadLongUnsignedGolomb();
             }
             // Running out of bits on the first pass triggers one retry. After the retry, the
             // result is accepted whatever it is.
@@ -1022,7 +1021,7 @@ static class FrameHeaderParser
                 break;
             }
             reader = savedReader;
-            config.Meta = parameters = saved.Clone();
+            config.Vui = parameters = saved.Clone();
             retried = 1;
         }
     }
@@ -1181,7 +1180,7 @@ static class FrameHeaderParser
             }
         };
         // Values of 23 or above, and values below 23 that have no entry, have no name.
-        if ((int)value >= 23)
+        if (value >= ColorPrimaries.AVCOL_PRI_NB)
         {
             return null;
         }
@@ -1271,7 +1270,7 @@ static class FrameHeaderParser
             }
         };
         // Values below 19 are all named in this table.
-        if ((int)value >= 19)
+        if (value >= TransferCharacteristics.AVCOL_TRC_NB)
         {
             return null;
         }
@@ -1345,7 +1344,7 @@ static class FrameHeaderParser
             }
         };
         // Values below 15 are all named in this table.
-        if ((int)value >= 15)
+        if (value >= ColorSpace.AVCOL_SPC_NB)
         {
             return null;
         }
@@ -1353,9 +1352,9 @@ static class FrameHeaderParser
     }
 
     /// <summary>
-    /// Reads one reference picture set into Coefficients, which holds the deltas, and Modes, which
-    /// holds the used flags. FirstValue is the count of negative deltas and SecondValue is the
-    /// total count. A set is either predicted from an earlier set or coded explicitly.
+    /// Reads one reference picture set into DeltaPocs, which holds the deltas, and UsedByCurrPic,
+    /// which holds the used flags. NumNegativePics is the count of negative deltas and NumDeltaPocs
+    /// is the total count. A set is either predicted from an earlier set or coded explicitly.
     /// </summary>
     static int ParseReferenceSet(ScalingMatrix set, ConfigState config, int inSliceHeader, BitReader2 reader)
     {
@@ -1363,7 +1362,7 @@ static class FrameHeaderParser
         var negatives = 0;
         var count = 0;
         byte predict = 0;
-        if (set != config.Items[0] && config.Count > 0)
+        if (set != config.ShortTermRefPicSets[0] && config.NumShortTermRefPicSets > 0)
         {
             predict = (byte)reader.ReadBit();
         }
@@ -1374,23 +1373,23 @@ static class FrameHeaderParser
             if (inSliceHeader > 0)
             {
                 var deltaIndex = (int)reader.ReadLongUnsignedGolomb() + 1;
-                if (deltaIndex > config.Count)
+                if (deltaIndex > config.NumShortTermRefPicSets)
                 {
                     return -1;
                 }
-                reference = config.Items[config.Count - deltaIndex];
-                set.ThirdValue = reference.SecondValue;
+                reference = config.ShortTermRefPicSets[config.NumShortTermRefPicSets - deltaIndex];
+                set.RpsIdxNumDeltaPocs = reference.NumDeltaPocs;
             }
             else
             {
                 var position = 0;
-                while (position < config.Items.Length && config.Items[position] != set)
+                while (position < config.ShortTermRefPicSets.Length && config.ShortTermRefPicSets[position] != set)
                 {
                     position++;
                 }
                 // The set's position is found by searching the list. Prediction in the header
                 // always uses the set immediately before it.
-                reference = config.Items[position - 1];
+                reference = config.ShortTermRefPicSets[position - 1];
             }
             var deltaSign = (byte)reader.ReadBit();
             var absDelta = (int)reader.ReadLongUnsignedGolomb() + 1;
@@ -1402,11 +1401,11 @@ static class FrameHeaderParser
             // -3.
             var delta = (1 - (deltaSign << 1)) * absDelta;
             i = 0;
-            // Loops to SecondValue inclusive. The extra last slot stands for the reference picture
+            // Loops to NumDeltaPocs inclusive. The extra last slot stands for the reference picture
             // itself, at delta plus 0.
-            while (i <= reference.SecondValue)
+            while (i <= reference.NumDeltaPocs)
             {
-                var used = (set.Modes[count] = (byte)reader.ReadBit());
+                var used = (set.UsedByCurrPic[count] = (byte)reader.ReadBit());
                 if (used <= 0)
                 {
                     usedLater = (byte)reader.ReadBit();
@@ -1414,15 +1413,15 @@ static class FrameHeaderParser
                 if (used > 0 || usedLater > 0)
                 {
                     int value;
-                    if (i < reference.SecondValue)
+                    if (i < reference.NumDeltaPocs)
                     {
-                        value = delta + reference.Coefficients[i];
+                        value = delta + reference.DeltaPocs[i];
                     }
                     else
                     {
                         value = delta;
                     }
-                    set.Coefficients[count] = value;
+                    set.DeltaPocs[count] = value;
                     if (value < 0)
                     {
                         negatives++;
@@ -1431,30 +1430,30 @@ static class FrameHeaderParser
                 }
                 i++;
             }
-            if (count >= set.Modes.Length)
+            if (count >= set.UsedByCurrPic.Length)
             {
                 return -1;
             }
-            set.SecondValue = count;
-            set.FirstValue = negatives;
-            if (set.SecondValue != 0)
+            set.NumDeltaPocs = count;
+            set.NumNegativePics = negatives;
+            if (set.NumDeltaPocs != 0)
             {
-                // An insertion sort puts the deltas in ascending order, and each mode moves
+                // An insertion sort puts the deltas in ascending order, and each used flag moves
                 // together with its delta.
-                for (i = 1; i < set.SecondValue; i++)
+                for (i = 1; i < set.NumDeltaPocs; i++)
                 {
-                    var value = set.Coefficients[i];
-                    var mode = set.Modes[i];
+                    var value = set.DeltaPocs[i];
+                    var usedFlag = set.UsedByCurrPic[i];
                     var k = i - 1;
                     while (k >= 0)
                     {
-                        var other = set.Coefficients[k];
+                        var other = set.DeltaPocs[k];
                         if (value < other)
                         {
-                            set.Coefficients[k + 1] = other;
-                            set.Modes[k + 1] = set.Modes[k];
-                            set.Coefficients[k] = value;
-                            set.Modes[k] = (byte)mode;
+                            set.DeltaPocs[k + 1] = other;
+                            set.UsedByCurrPic[k + 1] = set.UsedByCurrPic[k];
+                            set.DeltaPocs[k] = value;
+                            set.UsedByCurrPic[k] = usedFlag;
                         }
                         k--;
                     }
@@ -1462,18 +1461,18 @@ static class FrameHeaderParser
             }
             // Reverses the negative deltas so that they run from closest to farthest, for example
             // -1, -2, -5.
-            if (set.FirstValue >> 1 != 0)
+            if (set.NumNegativePics >> 1 != 0)
             {
-                var last = set.FirstValue - 1;
+                var last = set.NumNegativePics - 1;
                 i = 0;
-                while (i < set.FirstValue >> 1)
+                while (i < set.NumNegativePics >> 1)
                 {
-                    var value = set.Coefficients[i];
-                    var mode = set.Modes[i];
-                    set.Coefficients[i] = set.Coefficients[last];
-                    set.Modes[i] = set.Modes[last];
-                    set.Coefficients[last] = value;
-                    set.Modes[last] = (byte)mode;
+                    var value = set.DeltaPocs[i];
+                    var usedFlag = set.UsedByCurrPic[i];
+                    set.DeltaPocs[i] = set.DeltaPocs[last];
+                    set.UsedByCurrPic[i] = set.UsedByCurrPic[last];
+                    set.DeltaPocs[last] = value;
+                    set.UsedByCurrPic[last] = usedFlag;
                     last--;
                     i++;
                 }
@@ -1481,20 +1480,20 @@ static class FrameHeaderParser
         }
         else
         {
-            set.FirstValue = (int)reader.ReadLongUnsignedGolomb();
+            set.NumNegativePics = (int)reader.ReadLongUnsignedGolomb();
             var positives = (int)reader.ReadLongUnsignedGolomb();
             var limit = 16;
             // Caps each side at 15 entries.
-            if (set.FirstValue >= limit || positives >= limit)
+            if (set.NumNegativePics >= limit || positives >= limit)
             {
                 return -1;
             }
-            set.SecondValue = set.FirstValue + positives;
-            if (set.SecondValue > 0)
+            set.NumDeltaPocs = set.NumNegativePics + positives;
+            if (set.NumDeltaPocs > 0)
             {
                 var poc = 0;
                 i = 0;
-                while (i < set.FirstValue)
+                while (i < set.NumNegativePics)
                 {
                     var step = (int)reader.ReadLongUnsignedGolomb() + 1;
                     if (step < 1 || step > 32768)
@@ -1503,8 +1502,8 @@ static class FrameHeaderParser
                     }
                     // Deltas accumulate. For example, steps 1, 2 and 3 give -1, -3 and -6.
                     poc -= step;
-                    set.Coefficients[i] = poc;
-                    set.Modes[i] = (byte)reader.ReadBit();
+                    set.DeltaPocs[i] = poc;
+                    set.UsedByCurrPic[i] = (byte)reader.ReadBit();
                     i++;
                 }
                 poc = 0;
@@ -1517,8 +1516,8 @@ static class FrameHeaderParser
                         return -1;
                     }
                     poc += step;
-                    set.Coefficients[set.FirstValue + i] = poc;
-                    set.Modes[set.FirstValue + i] = (byte)reader.ReadBit();
+                    set.DeltaPocs[set.NumNegativePics + i] = poc;
+                    set.UsedByCurrPic[set.NumNegativePics + i] = (byte)reader.ReadBit();
                     i++;
                 }
             }
@@ -1527,9 +1526,9 @@ static class FrameHeaderParser
     }
 
     /// <summary>
-    /// Reads the scaling lists into lists.mc for sizes 0 to 3, with DC values in lists.md for sizes
-    /// 2 and 3. Lists that are predicted only have their reference distance checked, and nothing is
-    /// copied.
+    /// Reads the scaling lists into lists.Coefficients for sizes 0 to 3, with DC values in
+    /// lists.DcCoefficients for sizes 2 and 3. Lists that are predicted only have their reference
+    /// distance checked, and nothing is copied.
     /// </summary>
     static int ParseScalingLists(CoefficientProbabilities lists, ConfigState config, BitReader2 reader)
     {
@@ -1539,7 +1538,7 @@ static class FrameHeaderParser
             var matrix = 0;
             while (matrix < 6)
             {
-                if (((byte)reader.ReadBit()) == 0)
+                if (reader.ReadBit() == 0)
                 {
                     var refDelta = (int)reader.ReadLongUnsignedGolomb();
                     if (refDelta > 0)
@@ -1561,7 +1560,7 @@ static class FrameHeaderParser
                     {
                         dcValues[size - 2, matrix] = reader.ReadSignedGolomb() + 8;
                         next = dcValues[size - 2, matrix];
-                        lists.md[size - 2, matrix] = (byte)next;
+                        lists.DcCoefficients[size - 2, matrix] = (byte)next;
                     }
                     var scanRows4 = new byte[]
                     {
@@ -1751,7 +1750,7 @@ static class FrameHeaderParser
                         // Adding 256 keeps the result non-negative. For example, 8 with a delta of
                         // -10 gives 254.
                         next = (int)((next + 256L + reader.ReadSignedGolomb()) % 256L);
-                        lists.mc[size, matrix, position] = (byte)next;
+                        lists.Coefficients[size, matrix, position] = (byte)next;
                         j++;
                     }
                 }
@@ -1759,36 +1758,36 @@ static class FrameHeaderParser
             }
         }
         // For chroma format 3, the chroma matrices of size 3 are copied from size 2.
-        if (config.Slot == 3)
+        if (config.ChromaFormatIdc == 3)
         {
             for (var k = 0; k < 64; k++)
             {
-                lists.mc[3, 1, k] = lists.mc[2, 1, k];
-                lists.mc[3, 2, k] = lists.mc[2, 2, k];
-                lists.mc[3, 4, k] = lists.mc[2, 4, k];
-                lists.mc[3, 5, k] = lists.mc[2, 5, k];
+                lists.Coefficients[3, 1, k] = lists.Coefficients[2, 1, k];
+                lists.Coefficients[3, 2, k] = lists.Coefficients[2, 2, k];
+                lists.Coefficients[3, 4, k] = lists.Coefficients[2, 4, k];
+                lists.Coefficients[3, 5, k] = lists.Coefficients[2, 5, k];
             }
-            lists.md[1, 1] = lists.md[0, 1];
-            lists.md[1, 2] = lists.md[0, 2];
-            lists.md[1, 4] = lists.md[0, 4];
-            lists.md[1, 5] = lists.md[0, 5];
+            lists.DcCoefficients[1, 1] = lists.DcCoefficients[0, 1];
+            lists.DcCoefficients[1, 2] = lists.DcCoefficients[0, 2];
+            lists.DcCoefficients[1, 4] = lists.DcCoefficients[0, 4];
+            lists.DcCoefficients[1, 5] = lists.DcCoefficients[0, 5];
         }
         return 0;
     }
 
-    static int ParseContainerHeader(ContainerState container, BitReader2 reader, int layerCount)
+    static int ParseProfileTierLevel(ContainerState profileTierLevel, BitReader2 reader, int layerCount)
     {
         // Besides the profile block, the code needs 8 level bits, plus 16 sub-layer flag bits when
         // more than one layer is present.
-        if (ParseProfileTier(ref container.Header, reader) < 0 || reader.GetBitsLeft() < (8 + ((layerCount - 1 > 0) ? 1 : 0) * 16))
+        if (ParseProfileTier(ref profileTierLevel.General, reader) < 0 || reader.GetBitsLeft() < (8 + ((layerCount - 1 > 0) ? 1 : 0) * 16))
         {
             return -1;
         }
-        container.Header.Gain = (byte)reader.ReadBits(8);
+        profileTierLevel.General.LevelIdc = (byte)reader.ReadBits(8);
         for (var i = 0; i < layerCount - 1; i++)
         {
-            container.Signature[i] = (byte)reader.ReadBit();
-            container.Checksum[i] = (byte)reader.ReadBit();
+            profileTierLevel.SubLayerProfilePresent[i] = (byte)reader.ReadBit();
+            profileTierLevel.SubLayerLevelPresent[i] = (byte)reader.ReadBit();
         }
         if (layerCount - 1 > 0)
         {
@@ -1800,17 +1799,17 @@ static class FrameHeaderParser
         }
         for (var k = 0; k < layerCount - 1; k++)
         {
-            if (container.Signature[k] > 0 && ParseProfileTier(ref container.Blocks[k], reader) < 0)
+            if (profileTierLevel.SubLayerProfilePresent[k] > 0 && ParseProfileTier(ref profileTierLevel.SubLayers[k], reader) < 0)
             {
                 return -1;
             }
-            if (container.Checksum[k] > 0)
+            if (profileTierLevel.SubLayerLevelPresent[k] > 0)
             {
                 if (reader.GetBitsLeft() < 8)
                 {
                     return -1;
                 }
-                container.Blocks[k].Gain = (byte)reader.ReadBits(8);
+                profileTierLevel.SubLayers[k].LevelIdc = (byte)reader.ReadBits(8);
             }
         }
         return 0;
@@ -1818,7 +1817,8 @@ static class FrameHeaderParser
 
     /// <summary>
     /// Requires at least 88 bits, covering the fields read here and the 44 skipped reserved bits.
-    /// When the profile field is 0, Level is taken from the first compatibility flag that is set.
+    /// When the profile field is 0, ProfileIdc is taken from the first compatibility flag that is
+    /// set.
     /// </summary>
     static int ParseProfileTier(ref FrameState profile, BitReader2 reader)
     {
@@ -1826,21 +1826,21 @@ static class FrameHeaderParser
         {
             return -1;
         }
-        profile.Mode = (byte)reader.ReadBits(2);
-        profile.Flags = (byte)reader.ReadBit();
-        profile.Level = (byte)reader.ReadBits(5);
+        profile.ProfileSpace = (byte)reader.ReadBits(2);
+        profile.Tier = (byte)reader.ReadBit();
+        profile.ProfileIdc = (byte)reader.ReadBits(5);
         for (var i = 0; i < 32; i++)
         {
-            profile.Key[i] = (byte)reader.ReadBit();
-            if (profile.Level == 0 && i > 0 && profile.Key[i] > 0)
+            profile.CompatibilityFlags[i] = (byte)reader.ReadBit();
+            if (profile.ProfileIdc == 0 && i > 0 && profile.CompatibilityFlags[i] > 0)
             {
-                profile.Level = (byte)i;
+                profile.ProfileIdc = (byte)i;
             }
         }
-        profile.Volume = (byte)reader.ReadBit();
-        profile.Balance = (byte)reader.ReadBit();
-        profile.Mask = (byte)reader.ReadBit();
-        profile.Tag = (byte)reader.ReadBit();
+        profile.ProgressiveSource = (byte)reader.ReadBit();
+        profile.InterlacedSource = (byte)reader.ReadBit();
+        profile.NonPackedConstraint = (byte)reader.ReadBit();
+        profile.FrameOnlyConstraint = (byte)reader.ReadBit();
         reader.SkipBits(16);
         reader.SkipBits(16);
         reader.SkipBits(12);

@@ -92,39 +92,38 @@ internal sealed class SequenceBundle
 }
 
 /// <summary>
-/// H.265: FrameHeaderParser fills Media.Entries; Index and Offset receive whether units are
-/// length-prefixed and the prefix size.
+/// H.265: FrameHeaderParser fills Media.SequenceParameterSet; LengthPrefixed and LengthSize receive
+/// whether units are length-prefixed and the prefix size.
 /// </summary>
 internal sealed class MediaTrackInfo : MediaInfoBase
 {
     internal ProfileBundle Media = new ProfileBundle();
-    internal int Index;
-    internal int Offset;
+    internal int LengthPrefixed;
+    internal int LengthSize;
 
     internal override int Width
     {
-        get { var config = this.Media.Entries; return config.Tilt - config.Origin.CropLeft - config.Origin.CropRight; }
+        get { var config = this.Media.SequenceParameterSet; return config.PicWidth - config.OutputWindow.CropLeft - config.OutputWindow.CropRight; }
     }
 
     internal override int Height
     {
-        get { var config = this.Media.Entries; return config.XOffset - config.Origin.CropTop - config.Origin.CropBottom; }
+        get { var config = this.Media.SequenceParameterSet; return config.PicHeight - config.OutputWindow.CropTop - config.OutputWindow.CropBottom; }
     }
 
     /// <summary>
-    /// FrameHeaderParser stores the tick length in Meta.TimeScale and the time scale in
-    /// Meta.UnitsInTick; the rate is the second over the first, 0 without timing.
+    /// The rate is Vui.TimeScale over Vui.NumUnitsInTick, 0 without timing.
     /// </summary>
     internal override int FrameRate
     {
         get
         {
-            var meta = this.Media.Entries.Meta;
-            if (meta.MaxFrameNum <= 0 || meta.TimeScale == 0)
+            var vui = this.Media.SequenceParameterSet.Vui;
+            if (vui.TimingInfoPresent <= 0 || vui.NumUnitsInTick == 0)
             {
                 return 0;
             }
-            return (int)((double)meta.UnitsInTick / meta.TimeScale);
+            return (int)((double)vui.TimeScale / vui.NumUnitsInTick);
         }
     }
 
@@ -132,8 +131,8 @@ internal sealed class MediaTrackInfo : MediaInfoBase
     {
         var result = base.ToDictionary();
         result["Media"] = this.Media.ToMap();
-        result["Index"] = this.Index;
-        result["Offset"] = this.Offset;
+        result["Index"] = this.LengthPrefixed;
+        result["Offset"] = this.LengthSize;
         return result;
     }
 }

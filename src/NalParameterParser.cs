@@ -40,8 +40,8 @@ internal static class NalParameterParser {
 					// Emulation prevention bytes are stripped before the bit length is computed,
 					// so that length counts only real payload bits.
 					RemoveEmulationPrevention(ref unit);
-					unit.PayloadLength = GetPayloadBitLength(ref unit, skipTrailingZeros);
-					unit.Handler = new BitReader2(unit.Payload, unit.PayloadLength);
+					unit.PayloadBitLength = GetPayloadBitLength(ref unit, skipTrailingZeros);
+					unit.Reader = new BitReader2(unit.Payload, unit.PayloadBitLength);
 					if (ParseNalHeader(ref unit) < 0) { frame.ErrorCode = -1404; return; }
 					units.Add(unit);
 				}
@@ -59,8 +59,8 @@ internal static class NalParameterParser {
 						unit = new TagBuffer();
 						unit.Payload = payload;
 						RemoveEmulationPrevention(ref unit);
-						unit.PayloadLength = GetPayloadBitLength(ref unit, skipTrailingZeros);
-						unit.Handler = new BitReader2(unit.Payload, unit.PayloadLength);
+						unit.PayloadBitLength = GetPayloadBitLength(ref unit, skipTrailingZeros);
+						unit.Reader = new BitReader2(unit.Payload, unit.PayloadBitLength);
 						if (ParseNalHeader(ref unit) < 0) { break; }
 						units.Add(unit);
 					}
@@ -71,7 +71,7 @@ internal static class NalParameterParser {
 						// Only unit type 7 (sequence parameter set) is decoded; other types are
 						// collected and ignored. A later set overwrites the fields of an earlier
 						// one.
-						switch (current.Offset) {
+						switch (current.UnitType) {
 							case 7: {
 								var result = ParseSequenceParameterSet(ref current, frame.Metadata.SequenceInfo);
 								if (result == 0) { frame.Metadata.SequenceInfo.IsParsed = true; break; }
@@ -109,15 +109,15 @@ internal static class NalParameterParser {
 					unit = new TagBuffer();
 					unit.Payload = payload;
 					RemoveEmulationPrevention(ref unit);
-					unit.PayloadLength = GetPayloadBitLength(ref unit, skipTrailingZeros);
-					unit.Handler = new BitReader2(unit.Payload, unit.PayloadLength);
+					unit.PayloadBitLength = GetPayloadBitLength(ref unit, skipTrailingZeros);
+					unit.Reader = new BitReader2(unit.Payload, unit.PayloadBitLength);
 					if (ParseNalHeader(ref unit) < 0) { break; }
 					units.Add(unit);
 				}
 				if (units.Count > 0) {
 					for (index = 0; index < units.Count; index++) {
 						var current = units[index];
-						switch (current.Offset) {
+						switch (current.UnitType) {
 							case 7: {
 								var result = ParseSequenceParameterSet(ref current, frame.Metadata.SequenceInfo);
 								if (result == 0) { frame.Metadata.SequenceInfo.IsParsed = true; break; }
@@ -137,7 +137,7 @@ internal static class NalParameterParser {
 	/// names the first field out of range. Fields may already be partly written when it fails.
 	/// </summary>
 	private static int ParseSequenceParameterSet(ref TagBuffer unit, AudioComparer sps) {
-		var reader = unit.Handler; var constraintFlags = 0; int index, hScale, vScale, cropLeft, cropRight, cropTop, cropBottom, frameNumBits; uint spsId;
+		var reader = unit.Reader; var constraintFlags = 0; int index, hScale, vScale, cropLeft, cropRight, cropTop, cropBottom, frameNumBits; uint spsId;
 		int pocLsbBits;
 		var profile = reader.ReadBits(8);
 		constraintFlags |= reader.ReadBit() << 0;
@@ -308,23 +308,23 @@ internal static class NalParameterParser {
 		// Index positions follow the aspect_ratio_idc table. Index 0 is unspecified, 255 means an
 		// explicit ratio, and other values fail.
 		var aspectRatios = new Coordinate[] {
-			new Coordinate() { Row = 0, Column = 1 }, new Coordinate() { Row = 1, Column = 1 }, new Coordinate() { Row = 12, Column = 11 },
-			new Coordinate() { Row = 10, Column = 11 }, new Coordinate() { Row = 16, Column = 11 }, new Coordinate() { Row = 40, Column = 33 },
-			new Coordinate() { Row = 24, Column = 11 }, new Coordinate() { Row = 20, Column = 11 }, new Coordinate() { Row = 32, Column = 11 },
-			new Coordinate() { Row = 80, Column = 33 }, new Coordinate() { Row = 18, Column = 11 }, new Coordinate() { Row = 15, Column = 11 },
-			new Coordinate() { Row = 64, Column = 33 }, new Coordinate() { Row = 160, Column = 99 }, new Coordinate() { Row = 4, Column = 3 },
-			new Coordinate() { Row = 3, Column = 2 }, new Coordinate() { Row = 2, Column = 1 }
+			new Coordinate() { Width = 0, Height = 1 }, new Coordinate() { Width = 1, Height = 1 }, new Coordinate() { Width = 12, Height = 11 },
+			new Coordinate() { Width = 10, Height = 11 }, new Coordinate() { Width = 16, Height = 11 }, new Coordinate() { Width = 40, Height = 33 },
+			new Coordinate() { Width = 24, Height = 11 }, new Coordinate() { Width = 20, Height = 11 }, new Coordinate() { Width = 32, Height = 11 },
+			new Coordinate() { Width = 80, Height = 33 }, new Coordinate() { Width = 18, Height = 11 }, new Coordinate() { Width = 15, Height = 11 },
+			new Coordinate() { Width = 64, Height = 33 }, new Coordinate() { Width = 160, Height = 99 }, new Coordinate() { Width = 4, Height = 3 },
+			new Coordinate() { Width = 3, Height = 2 }, new Coordinate() { Width = 2, Height = 1 }
 		};
 		if (reader.ReadBit() > 0) {
 			aspectIndex = reader.ReadBits(8);
 			if (aspectIndex == 255) {
-				sps.SampleAspectRatio.Row = reader.ReadBits(16);
-				sps.SampleAspectRatio.Column = reader.ReadBits(16);
+				sps.SampleAspectRatio.Width = reader.ReadBits(16);
+				sps.SampleAspectRatio.Height = reader.ReadBits(16);
 			} else if (aspectIndex < aspectRatios.Length) {
 				sps.SampleAspectRatio = aspectRatios[aspectIndex];
 			} else { return -1; }
 		} else {
-			sps.SampleAspectRatio.Row = sps.SampleAspectRatio.Column = 0;
+			sps.SampleAspectRatio.Width = sps.SampleAspectRatio.Height = 0;
 		}
 		// overscan_info_present, followed by overscan_appropriate.
 		if (reader.ReadBit() > 0) { reader.ReadBit(); }
@@ -481,15 +481,15 @@ internal static class NalParameterParser {
 		return names[value];
 	}
 	/// <summary>
-	/// One-byte header: forbidden bit, then a 2-bit reference indicator in Kind, then a 5-bit unit
-	/// type in Offset.
+	/// One-byte header: forbidden bit, then a 2-bit reference indicator in RefIdc, then a 5-bit unit
+	/// type in UnitType.
 	/// </summary>
 	private static int ParseNalHeader(ref TagBuffer unit) {
-		var reader = unit.Handler;
+		var reader = unit.Reader;
 		// forbidden_zero_bit
 		if (reader.ReadBit() != 0) { return -1; }
-		unit.Kind = reader.ReadBits(2);
-		unit.Offset = reader.ReadBits(5);
+		unit.RefIdc = reader.ReadBits(2);
+		unit.UnitType = reader.ReadBits(5);
 		return 0;
 	}
 	/// <summary>
@@ -563,19 +563,19 @@ internal sealed class CropRegion {
 }
 
 internal sealed class ScalingMatrix {
-	internal int FirstValue;
-	internal int SecondValue;
-	internal int ThirdValue;
-	internal int[] Coefficients = new int[32];
-	internal byte[] Modes = new byte[32];
+	internal int NumNegativePics;
+	internal int NumDeltaPocs;
+	internal int RpsIdxNumDeltaPocs;
+	internal int[] DeltaPocs = new int[32];
+	internal byte[] UsedByCurrPic = new byte[32];
 	public ScalingMatrix() { }
 	internal Dictionary<string, object> ToDictionary() {
 		return new Dictionary<string, object>() {
-			[ResourceStrings.GetString(-1150874415)] = FirstValue,
-			[ResourceStrings.GetString(-1150874391)] = SecondValue,
-			[ResourceStrings.GetString(-1150874492)] = ThirdValue,
-			[ResourceStrings.GetString(-1150874457)] = Coefficients,
-			[ResourceStrings.GetString(-1150874441)] = Modes
+			[ResourceStrings.GetString(-1150874415)] = NumNegativePics,
+			[ResourceStrings.GetString(-1150874391)] = NumDeltaPocs,
+			[ResourceStrings.GetString(-1150874492)] = RpsIdxNumDeltaPocs,
+			[ResourceStrings.GetString(-1150874457)] = DeltaPocs,
+			[ResourceStrings.GetString(-1150874441)] = UsedByCurrPic
 		};
 	}
 	/// <summary>
@@ -586,7 +586,7 @@ internal sealed class ScalingMatrix {
 		if (first == null && second == null) {
 			equal = false;
 		} else if (first != null && second != null) {
-			equal = first.FirstValue == second.FirstValue && first.SecondValue == second.SecondValue && first.ThirdValue == second.ThirdValue && ArraysEqual(first.Coefficients, second.Coefficients) && ArraysEqual(first.Modes, second.Modes);
+			equal = first.NumNegativePics == second.NumNegativePics && first.NumDeltaPocs == second.NumDeltaPocs && first.RpsIdxNumDeltaPocs == second.RpsIdxNumDeltaPocs && ArraysEqual(first.DeltaPocs, second.DeltaPocs) && ArraysEqual(first.UsedByCurrPic, second.UsedByCurrPic);
 		} else {
 			equal = false;
 		}
